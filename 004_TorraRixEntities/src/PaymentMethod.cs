@@ -1,0 +1,10 @@
+namespace TorraRix.Entities;
+
+/// <summary>
+/// Starts at one, so zero means no method set.
+/// </summary>
+public enum PaymentMethod
+{
+    Stripe = 1,
+    DirectTransfer = 2
+}

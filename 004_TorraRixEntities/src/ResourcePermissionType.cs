@@ -1,0 +1,10 @@
+namespace TorraRix.Entities;
+
+/// <summary>
+/// Two distinct values; ReadWrite is not Read plus a write bit.
+/// </summary>
+public enum ResourcePermissionType
+{
+    Read = 0x1,
+    ReadWrite = 0x2
+}

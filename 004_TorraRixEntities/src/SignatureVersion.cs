@@ -1,0 +1,10 @@
+namespace TorraRix.Entities;
+
+/// <summary>
+/// Ordinals are V2 zero and V4 one.
+/// </summary>
+public enum SignatureVersion
+{
+    V2,
+    V4
+}

@@ -1,0 +1,22 @@
+using TorraRix.DataAccess.Specifications;
+using TorraRix.Entities;
+using TorraRix.Security;
+using System.Runtime.Versioning;
+using Microsoft.Extensions.Logging;
+using System.ComponentModel.Design;
+
+namespace TorraRix.Services.CloudDrive
+{
+    /// <summary>
+    /// Data service for permissions of user groups on shared cloud drives. Storage, security
+    /// checks, logging and event dispatch come from the base service unchanged.
+    /// </summary>
+    public class UserGroupSharedCloudDrivePermissionService : Servives.ServiceBase<UserGroupSharedCloudDrivePermission>, IUserGroupSharedCloudDrivePermissionService
+    {
+        public UserGroupSharedCloudDrivePermissionService(Data.IConnectionStringProvider connection,
+            IUserProvider user, ILoggerFactory loggerFactory)
+        : base(connection, user, loggerFactory)
+        {
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace TorraRix.Security.Cryptography
+{
+  public interface IHashCryptography
+  {
+    CryptoTransform Hash(string input);
+  }
+}

@@ -1,0 +1,7 @@
+namespace TorraRix.Servives
+{
+  public interface IProgressibleRunnableService<TProgress> : IRunnableService, IAsyncDisposable
+  {
+    IProgress<TProgress> Progress { get; }
+  }
+}

@@ -1,0 +1,9 @@
+namespace TorraRix.Security.Authentication;
+
+public interface IAuthenticatorFactory
+{
+    /// <summary>
+    /// Returns the authenticator for the given provider type.
+    /// </summary>
+    IAuthenticator Create(AuthenticationType type);
+}

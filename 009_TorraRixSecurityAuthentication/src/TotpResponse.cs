@@ -1,0 +1,4 @@
+namespace TorraRix.Security.Authentication;
+
+// Response for Setting up TOTP like QR code (SecretCode and AuthToken)
+public record TotpResponse(string SecretCode, string AuthToken);
