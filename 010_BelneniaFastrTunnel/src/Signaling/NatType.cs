@@ -19,6 +19,9 @@ public enum NatType
 
     /// <summary>Symmetric NAT - different mapping per (internal, external) pair.</summary>
     Symmetric = 4,
+
+    /// <summary>Not (yet) detected.</summary>
+    Unknown = 5,
 }
 
 /// <summary>

@@ -25,5 +25,5 @@ public class NatDetectionResult
     public bool IsBehindNat => NatType != NatType.None;
 
     /// <summary>Whether P2P hole punching is likely feasible (Full Cone or Restricted Cone).</summary>
-    public bool IsHolePunchLikely => NatType is NatType.FullCone or NatType.RestrictedCone or NatType.PortRestrictedCone;
+    public bool IsHolePunchLikely => NatType is NatType.FullCone or NatType.RestrictedCone or NatType.PortRestricted;
 }

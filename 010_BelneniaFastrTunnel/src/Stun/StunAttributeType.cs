@@ -43,4 +43,13 @@ public enum StunAttributeType : ushort
 
     /// <summary>OTHER-ADDRESS.</summary>
     OtherAddress = 0x802C,
+
+    // TURN attributes (RFC 5766), the codes of TurnAttributeType under the names TurnClient uses.
+    ChannelNumber = Turn.TurnAttributeType.ChannelNumber,
+    Lifetime = Turn.TurnAttributeType.Lifetime,
+    XorPeerAddress = Turn.TurnAttributeType.XorPeerAddress,
+    Data = Turn.TurnAttributeType.Data,
+    XorRelayedAddress = Turn.TurnAttributeType.XorRelayedAddress,
+    EvenPort = 0x0018,
+    RequestedTransport = Turn.TurnAttributeType.RequestedTransport,
 }
