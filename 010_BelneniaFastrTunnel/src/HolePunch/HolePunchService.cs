@@ -64,8 +64,8 @@ public class HolePunchService
         using var timeoutCts = new CancellationTokenSource(timeout);
         using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(ct, timeoutCts.Token);
 
-        // Start receiving punch packets
-        var receiveTask = ReceivePunchPacketsAsync(localSocket, sharedSecret, sessionId, linkedCts.Token, sessionHex);
+        // Start receiving punch packets; the peer sends the same padded/cut 16-byte id
+        var receiveTask = ReceivePunchPacketsAsync(localSocket, sharedSecret, punchPacket.SessionId, linkedCts.Token, sessionHex);
 
         // Build send tasks for all candidates
         var sendTasks = new List<Task>();

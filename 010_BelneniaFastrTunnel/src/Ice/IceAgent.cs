@@ -356,12 +356,13 @@ public class IceAgent(
     {
         foreach (var turnUrl in credentials.TurnUrls)
         {
+            TurnClient? turnClient = null;
             try
             {
                 var (host, port) = ParseTurnUrl(turnUrl);
                 _logger?.LogDebug("ICE: trying TURN URL '{Url}' -> host={Host}, port={Port} [session={Session}]",
                     turnUrl, host, port, sessionHex);
-                var turnClient = new TurnClient(5000);
+                turnClient = new TurnClient(5000);
                 var allocation = await turnClient.AllocateAsync(host, port, credentials, ct);
                 _logger?.LogDebug("ICE: TURN allocation succeeded: relayed={Relayed}, mapped={Mapped} [session={Session}]",
                     allocation.RelayedAddress, allocation.MappedAddress, sessionHex);
@@ -391,16 +392,46 @@ public class IceAgent(
                 _logger?.LogDebug("ICE: TURN relay ready, technique={Technique} [session={Session}]",
                     technique, sessionHex);
 
-                _logger?.LogInformation("TURN relay established: relayed={Relayed}", allocation.RelayedAddress);
-                return new IceConnectionResult(true, allocation.RelayedAddress, IceCandidateType.Relay, technique, TimeSpan.Zero, null);
+                // The relay counts only once a remote candidate answers a probe sent through it.
+                foreach (var remote in remoteCandidates.Where(c => c.Type != IceCandidateType.Relay))
+                {
+                    if (!await ProbeThroughTurnAsync(turnClient, remote.ToEndPoint(), ct))
+                        continue;
+                    _logger?.LogInformation("TURN relay established: relayed={Relayed}, peer={Peer}", allocation.RelayedAddress, remote.ToEndPoint());
+                    return new IceConnectionResult(true, allocation.RelayedAddress, IceCandidateType.Relay, technique, TimeSpan.Zero, null);
+                }
+                _logger?.LogWarning("TURN relay via {Url}: no remote candidate answered", turnUrl);
+                await turnClient.DisposeAsync();
             }
             catch (Exception ex)
             {
                 _logger?.LogWarning("TURN allocation failed for {Url}: {Error}", turnUrl, ex.Message);
+                if (turnClient != null) await turnClient.DisposeAsync();
                 continue;
             }
         }
         return null;
+    }
+
+    /// <summary>
+    /// Binds a channel to the peer, sends the probe through the relay and waits 1s for any reply.
+    /// </summary>
+    private async Task<bool> ProbeThroughTurnAsync(TurnClient turnClient, IPEndPoint peer, CancellationToken ct)
+    {
+        try
+        {
+            await turnClient.BindChannelAsync(peer, ct);
+            await turnClient.SendAsync(new byte[] { 0xFA, 0x57, 0x50, 0x52, 0x42 }, ct);
+            using var probeCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            probeCts.CancelAfter(1000);
+            await turnClient.ReceiveAsync(probeCts.Token);
+            return true;
+        }
+        catch (Exception ex) when (!ct.IsCancellationRequested)
+        {
+            _logger?.LogDebug("ICE: no answer from {Peer} through TURN: {Error}", peer, ex.Message);
+            return false;
+        }
     }
 
     private static (string host, int port) ParseTurnUrl(string turnUrl)

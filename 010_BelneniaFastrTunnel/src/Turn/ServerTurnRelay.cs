@@ -128,6 +128,12 @@ public class ServerTurnRelay : IAsyncDisposable
                 // reaches Kestrel.
                 if (data.Length == 0) continue;
 
+                // Kestrel's replies go out on a channel, so the client that sent this datagram (a
+                // Data indication names it) is bound before Kestrel can answer.
+                var peer = _turnClient.LastPeerEndpoint;
+                if (peer != null && !peer.Equals(_turnClient.CurrentChannelBinding?.PeerEndpoint))
+                    await _turnClient.BindChannelAsync(peer, ct);
+
                 await _kestrelClient.SendAsync(data, data.Length, _kestrelEndpoint);
 
                 if (_logger?.IsEnabled(LogLevel.Debug) == true)

@@ -35,6 +35,9 @@ public class TurnClient : IAsyncDisposable
     public TurnAllocation? CurrentAllocation => _currentAllocation;
     public TurnChannelBinding? CurrentChannelBinding => _currentChannelBinding;
 
+    /// <summary>Peer (XOR-PEER-ADDRESS) of the last Data indication that ReceiveAsync returned.</summary>
+    public IPEndPoint? LastPeerEndpoint { get; private set; }
+
     /// <summary>
     /// Sends an unauthenticated Allocate first. On an error reply it retries once with realm and
     /// nonce from that reply plus MESSAGE-INTEGRITY. Success starts the refresh loop, and a second
@@ -152,9 +155,12 @@ public class TurnClient : IAsyncDisposable
         if (_udpClient == null || _serverEndpoint == null)
             throw new InvalidOperationException("Not connected to TURN server");
 
-        // Channel numbers stay within 0x4000–0x7FFF. 0x7FFF is still handed out, and the counter
-        // then wraps to 0x4000, so a long-lived client can reuse an earlier number.
-        var channelNumber = _nextChannelNumber++;
+        // Re-binding the bound peer keeps its channel number (RFC 5766 §11: a server refuses the
+        // same peer on another channel), which is how a binding is refreshed.
+        // New channel numbers stay within 0x4000–0x7FFF. 0x7FFF is still handed out, and the
+        // counter then wraps to 0x4000, so a long-lived client can reuse an earlier number.
+        var rebind = _currentChannelBinding != null && _currentChannelBinding.PeerEndpoint.Equals(peerEndpoint);
+        var channelNumber = rebind ? _currentChannelBinding!.ChannelNumber : _nextChannelNumber++;
         if (_nextChannelNumber > 0x7FFF) // Max 32767
             _nextChannelNumber = 0x4000; // Wrap around to min
 
@@ -283,6 +289,8 @@ public class TurnClient : IAsyncDisposable
             {
                 if (stunMessage.Attributes.TryGetValue(StunAttributeType.Data, out var dataAttr))
                 {
+                    LastPeerEndpoint = stunMessage.Attributes.TryGetValue(StunAttributeType.XorPeerAddress, out var peerAttr)
+                        ? DecodeXorAddress(peerAttr, stunMessage.TransactionId) : null;
                     if (debugEnabled)
                         _logger?.LogDebug("TURN recv: DataIndication payload={Size} bytes [session={Session}]",
                             dataAttr.Length, SessionId);
@@ -436,7 +444,7 @@ public class TurnClient : IAsyncDisposable
                     if (_currentChannelBinding != null && !_currentChannelBinding.IsExpired)
                     {
                         _logger?.LogDebug("TURN refresh loop: rebinding channel 0x{Channel:X4} to peer {Peer} [session={Session}]", _currentChannelBinding.ChannelNumber, _currentChannelBinding.PeerEndpoint, SessionId);
-                        // Each rebind takes a fresh channel number and replaces
+                        // The rebind keeps the channel number and replaces
                         // _currentChannelBinding. The expiry is then pushed ten minutes past the
                         // rebind.
                         await BindChannelAsync(_currentChannelBinding.PeerEndpoint, ct);
