@@ -281,6 +281,30 @@ public partial class App : Application
         }
     }
 
+    /// <summary>
+    /// Update mode: one progress window runs the update. With --wait-pid it first waits for the
+    /// launching process (the running app) to exit, shown as a leading 'Waiting' step.
+    /// </summary>
+    private void ShowUpdaterWindow(BrandConfig brandConfig, UpdaterArguments updaterArgs)
+    {
+        var services = _serviceProvider!;
+        var viewModel = services.GetRequiredService<BrandInstaller.ViewModels.ProgressPageViewModel>();
+        viewModel.Prepare(InstallerMode.Updater, waitingForApp: updaterArgs.WaitPid is not null);
+
+        Func<CancellationToken, Task>? beforeStart = updaterArgs.WaitPid is int pid
+            ? ct => services.GetRequiredService<BrandInstaller.Services.Interfaces.IAppShutdownService>()
+                .WaitForProcessExitAsync(pid, ct)
+            : null;
+
+        var window = new BrandInstaller.Views.UpdaterWindow(viewModel, beforeStart)
+        {
+            Title = brandConfig.ResolveTemplate(brandConfig.Strings.WindowTitle)
+        };
+        MainWindow = window;
+        window.Show();
+        Diag("UpdaterWindow shown");
+    }
+
     protected override void OnExit(ExitEventArgs e)
     {
         // Disposing the guard releases the mutex, so a new instance can start.

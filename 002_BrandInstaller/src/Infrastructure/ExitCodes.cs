@@ -13,12 +13,15 @@ public enum ExitCodes
     UninstallFailed = 5,
     UserCancelled = 6,
     ElevationRequired = 7,
-    AppNotInstalled = 8
+    AppNotInstalled = 8,
+    MetadataInconsistent = 9
 }
 
 public enum InstallerMode
 {
     Installer,
+    /// <summary>Same value as Installer; App.xaml.cs names the install mode this way.</summary>
+    Install = Installer,
     Updater,
     Uninstall
 }

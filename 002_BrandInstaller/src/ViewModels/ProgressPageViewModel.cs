@@ -48,6 +48,8 @@ public class ProgressPageViewModel : ViewModelBase
     private bool _hasWaitStep;
     private string _installPath = string.Empty;
     private CancellationTokenSource? _slowPhaseCts;
+    private bool _canNavigate;
+    private CancellationToken _navigationToken;
 
     public ProgressPageViewModel(
         BrandConfig config,
@@ -157,6 +159,85 @@ public class ProgressPageViewModel : ViewModelBase
 
     public ICommand CloseCommand { get; }
 
+    // ---- Updater window (UpdaterWindow drives this page without the wizard) ----
+
+    /// <summary>Updater window: title above the progress (the page heading).</summary>
+    public string ProgressTitle
+    {
+        get => Heading;
+        set => Heading = value;
+    }
+
+    /// <summary>Updater window: message under the progress bar (the status text).</summary>
+    public string ProgressMessage
+    {
+        get => StatusText;
+        set => StatusText = value;
+    }
+
+    /// <summary>Updater window: the run failed (the page's error state).</summary>
+    public bool Failed
+    {
+        get => HasError;
+        set => HasError = value;
+    }
+
+    /// <summary>Updater window: timestamped lines about the run.</summary>
+    public ObservableCollection<string> ProgressLog { get; } = new();
+
+    /// <summary>True when <see cref="NavigateNextAsync"/> has a next step to go to.</summary>
+    public bool CanNavigate
+    {
+        get => _canNavigate;
+        private set => SetProperty(ref _canNavigate, value);
+    }
+
+    public void AddProgressLogMessage(string message) => ProgressLog.Add(message);
+
+    /// <summary>
+    ///     Updater window: checks that there is an installation to update before the run starts;
+    ///     otherwise the page fails with <see cref="ExitCodes.AppNotInstalled"/>.
+    /// </summary>
+    public Task ExecutePageValidationAsync(CancellationToken ct)
+    {
+        _navigationToken = ct;
+        _installPath = _registry.ReadInstallPathFromRegistry() ?? string.Empty;
+        if (string.IsNullOrWhiteSpace(_installPath) || !System.IO.Directory.Exists(_installPath))
+        {
+            HasError = true;
+            FailureExitCode = ExitCodes.AppNotInstalled;
+            ErrorMessage = _config.Application.DisplayName + " is not installed on this computer.";
+        }
+
+        CanNavigate = !HasError;
+        return Task.CompletedTask;
+    }
+
+    /// <summary>
+    ///     Updater window: the first call runs the update and throws when it failed (cancellation as
+    ///     <see cref="OperationCanceledException"/>); the call after success shows the completion
+    ///     text, the last step.
+    /// </summary>
+    public async Task NavigateNextAsync()
+    {
+        if (IsComplete)
+        {
+            Heading = _config.ResolveTemplate(_config.Strings.UpdateCompletionHeading);
+            StatusText = _config.ResolveTemplate(_config.Strings.UpdateCompletionBody);
+            CanNavigate = false;
+            return;
+        }
+
+        await StartAsync(InstallerMode.Updater, _installPath, _navigationToken);
+        CanNavigate = IsComplete;
+        if (HasError)
+        {
+            throw FailureExitCode == ExitCodes.UserCancelled
+                ? new OperationCanceledException(ErrorMessage)
+                : new PipelineException(FailureExitCode, ErrorMessage);
+        }
+    }
+
     /// <summary>Update mode lists one extra leading 'Waiting' step, so core steps start at index 1.</summary>
     private int StepOffset => _hasWaitStep ? 1 : 0;
 
@@ -245,7 +326,7 @@ public class ProgressPageViewModel : ViewModelBase
                 return;
             }
 
-            if (report.StepCompleted)
+            if (report.IsComplete)
             {
                 Steps[stepIndex].State = StepState.Completed;
                 // Completing a step marks the next one as in progress; the last step has no

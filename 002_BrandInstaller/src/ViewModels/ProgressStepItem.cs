@@ -1,4 +1,3 @@
-using BrandInstaller.Bootstrap;
 using BrandInstaller.Configuration;
 using BrandInstaller.Infrastructure;
 

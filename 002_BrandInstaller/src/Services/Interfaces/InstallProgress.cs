@@ -11,7 +11,7 @@ namespace BrandInstaller.Services.Interfaces;
 ///     Negative (default -1) when Percentage marks progress inside a long-running step instead
 ///     of a step boundary.
 /// </param>
-/// <param name="StepCompleted">True when the step denoted by StepIndex has just finished.</param>
+/// <param name="IsComplete">True when the step denoted by StepIndex has just finished.</param>
 /// <param name="Indeterminate">
 ///     True when the current step/operation reports no granular progress; the UI shows an endless
 ///     animation instead of a fixed progress bar and may show a "please wait" note after a while.
@@ -20,5 +20,5 @@ public record InstallProgress(
     int Percentage,
     string StatusText,
     int StepIndex = -1,
-    bool StepCompleted = false,
+    bool IsComplete = false,
     bool Indeterminate = false);
