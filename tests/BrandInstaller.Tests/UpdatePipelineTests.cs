@@ -9,7 +9,7 @@ namespace BrandInstaller.Tests;
 /// UpdatePipeline on a temp install folder holding version 1, with the real extraction, file
 /// replacement and rollback journal; only the Windows services are test doubles.
 /// </summary>
-public class UpdatePipelineTests
+public class UpdatePipelineTests : IDisposable
 {
     private readonly string _installPath = TestSupport.TempDir();
     private readonly FakeProcessLauncher _launcher = new();
@@ -23,6 +23,8 @@ public class UpdatePipelineTests
         Write("TestApp/dropped.txt", "only in v1");
         Write("TestApp/data/user.db", "user data");
     }
+
+    public void Dispose() => Directory.Delete(_installPath, recursive: true);
 
     [Fact]
     public async Task Update_swaps_files_keeps_data_and_relaunches()
