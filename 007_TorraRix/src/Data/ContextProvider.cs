@@ -195,5 +195,11 @@ namespace TorraRix.Data
 		/// </summary>
 		/// <param name="context">The context.</param>
 		public ContextProvider(TContext context) : base(context) { }
+
+		/// <summary>
+		/// Gets the typed context.
+		/// </summary>
+		[TorraRix.Common.Proxy.NotInterceptable]
+		public new TContext Context { [Log.NotLoggable, TorraRix.Common.Proxy.NotInterceptable] get => (TContext)base.Context; }
 	}
 }

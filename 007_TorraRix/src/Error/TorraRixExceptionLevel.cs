@@ -8,5 +8,9 @@ namespace TorraRix.Error
     GenericError = 1,
     ValidationError = 2,
     Fatal = 4,
+    Error = GenericError,
+    Warning = ValidationError,
+    Medium = 8,
+    System = 16,
   }
 }

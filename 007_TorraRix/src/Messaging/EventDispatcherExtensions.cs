@@ -4,6 +4,9 @@ namespace TorraRix.Messaging;
 
 public static class EventDispatcherExtensions
 {
+    // The wrappers that named listeners are subscribed with, so that they can be removed again.
+    private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<IEventDispatcher, List<(string Name, EventHandler<IEventSource> Handler, EventHandler<IEventSource> Hook)>> namedHooks = new();
+
     /// <summary>
     /// Registrar um controlador de eventos
     /// </summary>
@@ -26,6 +29,8 @@ public static class EventDispatcherExtensions
                 handler.Invoke(dispatcher, e);
         };
         dispatcher.EventPool += hook;
+        var hooks = namedHooks.GetOrCreateValue(dispatcher);
+        lock (hooks) hooks.Add((name, handler, hook));
         return hook;
     }
 
@@ -49,6 +54,13 @@ public static class EventDispatcherExtensions
             throw new ArgumentNullException(nameof(name));
         _ = handler ?? throw new ArgumentNullException(nameof(handler));
         dispatcher.EventPool -= handler;
+        if (namedHooks.TryGetValue(dispatcher, out var hooks))
+            lock (hooks)
+                foreach (var entry in hooks.Where(h => h.Name == name && h.Handler == handler).ToList())
+                {
+                    dispatcher.EventPool -= entry.Hook;
+                    hooks.Remove(entry);
+                }
         return dispatcher;
     }
 }

@@ -35,11 +35,11 @@ namespace TorraRix.Servives
             return await Convert<TResponse>(message);
         }
 
-        public async Task<TResponse> SendAsync<TResponse>(HttpMethod method, string path, object request, string jwtToken, CancellationToken cancellationToken = default)
+        public async Task<TResponse> SendAsync<TResponse>(HttpMethod httpMethod, string url, object value, string token = null, CancellationToken cancellationToken = default)
         {
-            var httpMessage = new HttpRequestMessage(method, path);
-            httpMessage.Headers.Authorization = new AuthenticationHeaderValue("Bearer", jwtToken); // with bearer JWT token included              
-            httpMessage.Content = request == null ? default : JsonContent.Create(request);
+            var httpMessage = new HttpRequestMessage(httpMethod, url);
+            httpMessage.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token); // with bearer JWT token included              
+            httpMessage.Content = value == null ? default : JsonContent.Create(value);
             var message = await Client.SendAsync(httpMessage, cancellationToken);
             await ValidateMessage(message);
             // A 204 response returns the type's default value without reading the body.
@@ -47,11 +47,11 @@ namespace TorraRix.Servives
             return await Convert<TResponse>(message);
         }
 
-        public async Task SendAsync(HttpMethod method, string path, object request, string jwtToken, CancellationToken cancellationToken = default)
+        public async Task SendAsync(HttpMethod httpMethod, string url, object value, string token = null, CancellationToken cancellationToken = default)
         {
-            var httpMessage = new HttpRequestMessage(method, path);
-            httpMessage.Headers.Authorization = new AuthenticationHeaderValue("Bearer", jwtToken); // with bearer JWT token included              
-            httpMessage.Content = request == null ? default : JsonContent.Create(request);
+            var httpMessage = new HttpRequestMessage(httpMethod, url);
+            httpMessage.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token); // with bearer JWT token included              
+            httpMessage.Content = value == null ? default : JsonContent.Create(value);
             var message = await Client.SendAsync(httpMessage, cancellationToken);
             await ValidateMessage(message);
         }

@@ -4,7 +4,7 @@ using TorraRix.Log;
 
 namespace TorraRix.Servives
 {
-    public interface IServiceBase<TEntity>: IServiceBase where TEntity: class, IEntity, new()
+    public interface IServiceBase<TEntity>: IServiceBase, IContextFactory where TEntity: class, IEntity, new()
     {
         [NotLoggable]
         [NotInterceptable]

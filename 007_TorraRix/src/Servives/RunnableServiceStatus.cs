@@ -6,6 +6,13 @@ namespace TorraRix.Servives
     Started = 1,
     Stopped = 2,
     Paused = 4,
-    Disposed = 8
+    Disposed = 8,
+    Running = Started,
+    Idle = Created,
+    New = Created,
+    NotStarted = Created,
+    Canceled = 16,
+    Orphaned = 32,
+    Unknown = 64
   }
 }

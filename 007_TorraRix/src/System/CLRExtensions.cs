@@ -7,6 +7,7 @@ namespace System
     {
         public static bool IsNullOrEmpty(this String val) => string.IsNullOrEmpty(val);
         public static bool IsNullOrWhiteSpace(this String val) => string.IsNullOrWhiteSpace(val);
+        public static TorraRix.Security.Cryptography.CryptoTransform FromBase64String(this String val) => TorraRix.Security.Cryptography.CryptoTransform.FromBase64String(val);
         /// <summary>
         /// Parsing ignores case, so "active" and "ACTIVE" give the same member; a name that matches
         /// no member throws.

@@ -175,13 +175,13 @@ namespace TorraRix.Desktop.Agent.Services.Backend
 
         public async Task<CloudAccount> InsertCloudAccount(CloudAccount cloudAccount, string token, CancellationToken cancellationToken = default)
         {
-            var result = await SendAsync<CloudAccount>(HttpMethod.Post, "/api/desktop/insert", input: cloudAccount, token: token, cancellationToken: cancellationToken);
+            var result = await SendAsync<CloudAccount>(HttpMethod.Post, "/api/desktop/insert", value: cloudAccount, token: token, cancellationToken: cancellationToken);
             return result;
         }
 
         public async Task ManageShareCloudAccount(CloudAccount cloudAccount, string token, CancellationToken cancellationToken = default)
         {
-            await SendAsync(HttpMethod.Put, "/api/cloudaccount/manage_share", input: cloudAccount, token: token, cancellationToken: cancellationToken);
+            await SendAsync(HttpMethod.Put, "/api/cloudaccount/manage_share", value: cloudAccount, token: token, cancellationToken: cancellationToken);
         }
 
         public async Task<bool> Delete(Guid id, string token, CancellationToken cancellationToken = default)
@@ -236,7 +236,7 @@ namespace TorraRix.Desktop.Agent.Services.Backend
 
         public async Task SendDownloadURL(SendDownloadURLRequest request, string token, CancellationToken cancellationToken = default)
         {
-            await SendAsync(HttpMethod.Post, "/api/desktop/send_download_url", input: request, token: token, cancellationToken: cancellationToken);
+            await SendAsync(HttpMethod.Post, "/api/desktop/send_download_url", value: request, token: token, cancellationToken: cancellationToken);
         }
 
         public async Task DeleteObject(DeleteObjectRequest request, CancellationToken cancellationToken = default)
@@ -859,13 +859,13 @@ namespace TorraRix.Desktop.Agent.Services.Backend
         #region Dropbox
         public async Task<string> GenerateDropboxAuthorizationUrl(DropboxGenerateURLRequest request, string token, CancellationToken cancellationToken = default)
         {
-            var url = await SendAsync<string>(HttpMethod.Post, "/api/desktop/generate_dropbox_authorization_url", input: request, token: token, cancellationToken: cancellationToken);
+            var url = await SendAsync<string>(HttpMethod.Post, "/api/desktop/generate_dropbox_authorization_url", value: request, token: token, cancellationToken: cancellationToken);
             return url;
         }
 
         public async Task<CloudAccount> DropboxAuthorizationCallback(DropboxAuthorizationCallbackRequest request, string token, CancellationToken cancellationToken = default)
         {
-            var cloudAccount = await SendAsync<CloudAccount>(HttpMethod.Post, "/api/desktop/dropbox_authorization_callback", input: request, token: token, cancellationToken: cancellationToken);
+            var cloudAccount = await SendAsync<CloudAccount>(HttpMethod.Post, "/api/desktop/dropbox_authorization_callback", value: request, token: token, cancellationToken: cancellationToken);
             return cloudAccount;
         }
         #endregion
@@ -873,13 +873,13 @@ namespace TorraRix.Desktop.Agent.Services.Backend
         #region Box
         public async Task<string> GenerateBoxAuthorizationUrl(BoxGenerateURLRequest request, string token, CancellationToken cancellationToken = default)
         {
-            var url = await SendAsync<string>(HttpMethod.Post, "/api/desktop/generate_box_authorization_url", input: request, token: token, cancellationToken: cancellationToken);
+            var url = await SendAsync<string>(HttpMethod.Post, "/api/desktop/generate_box_authorization_url", value: request, token: token, cancellationToken: cancellationToken);
             return url;
         }
 
         public async Task<CloudAccount> BoxAuthorizationCallback(BoxAuthorizationCallbackRequest request, string token, CancellationToken cancellationToken = default)
         {
-            var cloudAccount = await SendAsync<CloudAccount>(HttpMethod.Post, "/api/desktop/box_authorization_callback", input: request, token: token, cancellationToken: cancellationToken);
+            var cloudAccount = await SendAsync<CloudAccount>(HttpMethod.Post, "/api/desktop/box_authorization_callback", value: request, token: token, cancellationToken: cancellationToken);
             return cloudAccount;
         }
         #endregion
@@ -887,13 +887,13 @@ namespace TorraRix.Desktop.Agent.Services.Backend
         #region OneDrive
         public async Task<string> GenerateOneDriveAuthorizationUrl(OneDriveGenerateURLRequest request, string token, CancellationToken cancellationToken = default)
         {
-            var url = await SendAsync<string>(HttpMethod.Post, "/api/desktop/generate_onedrive_authorization_url", input: request, token: token, cancellationToken: cancellationToken);
+            var url = await SendAsync<string>(HttpMethod.Post, "/api/desktop/generate_onedrive_authorization_url", value: request, token: token, cancellationToken: cancellationToken);
             return url;
         }
 
         public async Task<CloudAccount> OneDriveAuthorizationCallback(OneDriveAuthorizationCallbackRequest request, string token, CancellationToken cancellationToken = default)
         {
-            var cloudAccount = await SendAsync<CloudAccount>(HttpMethod.Post, "/api/desktop/onedrive_authorization_callback", input: request, token: token, cancellationToken: cancellationToken);
+            var cloudAccount = await SendAsync<CloudAccount>(HttpMethod.Post, "/api/desktop/onedrive_authorization_callback", value: request, token: token, cancellationToken: cancellationToken);
             return cloudAccount;
         }
         #endregion
@@ -901,13 +901,13 @@ namespace TorraRix.Desktop.Agent.Services.Backend
         #region GoogleDrive
         public async Task<string> GenerateGoogleDriveAuthorizationUrl(GoogleDriveGenerateURLRequest request, string token, CancellationToken cancellationToken = default)
         {
-            var url = await SendAsync<string>(HttpMethod.Post, "/api/desktop/generate_googledrive_authorization_url", input: request, token: token, cancellationToken: cancellationToken);
+            var url = await SendAsync<string>(HttpMethod.Post, "/api/desktop/generate_googledrive_authorization_url", value: request, token: token, cancellationToken: cancellationToken);
             return url;
         }
 
         public async Task<CloudAccount> GoogleDriveAuthorizationCallback(GoogleDriveAuthorizationCallbackRequest request, string token, CancellationToken cancellationToken = default)
         {
-            var cloudAccount = await SendAsync<CloudAccount>(HttpMethod.Post, "/api/desktop/googledrive_authorization_callback", input: request, token: token, cancellationToken: cancellationToken);
+            var cloudAccount = await SendAsync<CloudAccount>(HttpMethod.Post, "/api/desktop/googledrive_authorization_callback", value: request, token: token, cancellationToken: cancellationToken);
             return cloudAccount;
         }
         #endregion
@@ -918,7 +918,7 @@ namespace TorraRix.Desktop.Agent.Services.Backend
         /// </summary>
         public async Task UpdateCloudAccount(CloudAccount cloudAccount)
         {
-            await SendAsync(HttpMethod.Post, "/api/cloudaccount/update", input: cloudAccount);
+            await SendAsync(HttpMethod.Post, "/api/cloudaccount/update", value: cloudAccount);
         }
     }
 }
