@@ -7,5 +7,9 @@ public enum AuditOperation : int
 {
     Insert = 0x1,
     Update = 0x2,
-    Delete = 0x4
+    Delete = 0x4,
+    // Names SaveLogs uses, same values.
+    Created = Insert,
+    Modified = Update,
+    Deleted = Delete
 }

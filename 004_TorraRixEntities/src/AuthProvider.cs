@@ -6,6 +6,8 @@ namespace TorraRix.Entities;
 public enum AuthProvider
 {
     AWSCognito = 0,
+    // No external provider: the default user-pool sign-up.
+    None = AWSCognito,
     Google = 1,
     EntraID = 2,
     Okta = 4,

@@ -7,5 +7,9 @@ public enum ChallengeType
 {
     None,
     TOTP,
-    SMS
+    SMS,
+    // Names the authenticators use, same values.
+    Unknown = None,
+    SoftwareTokenMFA = TOTP,
+    SMS_MFA = SMS
 }

@@ -18,5 +18,17 @@ public enum CloudProvider
     GoogleDrive = 1024,
     LocalHttp = 2048,
     FastrServer = 4096,
-    Atomosphere = 8192
+    Atomosphere = 8192,
+    // Names the cloud factory, services and agent use, same values.
+    GenericS3 = S3Generic,
+    S3Compatible = S3Generic,
+    GoogleOAuth = GoogleDrive,
+    Gdrive = GoogleDrive,
+    LocalHttpClient = LocalHttp,
+    LocalHttpServer = FastrServer,
+    LocalP2p = FastrServer,
+    // Providers with no counterpart above.
+    MyCloud = 16384,
+    BackBlaze = 32768,
+    DigitalOcean = 65536
 }

@@ -6,5 +6,6 @@ namespace TorraRix.Entities;
 public enum EventSubscriber : int
 {
     None = 0x0,
-    Email = 0x1
+    Email = 0x1,
+    All = Email
 }

@@ -10,7 +10,11 @@ public enum TransferType : int
 {
     Adhoc = 0,
     PaymentSync = 1,
-    FileSystemSync = 2
+    FileSystemSync = 2,
+    /// <summary>
+    /// Every bit set: as a filter it matches any type.
+    /// </summary>
+    All = -1
 }
 
 /// <summary>

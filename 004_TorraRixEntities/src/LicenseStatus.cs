@@ -9,5 +9,8 @@ public enum LicenseStatus
     Activated = 1,
     Expired = 2,
     Revoked = 3,
-    Suspended = 4
+    Suspended = 4,
+    // Names the licence service uses, same values.
+    Pending = Generated,
+    Active = Activated
 }

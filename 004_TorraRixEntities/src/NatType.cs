@@ -9,5 +9,6 @@ public enum NatType
     FullCone = 1,
     RestrictedCone = 2,
     PortRestricted = 3,
-    Symmetric = 4
+    Symmetric = 4,
+    Unknown = 5
 }

@@ -6,5 +6,6 @@ namespace TorraRix.Entities;
 public enum PaymentMethod
 {
     Stripe = 1,
-    DirectTransfer = 2
+    DirectTransfer = 2,
+    ExternalBilling = 3
 }

@@ -6,5 +6,9 @@ namespace TorraRix.Entities;
 public enum ResourcePermissionType
 {
     Read = 0x1,
-    ReadWrite = 0x2
+    ReadWrite = 0x2,
+    // Names the desktop services use, same values.
+    View = Read,
+    ReadOnlyPermissionType = Read,
+    ReadBlobWrite = ReadWrite
 }

@@ -6,5 +6,7 @@ namespace TorraRix.Entities;
 public enum SignatureVersion
 {
     V2,
-    V4
+    V4,
+    Version2 = V2,
+    Version4 = V4
 }

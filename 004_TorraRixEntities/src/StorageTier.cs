@@ -10,5 +10,8 @@ public enum StorageTier
     Global = 0x2,
     Scale = 0x4,
     Archive = 0x8,
-    BelneniaConnection = 0x10
+    BelneniaConnection = 0x10,
+    // Names the services and agent use, same values.
+    Hot = Perform,
+    Standard = Global
 }

@@ -8,5 +8,8 @@ public enum SubscriptionStatus
     Pending = 1,
     Active = 2,
     Cancelled = 4,
-    Expired = 8
+    Expired = 8,
+    // Names the billing service uses, same values.
+    Registered = Active,
+    Waiting = Pending
 }

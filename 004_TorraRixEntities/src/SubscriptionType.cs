@@ -24,4 +24,6 @@ public enum SubscriptionType
     GlobalStorage = 1 << 16,
     ScaleStorage = 1 << 17,
     ArchiveStorage = 1 << 18,
+    // The free user plan, under the name the billing service uses.
+    InvitedUser = FreeUser,
 }

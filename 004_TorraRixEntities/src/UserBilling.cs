@@ -1,5 +1,6 @@
 using TorraRix.Data;
 using System.ComponentModel.DataAnnotations;
+using System.Text.Json.Serialization;
 
 namespace TorraRix.Entities;
 
@@ -15,4 +16,6 @@ public class UserBilling : BaseEntity, IUserBilling
     [Required] public DateTime CreateDate { get; set; }
     public DateTime? TrialExpirationDate { get; set; }
     [Required] public bool Active { get; set; }
+
+    [JsonIgnore] public User User { get; set; }
 }

@@ -16,12 +16,13 @@ public class UserGroup : BaseEntity, IUserGroup
     [MaxLength(255), Required] public string Name { get; set; }
     [DefaultValue("")] public string Description { get; set; }
     [Required, DefaultValue(true)] public bool Active { get; set; }
+    [Required, DefaultValue(false)] public bool Deleted { get; set; }
 
     [JsonIgnore] public Account Account { get; set; }
     /// <summary>
     /// Collections start empty so members and permissions can be added directly.
     /// </summary>
-    [JsonIgnore] public ICollection<ApplicationUser> ApplicationUsers { get; set; } = [];
+    [JsonIgnore] public ICollection<UserUserGroup> UserUserGroups { get; set; } = [];
     [JsonIgnore] public ICollection<UserGroupProjectPermission> UserGroupProjectPermissions { get; set; } = [];
     [JsonIgnore] public ICollection<UserGroupSharedCloudDrivePermission> UserGroupSharedCloudDrivePermissions { get; set; } = [];
 }

@@ -9,5 +9,11 @@ public enum UserStatus
     /// <summary>
     /// All equals 7, so a mask test against it matches any status.
     /// </summary>
-    All = Active | Inactive | Pending
+    All = Active | Inactive | Pending,
+
+    // Names the services and authenticators use, same values: a created user waits for
+    // confirmation; a confirmed (verified) user is active.
+    Created = Pending,
+    Confirmed = Active,
+    Verified = Active
 }

@@ -17,5 +17,20 @@ public enum UserType
     /// <summary>
     /// All is 127 and leaves out SysAdmin.
     /// </summary>
-    All = ProviderAdmin | ResellerAdmin | AccountAdmin | AccountUser | DesktopAdmin | DesktopCreativeUser | DesktopStandardUser
+    All = ProviderAdmin | ResellerAdmin | AccountAdmin | AccountUser | DesktopAdmin | DesktopCreativeUser | DesktopStandardUser,
+
+    // Names the services and authenticators use for the roles above, same values.
+    Admin = SysAdmin,
+    Owner = AccountAdmin,
+    Collaborator = AccountUser,
+    Member = AccountUser,
+    BasicUser = AccountUser,
+    AdminUser = DesktopAdmin,
+    CreativeUser = DesktopCreativeUser,
+    StandardUser = DesktopStandardUser,
+    Standard = DesktopStandardUser,
+    // Roles with no counterpart above.
+    Editor = 1 << 7,
+    Viewer = 1 << 8,
+    BillingAdmin = 1 << 9
 }
