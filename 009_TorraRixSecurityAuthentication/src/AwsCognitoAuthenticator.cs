@@ -335,9 +335,10 @@ namespace TorraRix.Security.Authentication
                         { "USERNAME", session.Username }, 
                         { "SOFTWARE_TOKEN_MFA_CODE", userCode }
                     };
-                    // The response with the new tokens is not read here, so the user's stored
-                    // session info is left as loaded.
-                    await client.AdminRespondToAuthChallengeAsync(request);
+                    // The new tokens go onto the stored session, so later calls such as
+                    // VerifySoftwareToken have the access token.
+                    var response = await client.AdminRespondToAuthChallengeAsync(request);
+                    await SaveSessionTokens(user.SessionId, response);
                 }
             }
             catch (Amazon.CognitoIdentityProvider.AmazonCognitoIdentityProviderException e)
@@ -349,8 +350,54 @@ namespace TorraRix.Security.Authentication
                 throw new AuthenticationException(e.Message, e, TorraRixExceptionLevel.Error);
             }
 
-            // Returned only when the challenge call did not throw.
-            return user;
+            // Returned only when the challenge call did not throw, loaded again with the new tokens.
+            return await LoadSessionAsync(session);
+        }
+
+        /// <summary>
+        /// Stores the session and access token of a challenge answer on the local session record.
+        /// </summary>
+        private async Task SaveSessionTokens(Guid sessionId, AdminRespondToAuthChallengeResponse response)
+        {
+            using (var context = CreateContext())
+            {
+                var sess = context.UserSessions.First(i => i.Id == sessionId);
+                sess.ExternalSession = response.Session;
+                sess.ExternalAccessToken = response.AuthenticationResult?.AccessToken;
+                if (sess.ExternalAccessToken != null)
+                    sess.ChallengeType = ChallengeType.None;
+                await context.SaveChangesAsync();
+            }
+        }
+
+        /// <summary>
+        /// Signs the user up and confirms it unless the pool holds it already, then signs in for
+        /// an access token and reads the user's sub.
+        /// </summary>
+        public override async Task<(string AccessToken, string UserSub)> EnsureUserExists(string username, string password,
+            (string ReplyTo, string Firstname, string Lastname, bool Spoofed) profile)
+        {
+            try
+            {
+                await CreateUser(username, password);
+                await ConfirmUser(username);
+            }
+            catch (ValidationException e) when (e.InnerException is UsernameExistsException)
+            {
+            }
+            var auth = await AuthenticateUser(username, password);
+            try
+            {
+                using (AmazonCognitoIdentityProviderClient client = CreateAmazonCognitoIdentityProviderClient())
+                {
+                    var u = await client.AdminGetUserAsync(new AdminGetUserRequest { UserPoolId = AwsCognitoOptions.UserPoolId, Username = username });
+                    return (auth.ExternalAccessToken, u.UserAttributes.FirstOrDefault(a => a.Name == "sub")?.Value);
+                }
+            }
+            catch (AmazonCognitoIdentityProviderException e)
+            {
+                throw new ValidationException(e.Message, e, "COGNITO");
+            }
         }
 
         /// <summary>

@@ -12,5 +12,10 @@ namespace TorraRix.Security.Authentication
         public CustomAuthenticator(IAuthenticatorOptions options) : base(options)
         {
         }
+
+        // No outside provider: no external session, token or challenge; the base finds the user.
+        protected override Task<AuthResponse> AuthenticateUser(string username, string password) =>
+            Task.FromResult(new AuthResponse("", ""));
+        protected override Task ResetPasswordUser(string username, string password) => Task.CompletedTask;
     }
 }

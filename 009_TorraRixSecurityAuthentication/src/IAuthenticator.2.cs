@@ -1,5 +1,6 @@
 using TorraRix.Data;
 using System;
+using System.Text.Json.Serialization;
 using System.Threading.Tasks;
 
 namespace TorraRix.Security.Authentication;
@@ -20,6 +21,7 @@ public interface IAuthenticator
 	/// <summary>
 	/// Gets the connection string provider.
 	/// </summary>
+	[JsonIgnore]
 	IConnectionStringProvider ConnectionStringProvider { get; }
 	/// <summary>
 	/// Gets the session timeout in hours.
@@ -44,4 +46,10 @@ public interface IAuthenticator
 	/// Sign-in through an API token rather than a password.
 	/// </summary>
 	Task<IUserBase> InitiateApiTokenAsync(AuthRequest request);
+	/// <summary>
+	/// Makes sure the provider holds the user with this password; returns a provider access token
+	/// and the provider's id for the user.
+	/// </summary>
+	Task<(string AccessToken, string UserSub)> EnsureUserExists(string username, string password,
+		(string ReplyTo, string Firstname, string Lastname, bool Spoofed) profile);
 }

@@ -13,28 +13,6 @@ namespace TorraRix.Security.Authentication;
 
 public record AuthRequest(string Username, string Password, string IpAddress = null, 
     string UserAgent = null) { }
-public enum AuthenticationType
-{
-    Custom,
-    Google,
-    IAM,
-    None,
-}
-public interface IAuthenticator
-{
-    IAuthenticatorOptions Options { get; }
-    AuthenticationType AuthenticationType { get; }
-
-    int SessionTimeout { get; }
-    int ResetPasswordExpirationTimeout { get; }
-    int SignupTokenExpirationDays { get; }
-    [JsonIgnore]
-    IConnectionStringProvider ConnectionStringProvider { get; }
-}
-public record AuthResponse(string ExternalSession, 
-    string ExternalAccessToken, ChallengeType ChallengeType) {
-    public Guid ClientId { get; set; }
-}
 public class ApiTokenAuthenticator : Authenticator
 {
     public ApiTokenAuthenticator(IAuthenticatorOptions options) : base(options)
@@ -86,7 +64,7 @@ public abstract class Authenticator : IAuthenticator
             t.Terminate == false &&
             t.LogoutDateTime == null &&
             t.ExpirationTime > DateTime.UtcNow).Count();
-            if (s > Options.MaxUserSessionCount)
+            if (s >= Options.MaxUserSessionCount)
                 throw new TorraRixValidationException("Active sessions maxed out.", "SESSION_MAXOUT");
             // Create session
             ISessionInfo sess = new IntgernalSessionInfo
@@ -125,7 +103,7 @@ public abstract class Authenticator : IAuthenticator
             t.Terminate == false &&
             t.LogoutDateTime == null &&
             t.ExpirationTime > DateTime.UtcNow).Count();
-            if (s > Options.MaxUserSessionCount)
+            if (s >= Options.MaxUserSessionCount)
                 throw new TorraRixValidationException("Active sessions maxed out.", "SESSION_MAXOUT");
             // Create session
             ISessionInfo sess = new IntgernalSessionInfo
@@ -310,7 +288,18 @@ public abstract class Authenticator : IAuthenticator
             u.Lastname,
             AuthenticationType.ToString(),
             info, 
-            u.MFA);
+            u.MFA,
+            u.AuthProvider);
+    }
+    /// <summary>
+    /// Without a user store of its own the provider holds the user once it accepts the password;
+    /// the username is the user's id there.
+    /// </summary>
+    public virtual async Task<(string AccessToken, string UserSub)> EnsureUserExists(string username, string password,
+        (string ReplyTo, string Firstname, string Lastname, bool Spoofed) profile)
+    {
+        var res = await AuthenticateUser(username, password);
+        return (res.ExternalAccessToken, username);
     }
     protected abstract Task<AuthResponse> AuthenticateUser(string username, string password);
     protected abstract Task ResetPasswordUser(string username, string password);

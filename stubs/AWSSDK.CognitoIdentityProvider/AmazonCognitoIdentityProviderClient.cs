@@ -71,6 +71,12 @@ namespace Amazon.CognitoIdentityProvider
             return new AdminDeleteUserResponse();
         });
 
+        public Task<AdminGetUserResponse> AdminGetUserAsync(AdminGetUserRequest request, CancellationToken cancellationToken = default) => Run(() =>
+        {
+            var user = UserPools.User(UserPools.ByPoolId(request.UserPoolId), request.Username);
+            return new AdminGetUserResponse { Username = user.Username, UserAttributes = [new AttributeType { Name = "sub", Value = user.Sub }] };
+        });
+
         /// <summary>Checks the password; answers with tokens, or with a challenge and a session.</summary>
         public Task<AdminInitiateAuthResponse> AdminInitiateAuthAsync(AdminInitiateAuthRequest request, CancellationToken cancellationToken = default) => Run(() =>
         {

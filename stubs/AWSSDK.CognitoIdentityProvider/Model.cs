@@ -80,6 +80,25 @@ namespace Amazon.CognitoIdentityProvider.Model
 
     public class AdminDeleteUserResponse { }
 
+    public class AdminGetUserRequest
+    {
+        public string UserPoolId { get; set; }
+        public string Username { get; set; }
+    }
+
+    public class AdminGetUserResponse
+    {
+        public string Username { get; set; }
+        /// <summary>Holds "sub", the user's fixed id in the pool.</summary>
+        public List<AttributeType> UserAttributes { get; set; }
+    }
+
+    public class AttributeType
+    {
+        public string Name { get; set; }
+        public string Value { get; set; }
+    }
+
     public class AssociateSoftwareTokenRequest
     {
         public string AccessToken { get; set; }

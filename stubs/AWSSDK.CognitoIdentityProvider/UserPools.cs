@@ -19,6 +19,7 @@ namespace Amazon.CognitoIdentityProvider
     {
         public string Username;
         public string Password;
+        public readonly string Sub = Guid.NewGuid().ToString();
         public bool Confirmed;
         public bool MustChangePassword;
         public string TotpSecret;

@@ -1,6 +1,5 @@
 using TorraRix.Common;
 using TorraRix.Common.Proxy;
-using TorraRix.Common.Serialization;
 using TorraRix.Entities;
 using TorraRix.Security.Cryptography;
 using Microsoft.AspNetCore.Http;
@@ -66,7 +65,8 @@ internal class InternalUser : IUserBase
             string lastname,
             string authenticationType,
             ISessionInfo sessionInfo,
-            bool mfa)
+            bool mfa,
+            AuthProvider authProvider = default)
     {
         UserId = id;
         RuntimeId = Guid.NewGuid();
@@ -79,6 +79,7 @@ internal class InternalUser : IUserBase
         MFA = mfa;
         UserType = userType;
         AuthenticationType = authenticationType;
+        AuthProvider = authProvider;
     }
     public Guid UserId { get; protected set; }
     public Guid RuntimeId { get; protected set; }
