@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Design;
 using System;
+using System.Data.Common;
 
 namespace TorraRix.DataAccess.Main
 {
@@ -19,9 +20,35 @@ namespace TorraRix.DataAccess.Main
 		{
 
 			var builder = new DbContextOptionsBuilder<MainContext>();
-			// A null connection string throws here, before SQL Server is configured.
-			builder.UseSqlServer(connectionString ?? throw new ArgumentNullException(nameof(connectionString)));
+			// A null connection string throws here, before a provider is configured.
+			UseDatabase(builder, connectionString ?? throw new ArgumentNullException(nameof(connectionString)));
 			return builder;
+		}
+
+		/// <summary>
+		/// True for a connection string in Npgsql form (a Host or Username key); every other one is
+		/// taken as SQL Server's.
+		/// </summary>
+		public static bool IsPostgreSql(string connectionString)
+		{
+			var csb = new DbConnectionStringBuilder { ConnectionString = connectionString };
+			return csb.ContainsKey("Host") || csb.ContainsKey("Username");
+		}
+
+		/// <summary>
+		/// The one switch point between the servers, for any context: PostgreSQL through Npgsql for
+		/// an Npgsql connection string, SQL Server otherwise.
+		/// </summary>
+		public static DbContextOptionsBuilder UseDatabase(DbContextOptionsBuilder builder, string connectionString)
+		{
+			if (!IsPostgreSql(connectionString))
+				return builder.UseSqlServer(connectionString);
+
+			// DateTime values of any Kind (the code writes Unspecified ones too) go to timestamp
+			// columns without time zone; the switch must be set before Npgsql first maps a type.
+			AppContext.SetSwitch("Npgsql.EnableLegacyTimestampBehavior", true);
+			// Snake-case names need no quoting, so raw SQL written with the model's names runs as is.
+			return builder.UseNpgsql(connectionString).UseSnakeCaseNamingConvention();
 		}
 	}
 }
