@@ -244,7 +244,7 @@ public class Program
 
         builder.Services.AddLogging(sbuilder =>
         {
-            sbuilder.AddConfiguration(builder.Configuration).AddConsole();
+            sbuilder.AddConfiguration(builder.Configuration.GetSection("Logging")).AddConsole();
             // TryAddEnumerable adds the NLog provider only if that same implementation is not
             // already registered, so a repeated call cannot duplicate log output.
             sbuilder.Services.TryAddEnumerable(ServiceDescriptor.Transient<ILoggerProvider, NLogLoggerProvider>());

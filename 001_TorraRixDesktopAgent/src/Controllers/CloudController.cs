@@ -45,6 +45,9 @@ public class CloudController : AgentControllerBase
         _notificationWebSocketGroup = notificationWebSocketGroup;
         _transferHistoryService = transferHistoryService;
         _desktopAgentApp = desktopAgentApp;
+        // Transfers read the account's Fastr settings with the signed-in user's token.
+        if (cloudService is CloudService concreteCloudService)
+            concreteCloudService.UserToken = desktopAgentApp?.User.JWTToken;
     }
 
     [HttpGet("accounts")]
@@ -214,7 +217,7 @@ public async Task<ActionResult> UploadObject([FromBody] UploadFileRequest reques
         {
             try
             {
-                await _cloudService.UploadObject(request, transferCts.Token, isLocal: false);
+                await _cloudService.UploadObject(request, transferCts.Token, deleteFile: false);
                 GlobalClientTransferManager.CompleteTransfer(transferId);
                 await UpdateTransferHistoryAsync(bgToken, bgHistory, TransferStatus.Completed, 
                     transferredSize: fileSize, transferredObjects: 1);
@@ -250,7 +253,7 @@ public async Task<ActionResult> UploadObject([FromBody] UploadFileRequest reques
         {
             try
             {
-                await _cloudService.UploadObject(request, CancellationToken.None, isLocal: false);
+                await _cloudService.UploadObject(request, CancellationToken.None, deleteFile: false);
                 await UpdateTransferHistoryAsync(bgToken, bgHistory, TransferStatus.Completed, transferredSize: fileSize, transferredObjects: 1);
             }
             catch (Exception ex)
@@ -436,7 +439,7 @@ public async Task<ActionResult> DownloadObject([FromBody] DownloadFileRequest re
         {
             try
             {
-                await _cloudService.UploadObject(uploadRequest, CancellationToken.None, isLocal: true);
+                await _cloudService.UploadObject(uploadRequest, CancellationToken.None, deleteFile: true);
             }
             catch (Exception ex)
             {
@@ -656,10 +659,13 @@ public async Task<ActionResult> DownloadObject([FromBody] DownloadFileRequest re
                 totalSize: 0,
                 name: Path.GetFileName(request.SourcePath));
 
-            // Start background transfer
+            // Start background transfer; DELETE server_transfer/{id} cancels it through this source
+            var transferCts = new CancellationTokenSource();
+            GlobalClientTransferManager.RegisterTransfer(transferId, transferCts);
             _ = Task.Run(async () =>
             {
-                await ExecuteServerTransferAsync(transferId, request, CancellationToken.None);
+                await ExecuteServerTransferAsync(transferId, request, transferCts.Token);
+                GlobalClientTransferManager.CompleteTransfer(transferId);
 
                 // After completion or failure/cancellation, update history
                 FastrServerTransferStatus? status;
@@ -736,6 +742,7 @@ public async Task<ActionResult> DownloadObject([FromBody] DownloadFileRequest re
                 {
                     if (status.Status == "running" || status.Status == "pending")
                     {
+                        GlobalClientTransferManager.CancelTransfer(transferId);
                         status.Status = "cancelled";
                         status.EndTime = DateTime.UtcNow;
                         status.ErrorMessage = "Transfer cancelled by user";

@@ -134,7 +134,7 @@ public class ManagementController : AgentControllerBase
         // an empty array.
         path = SanitizePath(path);
         var match = FindCloudDriveByPath(path);
-        return Ok(match is not null ? new ICloudDriveService[] { match } : Array.Empty<CloudDriveModel>());
+        return Ok(match is not null ? new[] { match.CloudInfo }.OfType<CloudDriveModel>().ToArray() : Array.Empty<CloudDriveModel>());
     }
 
     // Returns "1" when some configured drive contains the path and "0" otherwise.
@@ -255,7 +255,7 @@ public class ManagementController : AgentControllerBase
     }
 
     [HttpPut("smbclient/{id}")]
-    public async Task<ActionResult<NFSClientModel>> PutSMBClient(string id,
+    public async Task<ActionResult<SMBClientModel>> PutSMBClient(string id,
         [FromBody] SMBClientModel model)
     {
         await _desktopAgentApp.EditSMBClient(id, model);

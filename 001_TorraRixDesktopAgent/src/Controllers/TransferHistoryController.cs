@@ -22,11 +22,10 @@ public class TransferHistoryController : AgentControllerBase
     }
 
     /// <summary>
-    /// The default sort field is just the string "StartDate", because nameof keeps only the last
-    /// member name; origin, status and direction default to 0 and are passed on as numbers.
+    /// Origin, status and direction default to 0 and are passed on as numbers.
     /// </summary>
     [HttpGet("get_all")]
-    public async Task<ActionResult<DTOResDesktopObject<TransferHistoryDetail>>> GetAll([FromQuery] string token, [FromQuery] int page = 1, [FromQuery] int pagesize = 50, [FromQuery] string sortfield = nameof(TransferHistoryDetail.OriginalRow.StartDate), [FromQuery] bool descending = true, [FromQuery] int origin = 0, [FromQuery] int status = 0, [FromQuery] int direction = 0, CancellationToken cancellationToken = default)
+    public async Task<ActionResult<DTOResDesktopObject<TransferHistoryDetail>>> GetAll([FromQuery] string token, [FromQuery] int page = 1, [FromQuery] int pagesize = 50, [FromQuery] string sortfield = nameof(TransferHistoryDetail.StartDate), [FromQuery] bool descending = true, [FromQuery] int origin = 0, [FromQuery] int status = 0, [FromQuery] int direction = 0, CancellationToken cancellationToken = default)
     {
         var resAll = await _transferHistoryService.GetAll(token, page, pagesize, sortfield, descending, origin, status, direction, cancellationToken);
         return Ok(resAll);
@@ -37,7 +36,7 @@ public class TransferHistoryController : AgentControllerBase
     /// two cannot share a lookup path.
     /// </summary>
     [HttpGet("get_by_drive")]
-    public async Task<ActionResult<DTOResDesktopObject<TransferHistoryDetail>>> GetByDrive([FromQuery] string token, [FromQuery] Guid sharedCloudDriveId, [FromQuery] int status = 0, [FromQuery] int page = 1, [FromQuery] int pagesize = 50, [FromQuery] string sortfield = nameof(TransferHistoryDetail.OriginalRow.StartDate), [FromQuery] bool descending = true, CancellationToken cancellationToken = default)
+    public async Task<ActionResult<DTOResDesktopObject<TransferHistoryDetail>>> GetByDrive([FromQuery] string token, [FromQuery] Guid sharedCloudDriveId, [FromQuery] int status = 0, [FromQuery] int page = 1, [FromQuery] int pagesize = 50, [FromQuery] string sortfield = nameof(TransferHistoryDetail.StartDate), [FromQuery] bool descending = true, CancellationToken cancellationToken = default)
     {
         // The argument order differs from GetAll, with the id and status placed before paging, so
         // they must match the service signature position by position.
@@ -46,7 +45,7 @@ public class TransferHistoryController : AgentControllerBase
     }
 
     [HttpGet("get_by_backup")]
-    public async Task<ActionResult<DTOResDesktopObject<TransferHistoryDetail>>> GetByBackup([FromQuery] string token, [FromQuery] string cloudBackupId, [FromQuery] int status = 0, [FromQuery] int page = 1, [FromQuery] int pagesize = 50, [FromQuery] string sortfield = nameof(TransferHistoryDetail.OriginalRow.StartDate), [FromQuery] bool descending = true, CancellationToken cancellationToken = default)
+    public async Task<ActionResult<DTOResDesktopObject<TransferHistoryDetail>>> GetByBackup([FromQuery] string token, [FromQuery] string cloudBackupId, [FromQuery] int status = 0, [FromQuery] int page = 1, [FromQuery] int pagesize = 50, [FromQuery] string sortfield = nameof(TransferHistoryDetail.StartDate), [FromQuery] bool descending = true, CancellationToken cancellationToken = default)
     {
         var resAll = await _transferHistoryService.GetByBackup(token, cloudBackupId, status, page, pagesize, sortfield, descending, cancellationToken);
         return Ok(resAll);
