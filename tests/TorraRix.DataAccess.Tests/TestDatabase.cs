@@ -20,11 +20,14 @@ public sealed class TestDatabase : IDisposable
 
     public TestDatabase()
     {
-        Execute($"CREATE DATABASE {name}");
         ConnectionString = new NpgsqlConnectionStringBuilder(Server) { Database = name }.ConnectionString;
+        // The options come first: they turn on Npgsql's legacy timestamps, which must happen before
+        // the process opens its first Npgsql connection.
+        var options = MainContextFactory.CreateContextOptions(ConnectionString).Options;
+        Execute($"CREATE DATABASE {name}");
         try
         {
-            using var ctx = new MainContext(MainContextFactory.CreateContextOptions(ConnectionString).Options);
+            using var ctx = new MainContext(options);
             ctx.Database.EnsureCreated();
             User.AccountId = Account.Id;
             ctx.Accounts.Add(Account);
