@@ -2,7 +2,6 @@ using TorraRix.Desktop.Services;
 using TorraRix.Desktop.Services.Backend;
 using TorraRix.Desktop.Services.Models;
 using TorraRix.Error;
-using TorraRix.Security.Authorization;
 using TorraRix.Web;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.SignalR;

@@ -1,7 +1,6 @@
 using TorraRix.Desktop.Services.Backend;
 using TorraRix.Desktop.Services.Models;
 using TorraRix.Entities;
-using TorraRix.Security.Authorization;
 using TorraRix.Web;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.SignalR;

@@ -3,7 +3,6 @@ using TorraRix.Desktop.Services;
 using TorraRix.Desktop.Services.Backend;
 using TorraRix.Desktop.Services.Models;
 using TorraRix.Entities;
-using TorraRix.Security.RequestObjects;
 using TorraRix.Web;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;

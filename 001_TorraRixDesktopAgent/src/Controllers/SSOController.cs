@@ -4,7 +4,6 @@ using TorraRix.Desktop.Services.Backend;
 using TorraRix.Desktop.Services.Models;
 using TorraRix.Entities;
 using TorraRix.Security.Authentication;
-using TorraRix.Security.RequestObjects;
 using TorraRix.Web;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;

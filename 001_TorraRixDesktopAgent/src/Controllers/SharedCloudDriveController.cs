@@ -1,9 +1,7 @@
 using TorraRix.Data;
 using TorraRix.Desktop.Services.Backend;
-using TorraRix.Desktop.Services.Backend.Clients;
 using TorraRix.Desktop.Services.Models;
 using TorraRix.Entities;
-using TorraRix.Security.RequestObjects;
 using TorraRix.Web;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
