@@ -5,8 +5,8 @@ using Microsoft.EntityFrameworkCore;
 namespace TorraRix.Security.Authentication;
 
 /// <summary>
-/// Always uses SQL Server with the configured connection string; options are built inside the
-/// constructor, so no external options can be injected.
+/// Uses the data-access switch: PostgreSQL for an Npgsql connection string, SQL Server otherwise;
+/// options are built inside the constructor, so no external options can be injected.
 /// </summary>
 internal class AuthenticatorDbContext : DbContext
 {
@@ -26,12 +26,12 @@ internal class AuthenticatorDbContext : DbContext
 		if (string.IsNullOrEmpty(connectionStringProvider?.ConnectionString))
 			throw new System.InvalidOperationException(
 				$"Connection string is not defined. " +
-				$"Use '{nameof(TorraRix)}.{nameof(Security)}.{nameof(Configuration)}' " +
+				$"Use '{nameof(TorraRix)}.{nameof(Security)}.Configuration' " +
 				$"to define default connection string.");
 
 		var builder = new DbContextOptionsBuilder<AuthenticatorDbContext>();
 #pragma warning disable EF1001 // Internal EF Core API usage.
-		builder.UseSqlServer(connectionStringProvider.ConnectionString);
+		TorraRix.DataAccess.Main.MainContextFactory.UseDatabase(builder, connectionStringProvider.ConnectionString);
 #pragma warning restore EF1001 // Internal EF Core API usage.
 		return builder.Options;
 	}
