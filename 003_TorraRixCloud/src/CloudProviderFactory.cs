@@ -1,10 +1,8 @@
 using TorraRix.Cloud.Providers;
 using TorraRix.Cloud.Providers.Atomosphere;
 using TorraRix.Cloud.Providers.AWS;
-using TorraRix.Cloud.Providers.AWS.Options;
 using TorraRix.Cloud.Providers.Azure;
 using TorraRix.Cloud.Providers.Box;
-using TorraRix.Cloud.Providers.BunnyNet;
 using TorraRix.Cloud.Providers.Cloudflare;
 using TorraRix.Cloud.Providers.Dropbox;
 using TorraRix.Cloud.Providers.Frame;

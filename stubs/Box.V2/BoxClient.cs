@@ -203,6 +203,10 @@ namespace Box.V2.Managers
         public Task<BoxFile> GetInformationAsync(string id, IEnumerable<string> fields = null) =>
             Task.FromResult(_auth.Call(() => BoxStore.Describe<BoxFile>(BoxStore.Local(id, folder: false))));
 
+        /// <summary>A short-lived (15 minutes) address that serves the file's content without a token.</summary>
+        public Task<Uri> GetDownloadUriAsync(string id, string versionId = null) =>
+            Task.FromResult(_auth.Call(() => BoxLinkServer.Instance.Add(BoxStore.Local(id, folder: false), TimeSpan.FromMinutes(15))));
+
         public Task<BoxFile> CopyAsync(BoxFileRequest fileRequest, IEnumerable<string> fields = null) => Task.FromResult(_auth.Call(() =>
         {
             var local = BoxStore.Local(fileRequest.Id, folder: false);

@@ -18,11 +18,26 @@ namespace Box.V2.Config
         public string ClientId { get; } = clientId;
         public string ClientSecret { get; } = clientSecret;
         public Uri RedirectUri { get; } = redirectUri;
+        /// <summary>Kept only: the stand-in sends nothing to it.</summary>
+        public Uri BoxApiUri { get; internal set; } = new Uri("https://api.box.com/2.0/");
     }
 
     public class BoxConfigBuilder(string clientId, string clientSecret, Uri redirectUri)
     {
-        public IBoxConfig Build() => new BoxConfig(clientId, clientSecret, redirectUri);
+        private Uri _apiUri;
+
+        public BoxConfigBuilder SetBoxApiUri(Uri boxApiUri)
+        {
+            _apiUri = boxApiUri;
+            return this;
+        }
+
+        public IBoxConfig Build()
+        {
+            var config = new BoxConfig(clientId, clientSecret, redirectUri);
+            if (_apiUri != null) config.BoxApiUri = _apiUri;
+            return config;
+        }
     }
 }
 

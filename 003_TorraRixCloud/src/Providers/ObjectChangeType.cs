@@ -5,6 +5,8 @@ namespace TorraRix.Cloud.Providers
     /// </summary>
     public enum ObjectChangeType
     {
+        None = 0, // a log row that is no change
+        Unknown = None,
         Insert = 1 << 0, // Bitwise OR to combine with Delete
         Delete = 1 << 1  // Bitwise OR to combine with Insert
     }

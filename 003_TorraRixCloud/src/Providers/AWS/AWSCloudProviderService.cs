@@ -179,7 +179,7 @@ public class AWSCloudProviderService : CloudProviderService, IAWSCloudProviderSe
                 var result = files.Select(t => new CloudStorageObject(t.Key, t.Size ?? 0, t.LastModified.HasValue ? t.LastModified.Value.ToUniversalTime() : DateTime.Now.ToUniversalTime(), type: t.Key.EndsWith('/') ? CloudStorageObjectType.Directory : CloudStorageObjectType.File))
                     .Union(folders.Select(t => new CloudStorageObject(t, 0, DateTime.MinValue, CloudStorageObjectType.Directory)))
                     .Where(t => t.Path != path) //deleted the parent folder from the list
-                    .ToList();
+                    .ToList<ICloudStorageObject>();
 
                 return new CloudStorageObjectCollection(result, res.NextContinuationToken, bucketName, path);
             }
@@ -1685,7 +1685,7 @@ public class AWSCloudProviderService : CloudProviderService, IAWSCloudProviderSe
         return new AmazonS3Client(account.AccessKey, account.SecretKey, new AWSCloudProviderServiceS3Config(Options?.UserAgent)
         {
             RegionEndpoint = region,
-            RetryMode = RequestRetryMode.Legacy,
+            RetryMode = RequestRetryMode.Standard,
             MaxErrorRetry = retryCount
         });
     }

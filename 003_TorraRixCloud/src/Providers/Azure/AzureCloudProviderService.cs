@@ -100,8 +100,8 @@ namespace TorraRix.Cloud.Providers.Azure
                 .Where(t => t.Path != path);
 
             return new CloudStorageObjectCollection(
-                    objects.ToList(),
-                    nextToken: result.ContinuationToken,
+                    objects.ToList<ICloudStorageObject>(),
+                    continuationToken: result.ContinuationToken,
                     storageName,
                     path);
         }
@@ -200,7 +200,7 @@ namespace TorraRix.Cloud.Providers.Azure
             try
             {
                 var range = new global::Azure.HttpRange(start, end - start + 1);
-                var response = await blobClient.DownloadStreamingAsync(range, cancellationToken: cancellationToken);
+                var response = await blobClient.DownloadStreamingAsync(new BlobDownloadOptions { Range = range }, cancellationToken);
 
                 var wrappedStream = new ResponseStreamWrapper(response.Value.Content, response.Value);
                 return wrappedStream;

@@ -2,7 +2,6 @@ using Amazon.S3;
 using Amazon.S3.Model;
 using TorraRix.Cloud.Providers.AWS;
 using TorraRix.Cloud.Transfer;
-using TorraRix.Cloud.Validation;
 using TorraRix.Entities;
 using TorraRix.Error;
 using TorraRix.Log;
@@ -271,7 +270,7 @@ namespace TorraRix.Cloud.Providers.Cloudflare
             {
                 ServiceURL = url,
                 ForcePathStyle = true,
-                RetryMode = Amazon.Runtime.RequestRetryMode.Legacy,
+                RetryMode = Amazon.Runtime.RequestRetryMode.Standard,
                 MaxErrorRetry = retryCount
             };
             var client = new AmazonS3Client(cred.AccessKey, cred.SecretKey, options);

@@ -1,5 +1,4 @@
 using TorraRix.Cloud.Transfer;
-using TorraRix.Cloud.Validation;
 using TorraRix.Entities;
 using TorraRix.Error;
 using TorraRix.Log;

@@ -16,6 +16,7 @@ using TorraRix.Entities;
 using TorraRix.Error;
 using TorraRix.Security;
 using Microsoft.Extensions.Logging;
+using SignatureVersion = TorraRix.Entities.SignatureVersion;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
@@ -319,7 +320,7 @@ public class GenericS3CloudProviderService : AWSCloudProviderService, IGenericS3
         {
             try
             {
-                s3Options = System.Text.Json.JsonSerializer.Deserialize<S3GenericOptions>(account.CredentialsData)!;
+                s3Options = System.Text.Json.JsonSerializer.Deserialize<S3GenericOptions>(account.CredentialsData, new System.Text.Json.JsonSerializerOptions { PropertyNameCaseInsensitive = true })!;
             }
             catch
             {
@@ -327,7 +328,7 @@ public class GenericS3CloudProviderService : AWSCloudProviderService, IGenericS3
                 s3Options = new S3GenericOptions
                 {
                     AddressingModel = AddressingModel.PathStyle,
-                    SignatureVersion = SignatureVersion.Version2,
+                    SignatureVersion = SignatureVersion.Version4,
                     Ssl = true,
                     LocalNetwork = false,
                     DisableSslCertificateValidation = false
@@ -340,7 +341,7 @@ public class GenericS3CloudProviderService : AWSCloudProviderService, IGenericS3
             s3Options = new S3GenericOptions
             {
                 AddressingModel = AddressingModel.PathStyle,
-                SignatureVersion = SignatureVersion.Version2,
+                SignatureVersion = SignatureVersion.Version4,
                 Ssl = true,
                 LocalNetwork = false,
                 DisableSslCertificateValidation = false
@@ -436,7 +437,7 @@ public class GenericS3CloudProviderService : AWSCloudProviderService, IGenericS3
             SignatureMethod = s3Options.SignatureVersion == SignatureVersion.Version4
                 ? Amazon.Runtime.SigningAlgorithm.HmacSHA256 // S3 Signature V4 uses HMAC-SHA256
                 : Amazon.Runtime.SigningAlgorithm.HmacSHA1,  // S3 Signature V2 uses HMAC-SHA1
-            RetryMode = RequestRetryMode.Legacy,
+            RetryMode = RequestRetryMode.Standard,
             MaxErrorRetry = retryCount
         };
 
@@ -889,7 +890,7 @@ public class GenericS3CloudProviderService : AWSCloudProviderService, IGenericS3
         Logger.LogDebug("AWS V4 Signature Debug - Authorization Header: {AuthorizationHeader}", authorizationHeader);
         
         // Step 7: Add Authorization header
-        request.Headers.Add("Authorization", authorizationHeader);
+        request.Headers.TryAddWithoutValidation("Authorization", authorizationHeader);
     }
 
     /// <summary>

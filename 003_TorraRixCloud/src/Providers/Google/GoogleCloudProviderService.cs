@@ -3,7 +3,6 @@ using TorraRix.Cloud.Storage;
 using TorraRix.Cloud.Transfer;
 using TorraRix.Error;
 using TorraRix.Entities;
-using TorraRix.EventTypes;
 using TorraRix.Log;
 using TorraRix.Messaging;
 using TorraRix.Security;
@@ -280,7 +279,14 @@ public class GoogleCloudProviderService: CloudProviderService, IGoogleCloudProvi
                             {
                                 Bytes = t.BytesSent,
                                 Size = size,
-                                Status = t.Status,
+                                Status = t.Status switch
+                                {
+                                    global::Google.Apis.Upload.UploadStatus.Starting => TransferProgressStatus.Starting,
+                                    global::Google.Apis.Upload.UploadStatus.Uploading => TransferProgressStatus.Transfering,
+                                    global::Google.Apis.Upload.UploadStatus.Completed => TransferProgressStatus.Completed,
+                                    global::Google.Apis.Upload.UploadStatus.Failed => TransferProgressStatus.Failed,
+                                    _ => TransferProgressStatus.NotStarted
+                                },
                                 Exception = t.Exception,
                                 Speed = speed,
                                 Duration = duration
@@ -368,7 +374,13 @@ public class GoogleCloudProviderService: CloudProviderService, IGoogleCloudProvi
                             new TransferProgress
                             {
                                 Bytes = t.BytesDownloaded,
-                                Status = t.Status,
+                                Status = t.Status switch
+                                {
+                                    DownloadStatus.Downloading => TransferProgressStatus.Transfering,
+                                    DownloadStatus.Completed => TransferProgressStatus.Completed,
+                                    DownloadStatus.Failed => TransferProgressStatus.Failed,
+                                    _ => TransferProgressStatus.NotStarted
+                                },
                                 Size = metadata.Size,
                                 Exception = t.Exception,
                                 Speed = speed,

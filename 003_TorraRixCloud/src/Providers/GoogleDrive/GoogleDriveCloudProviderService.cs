@@ -3,7 +3,6 @@ using TorraRix.Cloud.Transfer;
 using TorraRix.Data;
 using TorraRix.Entities;
 using TorraRix.Error;
-using TorraRix.Extensions;
 using TorraRix.Log;
 using TorraRix.Security;
 using Microsoft.Extensions.Logging; 
@@ -882,11 +881,11 @@ namespace TorraRix.Cloud.Providers.GoogleDrive
                 {
                     // Only the Drive folder MIME type counts as a folder. Google-native documents
                     // are listed as objects.
-                    var type = entry.MimeType == "application/vnd.google-apps.folder" ? CloudStorageObjectType.Folder : CloudStorageObjectType.Object;
+                    var type = entry.MimeType == "application/vnd.google-apps.folder" ? CloudStorageObjectType.Directory : CloudStorageObjectType.File;
                     return new CloudStorageObject(
                         id: entry.Id,  // Use Google Drive file ID
                         name: entry.Name,
-                        fullPath: string.IsNullOrEmpty(path) ? entry.Name : (path.TrimEnd('/') + "/" + entry.Name),  // relativePath
+                        path: string.IsNullOrEmpty(path) ? entry.Name : (path.TrimEnd('/') + "/" + entry.Name),  // relativePath
                         size: entry.Size ?? 0,
                         entry.ModifiedTime,
                         type: type

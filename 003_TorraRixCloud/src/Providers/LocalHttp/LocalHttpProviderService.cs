@@ -30,6 +30,7 @@ using Belnenia.Fastr.Tunnel.HolePunch;
 using System.Net.NetworkInformation;
 using System.Security.Cryptography;
 using Belnenia.Fastr.Tunnel.Turn;
+using NatType = Belnenia.Fastr.Tunnel.Signaling.NatType;
 
 namespace TorraRix.Cloud.Providers.LocalHttp
 {
@@ -763,7 +764,7 @@ namespace TorraRix.Cloud.Providers.LocalHttp
                                 {
                                     CloudAccountConnectionCache.SetResolvedEndpoint(
                                         accountId, proxyEndpoint, CachedConnectionMode.TurnRelay,
-                                        relayInstance: relay);
+                                        turnRelay: relay);
                                     Logger?.LogInformation(
                                         "Client-side TURN relay established: localProxy={Proxy}, relayed={Relayed}, serverEndpoint={ServerEndpoint}",
                                         localProxy, relay.RelayedAddress, fastrServerEndpoint);
