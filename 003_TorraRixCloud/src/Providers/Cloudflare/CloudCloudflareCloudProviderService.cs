@@ -202,12 +202,6 @@ namespace TorraRix.Cloud.Providers.Cloudflare
                     // that saw the cancellation, so the finally block aborts.
                     cancellationToken.ThrowIfCancellationRequested();
 
-                    Logger.LogDebug("CompleteMultipartUploadAsync for key: " + key + ".");
-                    // Runs before the error check, so completion is requested even after a worker
-                    // failed.
-                    await client.CompleteMultipartUploadAsync(completeRequest, cancellationToken);
-
-
                     if (error != null)
                     {
                         Logger.LogError("Max chunk retry exceeded.{0}",error);
@@ -215,6 +209,11 @@ namespace TorraRix.Cloud.Providers.Cloudflare
                         // anything else is wrapped as a retry-exceeded failure.
                         throw error is AmazonS3Exception ex ? CreateException(ex) : new TorraRixException("Max chunk retry exceeded.", error, TorraRixExceptionLevel.Error);
                     }
+
+                    Logger.LogDebug("CompleteMultipartUploadAsync for key: " + key + ".");
+                    // Runs after the error check, so a failed part aborts the upload with its own
+                    // error instead of a completion error.
+                    await client.CompleteMultipartUploadAsync(completeRequest, cancellationToken);
 
                     progress?.Report(new TransferProgress { Status = TransferProgressStatus.Completed, Size = size, Bytes = size, Speed = 0, Duration = TimeSpan.Zero });
                     return await GetObjectMetadata(account, storageName, key, cancellationToken);

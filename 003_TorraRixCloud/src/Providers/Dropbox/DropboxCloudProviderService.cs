@@ -30,7 +30,12 @@ namespace TorraRix.Cloud.Providers.Dropbox
         /// Initializes a new instance of the DropboxCloudProviderService with default options.
         /// </summary>
         /// <param name="loggerFactory">The logger factory for creating loggers.</param>
-        public DropboxCloudProviderService(ILoggerFactory loggerFactory) : this(new DropboxCloudProviderServiceOptions(), loggerFactory) { }
+        public DropboxCloudProviderService(ILoggerFactory loggerFactory) : this(new DropboxCloudProviderServiceOptions
+        {
+            // The app registration comes from the environment (DROPBOX_APP_KEY, DROPBOX_APP_SECRET).
+            AppKey = Environment.GetEnvironmentVariable("DROPBOX_APP_KEY"),
+            AppSecret = Environment.GetEnvironmentVariable("DROPBOX_APP_SECRET")
+        }, loggerFactory) { }
 
         /// <summary>
         /// Initializes a new instance of the DropboxCloudProviderService with custom options.
@@ -49,12 +54,7 @@ namespace TorraRix.Cloud.Providers.Dropbox
         public DropboxCloudProviderService(DropboxCloudProviderServiceOptions options, IUserProvider user, ILoggerFactory loggerFactory) 
             : base(user, loggerFactory)
         {
-            // Set default credentials (these should be overridden when actually using the service)
-            Options = new DropboxCloudProviderServiceOptions
-            {
-                AppKey = "YOUR_DROPBOX_APP_KEY",
-                AppSecret = "YOUR_DROPBOX_APP_SECRET"
-            };
+            Options = options ?? new DropboxCloudProviderServiceOptions();
         }
 
         #endregion

@@ -28,8 +28,9 @@ namespace TorraRix.Cloud.Providers.GoogleDrive
         /// </summary>
         public GoogleDriveCloudProviderService(Func<TorraRix.Entities.CloudAccount, Task> updateCloudAccountFunc, ILoggerFactory loggerFactory) : this(new GoogleDriveCloudProviderServiceOptions
             {
-                ClientId = "YOUR_GOOGLEDRIVE_CLIENT_ID",
-                ClientSecret = "YOUR_GOOGLEDRIVE_CLIENT_SECRET",               
+                // The OAuth client comes from the environment.
+                ClientId = Environment.GetEnvironmentVariable("GOOGLEDRIVE_CLIENT_ID"),
+                ClientSecret = Environment.GetEnvironmentVariable("GOOGLEDRIVE_CLIENT_SECRET"),
             }, loggerFactory)
         {
             _updateCloudAccountFunc = updateCloudAccountFunc;

@@ -31,9 +31,10 @@ namespace TorraRix.Cloud.Providers.OneDrive
             (
                 new OneDriveCloudProviderServiceOptions()
                 {
-                    ClientId = "YOUR_ONEDRIVE_CLIENT_ID",
-                    TenantId = "YOUR_ONEDRIVE_TENANT_ID",
-                    ClientSecret = "YOUR_ONEDRIVE_CLIENT_SECRET"
+                    // The app registration comes from the environment.
+                    ClientId = Environment.GetEnvironmentVariable("ONEDRIVE_CLIENT_ID"),
+                    TenantId = Environment.GetEnvironmentVariable("ONEDRIVE_TENANT_ID"),
+                    ClientSecret = Environment.GetEnvironmentVariable("ONEDRIVE_CLIENT_SECRET")
                 },     
                 loggerFactory
             )
