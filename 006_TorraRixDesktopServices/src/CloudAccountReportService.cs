@@ -1,5 +1,4 @@
 using TorraRix.Desktop.Services.Backend;
-using TorraRix.Desktop.Services.Interfaces;
 using TorraRix.Desktop.Services.Models;
 using TorraRix.Entities;
 using TorraRix.Services.Services;

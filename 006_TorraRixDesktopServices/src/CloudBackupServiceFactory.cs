@@ -42,7 +42,7 @@ namespace TorraRix.Desktop.Services
             var uploaderOptions = new FileUploaderOptions
             {
                 AllowDelete = false,
-                Progress = new Progress<FileTransferProgress>(async t => await fileTransferProgressHandler.Invoke(t))
+                Progress = new Progress<FileTransferProgress>(async t => await (fileTransferProgressHandler?.Invoke(t) ?? Task.CompletedTask))
             };
 
             // The breaker takes its threshold and recovery time from the uploader options, so both
@@ -61,7 +61,7 @@ namespace TorraRix.Desktop.Services
             Func<IFileUploader> fileUploader = () =>
             {
                 var watcher = new DirectoryWatcher(model.LocalPath!, model, stateManager, circuitBreaker, _loggerFactory);
-                var encryptor = new FileEncryptor(model, new Progress<FileTransferProgress>(async t => await fileTransferProgressHandler.Invoke(t)), _loggerFactory);
+                var encryptor = new FileEncryptor(model, new Progress<FileTransferProgress>(async t => await (fileTransferProgressHandler?.Invoke(t) ?? Task.CompletedTask)), _loggerFactory);
                 return new FileUploader(
                     watcher,
                     cloudService,

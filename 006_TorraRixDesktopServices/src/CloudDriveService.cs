@@ -165,7 +165,7 @@ public partial class CloudDriveService : ICloudDriveService
         // AutoReset is off so a slow pass cannot overlap the next tick; the timer is restarted
         // explicitly after each pass.
         _syncTimer = new Timer();
-        _syncTimer.Interval = 60000;
+        _syncTimer.Interval = CloudInfo.SyncIntervalSeconds > 0 ? CloudInfo.SyncIntervalSeconds * 1000 : 60000;
         _syncTimer.AutoReset = false;
 
         // The timer syncs the drive root: "/" with the storage id, or the prefix with a trailing

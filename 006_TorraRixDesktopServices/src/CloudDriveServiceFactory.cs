@@ -49,7 +49,7 @@ namespace TorraRix.Desktop.Services
             var options = new FileUploaderOptions()
             {
                 AllowDelete = model.AllowDelete,
-                Progress = new Progress<FileTransferProgress>(async t => await fileTransferProgressHandler(t))
+                Progress = new Progress<FileTransferProgress>(async t => await (fileTransferProgressHandler?.Invoke(t) ?? Task.CompletedTask))
             };
 
             // One breaker instance goes to both the watcher and the uploader, so failures seen by
@@ -71,7 +71,7 @@ namespace TorraRix.Desktop.Services
 
             var fileEncryptor = new FileEncryptor(
                 model,
-                new Progress<FileTransferProgress>(async t => await fileTransferProgressHandler(t)),
+                new Progress<FileTransferProgress>(async t => await (fileTransferProgressHandler?.Invoke(t) ?? Task.CompletedTask)),
                 _loggerFactory
                 );
 
@@ -104,6 +104,8 @@ namespace TorraRix.Desktop.Services
                 // Rename states get a null OldPath, so callers see the old path only for other
                 // state changes.
                 var oldPath = e.State == FileState.RenameDeleting || e.State == FileState.Renaming ? null : e.OldPath;
+                if (stateChangeHandler == null)
+                    return;
                 await stateChangeHandler(new StateChangeModel()
                 {
                     Path = e.Path,

@@ -7,7 +7,7 @@ namespace TorraRix.Desktop.Services;
 /// <summary>
 /// A backup has an uploader but no downloader, unlike a synced drive.
 /// </summary>
-public interface ICloudBackupService : ICloudInfoProvider, IFileSynchronizer
+public interface ICloudBackupService : ICloudInfoProvider, IFileSynchronizer, TorraRix.Servives.IRunnableService
 {
     IFileUploader Uploader { get; }
     ICloudBackupModel CloudInfo { get; }

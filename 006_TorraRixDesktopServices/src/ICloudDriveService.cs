@@ -7,7 +7,7 @@ namespace TorraRix.Desktop.Services;
 /// <summary>
 /// A synced drive with upload, download, encryption and per-path file states.
 /// </summary>
-public interface ICloudDriveService : IFileSynchronizer, ICloudInfoProvider
+public interface ICloudDriveService : IFileSynchronizer, ICloudInfoProvider, TorraRix.Servives.IRunnableService
 {
     IFileUploader Uploader { get; }
     IFileDownloader Downloader { get; }

@@ -32,7 +32,7 @@ namespace TorraRix.Desktop.Services
         {
             if (Status == RunnableServiceStatus.Running)
             {
-                await Task.CompletedTask;
+                return;
             }
 
             // Once disposed, the wrapper cannot be restarted, and the OS service is never touched
@@ -62,7 +62,8 @@ namespace TorraRix.Desktop.Services
 
         public Task PauseAsync()
         {
-            throw new NotImplementedException();
+            // A mount has nothing to pause; the OS service decides.
+            return OsService.PauseAsync();
         }
 
         public async ValueTask DisposeAsync()

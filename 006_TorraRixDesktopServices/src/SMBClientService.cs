@@ -27,7 +27,7 @@ namespace TorraRix.Desktop.Services
         {
             if (Status == RunnableServiceStatus.Running)
             {
-                await Task.CompletedTask;
+                return;
             }
 
             if(Status == RunnableServiceStatus.Disposed)
@@ -51,7 +51,8 @@ namespace TorraRix.Desktop.Services
 
         public Task PauseAsync()
         {
-            throw new NotImplementedException();
+            // A mount has nothing to pause; the OS service decides.
+            return OsService.PauseAsync();
         }
 
         public async ValueTask DisposeAsync()

@@ -9,7 +9,11 @@ namespace TorraRix.Cloud.Storage
   public enum CloudStorageObjectType
   {
     File = 1,
-    Directory = 2
+    Directory = 2,
+    // Names the desktop services use, same values.
+    FILE = File,
+    DIRECTORY = Directory,
+    Folder = Directory
   }
 
   /// <summary>

@@ -34,6 +34,13 @@ namespace TorraRix.Cloud.Transfer
         Transfering,
         Completed,
         Failed,
-        NotFound
+        NotFound,
+        // Names the desktop services and agent use, same values.
+        Pending = NotStarted,
+        WaitingForTransfer = NotStarted,
+        Started = Starting,
+        LocalWorkStarted = Starting,
+        Processing = Transfering,
+        Error = Failed
     }
 }

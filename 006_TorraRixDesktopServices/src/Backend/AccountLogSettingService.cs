@@ -3,7 +3,6 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using TorraRix.Entities;
-using TorraRix.Desktop.Shared;
 using TorraRix.Servives;
 
 namespace TorraRix.Desktop.Services.Backend

@@ -13,12 +13,11 @@ namespace TorraRix.Desktop.Services.Backend
         Task<Project?> InsertProject(string token, Project project, CancellationToken cancellationToken = default);
 
         /// <summary>
-        /// The result object itself may be null. name is an optional filter, and null means no
-        /// filter.
+        /// name is an optional filter, and null means no filter.
         /// </summary>
-        Task<DTOResDesktopObject<Project>?> GetProjects(string token, int page, int pagesize, string sortfield, bool descending, string? name, CancellationToken cancellationToken = default);
+        Task<DTOResDesktopObject<Project>> GetProjects(string token, int page, int pagesize, string sortfield, bool descending, string? name, CancellationToken cancellationToken = default);
 
-        Task<DTOResDesktopObject<ProjectWithDetailsDTO>?> GetProjectsWithDetails(string token, int page, int pagesize, string sortfield, bool descending, string? name, CancellationToken cancellationToken = default);
+        Task<DTOResDesktopObject<ProjectWithDetailsDTO>> GetProjectsWithDetails(string token, int page, int pagesize, string sortfield, bool descending, string? name, CancellationToken cancellationToken = default);
 
         Task<Project?> UpdateProject(string token, Project project, CancellationToken cancellationToken = default);
 
@@ -29,9 +28,9 @@ namespace TorraRix.Desktop.Services.Backend
         /// Both assignment listings return the same DTO type. One is looked up by project, the
         /// other by drive.
         /// </summary>
-        Task<DTOResDesktopObject<SharedCloudDriveProjectDTO>?> GetAssignedSharedCloudDrives(string token, int page, int pagesize, string sortfield, bool descending, Guid projectId, CancellationToken cancellationToken = default);
+        Task<DTOResDesktopObject<SharedCloudDriveProjectDTO>> GetAssignedSharedCloudDrives(string token, int page, int pagesize, string sortfield, bool descending, Guid projectId, CancellationToken cancellationToken = default);
 
-        Task<DTOResDesktopObject<SharedCloudDriveProjectDTO>?> GetAssignedProjects(string token, int page, int pagesize, string sortfield, bool descending, Guid sharedCloudDriveId, CancellationToken cancellationToken = default);
+        Task<DTOResDesktopObject<SharedCloudDriveProjectDTO>> GetAssignedProjects(string token, int page, int pagesize, string sortfield, bool descending, Guid sharedCloudDriveId, CancellationToken cancellationToken = default);
         /// <summary>
         /// Takes an array so several drive links can be created in one call.
         /// </summary>

@@ -11,7 +11,7 @@ namespace TorraRix.Desktop.Services.Backend
     /// </summary>
     public interface IStorageService
     {
-        Task<DTOResDesktopObject<StorageApiKey>?> GetStorageAccessKeys(string token, int page, int pagesize, string sortfield, bool descending, CancellationToken cancellationToken = default);
+        Task<DTOResDesktopObject<StorageApiKey>> GetStorageAccessKeys(string token, int page, int pagesize, string sortfield, bool descending, CancellationToken cancellationToken = default);
 
         /// <summary>
         /// Creation returns a ShowStorageApiKey, which is a different type from the StorageApiKey

@@ -29,12 +29,12 @@ namespace TorraRix.Desktop.Services.Backend
         /// <summary>
         /// username is an optional filter on the members of one group.
         /// </summary>
-        Task<DTOResDesktopObject<UserUserGroupDTO>?> GetAssignedUsers(string token, int page, int pagesize, string sortfield, bool descending, Guid userGroupId, string? username, CancellationToken cancellationToken = default);
+        Task<DTOResDesktopObject<UserUserGroupDTO>> GetAssignedUsers(string token, int page, int pagesize, string sortfield, bool descending, Guid userGroupId, string? username, CancellationToken cancellationToken = default);
         /// <summary>
         /// Reverse lookup: lists the groups one user belongs to, with an optional group-name
         /// filter.
         /// </summary>
-        Task<DTOResDesktopObject<UserUserGroupDTO>?> GetAssignedUserGroups(string token, int page, int pagesize, string sortfield, bool descending, Guid userId, string? name, CancellationToken cancellationToken = default);
+        Task<DTOResDesktopObject<UserUserGroupDTO>> GetAssignedUserGroups(string token, int page, int pagesize, string sortfield, bool descending, Guid userId, string? name, CancellationToken cancellationToken = default);
         /// <summary>
         /// Takes an array so several memberships can be added in one call.
         /// </summary>

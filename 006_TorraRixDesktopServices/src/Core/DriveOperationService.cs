@@ -113,7 +113,7 @@ namespace TorraRix.Desktop.Services.Core
                               StringComparison.OrdinalIgnoreCase))
             {
                 var noopId = Guid.NewGuid().ToString();
-                await _progressNotifier.PublishAsync(noopId, bytes: 0, size: 0, status: TransferProgressStatus.Completed.ToString());
+                await _progressNotifier.PublishAsync(noopId, bytesTransferred: 0, totalBytes: 0, status: TransferProgressStatus.Completed.ToString());
                 _logger?.LogInformation(
                     "Drive Rename no-op — trimmed new name matches the current name (operationId={OperationId}) src='{Src}'",
                     noopId, sourcePath);
@@ -273,7 +273,7 @@ namespace TorraRix.Desktop.Services.Core
                 stateManager.ClearPendingRenameRetry(sourcePath);
                 stateManager.ClearPendingRenameRetry(destPath);
                 ReRootPendingCreateSubtree(stateManager, cloudInfo, sourcePath, destPath);
-                await _progressNotifier.PublishAsync(operationId, bytes: 0, size: 0,
+                await _progressNotifier.PublishAsync(operationId, bytesTransferred: 0, totalBytes: 0,
                     status: TransferProgressStatus.Completed.ToString());
                 _logger?.LogInformation(
                     "Drive {Operation} of folder with pending cloud-creation — re-rooted local subtree to destination (operationId={OperationId}) src='{Src}' dst='{Dst}'",
@@ -329,7 +329,7 @@ namespace TorraRix.Desktop.Services.Core
                     // This is read before the upsert. Only a record this call created is removed
                     // on rollback; an existing destination record is kept.
                     destRecordCreated = stateManager.Get(destPath) is null;
-                    stateManager.SetStateUpsert(destPath, FileState.Renaming, isFolder: isFolder);
+                    stateManager.SetStateUpsert(destPath, FileState.Renaming, isDirectory: isFolder);
                 }
 
                 // For rename/move: clear any queued rename retry for the source or destination so
@@ -343,7 +343,7 @@ namespace TorraRix.Desktop.Services.Core
                 // immediately; for folders the whole source subtree is mirrored.
                 FileState sourceRootState = cloudInfo is ICloudDriveModel { SyncType: CloudDriveSyncType.Stream } ? FileState.OnlineOnly : FileState.Normal;
                 destPaths = PreMigrateAddDestRecords(stateManager, operation, sourcePath, destPath, srcState, sourceSubtree, isFolder, destContainerId, sourceRootState);
-                await _progressNotifier.PublishAsync(operationId, bytes: 0, size: 0,
+                await _progressNotifier.PublishAsync(operationId, bytesTransferred: 0, totalBytes: 0,
                     status: TransferProgressStatus.LocalWorkStarted.ToString());
             }
             catch (Exception ex)
@@ -541,7 +541,7 @@ namespace TorraRix.Desktop.Services.Core
                 // An S3 copy whose destination folder has no cloud id yet waits for the id to
                 // appear (the folder may still be being created) before the copy starts.
                 if (operation == OperationKind.Copy
-                    && cloudInfo.Account?.CloudType == CloudType.S3
+                    && cloudInfo.Account?.CloudType == CloudProvider.AWS
                     && string.IsNullOrEmpty(destContainerId))
                 {
                     // This waits up to 30 seconds polling once per second while holding the drive
@@ -611,7 +611,7 @@ namespace TorraRix.Desktop.Services.Core
                         // never stops a cloud operation once it has started.
                         copyResult = await provider.CopyObjectAsync(
                             cloudInfo.Account, bucket, srcKey, bucket, dstKey, options, CancellationToken.None, progress,
-                            sourceId, name: objectName, targetFolderId: destContainerId);
+                            sourceId, name: objectName, destId: destContainerId);
 
                         // Parent-style clouds return the new object's id for a copied file;
                         // persist it on the destination record.
@@ -626,7 +626,7 @@ namespace TorraRix.Desktop.Services.Core
                     case OperationKind.Move:
                         await provider.MoveObjectAsync(
                             cloudInfo.Account, bucket, srcKey, bucket, dstKey, options, CancellationToken.None, progress,
-                            sourceId, name: objectName, targetFolderId: destContainerId);
+                            sourceId, name: objectName, destId: destContainerId);
                         break;
                     case OperationKind.Rename:
                         await provider.RenameObjectAsync(
@@ -666,7 +666,7 @@ namespace TorraRix.Desktop.Services.Core
                     }
                 }
 
-                await _progressNotifier.PublishAsync(operationId, bytes: 0, size: 0,
+                await _progressNotifier.PublishAsync(operationId, bytesTransferred: 0, totalBytes: 0,
                     status: TransferProgressStatus.Completed.ToString());
                 _logger?.LogInformation(
                     "Drive operation {Operation} completed (operationId={OperationId}) src='{Src}' dst='{Dst}' isFolder={IsFolder}",
@@ -678,7 +678,7 @@ namespace TorraRix.Desktop.Services.Core
             catch (OperationCanceledException oce)
             {
                 terminalException = oce;
-                await _progressNotifier.PublishAsync(operationId, bytes: 0, size: 0,
+                await _progressNotifier.PublishAsync(operationId, bytesTransferred: 0, totalBytes: 0,
                     status: TransferProgressStatus.Failed.ToString());
                 _logger?.LogWarning(
                     "Drive operation {Operation} canceled (operationId={OperationId})",
@@ -687,7 +687,7 @@ namespace TorraRix.Desktop.Services.Core
             catch (TorraRixValidationException vex)
             {
                 terminalException = vex;
-                await _progressNotifier.PublishAsync(operationId, bytes: 0, size: 0,
+                await _progressNotifier.PublishAsync(operationId, bytesTransferred: 0, totalBytes: 0,
                     status: TransferProgressStatus.Failed.ToString());
                 _logger?.LogWarning(vex,
                     "Drive operation {Operation} validation failed (operationId={OperationId}) src='{Src}' dst='{Dst}'",
@@ -696,7 +696,7 @@ namespace TorraRix.Desktop.Services.Core
             catch (TorraRixException cfex)
             {
                 terminalException = cfex;
-                await _progressNotifier.PublishAsync(operationId, bytes: 0, size: 0,
+                await _progressNotifier.PublishAsync(operationId, bytesTransferred: 0, totalBytes: 0,
                     status: TransferProgressStatus.Failed.ToString());
                 _logger?.LogError(cfex,
                     "Drive operation {Operation} failed (operationId={OperationId}) src='{Src}' dst='{Dst}'",
@@ -705,7 +705,7 @@ namespace TorraRix.Desktop.Services.Core
             catch (Exception ex)
             {
                 terminalException = ex;
-                await _progressNotifier.PublishAsync(operationId, bytes: 0, size: 0,
+                await _progressNotifier.PublishAsync(operationId, bytesTransferred: 0, totalBytes: 0,
                     status: TransferProgressStatus.Failed.ToString());
                 _logger?.LogError(ex,
                     "Drive operation {Operation} unexpected exception (operationId={OperationId}) src='{Src}' dst='{Dst}'",
@@ -995,7 +995,7 @@ namespace TorraRix.Desktop.Services.Core
                     Size = 0,
                     LastModifiedDateUtc = now,
                     LastReadWriteDateUtc = now,
-                }, synchronizeEvents: true);
+                }, invokeEvent: true);
             }
             stateManager.Remove(destPath);
         }
@@ -1148,7 +1148,7 @@ namespace TorraRix.Desktop.Services.Core
                     ParentId = newParentId,
                     ObjectName = Path.GetFileName(newPathTrimmed),
                     LastReadWriteDateUtc = now,
-                }, synchronizeEvents: true);
+                }, invokeEvent: true);
             }
         }
 
@@ -1223,7 +1223,7 @@ namespace TorraRix.Desktop.Services.Core
                     IsDirectory = srcRecord.IsDirectory,
                 };
 
-                stateManager.Add(preMigratedDest, synchronizeEvents: true);
+                stateManager.Add(preMigratedDest, invokeEvent: true);
                 // Settle back to the source's captured state when the cloud op completes.
                 result.Add(new DestRecordInfo { DestPath = destPath, OriginalSourceState = SettledState(srcRecord.State, settledFallbackState) });
                 return result;
@@ -1252,7 +1252,7 @@ namespace TorraRix.Desktop.Services.Core
                     IsDirectory = childIsFolderRow || child.IsDirectory,
                 };
 
-                stateManager.Add(preMigratedChild, synchronizeEvents: true);
+                stateManager.Add(preMigratedChild, invokeEvent: true);
                 // Settle back to the source's captured state when the cloud op completes.
                 result.Add(new DestRecordInfo { DestPath = childNewPath, OriginalSourceState = SettledState(child.State, settledFallbackState) });
             }
@@ -1342,7 +1342,7 @@ namespace TorraRix.Desktop.Services.Core
                                     Size = child.Size,
                                     LastModifiedDateUtc = DateTime.UtcNow.ToUniversalTime(),
                                     LastReadWriteDateUtc = DateTime.UtcNow.ToUniversalTime(),
-                                }, synchronizeEvents: true);
+                                }, invokeEvent: true);
                                 stateManager.Remove(sourcePath);
                                 continue;
                             }
@@ -1390,7 +1390,7 @@ namespace TorraRix.Desktop.Services.Core
                     Size = record?.Size ?? 0,
                     LastModifiedDateUtc = DateTime.UtcNow.ToUniversalTime(),
                     LastReadWriteDateUtc = DateTime.UtcNow.ToUniversalTime(),
-                }, synchronizeEvents: true);
+                }, invokeEvent: true);
             }
             stateManager.Remove(path);
         }

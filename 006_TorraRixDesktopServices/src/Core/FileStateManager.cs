@@ -78,7 +78,7 @@ namespace TorraRix.Desktop.Services.Core
             _collection.EnsureIndex(x => x.LastReadWriteDateUtc);
             _collection.EnsureIndex(x => x.Id);
 
-            Logger = loggerFactory.CreateLogger<FileUploader>();
+            Logger = loggerFactory.CreateLogger<FileStateManager>();
 
             // Generation marker: a fresh random id per local database lifecycle.
             _metaCollection = _db.GetCollection<DatabaseMetaModel>("meta");
@@ -307,7 +307,7 @@ namespace TorraRix.Desktop.Services.Core
         /// greater than <paramref name="sinceSeq"/>.
         /// Process-local and bounded by `DeletionJournalCapacity`.
         /// </summary>
-        public IReadOnlyList<(string Path, long Sequence)> GetDeletionsSince(long sinceSeq)
+        public IReadOnlyList<(string Path, long Seq)> GetDeletionsSince(long sinceSeq)
         {
             lock (_deletionJournalLock)
             {

@@ -573,7 +573,7 @@ namespace TorraRix.Desktop.Services.Core
                     LastModifiedDateUtc = DateTime.UtcNow.ToUniversalTime(),
                     LastReadWriteDateUtc = DateTime.UtcNow.ToUniversalTime(),
                     Size = 0,
-                }, await_processing: true);
+                }, invokeEvent: true);
             }
             else
             {
@@ -715,7 +715,7 @@ namespace TorraRix.Desktop.Services.Core
                         {
                             // The delete targets the new object's id, so the superseded object
                             // from before the upload is left in place.
-                            await Service.DeleteObjectAsync(CloudInfo.Account, CloudInfo.StorageName, key, cancellationToken, objectId: so.ObjectId);
+                            await Service.DeleteObjectAsync(CloudInfo.Account, CloudInfo.StorageName, key, cancellationToken, id: so.ObjectId);
                         }
                         catch (Exception ex)
                         {
@@ -729,7 +729,7 @@ namespace TorraRix.Desktop.Services.Core
 
                 if (CloudInfo.KeepFileAfterUpload)
                 {
-                    if (CloudInfo.StorageType == Cloud.Storage.StorageType.CloudDrive)
+                    if (CloudInfo.StorageType == StorageType.CloudDrive)
                     {
                         // The local write time is set to the cloud's modified time, so the next
                         // comparison does not see the file as changed again.
@@ -742,7 +742,7 @@ namespace TorraRix.Desktop.Services.Core
                             Size = so.Size,
                             LastModifiedDateUtc = so.ModifiedDateUtc,
                             LastReadWriteDateUtc = DateTime.UtcNow.ToUniversalTime(),
-                        }, await_processing: true);
+                        }, invokeEvent: true);
                     }
                     else
                     {
@@ -756,7 +756,7 @@ namespace TorraRix.Desktop.Services.Core
                             Size = fi.Length,
                             LastModifiedDateUtc = fi.LastWriteTimeUtc,
                             LastReadWriteDateUtc = DateTime.UtcNow.ToUniversalTime(),
-                        }, await_processing: false);
+                        }, invokeEvent: false);
                     }
                 }
                 else
@@ -769,7 +769,7 @@ namespace TorraRix.Desktop.Services.Core
                         Size = so.Size,
                         LastModifiedDateUtc = so.ModifiedDateUtc,
                         LastReadWriteDateUtc = DateTime.UtcNow.ToUniversalTime(),
-                    }, await_processing: false);
+                    }, invokeEvent: false);
 
                     // When local files are not kept, the record becomes a Temporary placeholder
                     // and the local copy is deleted after the upload.
@@ -788,7 +788,7 @@ namespace TorraRix.Desktop.Services.Core
                 // object that lived at this path. Delete the old object unless the re-read
                 // record was removed, is being renamed or deleted, or now carries a different Id.
                 // Deletes are best-effort (warning on failure).
-                if (CloudInfo.StorageType == Cloud.Storage.StorageType.CloudDrive
+                if (CloudInfo.StorageType == StorageType.CloudDrive
                     && !string.IsNullOrEmpty(supersededCloudId)
                     && !string.IsNullOrEmpty(so.ObjectId)
                     && !string.Equals(supersededCloudId, so.ObjectId, StringComparison.Ordinal))
@@ -808,7 +808,7 @@ namespace TorraRix.Desktop.Services.Core
                     {
                         try
                         {
-                            await Service.DeleteObjectAsync(CloudInfo.Account, CloudInfo.StorageName, key, cancellationToken, objectId: supersededCloudId);
+                            await Service.DeleteObjectAsync(CloudInfo.Account, CloudInfo.StorageName, key, cancellationToken, id: supersededCloudId);
                             Logger?.LogInformation(
                                 "Deleted superseded cloud object {SupersededId} after re-upload of {Path} (new object {NewId}).",
                                 supersededCloudId, path, so.ObjectId);
@@ -838,7 +838,7 @@ namespace TorraRix.Desktop.Services.Core
                 SharedDriveNotificationRaised?.Invoke(this, notif);
             }
 
-            if (CloudInfo.StorageType == Cloud.Storage.StorageType.CloudDrive && CloudInfo.LocalCacheEncrypted && CloudInfo.KeepFileAfterUpload)
+            if (CloudInfo.StorageType == StorageType.CloudDrive && CloudInfo.LocalCacheEncrypted && CloudInfo.KeepFileAfterUpload)
             {
                 // The local cache is encrypted only after the upload has read the plaintext stream
                 // and released it.
@@ -941,7 +941,7 @@ namespace TorraRix.Desktop.Services.Core
                 IsDirectory = true,
                 ParentId = parentId,
                 ObjectName = folderName,
-            }, await_processing: false);
+            }, invokeEvent: false);
 
             try
             {
@@ -1009,7 +1009,7 @@ namespace TorraRix.Desktop.Services.Core
             // ASPH-207 TOCTOU close: serialize the check + create + record span per folder
             // path so concurrent 'Created' events for the same folder cannot both pass the
             // early-return.
-            var folderCreateKey = TorraRix.Desktop.Services.Models.FileStateManager.NormalizePath(directoryPath);
+            var folderCreateKey = FileStateManager.NormalizePath(directoryPath);
             // Lock entries are never removed, so the map grows by one semaphore for each distinct
             // folder path created.
             var createGate = _folderCreateLocks.GetOrAdd(folderCreateKey, _ => new SemaphoreSlim(initialCount: 1, maxCount: 1));
@@ -1051,7 +1051,7 @@ namespace TorraRix.Desktop.Services.Core
                             Size = 0,
                             LastModifiedDateUtc = DateTime.UtcNow.ToUniversalTime(),
                             LastReadWriteDateUtc = DateTime.UtcNow.ToUniversalTime()
-                        }, await_processing: false);
+                        }, invokeEvent: false);
                         // Re-key children against the adopted id.
                         if (CloudInfo.IsParentStyle)
                         {
@@ -1082,7 +1082,7 @@ namespace TorraRix.Desktop.Services.Core
                         Size = 0,
                         LastModifiedDateUtc = existingMetadata.ModifiedDateUtc,
                         LastReadWriteDateUtc = DateTime.UtcNow.ToUniversalTime()
-                    }, await_processing: false);
+                    }, invokeEvent: false);
                     return;
                 }
                 catch (Exception ex)
@@ -1124,7 +1124,7 @@ namespace TorraRix.Desktop.Services.Core
                 Logger?.LogInformation("Folder '{Path}' changed or vanished during cloud create — deleting orphaned cloud folder '{Key}' (exists={Exists}, state={State}, isDirectory={IsDir})", directoryPath, folderKey, Directory.Exists(directoryPath), post == null ? "<no record>" : post.State.ToString(), post == null ? "<no record>" : post.IsDirectory.ToString());
                 try
                 {
-                    await Service.DeleteObjectAsync(CloudInfo.Account, CloudInfo.StorageName, folderKey, cancellationToken, objectId: meta.ObjectId);
+                    await Service.DeleteObjectAsync(CloudInfo.Account, CloudInfo.StorageName, folderKey, cancellationToken, id: meta.ObjectId);
                 }
                 catch (Exception delEx)
                 {
@@ -1144,7 +1144,7 @@ namespace TorraRix.Desktop.Services.Core
                 Size = 0,
                 LastModifiedDateUtc = meta.ModifiedDateUtc,
                 LastReadWriteDateUtc = DateTime.UtcNow.ToUniversalTime()
-            }, await_processing: false);
+            }, invokeEvent: false);
 
             if (CloudInfo.SharedDrive)
             {
@@ -1196,7 +1196,7 @@ namespace TorraRix.Desktop.Services.Core
                 string? trimmedMatchId = null;
                 do
                 {
-                    var collection = await Service.GetStorageObjects(CloudInfo.Account, CloudInfo.StorageName, parentKey, isDirectory: true, continuationToken: token, limit: 1000, folderId: parentId);
+                    var collection = await Service.GetStorageObjects(CloudInfo.Account, CloudInfo.StorageName, parentKey, groupKeys: true, continuationToken: token, count: 1000, id: parentId);
 
                     if (collection?.Data != null)
                     {
@@ -1320,7 +1320,7 @@ namespace TorraRix.Desktop.Services.Core
                     try
                     {
                         var probeMeta = Service.GetObjectMetadata(
-                            CloudInfo.Account, CloudInfo.StorageName, key, cancellationToken, objectId: targetDeleteId
+                            CloudInfo.Account, CloudInfo.StorageName, key, cancellationToken, id: targetDeleteId
                         ).GetAwaiter().GetResult();
 
                         // A parent-style folder may have been renamed on the cloud side, so its
@@ -1378,7 +1378,7 @@ namespace TorraRix.Desktop.Services.Core
                             try
                             {
                                 var probeMeta = Service.GetObjectMetadata(
-                                    CloudInfo.Account, CloudInfo.StorageName, key, cancellationToken, objectId: recoveredId
+                                    CloudInfo.Account, CloudInfo.StorageName, key, cancellationToken, id: recoveredId
                                 ).GetAwaiter().GetResult();
 
                                 if (isParentFolderDelete || probeMeta.NameMatchesExpected(deleteName))
@@ -1458,7 +1458,7 @@ namespace TorraRix.Desktop.Services.Core
                     // re-resolve. Any failure falls into the catch, which keeps the record for a
                     // retry.
                     Service.DeleteObjectAsync(
-                        CloudInfo.Account, CloudInfo.StorageName, key, cancellationToken, prog, objectId: targetDeleteId
+                        CloudInfo.Account, CloudInfo.StorageName, key, cancellationToken, prog, id: targetDeleteId
                     ).GetAwaiter().GetResult();
 
                     delete = true;
@@ -1568,7 +1568,7 @@ namespace TorraRix.Desktop.Services.Core
                 Size = record.Size,
                 LastModifiedDateUtc = DateTime.UtcNow.ToUniversalTime(),
                 LastReadWriteDateUtc = DateTime.UtcNow.ToUniversalTime(),
-            }, await_processing: true);
+            }, invokeEvent: true);
             Watcher.FileStateManager.Remove(record.Path);
         }
 
@@ -1687,7 +1687,7 @@ namespace TorraRix.Desktop.Services.Core
                 var collection = Service.GetStorageObjects(
                     CloudInfo.Account, CloudInfo.StorageName,
                     string.IsNullOrEmpty(parentKeyForListing) ? string.Empty : parentKeyForListing.TrimEnd('/') + "/",
-                    isDirectory: true, continuationToken: token, limit: 1000, folderId: parentId
+                    groupKeys: true, continuationToken: token, count: 1000, id: parentId
                 ).GetAwaiter().GetResult();
 
                 // Unlike TryFindExistingFolderIdAsync, this has no null guard on the collection or
@@ -1745,7 +1745,7 @@ namespace TorraRix.Desktop.Services.Core
                     var collection = Service.GetStorageObjects(
                         CloudInfo.Account, CloudInfo.StorageName,
                         string.IsNullOrEmpty(parentKeyForListing) ? string.Empty : parentKeyForListing.TrimEnd('/') + "/",
-                        isDirectory: true, continuationToken: token, limit: 1000, folderId: parentId
+                        groupKeys: true, continuationToken: token, count: 1000, id: parentId
                     ).GetAwaiter().GetResult();
 
                     foreach (var child in collection.Data)
@@ -1824,7 +1824,7 @@ namespace TorraRix.Desktop.Services.Core
                         IsDirectory = true,
                         ParentId = destParentId,
                         ObjectName = destName,
-                    }, await_processing: true);
+                    }, invokeEvent: true);
 
                     foreach (var child in Watcher.FileStateManager.GetAll(t => t.Path.StartsWith(oldPath + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)))
                     {
@@ -1844,7 +1844,7 @@ namespace TorraRix.Desktop.Services.Core
                             IsDirectory = child.IsDirectory,
                             ParentId = child.ParentId,
                             ObjectName = child.ObjectName,
-                        }, await_processing: false);
+                        }, invokeEvent: false);
                     }
                 }
                 else
@@ -1885,25 +1885,25 @@ namespace TorraRix.Desktop.Services.Core
                     await Service.RenameObjectAsync(
                         CloudInfo.Account,
                         CloudInfo.StorageName,
-                        objectKey: moveOldKey,
+                        sourceKey: moveOldKey,
                         newName: Path.GetFileName(newPath),
                         options: TransferOptions,
                         cancellationToken: cancellationToken,
                         progress: prog,
-                        objectId: file.Id!);
+                        id: file.Id!);
                 }
                 else
                 {
                     await Service.MoveObjectAsync(
                         CloudInfo.Account,
                         CloudInfo.StorageName,
-                        oldPath: moveOldKey,
+                        sourceKey: moveOldKey,
                         CloudInfo.StorageName,
-                        newPath: moveNewKey,
+                        destKey: moveNewKey,
                         TransferOptions,
                         cancellationToken,
                         prog,
-                        objectId: file.Id!,
+                        id: file.Id!,
                         name: isDirectory ? null : Path.GetFileName(newPath));
                 }
 
@@ -1955,7 +1955,7 @@ namespace TorraRix.Desktop.Services.Core
                         IsDirectory = entry.IsDirectory,
                         ParentId = entry.ParentId,
                         ObjectName = entry.ObjectName,
-                    }, await_processing: false);
+                    }, invokeEvent: false);
 
                     Logger?.LogDebug($"Updated child path in state manager: '{entry.Path}' -> '{newSubPath}'");
                 }
@@ -1979,7 +1979,7 @@ namespace TorraRix.Desktop.Services.Core
                         IsDirectory = isDirectory,
                         ParentId = target!.ParentId,
                         ObjectName = target!.ObjectName,
-                    }, await_processing: true);
+                    }, invokeEvent: true);
 
                     if (!string.IsNullOrEmpty(file.Id))
                     {

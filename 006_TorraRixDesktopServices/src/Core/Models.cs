@@ -67,7 +67,26 @@ namespace TorraRix.Desktop.Services.Core
         /// <summary>
         /// Temporary rename state
         /// </summary>
-        Renaming = 512
+        Renaming = 512,
+
+        /// <summary>
+        /// Names the agent and the engine also use, kept to the states the workers react to:
+        /// a requested download is Downloading, a read-only fetch Reading, a requested delete
+        /// Deleting, a local copy Normal, a cloud-only placeholder (archived, online only)
+        /// Temporary, a removed row Deleted; a mirror re-check downloads (Pending).
+        /// </summary>
+        DownloadRequested = Downloading,
+        ReadDownloadRequested = Reading,
+        DeleteRequested = Deleting,
+        Local = Normal,
+        Archived = Temporary,
+        OnlineOnly = Temporary,
+        Removed = Deleted,
+        Pending = Downloading,
+        /// <summary>
+        /// A backed-up file that is tracked but not to be uploaded now.
+        /// </summary>
+        LocalOnly = 1024
     }
 
     /// <summary>
@@ -107,6 +126,15 @@ namespace TorraRix.Desktop.Services.Core
         /// Renames objects remotely within cloud storage interface.
         /// </summary>
         Rename  = 128,
+        /// <summary>
+        /// The agent's names for the data transfers it records (uploads and downloads) and for
+        /// short operations it does not record.
+        /// </summary>
+        UploadStream = Upload,
+        DownloadStream = Download,
+        DeleteShort = Delete,
+        MapFiles = 256,
+        MapDirectory = 512,
     }
 
     /// <summary>
@@ -128,6 +156,15 @@ namespace TorraRix.Desktop.Services.Core
         /// Requesting an exit from the application.
         /// </summary>
         AppExitRequested = 3,
+
+        /// <summary>
+        /// Names the agent uses: Exit for the exit, Exiting for a requested exit; Update and
+        /// PostAppNotify tell clients that data changed or an app notice was posted.
+        /// </summary>
+        Exit = AppExit,
+        Exiting = AppExitRequested,
+        Update = 4,
+        PostAppNotify = 5,
     }
 
     /// <summary>
@@ -147,5 +184,9 @@ namespace TorraRix.Desktop.Services.Core
         /// A direct upload to a cloud storage bucket.
         /// </summary>
         DirectUpload = 4,
+        /// <summary>
+        /// Any cloud storage, when no drive or backup is known.
+        /// </summary>
+        Cloud = 8,
     }
 }

@@ -35,6 +35,11 @@ namespace TorraRix.Desktop.Services.Models
         /// A standard local file system path.
         /// </summary>
         LocalPath = 2,
+        /// <summary>
+        /// Names the agent uses for a plain local folder.
+        /// </summary>
+        Local = LocalPath,
+        LocalDrive = LocalPath,
     }
 
 
@@ -68,7 +73,19 @@ namespace TorraRix.Desktop.Services.Models
         /// <summary>
         /// Request an exit from the host environment.
         /// </summary>
-        RequestExit = 16
+        RequestExit = 16,
+
+        /// <summary>
+        /// Names the agent's command route uses: Stop disposes, ExitForced requests the exit;
+        /// the others are single bits with no work attached.
+        /// </summary>
+        Stop = Dispose,
+        ExitForced = RequestExit,
+        None = 32,
+        SignIn = 64,
+        SignOut = 128,
+        AttachStorage = 256,
+        DettachStorage = 512
     }
 
     /// <summary>
@@ -82,7 +99,16 @@ namespace TorraRix.Desktop.Services.Models
         Progress = 1,
         UserNotification = 2,
         AppNotification = 4,
-        AppUpdateProgress = 8
+        AppUpdateProgress = 8,
+        /// <summary>
+        /// Names the agent sends under: transfers as progress, alerts as user notifications,
+        /// application events as app notifications; operations and update states get their own bits.
+        /// </summary>
+        Transfer = Progress,
+        Alert = UserNotification,
+        Application = AppNotification,
+        Operation = 16,
+        UpdateState = 32
     }
 
     /// <summary>

@@ -1,6 +1,4 @@
 using TorraRix.Cloud;
-using TorraRix.Cloud.Disk;
-using TorraRix.Cloud.Objects;
 using TorraRix.Cloud.Transfer;
 using TorraRix.Desktop.Services.Core;
 using System;

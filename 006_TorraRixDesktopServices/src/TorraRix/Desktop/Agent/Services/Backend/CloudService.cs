@@ -140,7 +140,7 @@ namespace TorraRix.Desktop.Agent.Services.Backend
         {
             // Fastr options apply only to the two local transfer endpoint types. Every other
             // provider gets null here and keeps the factory's defaults.
-            if (cloudAccount.CloudType != CloudType.LocalHttp && cloudAccount.CloudType != CloudType.LocalHttps)
+            if (cloudAccount.CloudType != CloudProvider.LocalHttp && cloudAccount.CloudType != CloudProvider.FastrServer)
             {
                 return null;
             }
@@ -161,7 +161,7 @@ namespace TorraRix.Desktop.Agent.Services.Backend
 
         public async Task<CloudAccount[]> GetCloudAccounts(string token, CancellationToken cancellationToken = default)
         {
-            var result = await SendAsync<DTOResObject<CloudAccount>>(HttpMethod.Get, "/api/desktop/get_all", token: token, cancellationToken: cancellationToken);
+            var result = await SendAsync<DTOResObject<CloudAccount>>(HttpMethod.Get, "/api/desktop/get_all", value: null, token: token, cancellationToken: cancellationToken);
             // This assumes the response always carries a Data list. An empty account list comes
             // back as an empty array.
             return result.Data.ToArray();
@@ -169,7 +169,7 @@ namespace TorraRix.Desktop.Agent.Services.Backend
 
         public async Task<CloudAccount> GetCloudAccount(string token, Guid id, CancellationToken cancellationToken = default)
         {
-            var result = await SendAsync<CloudAccount>(HttpMethod.Get, $"/api/desktop/get_cloudaccount?id={id}", token: token, cancellationToken: cancellationToken);
+            var result = await SendAsync<CloudAccount>(HttpMethod.Get, $"/api/desktop/get_cloudaccount?id={id}", value: null, token: token, cancellationToken: cancellationToken);
             return result;
         }
 
@@ -186,7 +186,7 @@ namespace TorraRix.Desktop.Agent.Services.Backend
 
         public async Task<bool> Delete(Guid id, string token, CancellationToken cancellationToken = default)
         {
-            var result = await SendAsync<bool>(HttpMethod.Delete, $"/api/desktop/delete?id={id}", token: token, cancellationToken: cancellationToken);
+            var result = await SendAsync<bool>(HttpMethod.Delete, $"/api/desktop/delete?id={id}", value: null, token: token, cancellationToken: cancellationToken);
             return result;
         }
 
