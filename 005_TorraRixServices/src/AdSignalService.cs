@@ -18,6 +18,9 @@ namespace TorraRix.Services;
 
 public partial class AdSignalService : ServiceBase, IAdSignalService
 {
+    private readonly IAdSignalOptions _options;
+    private readonly HttpClient _client;
+
     public AdSignalService(IConnectionStringProvider connection, IAdSignalOptions options, IUserProvider user, ILoggerFactory loggerFactory) : base(connection, user, loggerFactory)
     {
         _options = options;

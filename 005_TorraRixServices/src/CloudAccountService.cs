@@ -20,6 +20,16 @@ namespace TorraRix.Services
 {
     public class CloudAccountService : ServiceBase<CloudAccount>, ICloudAccountService
     {
+        private readonly IEncryptionKeyProvider _keyProvider;
+        private readonly ILoggerFactory? _loggerFactory;
+
+        public ICloudProviderFactory CloudProviderFactory { get; }
+
+        /// <summary>
+        /// Handed to providers to persist changed account data, such as refreshed tokens.
+        /// </summary>
+        public Func<CloudAccount, Task> UpdateAction { get; }
+
         public static readonly EventName EVENT_CLOUD_ACCOUNT_CREATE = (EventName)("cloudaccount.create", "Add new cloud account");
 
         public CloudAccountService([NotNull()] ICloudProviderFactory cloudProviderFactory,[NotNull()] IEncryptionKeyProvider keyProvider, [NotNull()] IConnectionStringProvider connection, Func<CloudAccount, Task>? updateAction) : this(cloudProviderFactory, keyProvider, connection, null, updateAction)

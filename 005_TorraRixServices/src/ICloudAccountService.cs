@@ -2,6 +2,7 @@ using TorraRix.Cloud;
 using TorraRix.Data;
 using TorraRix.Entities;
 using TorraRix.Security;
+using TorraRix.Security.Cryptography;
 using System;
 using System.Threading.Tasks;
 
@@ -11,7 +12,7 @@ namespace TorraRix.Services
     /// Entity service for cloud accounts that also refreshes tokens and exposes the provider
     /// factory.
     /// </summary>
-    public interface ICloudAccountService : IEntityServiceBase<CloudAccount>
+    public interface ICloudAccountService : IEntityServiceBase<CloudAccount>, IEncryptionKeyProvider
     {
 
         /// <summary>

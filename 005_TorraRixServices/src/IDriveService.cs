@@ -13,6 +13,9 @@ namespace TorraRix.Services
 {
     public partial class IDriveService : ServiceBase, IIDriveService
     {
+        private readonly IIDriveOptions _options;
+        private readonly HttpClient _client;
+
         /// <summary>
         /// Each service instance owns its own HttpClient. Every reseller call uses a relative path,
         /// so BaseAddress must be set in the options or those calls cannot resolve.

@@ -1,4 +1,5 @@
 using TorraRix.Common;
+using TorraRix.Servives;
 using TorraRix.Services.DTO;
 using System;
 using System.Collections.Generic;

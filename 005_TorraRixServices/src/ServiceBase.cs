@@ -63,6 +63,9 @@ public abstract partial class ServiceBase :
     /// </summary>
     public event EventHandler<IEventSource>? EventPool;
 
+    /// <inheritdoc />
+    public virtual EventName[] EventNames { get; }
+
     /// <summary>
     /// Dispatches a event to components that where wired to the event pool
     /// </summary>

@@ -15,15 +15,11 @@ using Microsoft.Extensions.Logging;
 
 namespace TorraRix.Services;
 
-public interface IUserEventService : IServiceBase<UserEvent>
-{
-    UserNotifications[] GetNotifications();
-
-    Task SendNotificationsAsync(IEventSource eventSource, string templatePath);
-}
-
 public partial class UserEventService : ServiceBase<UserEvent>, IUserEventService
 {
+    private readonly IUserService _userService;
+    private readonly IMailClient _mailClient;
+
     #region Constructors...
     public UserEventService(IUserService userService, IMailClient mailClient, IConnectionStringProvider connection) :
         this(userService, mailClient, connection, user: null)
@@ -79,6 +75,20 @@ public partial class UserEventService : ServiceBase<UserEvent>, IUserEventServic
         return withUsers.ToArray();
     }
 
+    /// <summary>
+    /// Replaces the subscribers of one event and subscriber kind with the users named (by
+    /// username) in the notification.
+    /// </summary>
+    public void SetNotifications(UserNotifications notification)
+    {
+        var usernames = notification.Users ?? [];
+        var users = _userService.GetAll(t => usernames.Contains(t.Username) && !t.Deleted).Data;
+        using var rep = CreateRepository();
+        rep.Delete(t => t.EventName == notification.EventName && t.Subscriber == notification.EventSubscriber);
+        rep.Insert(users.Select(u => new UserEvent { UserId = u.Id, EventName = notification.EventName, Subscriber = notification.EventSubscriber }).ToArray());
+        rep.SaveChanges(false);
+    }
+
     public async Task SendNotificationsAsync(IEventSource eventSource, string templatePath)
     {
         // The whole send runs on a pool thread and every exception is caught below, so callers
@@ -105,7 +115,7 @@ public partial class UserEventService : ServiceBase<UserEvent>, IUserEventServic
                     .GroupBy(t => t.Subscriber)
                     .Select(t =>
                         t.Key == EventSubscriber.Email ?
-                            _mailClient.SendFromFileAsync(templatePath, recipients: t.Select(e => e.User.Email).ToArray(), parameters: eventSource.Data) :
+                            _mailClient.SendFromFileAsync(templatePath, recipients: t.Select(e => e.User.Email).ToArray(), data: eventSource.Data) :
                             Task.CompletedTask);
 
                 await Task.WhenAll(states);

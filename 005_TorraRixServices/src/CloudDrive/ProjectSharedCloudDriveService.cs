@@ -1,3 +1,7 @@
+using System.Linq.Expressions;
+using TorraRix.Data;
+using TorraRix.DataAccess.Main;
+using TorraRix.Services.DTO;
 using System.Linq;
 using TorraRix.Data;
 using TorraRix.Entities;
@@ -25,5 +29,29 @@ public class ProjectSharedCloudDriveService : ServiceBase<ProjectSharedCloudDriv
         e.Entities = e.Entities.Where(entity =>
             !rep.Set().Any(k => k.SharedCloudDriveId == entity.SharedCloudDriveId && k.ProjectId == entity.ProjectId)
         ).ToList();
+    }
+
+    /// <summary>
+    /// Lists the shared cloud drives linked to a project. Deleted ones are left out; the predicate filters SharedCloudDrive.
+    /// </summary>
+    public DTOCollection<SharedCloudDriveProjectDTO> GetSharedCloudDrivesAssignedToProject(Guid projectId, DTOFilterOption options, Expression<Func<SharedCloudDrive, bool>> predicate = null)
+    {
+        using var context = new MainContext(this, CurrentUser);
+        return context.ProjectSharedCloudDrives.Where(t => t.ProjectId == projectId)
+            .Join(context.SharedCloudDrives.Where(o => !o.Deleted).Where(predicate ?? (o => true)), t => t.SharedCloudDriveId, o => o.Id,
+                (t, o) => new SharedCloudDriveProjectDTO { SharedCloudDrive = o, Project = t.Project, ProjectSharedCloudDrive = t })
+            .ToDTOCollection(options);
+    }
+
+    /// <summary>
+    /// Lists the projects linked to a shared cloud drive. Deleted ones are left out; the predicate filters Project.
+    /// </summary>
+    public DTOCollection<SharedCloudDriveProjectDTO> GetProjectsAssignedToSharedCloudDrive(Guid sharedCloudDriveId, DTOFilterOption options, Expression<Func<Project, bool>> predicate = null)
+    {
+        using var context = new MainContext(this, CurrentUser);
+        return context.ProjectSharedCloudDrives.Where(t => t.SharedCloudDriveId == sharedCloudDriveId)
+            .Join(context.Projects.Where(o => !o.Deleted).Where(predicate ?? (o => true)), t => t.ProjectId, o => o.Id,
+                (t, o) => new SharedCloudDriveProjectDTO { Project = o, SharedCloudDrive = t.SharedCloudDrive, ProjectSharedCloudDrive = t })
+            .ToDTOCollection(options);
     }
 }

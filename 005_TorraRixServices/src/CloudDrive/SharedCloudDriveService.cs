@@ -6,7 +6,6 @@ using TorraRix.Log;
 using TorraRix.Messaging;
 using TorraRix.Security;
 using TorraRix.Servives;
-using TorraRix.Servives.DTOEvents;
 using TorraRix.Services.DTO;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
@@ -19,6 +18,8 @@ namespace TorraRix.Services.CloudDrive
 {
     public partial class SharedCloudDriveService : ServiceBase<SharedCloudDrive>, ISharedCloudDriveService
     {
+        private readonly ICloudAccountService _cloudAccountService;
+
         public SharedCloudDriveService(IConnectionStringProvider connection, IUserProvider user, ILoggerFactory loggerFactory, ICloudAccountService cloudAccountService) : base(connection, user, loggerFactory)
         {
             // Needed to decrypt account keys before drives are handed to a user.

@@ -1,9 +1,7 @@
 using TorraRix.Data;
 using TorraRix.Entities;
 using TorraRix.Error;
-using TorraRix.Event;
 using TorraRix.Log;
-using TorraRix.Log.Service;
 using TorraRix.Security;
 using System;
 using System.Buffers;

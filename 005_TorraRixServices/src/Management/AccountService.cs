@@ -5,6 +5,8 @@ using System;
 using System.Linq;
 using TorraRix.Data;
 using TorraRix.Error;
+using TorraRix.DataAccess.Main;
+using System.Linq.Expressions;
 
 namespace TorraRix.Services.Management
 {
@@ -29,6 +31,34 @@ namespace TorraRix.Services.Management
             {
                 return [EVENT_ACCOUNT_CREATE];
             }
+        }
+
+        /// <summary>
+        /// Accounts with their count of users that are not deleted and the bytes their transfers
+        /// moved last calendar month (UTC). No cost is priced per transfer, so LastMonthCost stays 0.
+        /// </summary>
+        public DTOCollection<AccountReport> GetAccountReport(DTOFilterOption options, Expression<Func<Account, bool>> predicate = null)
+        {
+            predicate ??= t => true;
+            var monthStart = new DateTime(DateTime.UtcNow.Year, DateTime.UtcNow.Month, 1, 0, 0, 0, DateTimeKind.Utc);
+            var lastMonthStart = monthStart.AddMonths(-1);
+            using var ctx = new MainContext(this, CurrentUser);
+            return ctx.Accounts.Where(predicate).Select(a => new AccountReport
+            {
+                Id = a.Id,
+                Name = a.Name,
+                Description = a.Description,
+                Active = a.Active,
+                CreateDate = a.CreateDate,
+                Deleted = a.Deleted,
+                SubscriptionType = a.SubscriptionType,
+                SkipBilling = a.SkipBilling,
+                SkipBillingDate = a.SkipBillingDate,
+                UsersCount = a.Users.Count(u => !u.Deleted),
+                LastMonthUsage = ctx.TransferHistories
+                    .Where(t => t.AccountId == a.Id && t.EndDate >= lastMonthStart && t.EndDate < monthStart)
+                    .Sum(t => t.TransferredSize)
+            }).ToDTOCollection(options);
         }
 
         protected override void BeforeInsert(object sender, CancelableOperationEventArgs<Account> e)

@@ -21,6 +21,9 @@ namespace TorraRix.Services.Management
 {
     public partial class UserBillingService : ServiceBase<UserBilling>, IUserBillingService
     {
+        private readonly IBillingOptions _billingOptions;
+        private readonly IProductSubscriptionService _productSubscriptionService;
+
         public UserBillingService(IConnectionStringProvider connection, IBillingOptions billingOptions,
             IProductSubscriptionService productSubscriptionService) : this(connection, billingOptions, null, null,
             productSubscriptionService)

@@ -5,7 +5,6 @@ using TorraRix.Log;
 using TorraRix.Security;
 using TorraRix.Servives;
 using TorraRix.Services.DTO;
-using TorraRix.Services.Repositories.Main;
 using Microsoft.Extensions.Logging;
 using System;
 using System.Linq;

@@ -4,11 +4,9 @@ using TorraRix.DataAccess.Main;
 using TorraRix.Entities;
 using TorraRix.Error;
 using TorraRix.Messaging;
-using TorraRix.Mailing.Templates;
 using TorraRix.Security;
 using TorraRix.Security.Authentication;
 using TorraRix.Servives;
-using TorraRix.Services.Billing;
 using TorraRix.Services.DTO;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
@@ -28,6 +26,10 @@ namespace TorraRix.Services.Management
         public static readonly EventName EVENT_USER_ADMIN_DELETE = ("user.admin.delete", "Delete user");
         public static readonly EventName EVENT_USER_SIGNUP = ("user.signup", "User signup");
 
+        private readonly IUserBillingService _userBillingService;
+
+        public IAuthenticator Authenticator { get; }
+
         public UserService(IAuthenticator authenticator, IUserBillingService userBillingService)
             : this(authenticator, userBillingService, null)
         { }
@@ -42,6 +44,11 @@ namespace TorraRix.Services.Management
             Authenticator = authenticator;
             _userBillingService = userBillingService;
         }
+
+        // The read and write defaults live on the service interfaces; these reach them from inside.
+        DTOCollection<User> GetAll(Expression<Func<User, bool>> predicate) => ((IServiceBaseRead<User>)this).GetAll(predicate);
+        void Insert(params User[] users) => ((IServiceBaseWrite<User>)this).Insert(users);
+        void Update(params User[] users) => ((IServiceBaseWrite<User>)this).Update(users);
 
         public User GetSignupInfo(string token)
         {
@@ -182,12 +189,13 @@ namespace TorraRix.Services.Management
             if (existingUser != null)
                 throw new TorraRixValidationException("User with this email already exists.", "ERROR");
 
-            var signupToken = Guid.NewGuid().ToString("N");
-
             // Create new user model
             var newUser = new User
             {                
                 Username = email, // Using email as username
+                Email = email,
+                Firstname = firstname,
+                Lastname = lastname,
                 CreateDate = DateTime.UtcNow,
                 AccountId = Guid.Empty, // Will be set during onboarding
                 UserType = UserType.Owner, // Will be set during onboarding
@@ -201,13 +209,13 @@ namespace TorraRix.Services.Management
                 throw new TorraRixValidationException("Provider account creation failed!", "ERROR");
 
             newUser.ProviderUserId = userSub.ToString();
-            UserExtensions.GenerateToken(newUser);
+            UserExtensions.GenerateToken(newUser, DateTime.UtcNow.AddDays(Authenticator.SignupTokenExpirationDays));
 
             Insert(newUser);
 
             DispatchEvent(EVENT_USER_SIGNUP, newUser);
 
-            return signupToken;
+            return newUser.Token;
         }
 
         public async Task<User?> ConfirmSignUp(string token)

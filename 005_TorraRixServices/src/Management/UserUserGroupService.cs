@@ -1,3 +1,7 @@
+using System.Linq.Expressions;
+using TorraRix.Data;
+using TorraRix.DataAccess.Main;
+using TorraRix.Services.DTO;
 using TorraRix.Entities;
 using TorraRix.Services;
 using TorraRix.Services.Management;
@@ -33,6 +37,28 @@ namespace TorraRix.Services.Management
             }
         }
 
-    }
+        /// <summary>
+        /// Lists the members of a user group. Deleted ones are left out; the predicate filters User.
+        /// </summary>
+        public DTOCollection<UserUserGroupDTO> GetUsersAssignedToUserGroup(Guid userGroupId, DTOFilterOption options, Expression<Func<User, bool>> predicate = null)
+        {
+            using var context = new MainContext(this, CurrentUser);
+            return context.UserUserGroups.Where(t => t.UserGroupId == userGroupId)
+                .Join(context.Users.Where(o => !o.Deleted).Where(predicate ?? (o => true)), t => t.UserId, o => o.Id,
+                    (t, o) => new UserUserGroupDTO { User = o, UserGroup = t.UserGroup, UserUserGroup = t })
+                .ToDTOCollection(options);
+        }
 
+        /// <summary>
+        /// Lists the user groups a user is a member of. Deleted ones are left out; the predicate filters UserGroup.
+        /// </summary>
+        public DTOCollection<UserUserGroupDTO> GetUserGroupsAssignedToUser(Guid userId, DTOFilterOption options, Expression<Func<UserGroup, bool>> predicate = null)
+        {
+            using var context = new MainContext(this, CurrentUser);
+            return context.UserUserGroups.Where(t => t.UserId == userId)
+                .Join(context.UserGroups.Where(o => !o.Deleted).Where(predicate ?? (o => true)), t => t.UserGroupId, o => o.Id,
+                    (t, o) => new UserUserGroupDTO { UserGroup = o, User = t.User, UserUserGroup = t })
+                .ToDTOCollection(options);
+        }
+    }
 }

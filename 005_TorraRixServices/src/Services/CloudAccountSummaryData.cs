@@ -30,6 +30,19 @@ public class CloudAccountSummaryData : IDTO
     /// </summary>
     public DateTime? FirstTransferDate { get; set; }
     public DateTime? LastTransferDate { get; set; }
+
+    // Figures of GetCloudAccountSummary: the window against the window before it.
+    public int ActiveTransfers { get; set; }
+    public int Errors { get; set; }
+    public int CurrentTransfersCount { get; set; }
+    public int PreviousTransfersCount { get; set; }
+    public long CurrentTransferredSize { get; set; }
+    public long PreviousTransferredSize { get; set; }
+    public double CurrentSuccessRate { get; set; }
+    public double PreviousSuccessRate { get; set; }
+    public double TransfersVariationPercentOnPrevious { get; set; }
+    public double TransferredSizeVariationPercentOnPrevious { get; set; }
+    public double SuccessRateVariationPointsOnPrevious { get; set; }
 }
 
 /// <summary>
@@ -40,6 +53,7 @@ public class OriginBreakdownItem : IDTO
     public TransferHistoryOrigin Origin { get; set; }
     public int Count { get; set; }
     public long TotalBytes { get; set; }
+    public long TransferredSize { get; set; }
 }
 
 /// <summary>
@@ -61,6 +75,8 @@ public class TopPartnersData : IDTO
 {
     public List<PartnerAccountItem> AsSource { get; set; }
     public List<PartnerAccountItem> AsDestination { get; set; }
+    public List<TopPartnerCloudAccountItem> SourceToDestination { get; set; }
+    public List<TopPartnerCloudAccountItem> DestinationToSource { get; set; }
 }
 
 public class BucketActivityItem : IDTO
@@ -76,6 +92,8 @@ public class TopBucketsData : IDTO
 {
     public List<BucketActivityItem> AsSource { get; set; }
     public List<BucketActivityItem> AsDestination { get; set; }
+    public List<TopBucketItem> SourceToDestination { get; set; }
+    public List<TopBucketItem> DestinationToSource { get; set; }
 }
 
 /// <summary>
@@ -93,4 +111,8 @@ public class CloudAccountErrorSummaryData : IDTO
     public int TotalErrors { get; set; }
     public List<ErrorGroupItem> TopErrorMessages { get; set; }
     public List<TransferHistoryDetail> RecentErrors { get; set; }
+    public List<ErrorSummaryItem> ErrorMessages { get; set; }
+    public List<ErrorSummaryItem> ErrorBuckets { get; set; }
+    public List<CloudAccountErrorSummaryItem> ErrorCloudAccounts { get; set; }
+    public List<ErrorSummaryItem> ErrorBucketsByDestinationCloudAccount { get; set; }
 }

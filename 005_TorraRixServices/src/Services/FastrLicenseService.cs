@@ -17,6 +17,10 @@ namespace TorraRix.Services.Services
 {
     public partial class FastrLicenseService : ServiceBase<FastrLicense>, IFastrLicenseService
 	{
+		private readonly IHashCryptography _hashCrypto;
+		private readonly IEncryptionKeyProvider _keyProvider;
+		private readonly ICloudAccountService _cloudAccountService;
+
 		#region Constructors
 
 		public FastrLicenseService(IConnectionStringProvider connection, IUserProvider user, ILoggerFactory loggerFactory, IEncryptionKeyProvider keyProvider, ICloudAccountService cloudAccountService) : base(connection, user, loggerFactory)

@@ -10,7 +10,7 @@ using System.Linq.Expressions;
 
 namespace TorraRix.Services.Services;
 
-public class TransferHistoryService : ServiceBase<TransferHistory>, ITransferHistoryService
+public partial class TransferHistoryService
 {
     /// <summary>
     /// Groups by the UTC calendar date of StartDate, so only days that have at least one transfer

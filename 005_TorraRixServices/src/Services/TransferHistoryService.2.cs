@@ -10,9 +10,7 @@ using Microsoft.Extensions.Configuration;
 
 namespace TorraRix.Services.Services
 {
-    public class TransferHistoryService(IServiceScopeFactory? serviceScopeFactory, ISecurityProvider? securityProvider, IContextFactory? connectionProvider, IConfiguration? configuration) :
-        ServiceBase<TransferHistory>(serviceScopeFactory, securityProvider, connectionProvider, configuration),
-        ITransferHistoryService
+    public partial class TransferHistoryService
     {
         /// <summary>
         /// Returns aggregated statistics for one cloud account: lifetime totals and stats over the last N days.

@@ -8,7 +8,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace TorraRix.Services.Services;
 
-public class TransferHistoryService : ServiceBase<TransferHistory>, ITransferHistoryService
+public partial class TransferHistoryService
 {
     public async Task<CloudAccountErrorSummaryData> GetCloudAccountErrorSummaryAsync(Guid accountId, Guid cloudAccountId, Guid? userId, int days, int top, CancellationToken cancellationToken = default)
     {

@@ -3,20 +3,13 @@ using TorraRix.Entities;
 using TorraRix.Messaging;
 using TorraRix.Security;
 using TorraRix.Servives;
-using TorraRix.Services.Abstractions;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 
 namespace TorraRix.Services.Services
 {
     /// <inheritdoc cref="ITransferHistoryService" />
-    public class TransferHistoryService(
-        IConnectionStringProvider connectionStringProvider,
-        ISecurityProvider securityProvider,
-        IEventDispatcher eventDispatcher,
-        ILoggerProvider? loggerProvider = null)
-        : ServiceBase<TransferHistory>(connectionStringProvider, securityProvider, eventDispatcher, loggerProvider),
-            ITransferHistoryService
+    public partial class TransferHistoryService
     {
         /// <inheritdoc />
         public async Task<List<OriginBreakdownItem>> GetOriginBreakdownAsync(

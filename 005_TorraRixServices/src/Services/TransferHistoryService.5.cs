@@ -11,8 +11,7 @@ namespace TorraRix.Services.Services;
 /// Bytes count only completed transfers, so a bucket with many failures can rank high by count yet
 /// show few bytes.
 /// </summary>
-public class TransferHistoryService(IContextFactory CF, IConnectionStringProvider CSB, ISecurityProvider SP)
-    : ServiceBase<TransferHistory>(CF, CSB, SP), ITransferHistoryService
+public partial class TransferHistoryService
 {
     /// <summary>
     /// Returns the source and destination bucket access patterns, one query each,
@@ -29,7 +28,7 @@ public class TransferHistoryService(IContextFactory CF, IConnectionStringProvide
         // started from this instant on.
         DateTime cutoff = DateTime.UtcNow.AddDays(-days);
 
-        using ICacheFirstEFCRepository<TransferHistory> repo = this.CreateRepository();
+        using var repo = this.CreateRepository();
 
         // Shared base for both columns: account and time-window filters. Each later Where composes
         // onto it, so this query is never run as it stands.

@@ -14,7 +14,7 @@ using Microsoft.Extensions.Logging;
 
 namespace TorraRix.Services.Services
 {
-    public class TransferHistoryService : ServiceBase<TransferHistory>, ITransferHistoryService
+    public partial class TransferHistoryService
     {
         /// <summary>
         /// Returns the top partners of one cloud account in two lists: partners it sent to

@@ -13,7 +13,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace TorraRix.Services.Services;
 
-public class TransferHistoryService : ServiceBase<TransferHistory>, ITransferHistoryService
+public partial class TransferHistoryService
 {
     /// <summary>
     /// Returns one row per UTC calendar day that has at least one transfer, oldest first; days with
@@ -30,9 +30,11 @@ public class TransferHistoryService : ServiceBase<TransferHistory>, ITransferHis
         // The cutoff keeps the time of day, so the first day is partial. A zero or negative days
         // value moves the cutoff to now or into the future.
         var cutoff = DateTime.UtcNow.AddDays(-days);
-        // A null cloudBackupId matches only transfers without a backup, not every backup.
+        // CloudBackupId is stored as text. A null cloudBackupId matches only transfers without a
+        // backup, not every backup.
+        var backupId = cloudBackupId?.ToString();
         return await repository.Set()
-            .Where(t => t.AccountId == accountId && t.CloudBackupId == cloudBackupId && t.StartDate >= cutoff)
+            .Where(t => t.AccountId == accountId && t.CloudBackupId == backupId && t.StartDate >= cutoff)
             .GroupBy(t => t.StartDate.Date)
             .OrderBy(g => g.Key)
             .Select(g => new TransferTrendDay

@@ -1,18 +1,11 @@
 using TorraRix.DataAccess;
-using TorraRix.DataAccess.Data.Interfaces;
 using TorraRix.Entities;
-using TorraRix.Log.Exceptions;
-using TorraRix.Log.Extensions;
-using TorraRix.Log.Formatters;
-using TorraRix.Log.Interfaces;
-using TorraRix.Messaging.Interfaces;
-using TorraRix.Security.Interfaces;
 using TorraRix.Servives;
 using Microsoft.EntityFrameworkCore;
 using static TorraRix.Entities.TransferHistory;
 
 namespace TorraRix.Services.Services {
-    public class TransferHistoryService : ServiceBase<TransferHistory>, ITransferHistoryService {
+    public partial class TransferHistoryService {
         /// <summary>
         /// Returns one row per day, oldest first, for transfers where the cloud account is the
         /// source or the destination, optionally narrowed to one user.

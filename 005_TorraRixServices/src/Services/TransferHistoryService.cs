@@ -1,10 +1,8 @@
 using System.Linq.Expressions;
 using TorraRix.Entities;
-using TorraRix.Services.Interfaces;
 
 using TorraRix.Servives;
 using TorraRix.Data;
-using TorraRix.Utility;
 using TorraRix.DataAccess.Main;
 using TorraRix.Cloud;
 using TorraRix.Security;
@@ -532,7 +530,7 @@ namespace TorraRix.Services.Services
                     t.SourceCloudAccountId,
                     t.DestinationCloudAccountId,
                     DestinationName = t.DestinationCloudAccount!.Name,
-                    DestinationProvider = t.DestinationCloudAccount.CloudProvider,
+                    DestinationProvider = t.DestinationCloudAccount.CloudType,
                 })
                 .Select(g => new TopPartnerCloudAccountItem
                 {
@@ -565,7 +563,7 @@ namespace TorraRix.Services.Services
                     t.DestinationCloudAccountId,
                     t.SourceCloudAccountId,
                     SourceName = t.SourceCloudAccount!.Name,
-                    SourceProvider = t.SourceCloudAccount.CloudProvider,
+                    SourceProvider = t.SourceCloudAccount.CloudType,
                 })
                 .Select(g => new TopPartnerCloudAccountItem
                 {
@@ -622,7 +620,7 @@ namespace TorraRix.Services.Services
                 {
                     t.SourceBucket,
                     DestinationName = t.DestinationCloudAccount!.Name,
-                    DestinationProvider = t.DestinationCloudAccount.CloudProvider,
+                    DestinationProvider = t.DestinationCloudAccount.CloudType,
                 })
                 .Select(g => new TopBucketItem
                 {
@@ -654,7 +652,7 @@ namespace TorraRix.Services.Services
                 {
                     t.DestinationBucket,
                     SourceName = t.SourceCloudAccount!.Name,
-                    SourceProvider = t.SourceCloudAccount.CloudProvider,
+                    SourceProvider = t.SourceCloudAccount.CloudType,
                 })
                 .Select(g => new TopBucketItem
                 {
@@ -765,7 +763,7 @@ namespace TorraRix.Services.Services
                     GroupKey = t.DestinationCloudAccountId!.Value,
                     t.DestinationCloudAccountId,
                     DestinationName = t.DestinationCloudAccount!.Name,
-                    DestinationProvider = t.DestinationCloudAccount.CloudProvider,
+                    DestinationProvider = t.DestinationCloudAccount.CloudType,
                 })
                 .Select(g => new CloudAccountErrorSummaryItem
                 {

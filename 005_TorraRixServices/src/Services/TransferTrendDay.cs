@@ -13,4 +13,10 @@ public class TransferTrendDay
     public int CompletedCount { get; set; }
     public int FailedCount { get; set; }
     public int CanceledCount { get; set; }
+
+    // Shape written by the zero-filled daily trends of TransferHistoryService.cs.
+    public DateTime Day { get; set; }
+    public int TransfersCount { get; set; }
+    public long TransferredSize { get; set; }
+    public double AverageSpeed { get; set; }
 }
