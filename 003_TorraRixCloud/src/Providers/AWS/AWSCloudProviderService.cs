@@ -1390,6 +1390,8 @@ public class AWSCloudProviderService : CloudProviderService, IAWSCloudProviderSe
                     Key = key,
                     Verb = HttpVerb.GET,
                     Expires = DateTime.UtcNow.AddHours(expireHours),
+                    // The link takes the endpoint's scheme (an http:// S3 host gets http links).
+                    Protocol = client.Config.ServiceURL?.StartsWith("http://", StringComparison.OrdinalIgnoreCase) == true ? Protocol.HTTP : Protocol.HTTPS,
                 };
 
                 //Bug : ObjectMatrix
@@ -1432,6 +1434,8 @@ public class AWSCloudProviderService : CloudProviderService, IAWSCloudProviderSe
                     Key = key,
                     Verb = HttpVerb.PUT,
                     Expires = DateTime.UtcNow.AddHours(expireHours),
+                    // The link takes the endpoint's scheme (an http:// S3 host gets http links).
+                    Protocol = client.Config.ServiceURL?.StartsWith("http://", StringComparison.OrdinalIgnoreCase) == true ? Protocol.HTTP : Protocol.HTTPS,
                 };
                 if (!string.IsNullOrEmpty(contentType))
                 {
@@ -1715,11 +1719,12 @@ public class AWSCloudProviderService : CloudProviderService, IAWSCloudProviderSe
                 //should work with both operations "REST.PUT.OBJECT", "REST.COPY.OBJECT_GET"
                 var key = match.Groups["Key"].Value;
 
-                // Only records with status 200 and a numeric object size count; records with "-"
-                // or other statuses are ignored.
-                if (long.TryParse(match.Groups["ObjectSize"].Value, out var objectSize) &&
+                // Only records with status 200 and a numeric object size count, and deletes,
+                // which S3 logs with 204 and size "-"; other records are ignored.
+                var isDelete = action == ObjectChangeType.Delete;
+                if ((long.TryParse(match.Groups["ObjectSize"].Value, out var objectSize) || isDelete) &&
                     int.TryParse(match.Groups["HttpStatus"].Value, out var httpStatus)
-                    && httpStatus == 200)
+                    && (httpStatus == 200 || isDelete && httpStatus == 204))
                 {
                     // The key in a log record is decoded twice, so a key logged as %2520 ends up
                     // as a space.

@@ -113,7 +113,9 @@ public class GenericS3CloudProviderService : AWSCloudProviderService, IGenericS3
                 BucketName = storageName,
                 Key = key,
                 Verb = HttpVerb.GET,
-                Expires = DateTime.UtcNow.AddHours(expireHours)
+                Expires = DateTime.UtcNow.AddHours(expireHours),
+                // The link takes the endpoint's scheme (an http:// S3 host gets http links).
+                Protocol = client.Config.ServiceURL?.StartsWith("http://", StringComparison.OrdinalIgnoreCase) == true ? Protocol.HTTP : Protocol.HTTPS
             };
             
             // Handle response content disposition for forcing download
@@ -159,7 +161,9 @@ public class GenericS3CloudProviderService : AWSCloudProviderService, IGenericS3
                 BucketName = storageName,
                 Key = key,
                 Verb = HttpVerb.PUT,
-                Expires = DateTime.UtcNow.AddHours(expireHours)
+                Expires = DateTime.UtcNow.AddHours(expireHours),
+                // The link takes the endpoint's scheme (an http:// S3 host gets http links).
+                Protocol = client.Config.ServiceURL?.StartsWith("http://", StringComparison.OrdinalIgnoreCase) == true ? Protocol.HTTP : Protocol.HTTPS
             };
 
             // Set content type if provided

@@ -25,7 +25,8 @@ namespace TorraRix.Cloud.Providers.Wasabi
 
         public WasabiCloudProviderService(ILoggerFactory loggerFactory) : this(new WasabiCloudProviderServiceOptions()
         {
-            Url = new Uri("https://s3._REGION_.wasabisys.com")
+            // WASABI_URL points the provider at another S3 host (a local one in tests).
+            Url = new Uri(Environment.GetEnvironmentVariable("WASABI_URL") is { Length: > 0 } url ? url : "https://s3._REGION_.wasabisys.com")
         }, loggerFactory)
         {
         }

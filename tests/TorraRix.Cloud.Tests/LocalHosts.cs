@@ -1,0 +1,58 @@
+using Amazon.S3;
+using Amazon.S3.Model;
+using TorraRix.Entities;
+
+namespace TorraRix.Cloud.Tests;
+
+/// <summary>
+/// Addresses of the local hosts the provider tests run against (.ci/start-*.sh export them); the
+/// defaults fit hosts started by hand on their usual ports. AWSSDK reads AWS_ENDPOINT_URL_S3 and the
+/// factory's Wasabi provider reads WASABI_URL, so both are set here when the scripts did not.
+/// </summary>
+internal static class LocalHosts
+{
+    public static readonly string Moto = Env("MOTO_URL", "http://127.0.0.1:5000");
+    public static readonly string MotoTls = Env("MOTO_TLS_URL", "https://127.0.0.1:5001");
+    public static readonly string Azurite = Env("AZURITE_BLOB_URL", "http://127.0.0.1:10000/devstoreaccount1");
+    public const string AzuriteAccount = "devstoreaccount1";
+    public const string AzuriteKey = "Eby8vdM02xNOcqFlqUwJPLlmEtlCDXJ1OUzFT50uSRZ6IDunO8oRPeL7yzxnZ8fOiJdmgHswtkcpPQeIDMJuzHfL7mA9Vhjp4SCHhw==";
+
+    static LocalHosts()
+    {
+        if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("AWS_ENDPOINT_URL_S3")))
+            Environment.SetEnvironmentVariable("AWS_ENDPOINT_URL_S3", Moto);
+        if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("WASABI_URL")))
+            Environment.SetEnvironmentVariable("WASABI_URL", Moto);
+    }
+
+    private static string Env(string name, string fallback)
+    {
+        var value = Environment.GetEnvironmentVariable(name);
+        return string.IsNullOrEmpty(value) ? fallback : value;
+    }
+
+    public static CloudAccount Account(CloudProvider type, string accessKey = "test", string secretKey = "test", string serviceUrl = null, string credentials = "") => new()
+    {
+        Id = Guid.NewGuid(),
+        AccountId = Guid.NewGuid(),
+        UserId = Guid.NewGuid(),
+        CloudType = type,
+        Name = type.ToString(),
+        AccessKey = accessKey,
+        SecretKey = secretKey,
+        ServiceUrl = serviceUrl,
+        CredentialsData = credentials,
+        Active = true
+    };
+
+    /// <summary>
+    /// A new bucket on moto (plain or TLS) for one test; the providers list and fill it.
+    /// </summary>
+    public static async Task<string> NewBucketAsync(string serviceUrl)
+    {
+        var name = "t" + Guid.NewGuid().ToString("N")[..20];
+        using var client = new AmazonS3Client("test", "test", new AmazonS3Config { ServiceURL = serviceUrl, ForcePathStyle = true });
+        await client.PutBucketAsync(new PutBucketRequest { BucketName = name });
+        return name;
+    }
+}

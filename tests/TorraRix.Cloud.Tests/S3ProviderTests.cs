@@ -1,0 +1,101 @@
+using System.Text;
+using Microsoft.Extensions.Logging.Abstractions;
+using TorraRix.Cloud.Providers;
+using TorraRix.Cloud.Transfer;
+using TorraRix.Entities;
+using TorraRix.Error;
+
+namespace TorraRix.Cloud.Tests;
+
+/// <summary>
+/// The S3-speaking providers as the factory builds them, against moto (.ci/start-moto.sh):
+/// AWS through AWS_ENDPOINT_URL_S3, Wasabi through WASABI_URL, generic S3, Cloudflare (over TLS)
+/// and Atomosphere through the account's ServiceUrl.
+/// </summary>
+public class S3ProviderTests
+{
+    private static ICloudProviderTransferService Create(CloudProvider type) =>
+        ((ICloudProviderTransferFactory)new CloudProviderFactory()).CreateProvider(type, _ => Task.CompletedTask, NullLoggerFactory.Instance);
+
+    [Fact]
+    public async Task Aws_jobs()
+    {
+        var bucket = await LocalHosts.NewBucketAsync(LocalHosts.Moto);
+        await ProviderJobs.RunAsync(Create(CloudProvider.AWS), LocalHosts.Account(CloudProvider.AWS), bucket);
+    }
+
+    [Fact]
+    public async Task Wasabi_jobs()
+    {
+        var bucket = await LocalHosts.NewBucketAsync(LocalHosts.Moto);
+        await ProviderJobs.RunAsync(Create(CloudProvider.Wasabi), LocalHosts.Account(CloudProvider.Wasabi), bucket);
+    }
+
+    [Fact]
+    public async Task GenericS3_jobs()
+    {
+        var bucket = await LocalHosts.NewBucketAsync(LocalHosts.Moto);
+        await ProviderJobs.RunAsync(Create(CloudProvider.GenericS3), LocalHosts.Account(CloudProvider.GenericS3, serviceUrl: LocalHosts.Moto), bucket);
+    }
+
+    [Fact]
+    public async Task Cloudflare_jobs_over_tls()
+    {
+        var bucket = await LocalHosts.NewBucketAsync(LocalHosts.MotoTls);
+        await ProviderJobs.RunAsync(Create(CloudProvider.Cloudflare), LocalHosts.Account(CloudProvider.Cloudflare, serviceUrl: LocalHosts.MotoTls), bucket);
+    }
+
+    [Fact]
+    public async Task Atomosphere_jobs()
+    {
+        var bucket = await LocalHosts.NewBucketAsync(LocalHosts.Moto);
+        await ProviderJobs.RunAsync(Create(CloudProvider.Atomosphere), LocalHosts.Account(CloudProvider.Atomosphere, serviceUrl: LocalHosts.Moto), bucket);
+    }
+
+    [Fact]
+    public async Task Aws_change_feed_reads_access_logs()
+    {
+        var bucket = await LocalHosts.NewBucketAsync(LocalHosts.Moto);
+        var account = LocalHosts.Account(CloudProvider.AWS);
+        var aws = (ICloudProviderLoggingService)Create(CloudProvider.AWS);
+        var provider = (ICloudProviderTransferService)aws;
+
+        await aws.EnbaleStorageLogging(account, bucket, true);
+        Assert.True(await aws.IsStorageLoggingEnabled(account, bucket));
+
+        // S3 delivers access logs into the logging bucket; moto's own are of another layout, so
+        // the test writes one the way S3 does.
+        var log = string.Join("\n",
+            $"owner {bucket} [06/Feb/2026:00:00:38 +0000] 192.0.2.3 arn req1 REST.PUT.OBJECT docs/new.txt \"PUT /{bucket}/docs/new.txt HTTP/1.1\" 200 - - 12 70 10 \"-\" \"ua\" -",
+            $"owner {bucket} [06/Feb/2026:00:01:38 +0000] 192.0.2.3 arn req2 REST.DELETE.OBJECT docs/old.txt \"DELETE /{bucket}/docs/old.txt HTTP/1.1\" 204 - - - 10 - \"-\" \"ua\" -",
+            $"owner {bucket} [06/Feb/2026:00:02:38 +0000] 192.0.2.3 arn req3 REST.GET.OBJECT docs/new.txt \"GET /{bucket}/docs/new.txt HTTP/1.1\" 200 - 12 12 10 \"-\" \"ua\" -");
+        var logBucket = aws.GetLoggingStorageName(bucket);
+        await provider.UploadObjectAsync(account, logBucket, "wcsm2026-02-06-00-05-00", new MemoryStream(Encoding.UTF8.GetBytes(log + "\n")), ProviderJobs.Options);
+
+        var changes = await aws.GetStorageChanges(account, bucket);
+        Assert.Equal(new[] { ("docs/new.txt", 12L, ObjectChangeType.Insert), ("docs/old.txt", 0L, ObjectChangeType.Delete) },
+            changes.Changes.Select(c => (c.Key, c.Size, c.Type)).OrderBy(c => c.Key));
+        Assert.Contains("wcsm2026-02-06-00-05-00", changes.LogFiles);
+
+        await aws.SetStorageChangesAsProcessed(account, bucket, changes.LogFiles);
+        Assert.DoesNotContain("wcsm2026-02-06-00-05-00", (await aws.GetStorageChanges(account, bucket)).LogFiles);
+    }
+
+    [Fact]
+    public async Task Missing_object_is_not_found()
+    {
+        var bucket = await LocalHosts.NewBucketAsync(LocalHosts.Moto);
+        var provider = Create(CloudProvider.AWS);
+        await Assert.ThrowsAsync<TorraRixNotFoundException>(() =>
+            provider.GetObjectMetadata(LocalHosts.Account(CloudProvider.AWS), bucket, "missing.txt"));
+    }
+
+    [Fact]
+    public async Task Missing_bucket_is_refused()
+    {
+        var provider = Create(CloudProvider.GenericS3);
+        var ex = await Assert.ThrowsAnyAsync<TorraRixException>(() =>
+            provider.GetStorageObjects(LocalHosts.Account(CloudProvider.GenericS3, serviceUrl: LocalHosts.Moto), "no-such-bucket-" + Guid.NewGuid().ToString("N")[..8], ""));
+        Assert.Contains("bucket", ex.ToString(), StringComparison.OrdinalIgnoreCase);
+    }
+}
