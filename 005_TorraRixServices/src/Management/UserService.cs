@@ -197,7 +197,6 @@ namespace TorraRix.Services.Management
                 Firstname = firstname,
                 Lastname = lastname,
                 CreateDate = DateTime.UtcNow,
-                AccountId = Guid.Empty, // Will be set during onboarding
                 UserType = UserType.Owner, // Will be set during onboarding
                 Status = UserStatus.Created,
                 SignupDate = null
@@ -209,6 +208,13 @@ namespace TorraRix.Services.Management
                 throw new TorraRixValidationException("Provider account creation failed!", "ERROR");
 
             newUser.ProviderUserId = userSub.ToString();
+
+            // The new owner gets an account of its own, inactive unless asked otherwise, which
+            // ConfirmSignUp activates.
+            var account = new Account { Name = name, Active = active, CreateDate = DateTime.UtcNow, SkipBillingDate = DateTime.UtcNow };
+            ctx.Accounts.Add(account);
+            await ctx.SaveChangesAsync();
+            newUser.AccountId = account.Id;
             UserExtensions.GenerateToken(newUser, DateTime.UtcNow.AddDays(Authenticator.SignupTokenExpirationDays));
 
             Insert(newUser);

@@ -135,8 +135,12 @@ public class GenericRepository<TEntity> : ContextProvider, IGenericRepository<TE
 	[NotInterceptable]
 	public virtual void Insert(IEnumerable<TEntity> entities)
 	{
-		if (DispatchBeforeOperation(BeforeInsert, entities))
+		var before = new CancelableOperationEventArgs<TEntity>(entities);
+		BeforeInsert?.Invoke(this, before);
+		if (before.Cancel)
 			return;
+		// A handler may narrow the list (for example drop rows already stored); the narrowed list is added.
+		entities = before.Entities;
 
 		ContextProvider.Context.AddRange(entities);
 		DispatchAfterSave(AfterInsert, entities);
