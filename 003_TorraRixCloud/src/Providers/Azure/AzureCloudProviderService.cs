@@ -298,7 +298,16 @@ namespace TorraRix.Cloud.Providers.Azure
         protected override async Task<ObjectMetadata> GetObjectMetadata(ICloudAccount account, string storageName, string key, CancellationToken cancellationToken = default, string? id = null)
         {
             var blobClient = CreateClient(account, storageName).GetBlobClient(key);
-            var properties = await blobClient.GetPropertiesAsync(null, cancellationToken);
+            global::Azure.Response<BlobProperties> properties;
+            try
+            {
+                properties = await blobClient.GetPropertiesAsync(null, cancellationToken);
+            }
+            catch (global::Azure.RequestFailedException azEx)
+            {
+                // A missing blob or container is reported as not found, as the other providers do.
+                throw CreateException(azEx);
+            }
 
             return new ObjectMetadata
             {
@@ -995,6 +1004,10 @@ namespace TorraRix.Cloud.Providers.Azure
 
         private static string CreateConnectionString(ICloudAccount account)
         {
+            // An account's ServiceUrl names the blob endpoint (another host, e.g. a local one);
+            // without it the account's core.windows.net endpoint is used.
+            if (!string.IsNullOrEmpty(account.ServiceUrl))
+                return $"AccountName={account.AccessKey};AccountKey={account.SecretKey};BlobEndpoint={account.ServiceUrl}";
             return $"DefaultEndpointsProtocol=https;AccountName={account.AccessKey};AccountKey={account.SecretKey};EndpointSuffix=core.windows.net";
         }
 
