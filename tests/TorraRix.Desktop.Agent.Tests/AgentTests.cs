@@ -34,6 +34,7 @@ public class AgentTests : IClassFixture<WebApplicationFactory<Program>>
         var paths = doc.RootElement.GetProperty("paths");
         Assert.True(paths.TryGetProperty("/Management/health", out _));
         Assert.True(paths.TryGetProperty("/Cloud/server_transfer/initiate", out _));
+    }
 
     [Fact]
     public async Task Initiate_without_target_is_refused()
