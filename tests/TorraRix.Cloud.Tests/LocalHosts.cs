@@ -7,13 +7,15 @@ namespace TorraRix.Cloud.Tests;
 /// <summary>
 /// Addresses of the local hosts the provider tests run against (.ci/start-*.sh export them); the
 /// defaults fit hosts started by hand on their usual ports. AWSSDK reads AWS_ENDPOINT_URL_S3 and the
-/// factory's Wasabi provider reads WASABI_URL, so both are set here when the scripts did not.
+/// factory's Wasabi provider reads WASABI_URL (the Google and OneDrive providers GOOGLE_STORAGE_URL,
+/// GOOGLE_APIS_URL, MICROSOFT_GRAPH_URL), so these are set here when the scripts did not.
 /// </summary>
 internal static class LocalHosts
 {
     public static readonly string Moto = Env("MOTO_URL", "http://127.0.0.1:5000");
     public static readonly string MotoTls = Env("MOTO_TLS_URL", "https://127.0.0.1:5001");
     public static readonly string Azurite = Env("AZURITE_BLOB_URL", "http://127.0.0.1:10000/devstoreaccount1");
+    public static readonly string CloudApis = Env("CLOUDAPIS_URL", "http://127.0.0.1:5080");
     public const string AzuriteAccount = "devstoreaccount1";
     public const string AzuriteKey = "Eby8vdM02xNOcqFlqUwJPLlmEtlCDXJ1OUzFT50uSRZ6IFsuFq2UVErCz4I6tq/K1SZFPTOtr/KBHBeksoGMGw==";
 
@@ -23,6 +25,10 @@ internal static class LocalHosts
             Environment.SetEnvironmentVariable("AWS_ENDPOINT_URL_S3", Moto);
         if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("WASABI_URL")))
             Environment.SetEnvironmentVariable("WASABI_URL", Moto);
+        // Read by the Google Cloud Storage, Google Drive and OneDrive providers.
+        foreach (var (name, value) in new[] { ("GOOGLE_STORAGE_URL", CloudApis + "/storage/v1/"), ("GOOGLE_APIS_URL", CloudApis), ("MICROSOFT_GRAPH_URL", CloudApis) })
+            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable(name)))
+                Environment.SetEnvironmentVariable(name, value);
     }
 
     private static string Env(string name, string fallback)

@@ -441,6 +441,8 @@ public class GoogleCloudProviderService: CloudProviderService, IGoogleCloudProvi
                 // The HTTP Range header is inclusive at both ends, so start 0 and end 99 returns
                 // 100 bytes.
                 req.Headers.Range = new System.Net.Http.Headers.RangeHeaderValue(start, end);
+                // Without alt=media the object's metadata (JSON) comes back instead of its bytes.
+                req.RequestUri = new Uri(req.RequestUri + (string.IsNullOrEmpty(req.RequestUri.Query) ? "?" : "&") + "alt=media");
             };
 
             // The response stream is returned without being buffered. The caller owns it through
@@ -1284,7 +1286,12 @@ public class GoogleCloudProviderService: CloudProviderService, IGoogleCloudProvi
             }
 
             // Create new client
-            _cachedClient = await StorageClient.CreateAsync(GoogleCredential.FromJson(account.CredentialsData));
+            // GOOGLE_STORAGE_URL (the JSON API base, ".../storage/v1/") points the client at another host.
+            _cachedClient = await new StorageClientBuilder
+            {
+                Credential = GoogleCredential.FromJson(account.CredentialsData),
+                BaseUri = Environment.GetEnvironmentVariable("GOOGLE_STORAGE_URL") is { Length: > 0 } baseUri ? baseUri : null
+            }.BuildAsync();
 
             // The account is recorded only after CreateAsync succeeds. If creation throws, the
             // cache stays empty and the next call tries again.

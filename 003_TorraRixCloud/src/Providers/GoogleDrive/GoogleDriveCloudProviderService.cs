@@ -54,8 +54,9 @@ namespace TorraRix.Cloud.Providers.GoogleDrive
             // No specific disposal is required for this service.
         }
 
-        // Shared HttpClient instance to avoid socket exhaustion
-        private static readonly HttpClient HttpClient = new HttpClient();
+        // Shared HttpClient instance to avoid socket exhaustion; GOOGLE_APIS_URL points it (and the
+        // token refresh) at another host, e.g. a local stand-in.
+        private static readonly HttpClient HttpClient = new HttpClient(new ApiBaseAddressHandler("GOOGLE_APIS_URL", "www.googleapis.com", "oauth2.googleapis.com"));
 
         // Helper class for GoogleDrive API item information
         public class GoogleDriveItem
@@ -134,7 +135,7 @@ namespace TorraRix.Cloud.Providers.GoogleDrive
 
                 // The token call uses its own short-lived client rather than the shared one, and
                 // it sends no Authorization header.
-                using (var httpClient = new HttpClient())
+                using (var httpClient = new HttpClient(new ApiBaseAddressHandler("GOOGLE_APIS_URL", "www.googleapis.com", "oauth2.googleapis.com")))
                 {
                     var tokenResponse = await httpClient.PostAsync(tokenUrl, new FormUrlEncodedContent(parameters));
                     var content = await tokenResponse.Content.ReadAsStringAsync();

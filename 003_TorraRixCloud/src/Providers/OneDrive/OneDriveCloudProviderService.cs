@@ -55,7 +55,8 @@ namespace TorraRix.Cloud.Providers.OneDrive
 
         public virtual OneDriveCloudProviderServiceOptions Options { get; }
 
-        private static readonly HttpClient HttpClient = new HttpClient();
+        // MICROSOFT_GRAPH_URL points Graph and token calls at another host, e.g. a local stand-in.
+        private static readonly HttpClient HttpClient = new HttpClient(new ApiBaseAddressHandler("MICROSOFT_GRAPH_URL", "graph.microsoft.com", "login.microsoftonline.com"));
 
         protected override void DisposeProvider()
         {
@@ -108,7 +109,7 @@ namespace TorraRix.Cloud.Providers.OneDrive
                     { "scope", "Files.ReadWrite.All offline_access" }
                 };
 
-                using (var httpClient = new HttpClient())
+                using (var httpClient = new HttpClient(new ApiBaseAddressHandler("MICROSOFT_GRAPH_URL", "graph.microsoft.com", "login.microsoftonline.com")))
                 {
                     var tokenResponse = await httpClient.PostAsync(tokenEndpoint, new FormUrlEncodedContent(parameters));
                     var tokenResponseContent = await tokenResponse.Content.ReadAsStringAsync();
