@@ -1,7 +1,8 @@
-// Stand-in for the Google Cloud Storage JSON API, Google Drive v3 and Microsoft Graph's OneDrive
-// routes (with the Google and Microsoft OAuth token endpoints) on one local address; file content
-// lives under Storage:Root (default <temp>/cloudapis-stub). Providers reach it through their
-// base-address settings (GOOGLE_STORAGE_URL, GOOGLE_APIS_URL, MICROSOFT_GRAPH_URL).
+// Stand-in for the Google Cloud Storage JSON API, Google Drive v3, Microsoft Graph's OneDrive routes
+// (with the Google and Microsoft OAuth token endpoints) and the Frame.io API v2 on one local
+// address; file content lives under Storage:Root (default <temp>/cloudapis-stub). Providers reach it
+// through their base-address settings (GOOGLE_STORAGE_URL, GOOGLE_APIS_URL, MICROSOFT_GRAPH_URL)
+// and, for Frame.io, the account's ServiceUrl (<address>/frame/v2).
 using CloudApis;
 
 var builder = WebApplication.CreateBuilder(args);
@@ -15,6 +16,7 @@ app.UseRequestDecompression();
 var gcs = new GcsApi(Path.Combine(root, "gcs"));
 var drive = new DriveApi(Path.Combine(root, "drive"));
 var graph = new GraphApi(Path.Combine(root, "onedrive"));
+var frame = new FrameApi(Path.Combine(root, "frame"));
 
 app.MapGet("/", () => "cloud api stand-in");
 // Google (refresh token or service-account assertion) and Microsoft token endpoints: the access
@@ -24,7 +26,7 @@ app.MapPost("/{tenant}/oauth2/v2.0/token", (HttpRequest r) => Token(r));
 app.MapFallback("{**path}", async (HttpContext ctx) =>
 {
     var path = ctx.Request.Path.Value ?? "";
-    if (await gcs.TryHandle(ctx, path) || await drive.TryHandle(ctx, path) || await graph.TryHandle(ctx, path)) return;
+    if (await gcs.TryHandle(ctx, path) || await drive.TryHandle(ctx, path) || await graph.TryHandle(ctx, path) || await frame.TryHandle(ctx, path)) return;
     await Http.Error(ctx, 404, "No such route: " + ctx.Request.Method + " " + path);
 });
 app.Run();
