@@ -7,10 +7,11 @@ set -euo pipefail
 cd "$(dirname "$0")"
 BACKEND_URL=http://127.0.0.1:5080
 if [ -d stubs/Backend ]; then
-  setsid dotnet run --project stubs/Backend --urls "$BACKEND_URL" &
+  dotnet build stubs/Backend -nologo -v q -clp:ErrorsOnly
+  setsid dotnet run --no-build --project stubs/Backend --urls "$BACKEND_URL" &
   BACKEND_PID=$!
   trap 'kill -- -$BACKEND_PID 2>/dev/null || true' EXIT
-  for _ in $(seq 1 120); do
+  for _ in $(seq 1 60); do
     curl -s -o /dev/null "$BACKEND_URL/" && break
     kill -0 "$BACKEND_PID" 2>/dev/null || { echo "backend stand-in did not start" >&2; exit 1; }
     sleep 1
