@@ -19,7 +19,8 @@ fi
 openssl req -x509 -newkey rsa:2048 -nodes -days 2 -subj "/CN=127.0.0.1" \
   -addext "subjectAltName=IP:127.0.0.1,DNS:localhost" -addext "basicConstraints=critical,CA:TRUE" \
   -keyout "$MOTO_DIR/key.pem" -out "$MOTO_DIR/cert.pem" >/dev/null 2>&1 || { echo "openssl failed"; return 1; }
-SYS_BUNDLE=/etc/ssl/certs/ca-certificates.crt
+# The roots in force (another script's bundle or the system's) plus the test certificate.
+SYS_BUNDLE="${SSL_CERT_FILE:-/etc/ssl/certs/ca-certificates.crt}"
 { [ -f "$SYS_BUNDLE" ] && cat "$SYS_BUNDLE"; cat "$MOTO_DIR/cert.pem"; } >"$MOTO_DIR/bundle.pem"
 export SSL_CERT_FILE="$MOTO_DIR/bundle.pem" AWS_CA_BUNDLE="$MOTO_DIR/bundle.pem" MOTO_CERT="$MOTO_DIR/cert.pem"
 

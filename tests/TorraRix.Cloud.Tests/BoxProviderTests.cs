@@ -66,6 +66,12 @@ public class BoxProviderTests : IDisposable
     }
 
     [Fact]
+    public async Task Job_set()
+    {
+        await ProviderJobs.RunAsync(_provider, Account(DateTime.UtcNow.AddHours(1)), "Box");
+    }
+
+    [Fact]
     public async Task Expired_token_is_refreshed_and_the_account_saved()
     {
         await _provider.CreateFolderAsync(Account(DateTime.UtcNow.AddMinutes(-1)), "Box", "", "new");
