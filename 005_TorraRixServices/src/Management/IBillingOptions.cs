@@ -12,6 +12,10 @@ namespace TorraRix.Services.Management
         /// </summary>
         string ApiKey { get; }
         /// <summary>
+        /// Address of the billing provider's API; null keeps the provider's own (api.stripe.com).
+        /// </summary>
+        string ApiBase => null;
+        /// <summary>
         /// Key used to check incoming webhook calls.
         /// </summary>
         string WHKey { get; }

@@ -42,6 +42,10 @@ namespace TorraRix.Services.Management
             // This assigns the static Stripe key before any Stripe service object is created. The
             // services in this class take no per-request key, so they depend on this static value.
             StripeConfiguration.ApiKey = billingOptions.ApiKey;
+            if (billingOptions.ApiBase != null)
+            {
+                StripeConfiguration.StripeClient = new StripeClient(billingOptions.ApiKey, apiBase: billingOptions.ApiBase);
+            }
             _billingOptions = billingOptions;
             _productSubscriptionService = productSubscriptionService;
         }
