@@ -749,8 +749,8 @@ namespace TorraRix.Desktop.Agent.Services.Backend
             try
             {
                 // FileMode.Create truncates any existing local file with the same name before the
-                // download starts.
-                using var fileStream = new FileStream(fileLocalPath, FileMode.Create, FileAccess.Write);
+                // download starts. Read access lets a provider hash the written file to verify it.
+                using var fileStream = new FileStream(fileLocalPath, FileMode.Create, FileAccess.ReadWrite);
 
                 // Download the object using the provider
                 cancellationToken.ThrowIfCancellationRequested();
