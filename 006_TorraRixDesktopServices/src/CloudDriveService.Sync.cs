@@ -321,10 +321,8 @@ public partial class CloudDriveService
         var hasMorePages = true;
 
         // The cloud path is mapped to the local subtree, e.g. "/a/b/" under LocalPath gives
-        // LocalPath\a\b.
-        var diskSubTree = Path.Combine(
-            CloudInfo.LocalPath,
-            path.Trim('/').Replace('/', Path.DirectorySeparatorChar));
+        // LocalPath\a\b; the drive's prefix is dropped first, as for the listed items.
+        var diskSubTree = CloudInfo.KeyToPath(path);
         var onDiskObjects = GetAllObjectsInfo(diskSubTree);
 
         // Local records of this directory; whatever the listing does not match is vanished.
@@ -834,9 +832,7 @@ public partial class CloudDriveService
             var hasMorePages = true;
             string? continuationToken = null;
 
-            var diskSubTree = Path.Combine(
-                CloudInfo.LocalPath,
-                currentPath.Trim('/').Replace('/', Path.DirectorySeparatorChar));
+            var diskSubTree = CloudInfo.KeyToPath(currentPath);
             // Local records of each bundle subfolder join one shared set, so reconciliation covers
             // the whole bundle tree.
             foreach (var diskObject in GetAllObjectsInfo(diskSubTree))

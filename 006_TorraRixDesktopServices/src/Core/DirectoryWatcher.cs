@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using TorraRix.Desktop.Services.Models;
 using TorraRix.Servives;
 using Microsoft.Extensions.Logging;
@@ -19,6 +20,12 @@ namespace TorraRix.Desktop.Services.Core
         private readonly string _localPath;
         private readonly ICloudInfo _cloudInfo;
         private readonly FileSystemCircuitBreaker _circuitBreaker;
+        // Writes arrive as bursts of Created/Changed events; a path is marked for upload once
+        // its events have been quiet this long, so one write queues one upload.
+        private static readonly TimeSpan WriteSettle = TimeSpan.FromMilliseconds(500);
+
+        private readonly ConcurrentDictionary<string, long> _pendingWrites = new();
+        private long _writeStamp;
         private FileSystemWatcher? _watcher;
 
         public DirectoryWatcher(string localPath, ICloudInfo cloudInfo, IFileStateManager fileStateManager,
@@ -52,8 +59,8 @@ namespace TorraRix.Desktop.Services.Core
                     NotifyFilter = NotifyFilters.FileName | NotifyFilters.DirectoryName | NotifyFilters.LastWrite | NotifyFilters.Size,
                     InternalBufferSize = 64 * 1024
                 };
-                _watcher.Created += (_, e) => OnEvent(new FileChange(e.FullPath, WatcherChangeTypes.Created));
-                _watcher.Changed += (_, e) => OnEvent(new FileChange(e.FullPath, WatcherChangeTypes.Changed));
+                _watcher.Created += (_, e) => OnWrite(new FileChange(e.FullPath, WatcherChangeTypes.Created));
+                _watcher.Changed += (_, e) => OnWrite(new FileChange(e.FullPath, WatcherChangeTypes.Changed));
                 _watcher.Deleted += (_, e) => OnEvent(new FileChange(e.FullPath, WatcherChangeTypes.Deleted));
                 _watcher.Renamed += (_, e) => OnEvent(new FileChange(e.FullPath, WatcherChangeTypes.Renamed), e.OldFullPath);
                 _watcher.Error += (_, e) =>
@@ -94,6 +101,18 @@ namespace TorraRix.Desktop.Services.Core
             return ValueTask.CompletedTask;
         }
 
+        private void OnWrite(FileChange change)
+        {
+            var stamp = Interlocked.Increment(ref _writeStamp);
+            _pendingWrites[change.Path] = stamp;
+            _ = Task.Delay(WriteSettle).ContinueWith(_ =>
+            {
+                // Only the last event of a burst goes on.
+                if (_pendingWrites.TryRemove(new KeyValuePair<string, long>(change.Path, stamp)) && Status == RunnableServiceStatus.Running)
+                    OnEvent(change);
+            }, TaskScheduler.Default);
+        }
+
         private void OnEvent(FileChange change, string? oldPath = null)
         {
             try
@@ -123,9 +142,12 @@ namespace TorraRix.Desktop.Services.Core
                     return MarkForUpload(path, record);
 
                 case WatcherChangeTypes.Deleted:
-                    // Nothing to delete for an untracked path, one already going away, or one a
-                    // cloud-side rename just vacated.
-                    if (record == null || record.State is FileState.Deleted or FileState.Deleting or FileState.RenameDeleting)
+                    // Nothing to delete for an untracked path, one already going away, one a
+                    // cloud-side rename just vacated, one the downloader is writing (it removes a
+                    // failed download), or a placeholder (Temporary) whose local copy was dropped
+                    // from the cache while the cloud object stays.
+                    if (record == null || record.State is FileState.Deleted or FileState.Deleting or FileState.RenameDeleting
+                        or FileState.Temporary or FileState.Downloading or FileState.Reading)
                         return false;
                     if (FileStateManager.WasCloudRenameVacatedRecordPath(path, CloudRenameEchoWindow)
                         || FileStateManager.IsInCloudRenameVacatedSubtree(path, CloudRenameEchoWindow))

@@ -271,7 +271,7 @@ namespace TorraRix.Desktop.Services.Core
                 Directory.CreateDirectory(directory);
             }
 
-            using FileStream fileStream = new(item.Path, FileMode.Create, FileAccess.Write);
+            using FileStream fileStream = new(item.Path, FileMode.Create, FileAccess.ReadWrite);
 
             cancellationToken.ThrowIfCancellationRequested();
 

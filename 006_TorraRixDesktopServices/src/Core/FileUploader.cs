@@ -757,6 +757,9 @@ namespace TorraRix.Desktop.Services.Core
                             LastModifiedDateUtc = fi.LastWriteTimeUtc,
                             LastReadWriteDateUtc = DateTime.UtcNow.ToUniversalTime(),
                         }, invokeEvent: false);
+                        // Add skips a record whose size and time are unchanged, which is the usual
+                        // case here, so the Uploading record is settled explicitly.
+                        Watcher.FileStateManager.Update(path, FileState.Normal, fi.LastWriteTimeUtc);
                     }
                 }
                 else
@@ -1963,9 +1966,9 @@ namespace TorraRix.Desktop.Services.Core
 
             // Add updated entry into state manager
             {
-                var target = Watcher.FileStateManager.Get(newPath);
-                // The destination record is rewritten only when the destination already has one.
-                // Otherwise nothing records the moved object at its new path.
+                // A destination without a record yet takes the source record's details, so the
+                // moved object is recorded at its new path either way.
+                var target = Watcher.FileStateManager.Get(newPath) ?? file;
                 if (target != null)
                 {
                     Watcher.FileStateManager.Add(new()

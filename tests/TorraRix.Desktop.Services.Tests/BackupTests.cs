@@ -1,0 +1,40 @@
+using TorraRix.Desktop.Services.Core;
+
+namespace TorraRix.Desktop.Services.Tests;
+
+public class BackupTests
+{
+    [Fact]
+    public async Task Backup_uploads_new_and_changed_files_and_never_deletes_in_the_cloud()
+    {
+        using var engine = new Engine();
+        var existing = Path.Combine(engine.Local, "kept.txt");
+        await File.WriteAllTextAsync(existing, "v1");
+        var backup = engine.Backup();
+        await backup.StartAsync();
+        try
+        {
+            var cloud = Path.Combine(engine.Cloud, "kept.txt");
+            await Engine.Until(() => Engine.Read(cloud) == "v1", "the new file is uploaded");
+            await Engine.Until(() => backup.FileStateManager.Get(existing)?.State == FileState.Normal, "kept.txt is Normal");
+
+            await File.WriteAllTextAsync(existing, "v2 changed");
+            await Engine.Until(() => Engine.Read(cloud) == "v2 changed", "the changed file is uploaded");
+
+            var report = new BackupReportService().GetFileStates(backup);
+            var stored = backup.FileStateManager.GetAll(t => !t.IsDirectory);
+            Assert.Equal(stored.Length, report.Total);
+            Assert.Equal(stored.Sum(t => t.Size), report.StateCounts.Sum(c => c.TotalSize));
+            Assert.Contains(report.Files, f => f.FileName == "kept.txt");
+
+            File.Delete(existing);
+            await Engine.Until(() => backup.FileStateManager.Get(existing)?.State == FileState.Deleting, "the delete is seen");
+            await Task.Delay(3000);
+            Assert.Equal("v2 changed", Engine.Read(cloud));
+        }
+        finally
+        {
+            await backup.DisposeAsync();
+        }
+    }
+}

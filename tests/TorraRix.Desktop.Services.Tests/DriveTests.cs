@@ -1,0 +1,72 @@
+using TorraRix.Desktop.Services.Core;
+
+namespace TorraRix.Desktop.Services.Tests;
+
+public class DriveTests
+{
+    [Fact]
+    public async Task Drive_uploads_renames_deletes_and_downloads()
+    {
+        using var engine = new Engine();
+        var drive = engine.Drive();
+        await drive.StartAsync();
+        try
+        {
+            var local = Path.Combine(engine.Local, "a.txt");
+            await File.WriteAllTextAsync(local, "first");
+            await Engine.Until(() => Engine.Read(Path.Combine(engine.Cloud, "a.txt")) == "first", "a.txt is uploaded");
+            await Engine.Until(() => drive.FileStateManager.Get(local)?.State == FileState.Normal, "a.txt is Normal");
+
+            File.Move(local, Path.Combine(engine.Local, "b.txt"));
+            await Engine.Until(() => Engine.Read(Path.Combine(engine.Cloud, "b.txt")) == "first"
+                && !File.Exists(Path.Combine(engine.Cloud, "a.txt")), "the cloud object is renamed");
+
+            // A move is a copy and a delete on the server, so the next sync fetches the newer
+            // object once; the record then carries the cloud object's time.
+            var renamed = Path.Combine(engine.Local, "b.txt");
+            await Engine.Until(() => drive.FileStateManager.Get(renamed) is { State: FileState.Normal } r
+                && Math.Abs((r.LastModifiedDateUtc - File.GetLastWriteTimeUtc(Path.Combine(engine.Cloud, "b.txt"))).TotalSeconds) < 1, "b.txt is in step with the cloud");
+            File.Delete(renamed);
+            await Engine.Until(() => !File.Exists(Path.Combine(engine.Cloud, "b.txt")), "the cloud object is deleted");
+
+            await File.WriteAllTextAsync(Path.Combine(engine.Cloud, "c.txt"), "from the cloud");
+            await Engine.Until(() => Engine.Read(Path.Combine(engine.Local, "c.txt")) == "from the cloud", "c.txt is downloaded");
+            await Engine.Until(() => drive.FileStateManager.Get(Path.Combine(engine.Local, "c.txt"))?.State == FileState.Normal, "c.txt is Normal");
+
+            var report = new DriveReportService().GetFileStates(drive);
+            var stored = drive.FileStateManager.GetAll(t => !t.IsDirectory);
+            Assert.Equal(stored.Length, report.Total);
+            Assert.Equal(stored.Count(t => t.State == FileState.Normal), report.StateCounts.Single(c => c.State == "Normal").Count);
+            Assert.Contains(report.Files, f => f.FileName == "c.txt" && f.State == "Normal");
+            Assert.DoesNotContain(report.Files, f => f.FileName == "a.txt" || f.FileName == "b.txt");
+        }
+        finally
+        {
+            await drive.DisposeAsync();
+        }
+    }
+
+    [Fact]
+    public async Task Locked_file_is_retried_then_given_up()
+    {
+        using var engine = new Engine();
+        var drive = engine.Drive();
+        await drive.StartAsync();
+        try
+        {
+            var local = Path.Combine(engine.Local, "locked.txt");
+            using (var held = new FileStream(local, FileMode.Create, FileAccess.ReadWrite, FileShare.None))
+            {
+                held.Write("locked"u8);
+                held.Flush();
+                // Five retries back off 0.5 + 1 + 2 + 4 + 8 s before the uploader gives up.
+                await Engine.Until(() => drive.FileStateManager.Get(local)?.State == FileState.Error, "the upload is given up", 40);
+            }
+            Assert.False(File.Exists(Path.Combine(engine.Cloud, "locked.txt")));
+        }
+        finally
+        {
+            await drive.DisposeAsync();
+        }
+    }
+}
