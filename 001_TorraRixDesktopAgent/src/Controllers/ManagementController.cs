@@ -638,7 +638,7 @@ public class ManagementController : AgentControllerBase
         {
             if (drive.CloudInfo.PermissionType == ResourcePermissionType.Read || !drive.CloudInfo.AllowDelete)
             {
-                return Forbid();
+                return StatusCode(StatusCodes.Status403Forbidden); // the agent has no authentication scheme for Forbid()
             }
 
             var parentPath = Path.GetDirectoryName(path?.TrimEnd(Path.DirectorySeparatorChar, '/'))!;
@@ -699,7 +699,7 @@ public class ManagementController : AgentControllerBase
 
         if (drive.CloudInfo.PermissionType == ResourcePermissionType.Read || !drive.CloudInfo.AllowDelete)
         {
-            return Forbid();
+            return StatusCode(StatusCodes.Status403Forbidden);
         }
 
         // Stop any background upload for this path and its children before removing the local copy.
@@ -759,7 +759,7 @@ public class ManagementController : AgentControllerBase
 
         if (destDrive.CloudInfo.PermissionType == ResourcePermissionType.Read)
         {
-            return Forbid();
+            return StatusCode(StatusCodes.Status403Forbidden);
         }
 
         var result = await _driveOperationService.CopyObjectAsync(source, dest, cancellationToken);
@@ -785,7 +785,7 @@ public class ManagementController : AgentControllerBase
 
         if (sourceDrive.CloudInfo.PermissionType == ResourcePermissionType.Read)
         {
-            return Forbid();
+            return StatusCode(StatusCodes.Status403Forbidden);
         }
 
         var result = await _driveOperationService.MoveObjectAsync(source, dest, cancellationToken);
@@ -804,7 +804,7 @@ public class ManagementController : AgentControllerBase
 
         if (sourceDrive.CloudInfo.PermissionType == ResourcePermissionType.Read)
         {
-            return Forbid();
+            return StatusCode(StatusCodes.Status403Forbidden);
         }
 
         var result = await _driveOperationService.RenameObjectAsync(source, newName, cancellationToken);
