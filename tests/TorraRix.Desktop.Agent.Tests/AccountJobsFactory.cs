@@ -31,7 +31,7 @@ public sealed class AccountJobsFactory : WebApplicationFactory<Program>
         return res;
     }
 
-    public static string NewEmail(string prefix) => $"{prefix}-{Guid.NewGuid():N}@example.test";
+    public static string NewEmail(string prefix) => $"{prefix}-{Guid.NewGuid().ToString("N")[..12]}@example.test";
 
     /// <summary>The mails the stand-in would have sent to this address, oldest first.</summary>
     public async Task<List<string>> MailsTo(string email)
