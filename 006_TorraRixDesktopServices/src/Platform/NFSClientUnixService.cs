@@ -120,9 +120,11 @@ public class NFSClientUnixService : INFSClientOSService
     {
         // The command goes in as a script argument, not spliced into AppleScript text, so its
         // quotes need no AppleScript escaping.
+        // Where /usr/bin/osascript is missing (not macOS), osascript is looked up on PATH, e.g. the
+        // stand-in in stubs/mount-tools.
         var process = Process.Start(new ProcessStartInfo
         {
-            FileName = "/usr/bin/osascript",
+            FileName = File.Exists("/usr/bin/osascript") ? "/usr/bin/osascript" : "osascript",
             UseShellExecute = false,
             RedirectStandardOutput = true,
             RedirectStandardError = true,
