@@ -1,0 +1,104 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text.Json;
+using static TorraRix.Desktop.Agent.Tests.AccountJobsFactory;
+
+namespace TorraRix.Desktop.Agent.Tests;
+
+/// <summary>SSO settings, API tokens, log settings, billing and AdSignal materials through the agent.</summary>
+public class AdminJobsTests : IClassFixture<AccountJobsFactory>
+{
+    private readonly AccountJobsFactory _factory;
+
+    public AdminJobsTests(AccountJobsFactory factory) => _factory = factory;
+
+    private static async Task<JsonElement> Json(HttpResponseMessage res)
+    {
+        await Is(HttpStatusCode.OK, res);
+        return JsonDocument.Parse(await res.Content.ReadAsStringAsync()).RootElement.Clone();
+    }
+
+    [Fact]
+    public async Task Sso_settings_api_tokens_and_log_settings()
+    {
+        using var agent = _factory.CreateClient();
+        var (email, token) = await _factory.NewOwner(agent, "sso");
+
+        // Okta: set up, read, update, delete; the sign-in URL follows the active setting.
+        var okta = new { clientId = "client-1", clientSecret = "s", openIdURL = "https://127.0.0.1:8443/oauth2", active = true };
+        Assert.Equal("client-1", (await Json(await agent.PostAsJsonAsync($"/SSO/setup_okta?token={token}", okta))).GetProperty("clientId").GetString());
+        Assert.Equal(499, (int)(await agent.PostAsJsonAsync($"/SSO/setup_okta?token={token}", okta)).StatusCode);
+        await Json(await agent.PutAsJsonAsync($"/SSO/update_okta?token={token}", okta with { clientId = "client-2" }));
+        Assert.Equal("client-2", (await Json(await agent.GetAsync($"/SSO/get_okta?token={token}"))).GetProperty("clientId").GetString());
+        var url = await Json(await agent.PostAsJsonAsync("/SSO/sso_url", new { username = email, callbackUrl = "http://127.0.0.1/cb" }));
+        Assert.Contains("client_id=client-2", url.GetProperty("url").GetString());
+        await Is(HttpStatusCode.OK, await agent.DeleteAsync($"/SSO/delete_okta?token={token}"));
+        Assert.Equal(HttpStatusCode.NoContent, (await agent.GetAsync($"/SSO/get_okta?token={token}")).StatusCode);
+
+        // Entra ID and SAML.
+        await Json(await agent.PostAsJsonAsync($"/SSO/setup_entraId?token={token}", new { clientId = "entra", clientSecret = "s", openIdURL = "https://127.0.0.1:8443/entra", active = true }));
+        Assert.Equal("entra", (await Json(await agent.GetAsync($"/SSO/get_entraId?token={token}"))).GetProperty("clientId").GetString());
+        await Json(await agent.PutAsJsonAsync($"/SSO/update_entraId?token={token}", new { clientId = "entra", clientSecret = "s", openIdURL = "https://127.0.0.1:8443/entra", active = false }));
+        await Is(HttpStatusCode.OK, await agent.DeleteAsync($"/SSO/delete_entraId?token={token}"));
+        var saml = new { certificate = "MIIC", spEntityId = "sp", idPSSOURL = "https://127.0.0.1:8443/saml", active = true };
+        await Json(await agent.PostAsJsonAsync($"/SSO/setup_saml?token={token}", saml));
+        await Json(await agent.PutAsJsonAsync($"/SSO/update_saml?token={token}", saml with { spEntityId = "sp-2" }));
+        Assert.Equal("sp-2", (await Json(await agent.GetAsync($"/SSO/get_saml?token={token}"))).GetProperty("spEntityId").GetString());
+        Assert.StartsWith("https://127.0.0.1:8443/saml?RelayState=", (await Json(await agent.PostAsJsonAsync($"/SSO/sso_url_import_user?token={token}", new { username = email, callbackUrl = "cb" }))).GetProperty("url").GetString());
+        await Is(HttpStatusCode.OK, await agent.DeleteAsync($"/SSO/delete_saml?token={token}"));
+        Assert.Equal(HttpStatusCode.BadRequest, (await agent.PostAsJsonAsync($"/SSO/setup_saml?token={token}", new { active = true })).StatusCode);
+
+        // API tokens: the backend issues the token value.
+        var apiToken = await Json(await agent.PostAsJsonAsync($"/ApiToken/insert?token={token}", new { title = "ci", token = "-" }));
+        Assert.NotEqual("-", apiToken.GetProperty("token").GetString());
+        var tokens = await Json(await agent.GetAsync($"/ApiToken/get_all?token={token}"));
+        Assert.Contains("ci", tokens.ToString());
+        await Is(HttpStatusCode.OK, await agent.DeleteAsync($"/ApiToken/delete?id={apiToken.GetProperty("id").GetString()}&token={token}"));
+        Assert.DoesNotContain("ci", (await Json(await agent.GetAsync($"/ApiToken/get_all?token={token}"))).ToString());
+
+        // Account log setting.
+        var log = new { token = "t", serverAddress = "127.0.0.1", servicePort = "514", active = true, provider = 1 };
+        await Json(await agent.PostAsJsonAsync($"/AccountLogSetting/setup?token={token}", log));
+        await Json(await agent.PutAsJsonAsync($"/AccountLogSetting/update?token={token}", log with { servicePort = "1514" }));
+        Assert.Equal("1514", (await Json(await agent.GetAsync($"/AccountLogSetting/get?token={token}"))).GetProperty("servicePort").GetString());
+        await Is(HttpStatusCode.OK, await agent.DeleteAsync($"/AccountLogSetting/delete?token={token}"));
+        Assert.Equal(499, (int)(await agent.DeleteAsync($"/AccountLogSetting/delete?token={token}")).StatusCode);
+        Assert.Equal(HttpStatusCode.Unauthorized, (await agent.GetAsync("/ApiToken/get_all")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Billing_stays_unpaid_until_subscribed_and_materials()
+    {
+        using var agent = _factory.CreateClient();
+        var (email, token) = await _factory.NewOwner(agent, "bill");
+
+        Assert.Equal("unpaid", (await Json(await agent.GetAsync($"/Billing/billing_status?token={token}"))).GetProperty("status").GetString());
+        var checkout = await (await Is(HttpStatusCode.OK, await agent.PostAsJsonAsync($"/Billing/billing_subscribe?token={token}", new { priceId = "price_app", baseAddress = "http://127.0.0.1/" }))).Content.ReadAsStringAsync();
+        Assert.Contains("priceId=price_app", checkout);
+        Assert.Equal("unpaid", (await Json(await agent.GetAsync($"/Billing/billing_status?token={token}"))).GetProperty("status").GetString());
+        Assert.Equal(0, (await Json(await agent.GetAsync($"/Billing/active_subscriptions?token={token}"))).GetArrayLength());
+        Assert.False((await Json(await agent.PostAsync($"/Billing/billing_unsubscribe?token={token}", null))).GetBoolean());
+
+        // This test's own subscription (the stand-in's test route) makes it active; unsubscribing ends it.
+        await _factory.Activate(email, 1, "price_app");
+        Assert.Equal("active", (await Json(await agent.GetAsync($"/Billing/billing_status?token={token}"))).GetProperty("status").GetString());
+        Assert.Equal(1, (await Json(await agent.GetAsync($"/Billing/active_subscriptions?token={token}"))).GetArrayLength());
+        Assert.True((await Json(await agent.PostAsync($"/Billing/billing_unsubscribe?token={token}", null))).GetBoolean());
+        Assert.Equal("unpaid", (await Json(await agent.GetAsync($"/Billing/billing_status?token={token}"))).GetProperty("status").GetString());
+        Assert.Equal(HttpStatusCode.Unauthorized, (await agent.GetAsync("/Billing/billing_status")).StatusCode);
+
+        // AdSignal materials on a cloud account of the account.
+        var cloud = await Json(await agent.PostAsJsonAsync($"/Cloud/insert_account?token={token}", new { name = "media", cloudProvider = 1, accessKey = "k", secretKey = "s" }));
+        var cloudAccountId = cloud.GetProperty("id").GetString();
+        var first = await Json(await agent.PostAsJsonAsync($"/AdSignal/add_material?token={token}", new { title = "Ad one", cloudAccountId, storageName = "b", key = "one.mp4", expectedDuration = 30 }));
+        var second = await Json(await agent.PostAsJsonAsync($"/AdSignal/add_material?token={token}", new { title = "Ad two", cloudAccountId, storageName = "b", key = "two.mp4", expectedDuration = 30 }));
+        var listed = await Json(await agent.GetAsync($"/AdSignal/get_materials?token={token}&title=one"));
+        Assert.Equal(1, listed.GetProperty("total").GetInt32());
+        var compared = await Json(await agent.PostAsJsonAsync($"/AdSignal/compare_materials?token={token}", new
+        {
+            matrialId1 = first.GetProperty("material").GetProperty("id").GetInt32(), matrialId2 = second.GetProperty("material").GetProperty("id").GetInt32(),
+        }));
+        Assert.Equal(2, compared.GetProperty("materials").GetArrayLength());
+        Assert.Equal(499, (int)(await agent.PostAsJsonAsync($"/AdSignal/add_material?token={token}", new { title = "", cloudAccountId })).StatusCode);
+    }
+}
