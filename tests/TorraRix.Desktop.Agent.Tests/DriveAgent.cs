@@ -1,5 +1,6 @@
 using System.Net.Http.Json;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Mvc.Testing;
 
@@ -67,6 +68,27 @@ public sealed class DriveAgent : IAsyncLifetime
         prefix = "a" + Guid.NewGuid().ToString("N")[..12];
         _prefixes.Add(prefix);
         return Directory.CreateDirectory(Path.Combine(FastrRoot, Bucket, prefix)).FullName;
+    }
+
+    public sealed record Drive(string Id, string Name, string Local, string Cloud, string Prefix);
+
+    /// <summary>Adds a drive through Management/clouddrive and moves its cache to a temp folder.</summary>
+    public async Task<Drive> CreateDriveAsync(string driveName, int syncType)
+    {
+        var cloud = NewPrefix(out var prefix);
+        var created = await Json(await Client.PostAsJsonAsync("/Management/clouddrive", new
+        {
+            name = "drive-" + prefix, storageName = Bucket, storageId = Bucket, prefix, driveName,
+            driveType = 2, syncType, allowDelete = true, maximumCacheSize = 1L << 30, syncIntervalSeconds = 2,
+            transferOptions = Options(), account = Account()
+        }));
+        var moved = JsonNode.Parse(created.GetRawText())!;
+        var cachePath = (string)moved["localPath"]!;
+        var local = Directory.CreateDirectory(Path.Combine(Temp, prefix)).FullName;
+        moved["localPath"] = local;
+        await Json(await Client.PutAsJsonAsync($"/Management/clouddrive_change_cache/{moved["id"]}", moved));
+        Directory.Delete(cachePath);
+        return new Drive((string)moved["id"]!, (string)moved["name"]!, local, cloud, prefix);
     }
 
     public static object Account() => new

@@ -37,7 +37,7 @@ public class SharedDriveJobsTests : IClassFixture<DriveAgent>
             new { id = grantId, userId = me.GetProperty("userId").GetString(), sharedCloudDriveId = sharedId, permissionType = 1 }
         })).EnsureSuccessStatusCode();
 
-        using var socket = await ConnectAsync("/notification");
+        using var socket = await ConnectAsync(_agent, "/notification");
         var sync = await DriveAgent.Json(await _agent.Client.PostAsync("/Galdavio/sync", null));
         Assert.True(sync.GetProperty("isSuccess").GetBoolean());
         Assert.Contains("galdavio_connected", await ReceiveUntilAsync(socket, "galdavio_connected"));
@@ -69,10 +69,10 @@ public class SharedDriveJobsTests : IClassFixture<DriveAgent>
         Assert.Equal(HttpStatusCode.BadRequest, (await _agent.Client.GetAsync("/statechange")).StatusCode);
     }
 
-    private async Task<WebSocket> ConnectAsync(string path)
+    public static async Task<WebSocket> ConnectAsync(DriveAgent agent, string path)
     {
-        var ws = _agent.Factory.Server.CreateWebSocketClient();
-        return await ws.ConnectAsync(new Uri(_agent.Factory.Server.BaseAddress, path), CancellationToken.None);
+        var ws = agent.Factory.Server.CreateWebSocketClient();
+        return await ws.ConnectAsync(new Uri(agent.Factory.Server.BaseAddress, path), CancellationToken.None);
     }
 
     /// <summary>Reads text messages until one contains <paramref name="marker"/>.</summary>
