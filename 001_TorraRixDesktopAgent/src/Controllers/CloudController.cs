@@ -219,10 +219,15 @@ public async Task<ActionResult> UploadObject([FromBody] UploadFileRequest reques
             {
                 await _cloudService.UploadObject(request, transferCts.Token, deleteFile: false);
                 GlobalClientTransferManager.CompleteTransfer(transferId);
+                lock (_transferLock)
+                {
+                    (transferStatus.Status, transferStatus.BytesTransferred, transferStatus.Progress, transferStatus.EndTime) = ("completed", fileSize, 100, DateTime.UtcNow);
+                }
                 await UpdateTransferHistoryAsync(bgToken, bgHistory, TransferStatus.Completed, 
                     transferredSize: fileSize, transferredObjects: 1);
             }
-            catch (OperationCanceledException)
+            // The provider wraps the cancellation in its own error; the status stays "cancelled".
+            catch (Exception) when (transferCts.IsCancellationRequested)
             {
                 await UpdateTransferHistoryAsync(bgToken, bgHistory, TransferStatus.Cancelled);
             }
@@ -338,10 +343,15 @@ public async Task<ActionResult> DownloadObject([FromBody] DownloadFileRequest re
                 {
                     await _cloudService.DownloadObject(request, transferCts.Token);
                     GlobalClientTransferManager.CompleteTransfer(transferId);
+                    lock (_transferLock)
+                    {
+                        (transferStatus.Status, transferStatus.Progress, transferStatus.EndTime) = ("completed", 100, DateTime.UtcNow);
+                    }
                     await UpdateTransferHistoryAsync(bgToken, bgHistory, TransferStatus.Completed, 
                         transferredObjects: 1);
                 }
-                catch (OperationCanceledException)
+                // The provider wraps the cancellation in its own error; the status stays "cancelled".
+                catch (Exception) when (transferCts.IsCancellationRequested)
                 {
                     await UpdateTransferHistoryAsync(bgToken, bgHistory, TransferStatus.Cancelled);
                 }
@@ -1191,6 +1201,15 @@ public async Task<ActionResult> DownloadObject([FromBody] DownloadFileRequest re
 
             bool cancelled = false;
 
+            // Marked before the server is asked, so that a transfer the server is only now starting
+            // sees the cancel once it has the server's id (ExecuteP2PTransferAsyncSafe).
+            string serverTransferId;
+            lock (_transferLock)
+            {
+                localStatus.Status = "cancelled";
+                serverTransferId = localStatus.Metadata.TryGetValue("ServerTransferId", out var sid) ? sid : transferId;
+            }
+
             // Try to cancel on source server if available
             if (!string.IsNullOrEmpty(localStatus.SourceServerUrl))
             {
@@ -1213,7 +1232,6 @@ public async Task<ActionResult> DownloadObject([FromBody] DownloadFileRequest re
                             UserAgent = "TorraRix-P2P-Client"
                         }, null, _loggerFactory);
 
-                        var serverTransferId = localStatus.Metadata.TryGetValue("ServerTransferId", out var sid) ? sid : transferId;
                         cancelled = await providerService.CancelPeerToPeerTransferAsync(sourceAccount, serverTransferId);
                     }
                     catch (Exception ex)
@@ -2420,11 +2438,12 @@ public async Task<ActionResult> DownloadObject([FromBody] DownloadFileRequest re
 
             logger?.LogInformation("Starting P2P transfer execution for TransferId: {TransferId}", transferId);
             
-            // Update status to starting
+            // Update status to starting, unless it was cancelled already
             lock (_transferLock)
             {
                 if (_activeTransfers.TryGetValue(transferId, out var status))
                 {
+                    if (status.Status == "cancelled") return;
                     status.Status = "starting";
                     _activeTransfers[transferId] = status;
                 }
@@ -2456,14 +2475,23 @@ public async Task<ActionResult> DownloadObject([FromBody] DownloadFileRequest re
                 transferId, serverTransferId);
 
             // Update our local transfer status with the server's transfer ID for tracking
+            var cancelledMeanwhile = false;
             lock (_transferLock)
             {
                 if (_activeTransfers.TryGetValue(transferId, out var status))
                 {
-                    status.Status = "initiated";
+                    // A cancel that came before the server knew the transfer stays in force.
+                    cancelledMeanwhile = status.Status == "cancelled";
+                    if (!cancelledMeanwhile) status.Status = "initiated";
                     status.Metadata["ServerTransferId"] = serverTransferId;
                     _activeTransfers[transferId] = status;
                 }
+            }
+
+            if (cancelledMeanwhile)
+            {
+                await providerService.CancelPeerToPeerTransferAsync(request.SourceAccount, serverTransferId);
+                return;
             }
 
             await SendTransferStatusNotificationSafe(transferId, "initiated", 0, 0, 0, null, notificationWebSocketGroup, loggerFactory);
