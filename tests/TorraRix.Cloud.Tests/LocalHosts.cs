@@ -15,7 +15,7 @@ internal static class LocalHosts
     public static readonly string Moto = Env("MOTO_URL", "http://127.0.0.1:5000");
     public static readonly string MotoTls = Env("MOTO_TLS_URL", "https://127.0.0.1:5001");
     public static readonly string Azurite = Env("AZURITE_BLOB_URL", "http://127.0.0.1:10000/devstoreaccount1");
-    public static readonly string CloudApis = Env("CLOUDAPIS_URL", "http://127.0.0.1:5080");
+    public static readonly string CloudApis = Env("CLOUDAPIS_URL", "http://127.0.0.1:5082");
     public const string AzuriteAccount = "devstoreaccount1";
     public const string AzuriteKey = "Eby8vdM02xNOcqFlqUwJPLlmEtlCDXJ1OUzFT50uSRZ6IFsuFq2UVErCz4I6tq/K1SZFPTOtr/KBHBeksoGMGw==";
 

@@ -16,8 +16,8 @@ namespace TorraRix.Cloud.Tests;
 /// </summary>
 public class LocalHttpProviderTests
 {
-    private static readonly string UrlA = Env("FASTR_STUB_URL_A", "http://127.0.0.1:5080");
-    private static readonly string UrlB = Env("FASTR_STUB_URL_B", "http://127.0.0.1:5081");
+    private static readonly string UrlA = Env("FASTR_STUB_URL_A", "http://127.0.0.1:5081");
+    private static readonly string UrlB = Env("FASTR_STUB_URL_B", "http://127.0.0.1:5083");
     private static readonly string RootA = Env("FASTR_STUB_ROOT_A", Path.Combine(Path.GetTempPath(), "fastr-a"));
     private static readonly string RootB = Env("FASTR_STUB_ROOT_B", Path.Combine(Path.GetTempPath(), "fastr-b"));
     private const string Bucket = "bucket";

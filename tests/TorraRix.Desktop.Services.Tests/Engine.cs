@@ -20,7 +20,7 @@ namespace TorraRix.Desktop.Services.Tests;
 /// </summary>
 internal sealed class Engine : IDisposable
 {
-    public static readonly string Url = Env("FASTR_STUB_URL_A", "http://127.0.0.1:5080");
+    public static readonly string Url = Env("FASTR_STUB_URL_A", "http://127.0.0.1:5081");
     public static readonly string Root = Env("FASTR_STUB_ROOT_A", Path.Combine(Path.GetTempPath(), "fastr-a"));
     public const string Bucket = "bucket";
     public static readonly ILoggerFactory Logs = NullLoggerFactory.Instance;
