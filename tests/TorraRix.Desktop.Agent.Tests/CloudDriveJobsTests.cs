@@ -66,4 +66,55 @@ public class CloudDriveJobsTests : IClassFixture<DriveAgent>
         Assert.False(Directory.Exists(local));
         Directory.Delete(cachePath);
     }
+
+    [Fact]
+    public async Task Drive_reports_count_the_synced_file()
+    {
+        var client = _agent.Client;
+        var drive = await _agent.CreateDriveAsync("R", syncType: 2);
+        var file = Path.Combine(drive.Local, "report.txt");
+        await File.WriteAllTextAsync(file, "12345");
+        await DriveAgent.Until(() => DriveAgent.Read(Path.Combine(drive.Cloud, "report.txt")) == "12345", "report.txt is uploaded");
+
+        async Task<JsonElement> Report(string name, string query = "") =>
+            await DriveAgent.Json(await client.GetAsync($"/DriveReport/{name}/{drive.Id}?token={Uri.EscapeDataString(_agent.Token)}{query}"));
+
+        await DriveAgent.Until(async () => (await Report("sync_health")).GetProperty("filesNormal").GetInt64() == 1, "report.txt is Normal");
+        var summary = await Report("summary");
+        Assert.Equal(drive.Name, summary.GetProperty("name").GetString());
+        Assert.Equal(1, summary.GetProperty("totalFiles").GetInt64());
+        Assert.Equal(5, summary.GetProperty("totalSizeBytes").GetInt64());
+        var states = await Report("file_states");
+        Assert.Equal(1, states.GetProperty("total").GetInt32());
+        Assert.Equal("report.txt", states.GetProperty("files").EnumerateArray().Single().GetProperty("fileName").GetString());
+        Assert.Contains((await Report("file_distribution")).GetProperty("largestFiles").EnumerateArray(), f => f.ToString().Contains("report.txt"));
+        Assert.Equal(drive.Id, (await Report("dashboard")).GetProperty("summary").GetProperty("driveId").GetString());
+        // A drive of one's own has no shared drive id, so the backend's history has nothing for it.
+        var activity = await Report("transfer_activity", "&direction=1");
+        Assert.Equal("Upload", activity.GetProperty("direction").GetString());
+        Assert.Equal(0, activity.GetProperty("total").GetInt32());
+        Assert.Equal(JsonValueKind.Array, (await Report("historical_trends")).GetProperty("transfersPerDay").ValueKind);
+
+        Assert.Equal(499, (int)(await client.GetAsync("/DriveReport/summary/nope")).StatusCode);
+        Assert.Equal(499, (int)(await client.GetAsync("/DriveReport/file_states/nope")).StatusCode);
+    }
+
+    [Fact]
+    public async Task Local_file_system_is_listed()
+    {
+        var client = _agent.Client;
+        var root = Directory.CreateDirectory(Path.Combine(_agent.Temp, "fs-" + Guid.NewGuid().ToString("N")[..8])).FullName;
+        Directory.CreateDirectory(Path.Combine(root, "sub"));
+        await File.WriteAllTextAsync(Path.Combine(root, "f.txt"), "x");
+
+        Assert.Contains("/", (await DriveAgent.Json(await client.GetAsync("/Management/list_drives"))).EnumerateArray().Select(d => d.GetString()));
+        await _agent.CreateDriveAsync("Q", syncType: 2);
+        var letters = (await DriveAgent.Json(await client.GetAsync("/Management/list_available_drives"))).EnumerateArray().Select(d => d.GetString()).ToList();
+        Assert.Contains("E", letters);
+        Assert.DoesNotContain("Q", letters);
+        Assert.Equal([Path.Combine(root, "sub")], (await DriveAgent.Json(await client.GetAsync($"/Management/list_directories?path={Uri.EscapeDataString(root)}"))).EnumerateArray().Select(d => d.GetString()));
+        var entries = await DriveAgent.Json(await client.GetAsync($"/Management/list_files_directories?path={Uri.EscapeDataString(root)}"));
+        Assert.Equal(["f.txt:1", "sub:2"], entries.EnumerateArray().Select(e => $"{e.GetProperty("fileName").GetString()}:{e.GetProperty("objectType").GetInt32()}").Order());
+        Assert.Empty((await DriveAgent.Json(await client.GetAsync($"/Management/list_files_directories?path={Uri.EscapeDataString(Path.Combine(root, "missing"))}"))).EnumerateArray());
+    }
 }
