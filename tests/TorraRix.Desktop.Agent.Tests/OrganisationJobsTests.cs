@@ -39,7 +39,9 @@ public class OrganisationJobsTests : IClassFixture<AccountJobsFactory>
         // Filters, paging and sorting reach the backend.
         var all = await Json(await agent.GetAsync($"/User/get_all_users?token={token}&sortfield=Email&descending=false&pagesize=2"));
         Assert.Equal(3, all.GetProperty("total").GetInt32());
-        Assert.Equal(2, all.GetProperty("data").GetArrayLength());
+        var page1 = Names(all, "email");
+        Assert.Equal(page1.Order(StringComparer.OrdinalIgnoreCase), page1);
+        Assert.Equal(2, page1.Count);
         Assert.Equal([email], Names(await Json(await agent.GetAsync($"/User/get_all_users?token={token}&username=invited")), "email"));
         Assert.Equal([email], Names(await Json(await agent.GetAsync($"/User/get_all_users?token={token}&userType=DesktopStandardUser&userStatus=Pending")), "email"));
         Assert.Contains(email, Names(await Json(await agent.GetAsync($"/User/get_all_users_with_details?token={token}")), "email"));
@@ -114,7 +116,13 @@ public class OrganisationJobsTests : IClassFixture<AccountJobsFactory>
         await Is(HttpStatusCode.OK, await agent.PostAsJsonAsync($"/UsersPermission/usergroups_project_permission?token={token}", new[] { new { userGroupId = groupId, projectId, permissionType = 1 } }));
         await Is(HttpStatusCode.OK, await agent.PostAsJsonAsync($"/UsersPermission/usergroup_sharedclouddrive_permission?token={token}", new[] { new { userGroupId = groupId, sharedCloudDriveId = driveId, permissionType = 1 } }));
         Assert.Contains("Apollo 11", await Text(agent, $"/UsersPermission/get_projects_assigned_to_user?token={token}&userId={userId}"));
-        Assert.Contains("Footage 2", await Text(agent, $"/UsersPermission/get_sharedclouddrive_assigned_to_user?token={token}&userId={userId}"));
+        // A second drive sorts first by name in the default listing of the user's drives; PUT changes a grant.
+        var second = await Json(await agent.PostAsJsonAsync($"/SharedCloudDrive/insert?token={token}", new { name = "Archive", storageName = "bucket", cloudAccountId = cloud.GetProperty("id").GetString(), active = true }));
+        await Is(HttpStatusCode.OK, await agent.PostAsJsonAsync($"/UsersPermission/users_sharedclouddrive_permision?token={token}", new[] { new { userId, sharedCloudDriveId = second.GetProperty("id").GetString(), permissionType = 1 } }));
+        await Is(HttpStatusCode.OK, await agent.PutAsJsonAsync($"/UsersPermission/users_sharedclouddrive_permision?token={token}", new[] { new { userId, sharedCloudDriveId = second.GetProperty("id").GetString(), permissionType = 2 } }));
+        var userDrives = (await Json(await agent.GetAsync($"/UsersPermission/get_sharedclouddrive_assigned_to_user?token={token}&userId={userId}"))).GetProperty("data");
+        Assert.Equal(["Archive", "Footage 2"], userDrives.EnumerateArray().Select(x => x.GetProperty("sharedCloudDrive").GetProperty("name").GetString()).ToArray());
+        Assert.Equal(2, userDrives[0].GetProperty("permission").GetProperty("permissionType").GetInt32());
         Assert.Contains("Apollo 11", await Text(agent, $"/UsersPermission/get_projects_assigned_to_usergroup?token={token}&userGroupId={groupId}"));
         Assert.Contains("Footage 2", await Text(agent, $"/UsersPermission/get_sharedclouddrive_assigned_to_usergroup?token={token}&userGroupId={groupId}"));
         Assert.Contains("Editors A", await Text(agent, $"/UsersPermission/get_usergroups_assigned_to_project?token={token}&projectId={projectId}"));
@@ -138,7 +146,13 @@ public class OrganisationJobsTests : IClassFixture<AccountJobsFactory>
         await Is(HttpStatusCode.OK, await agent.DeleteAsync($"/UserGroup/delete?id={groupId}&token={token}"));
         await Is(HttpStatusCode.OK, await agent.DeleteAsync($"/SharedCloudDrive/delete?id={driveId}&token={token}"));
         Assert.Empty(Names(await Json(await agent.GetAsync($"/UserGroup/get_all?token={token}")), "name"));
-        Assert.Empty(Names(await Json(await agent.GetAsync($"/SharedCloudDrive/get_all?token={token}")), "name"));
+        Assert.Equal(["Archive"], Names(await Json(await agent.GetAsync($"/SharedCloudDrive/get_all?token={token}")), "name"));
+        // Import: a new user by e-mail joins a group made on the way.
+        var imported = NewEmail("imported");
+        await Is(HttpStatusCode.OK, await agent.PostAsJsonAsync($"/UserGroup/import_users?token={token}", new[] { new { user = new { email = imported, username = imported, firstname = "I", lastname = "M" }, userGroups = new[] { new { name = "Imported" } } } }));
+        var importedGroup = (await Json(await agent.GetAsync($"/UserGroup/get_all?token={token}"))).GetProperty("data")[0];
+        Assert.Equal("Imported", importedGroup.GetProperty("name").GetString());
+        Assert.Contains(imported, await Text(agent, $"/UserGroup/get_assigned_users?token={token}&userGroupId={importedGroup.GetProperty("id").GetString()}"));
         Assert.Equal(HttpStatusCode.Unauthorized, (await agent.GetAsync("/Projects/get_all")).StatusCode);
     }
 }

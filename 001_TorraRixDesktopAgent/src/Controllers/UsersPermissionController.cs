@@ -105,8 +105,11 @@ namespace TorraRix.Desktop.Agent.Controllers
             return Ok(await _userPermissionService.GetUsersAssignedToSharedCloudDrive(token, sharedCloudDriveId, page, pagesize, sortfield, descending, username, cancellationToken));
         }
 
+        /// <summary>
+        /// The default sort path follows the DTO's property as spelled, SharedClouDrive.
+        /// </summary>
         [HttpGet("get_sharedclouddrive_assigned_to_user")]
-        public async Task<ActionResult<DTOResDesktopObject<UserSharedCloudDrivePermissionDTO>>> GetSharedCloudDrivesAssignedToUser([FromQuery] string token, [FromQuery] Guid userId, [FromQuery] int page = 1, [FromQuery] int pagesize = 50, [FromQuery] string sortfield = "SharedCloudDrive.Name", [FromQuery] bool descending = false, [FromQuery] string name = null, CancellationToken cancellationToken = default)
+        public async Task<ActionResult<DTOResDesktopObject<UserSharedCloudDrivePermissionDTO>>> GetSharedCloudDrivesAssignedToUser([FromQuery] string token, [FromQuery] Guid userId, [FromQuery] int page = 1, [FromQuery] int pagesize = 50, [FromQuery] string sortfield = "SharedClouDrive.Name", [FromQuery] bool descending = false, [FromQuery] string name = null, CancellationToken cancellationToken = default)
         {
             return Ok(await _userPermissionService.GetSharedCloudDrivesAssignedToUser(token, userId, page, pagesize, sortfield, descending, name, cancellationToken));
         }
