@@ -68,19 +68,19 @@ public static class CloudJobs
     public static async Task<JsonElement> AddAccountAsync(HttpClient agent, string token, object account) =>
         await Json(await agent.PostAsJsonAsync($"/Cloud/insert_account?token={token}", account));
 
-    public static object S3Account() => new { cloudType = 1, name = NewName("s3"), accessKey = "test", secretKey = "test", serviceUrl = Moto, active = true };
+    public static object S3Account(int cloudType = 1) => new { cloudType, name = NewName("s3"), accessKey = "test", secretKey = "test", serviceUrl = Moto, active = true };
 
     public static object AzureAccount() => new { cloudType = 4, name = NewName("az"), accessKey = AzuriteAccount, secretKey = AzuriteKey, serviceUrl = Azurite, active = true };
 
     public static object FastrAccount(string url) => new { cloudType = 2048, name = NewName("fastr"), accessKey = "", secretKey = "", serviceUrl = url, active = true };
 
-    /// <summary>A new bucket (S3, Azure) or the stand-in's bucket (LocalHttp) for one test.</summary>
+    /// <summary>A new bucket (S3 kinds, Azure) or the stand-in's bucket (LocalHttp) for one test.</summary>
     public static async Task<string> NewBucketAsync(int cloudType)
     {
         var name = NewName("t");
         switch (cloudType)
         {
-            case 1:
+            case 1 or 2 or 8: // AWS, Wasabi, generic S3 on moto
                 using (var http = new HttpClient())
                     Ok(await http.PutAsync($"{Moto}/{name}", null)); // moto takes unsigned requests
                 return name;

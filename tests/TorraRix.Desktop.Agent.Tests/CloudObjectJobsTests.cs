@@ -19,11 +19,13 @@ public class CloudObjectJobsTests : IClassFixture<CloudJobsAgent>
     [InlineData(1)]
     [InlineData(4)]
     [InlineData(2048)]
+    [InlineData(2)]
+    [InlineData(8)]
     public async Task Upload_lists_downloads_and_deletes(int cloudType)
     {
         using var client = _agent.CreateClient();
         var token = await SignInAsync(client);
-        var account = await AddAccountAsync(client, token, cloudType switch { 1 => S3Account(), 4 => AzureAccount(), _ => FastrAccount(FastrA) });
+        var account = await AddAccountAsync(client, token, cloudType switch { 4 => AzureAccount(), 2048 => FastrAccount(FastrA), _ => S3Account(cloudType) });
         var bucket = await NewBucketAsync(cloudType);
         var folder = NewName("d");
 
