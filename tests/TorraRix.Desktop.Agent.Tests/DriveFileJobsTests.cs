@@ -132,7 +132,7 @@ public class DriveFileJobsTests : IClassFixture<DriveAgent>
         var bucket = "drive-" + Guid.NewGuid().ToString("N")[..12];
         using var plain = new HttpClient();
         (await plain.PutAsync($"{moto}/{bucket}", null)).EnsureSuccessStatusCode();
-        await DriveAgent.Json(await Client.PostAsJsonAsync("/Management/clouddrive", new
+        var created = await DriveAgent.Json(await Client.PostAsJsonAsync("/Management/clouddrive", new
         {
             name = bucket, storageName = bucket, storageId = bucket, driveName = "P", driveType = 2, syncType = 1,
             maximumCacheSize = 1L << 30, transferOptions = DriveAgent.Options(),
@@ -145,5 +145,7 @@ public class DriveFileJobsTests : IClassFixture<DriveAgent>
 
         Assert.Equal(499, (int)(await Client.PostAsJsonAsync("/Management/generate_presigned_urls", new { driveName = bucket, relativePath = "../../x", uploadKey = "x" })).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await Client.PostAsJsonAsync("/Management/generate_presigned_urls", new { driveName = "nope", relativePath = "p.txt", uploadKey = "x" })).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await Client.DeleteAsync($"/Management/clouddrive/{created.GetProperty("id").GetString()}")).StatusCode);
+        Assert.False(Directory.Exists(created.GetProperty("localPath").GetString()));
     }
 }
