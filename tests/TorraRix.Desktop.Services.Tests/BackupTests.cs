@@ -20,6 +20,7 @@ public class BackupTests
 
             await File.WriteAllTextAsync(existing, "v2 changed");
             await Engine.Until(() => Engine.Read(cloud) == "v2 changed", "the changed file is uploaded");
+            await Engine.Until(() => backup.FileStateManager.Get(existing)?.State == FileState.Normal, "kept.txt is Normal again");
 
             var report = new BackupReportService().GetFileStates(backup);
             var stored = backup.FileStateManager.GetAll(t => !t.IsDirectory);
