@@ -1,4 +1,5 @@
 using System.Net;
+using System.Reflection;
 using System.Text;
 using Belnenia.Fastr.Tunnel.Turn;
 
@@ -68,6 +69,31 @@ public class TurnTests
         Assert.Equal("quic in", Encoding.UTF8.GetString(atApp.Buffer));
         Assert.Equal(local, atApp.RemoteEndPoint);
         Assert.True(relay.IsActive);
+    }
+
+    [Fact]
+    public async Task TurnUdpRelay_RefreshSucceedsWhileForwardingLoopReads()
+    {
+        using var peer = Coturn.Socket();
+        using var app = Coturn.Socket();
+        await using var relay = new TurnUdpRelay();
+        var local = await relay.StartAsync(Coturn.Host, Coturn.TurnPort, Coturn.Credentials(), (IPEndPoint)peer.Client.LocalEndPoint!);
+        await app.SendAsync(Encoding.UTF8.GetBytes("out"), local);
+        var relayed = (await Coturn.ReceiveAsync(peer)).RemoteEndPoint;
+        await peer.SendAsync(Encoding.UTF8.GetBytes("in"), relayed);
+        Assert.Equal("in", Encoding.UTF8.GetString((await Coturn.ReceiveAsync(app)).Buffer));
+
+        // What the refresh loop runs, on the relay's own client while its forwarding loop is reading.
+        var client = (TurnClient)typeof(TurnUdpRelay).GetField("_turnClient", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(relay)!;
+        var expiresBefore = client.CurrentAllocation!.ExpiresAt;
+        await Task.Delay(20);
+        using var cts = new CancellationTokenSource(3000);
+        await client.RefreshAllocationAsync(cts.Token);
+        Assert.True(client.CurrentAllocation.ExpiresAt > expiresBefore);
+        await client.BindChannelAsync(client.CurrentChannelBinding!.PeerEndpoint, cts.Token);
+
+        await peer.SendAsync(Encoding.UTF8.GetBytes("after refresh"), relayed);
+        Assert.Equal("after refresh", Encoding.UTF8.GetString((await Coturn.ReceiveAsync(app)).Buffer));
     }
 
     [Fact]

@@ -1,4 +1,5 @@
 using System.Buffers.Binary;
+using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
@@ -23,6 +24,9 @@ public class TurnClient : IAsyncDisposable
     private Task? _refreshTask;
     private readonly ILogger<TurnClient>? _logger;
     private readonly int _timeoutMs;
+    // Replies a forwarding loop reads in ReceiveAsync, by transaction ID, for the request waiting on them.
+    private readonly ConcurrentDictionary<string, TaskCompletionSource<StunMessage>> _pending = new();
+    private int _readers; // ReceiveAsync socket reads in progress
 
     public string? SessionId { get; set; }
 
@@ -233,7 +237,10 @@ public class TurnClient : IAsyncDisposable
 
         while (!ct.IsCancellationRequested)
         {
-            var result = await _udpClient.ReceiveAsync(ct);
+            UdpReceiveResult result;
+            Interlocked.Increment(ref _readers);
+            try { result = await _udpClient.ReceiveAsync(ct); }
+            finally { Interlocked.Decrement(ref _readers); }
             var data = result.Buffer;
 
             if (debugEnabled)
@@ -298,6 +305,13 @@ public class TurnClient : IAsyncDisposable
                 }
                 if (debugEnabled)
                     _logger?.LogDebug("TURN recv: DataIndication without DATA attribute, skipping [session={Session}]", SessionId);
+                continue;
+            }
+
+            // Any other STUN message is a reply (refresh, channel bind); it goes to its waiting request.
+            if (stunMessage != null)
+            {
+                Pending(stunMessage.TransactionId).TrySetResult(stunMessage);
                 continue;
             }
 
@@ -739,8 +753,10 @@ public class TurnClient : IAsyncDisposable
     }
 
     /// <summary>
-    /// Waits for the response whose transaction ID matches. Datagrams from other sources or with
-    /// other IDs are read and discarded, including any ChannelData that arrives meanwhile.
+    /// Waits for the response whose transaction ID matches. While ReceiveAsync is reading the
+    /// socket (a relay's forwarding loop) the reply is taken from it; otherwise the socket is read
+    /// here, and datagrams from other sources or with other IDs are discarded, including any
+    /// ChannelData that arrives meanwhile.
     /// </summary>
     private async Task<StunMessage?> ReceiveStunResponseAsync(byte[] expectedTransactionId, CancellationToken ct)
     {
@@ -750,12 +766,21 @@ public class TurnClient : IAsyncDisposable
         using var timeoutCts = new CancellationTokenSource(_timeoutMs);
         // Linking the caller token with the timeout ends the wait on either one.
         using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(ct, timeoutCts.Token);
+        var handedOver = Pending(expectedTransactionId).Task;
 
         try
         {
             while (!linkedCts.IsCancellationRequested)
             {
-                var result = await _udpClient.ReceiveAsync(linkedCts.Token);
+                if (Volatile.Read(ref _readers) > 0 || handedOver.IsCompleted)
+                    return await handedOver.WaitAsync(linkedCts.Token);
+                var receive = _udpClient.ReceiveAsync(linkedCts.Token).AsTask();
+                if (await Task.WhenAny(receive, handedOver) == handedOver)
+                {
+                    linkedCts.Cancel();
+                    return await handedOver;
+                }
+                var result = await receive;
                 if (_serverEndpoint == null || !_serverEndpoint.Equals(result.RemoteEndPoint))
                 {
                     _logger?.LogDebug("TURN: ignoring packet from non-server endpoint {Source} [session={Session}]", result.RemoteEndPoint, SessionId);
@@ -765,6 +790,8 @@ public class TurnClient : IAsyncDisposable
 
                 if (response != null && response.TransactionId.SequenceEqual(expectedTransactionId))
                     return response;
+                if (response != null) // another request's reply goes to that request
+                    Pending(response.TransactionId).TrySetResult(response);
 
                 _logger?.LogDebug("TURN: ignoring response with mismatched txId [session={Session}]", SessionId);
             }
@@ -773,7 +800,14 @@ public class TurnClient : IAsyncDisposable
         {
             _logger?.LogWarning("TURN response timed out after {Timeout}ms [session={Session}]", _timeoutMs, SessionId);
         }
+        finally
+        {
+            _pending.TryRemove(Convert.ToHexString(expectedTransactionId), out _);
+        }
 
         return null;
     }
+
+    private TaskCompletionSource<StunMessage> Pending(byte[] transactionId) =>
+        _pending.GetOrAdd(Convert.ToHexString(transactionId), _ => new(TaskCreationOptions.RunContinuationsAsynchronously));
 }
