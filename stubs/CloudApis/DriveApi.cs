@@ -30,7 +30,8 @@ internal sealed class DriveApi(string root)
         }
         var upload = s.Length == 4 && s[0] == "upload" && s[1] == "drive" && s[2] == "v3" && s[3] == "files";
         if (!upload && (s.Length < 3 || s[0] != "drive" || s[1] != "v3")) return false;
-        var user = await Http.UserAsync(ctx);
+        // A resumable session's address is its own authority (as on Google): its PUTs carry no token.
+        var user = upload && ctx.Request.Method == "PUT" ? "" : await Http.UserAsync(ctx);
         if (user == null) return true;
         Directory.CreateDirectory(root);
         BaseUrl ??= $"{ctx.Request.Scheme}://{ctx.Request.Host}";

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Security.Cryptography;
 using System.Text.Json;
 using Azure.Storage;
 using Azure.Storage.Blobs;
@@ -22,6 +23,10 @@ public class CloudJobsAgent : WebApplicationFactory<Program>
         // AWSSDK reads AWS_ENDPOINT_URL_S3; the agent's S3 accounts have no endpoint of their own.
         if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("AWS_ENDPOINT_URL_S3")))
             Environment.SetEnvironmentVariable("AWS_ENDPOINT_URL_S3", CloudJobs.Moto);
+        // The Google Cloud Storage, Google Drive and OneDrive providers read these (.ci/start-cloudapis.sh).
+        foreach (var (name, value) in new[] { ("GOOGLE_STORAGE_URL", CloudJobs.CloudApis + "/storage/v1/"), ("GOOGLE_APIS_URL", CloudJobs.CloudApis), ("MICROSOFT_GRAPH_URL", CloudJobs.CloudApis) })
+            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable(name)))
+                Environment.SetEnvironmentVariable(name, value);
     }
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
@@ -40,6 +45,7 @@ public static class CloudJobs
     public static readonly string FastrB = Env("FASTR_STUB_URL_B", "http://127.0.0.1:5091");
     public static readonly string FastrRootA = Env("FASTR_STUB_ROOT_A", Path.Combine(Path.GetTempPath(), "fastr-a"));
     public static readonly string FastrRootB = Env("FASTR_STUB_ROOT_B", Path.Combine(Path.GetTempPath(), "fastr-b"));
+    public static readonly string CloudApis = Env("CLOUDAPIS_URL", "http://127.0.0.1:5082");
     public const string AzuriteAccount = "devstoreaccount1";
     public const string AzuriteKey = "Eby8vdM02xNOcqFlqUwJPLlmEtlCDXJ1OUzFT50uSRZ6IFsuFq2UVErCz4I6tq/K1SZFPTOtr/KBHBeksoGMGw==";
 
@@ -74,7 +80,21 @@ public static class CloudJobs
 
     public static object FastrAccount(string url) => new { cloudType = 2048, name = NewName("fastr"), accessKey = "", secretKey = "", serviceUrl = url, active = true };
 
-    /// <summary>A new bucket (S3 kinds, Azure) or the stand-in's bucket (LocalHttp) for one test.</summary>
+    /// <summary>
+    /// An account on the cloud API stand-in (Google Cloud Storage with a service-account key; Google Drive
+    /// and OneDrive with an expired OAuth token, each refresh token its own user; Frame.io by token) or
+    /// on the in-process Dropbox and Box stand-ins.
+    /// </summary>
+    public static object OtherAccount(int cloudType)
+    {
+        using var rsa = RSA.Create(2048);
+        var credentials = cloudType == 16
+            ? JsonSerializer.Serialize(new Dictionary<string, string> { ["type"] = "service_account", ["project_id"] = "local-project", ["private_key_id"] = "key1", ["private_key"] = rsa.ExportPkcs8PrivateKeyPem(), ["client_email"] = "tester@local-project.iam.gserviceaccount.com", ["client_id"] = "1", ["token_uri"] = CloudApis + "/token" })
+            : JsonSerializer.Serialize(new { AccessToken = "expired", RefreshToken = NewName("user"), ExpiryTime = DateTime.UtcNow.AddHours(-1) });
+        return new { cloudType, name = NewName("c"), accessKey = "", secretKey = NewName("token"), serviceUrl = CloudApis + "/frame/v2", credentialsData = credentials, active = true };
+    }
+
+    /// <summary>A new bucket (S3 kinds, Azure, Google Cloud Storage) or the provider's one storage for one test.</summary>
     public static async Task<string> NewBucketAsync(int cloudType)
     {
         var name = NewName("t");
@@ -87,8 +107,15 @@ public static class CloudJobs
             case 4:
                 await new BlobServiceClient(new Uri(Azurite), new StorageSharedKeyCredential(AzuriteAccount, AzuriteKey)).CreateBlobContainerAsync(name);
                 return name;
+            case 16:
+                using (var http = new HttpClient())
+                {
+                    http.DefaultRequestHeaders.Authorization = new("Bearer", "service-account");
+                    Ok(await http.PostAsJsonAsync($"{CloudApis}/storage/v1/b?project=local-project", new { name }));
+                }
+                return name;
             default:
-                return "bucket";
+                return cloudType switch { 1024 => "My Drive", 512 => "OneDrive", 32 => "Project", 128 => "Dropbox", 256 => "Box", _ => "bucket" };
         }
     }
 
