@@ -29,7 +29,8 @@ public class BackupTests
             Assert.Contains(report.Files, f => f.FileName == "kept.txt");
 
             File.Delete(existing);
-            await Engine.Until(() => backup.FileStateManager.Get(existing)?.State == FileState.Deleting, "the delete is seen");
+            // The watcher marks it Deleting, or a sync cycle drops the record of the vanished file first.
+            await Engine.Until(() => backup.FileStateManager.Get(existing)?.State is null or FileState.Deleting, "the delete is seen");
             await Task.Delay(3000);
             Assert.Equal("v2 changed", Engine.Read(cloud));
         }
