@@ -1,34 +1,25 @@
 using System.Security.Principal;
-using Npgsql;
 using TorraRix.Data;
 using TorraRix.DataAccess.Main;
 using TorraRix.Entities;
 using TorraRix.Security;
+using TorraRix.Tests.Shared;
 
 namespace TorraRix.DataAccess.Tests;
 
 /// <summary>
-/// One PostgreSQL database per test class (TORRARIX_TEST_DB points at the server, see
-/// .ci/start-postgres.sh), its schema made from the model, with one account and one user in it.
+/// One PostgreSQL database per test class (<see cref="PostgresTestDatabase"/>), with one account
+/// and one user in it.
 /// </summary>
 public sealed class TestDatabase : IDisposable
 {
-    static readonly string Server = Environment.GetEnvironmentVariable("TORRARIX_TEST_DB")
-        ?? "Host=127.0.0.1;Port=5432;Database=postgres;Username=postgres;Password=postgres";
-
-    readonly string name = $"torrarix_test_{Guid.NewGuid():N}";
+    readonly PostgresTestDatabase db = new("torrarix_test");
 
     public TestDatabase()
     {
-        ConnectionString = new NpgsqlConnectionStringBuilder(Server) { Database = name }.ConnectionString;
-        // The options come first: they turn on Npgsql's legacy timestamps, which must happen before
-        // the process opens its first Npgsql connection.
-        var options = MainContextFactory.CreateContextOptions(ConnectionString).Options;
-        Execute($"CREATE DATABASE {name}");
         try
         {
-            using var ctx = new MainContext(options);
-            ctx.Database.EnsureCreated();
+            using var ctx = db.Context();
             User.AccountId = Account.Id;
             ctx.Accounts.Add(Account);
             ctx.Users.Add(User);
@@ -41,7 +32,7 @@ public sealed class TestDatabase : IDisposable
         }
     }
 
-    public string ConnectionString { get; }
+    public string ConnectionString => db.ConnectionString;
 
     public Account Account { get; } = new() { Name = "Acme", CreateDate = DateTime.UtcNow, SkipBillingDate = new DateTime(2030, 1, 1), Active = true };
 
@@ -55,19 +46,7 @@ public sealed class TestDatabase : IDisposable
     public MainRepository<T> Repository<T>(ISecurityProfile? profile = null) where T : class, IBaseEntity, new()
         => new(new ContextProvider<MainContext>(Context(profile ?? Profile)), profile ?? Profile);
 
-    public void Dispose()
-    {
-        NpgsqlConnection.ClearAllPools();
-        Execute($"DROP DATABASE IF EXISTS {name} WITH (FORCE)");
-    }
-
-    static void Execute(string sql)
-    {
-        using var conn = new NpgsqlConnection(Server);
-        conn.Open();
-        using var cmd = new NpgsqlCommand(sql, conn);
-        cmd.ExecuteNonQuery();
-    }
+    public void Dispose() => db.Dispose();
 
     sealed class TestProfile(Guid userId) : ISecurityProfile
     {

@@ -1,35 +1,26 @@
-using Npgsql;
 using TorraRix.DataAccess.Main;
 using TorraRix.Entities;
 using TorraRix.Security.Authentication;
+using TorraRix.Tests.Shared;
 
 namespace TorraRix.Security.Authentication.Tests;
 
 /// <summary>
-/// One PostgreSQL database per test class (TORRARIX_TEST_DB points at the server, see
-/// .ci/start-postgres.sh), its schema made from the main model, with one active account.
+/// One PostgreSQL database per test class (<see cref="PostgresTestDatabase"/>) with one active account.
 /// </summary>
 public sealed class AuthDatabase : IDisposable
 {
-    static readonly string Server = Environment.GetEnvironmentVariable("TORRARIX_TEST_DB")
-        ?? "Host=127.0.0.1;Port=5432;Database=postgres;Username=postgres;Password=postgres";
-
-    readonly string name = $"torrarix_auth_{Guid.NewGuid():N}";
+    readonly PostgresTestDatabase db = new("torrarix_auth");
     readonly Account account = new() { Name = "Acme", CreateDate = DateTime.UtcNow, SkipBillingDate = new DateTime(2030, 1, 1), Active = true };
 
     public AuthDatabase()
     {
-        ConnectionString = new NpgsqlConnectionStringBuilder(Server) { Database = name }.ConnectionString;
-        // Made before Npgsql's first use: the switch sets Npgsql's timestamp mapping for the process.
-        var options = MainContextFactory.CreateContextOptions(ConnectionString).Options;
-        Execute($"CREATE DATABASE {name}");
-        using var ctx = new MainContext(options);
-        ctx.Database.EnsureCreated();
+        using var ctx = db.Context();
         ctx.Accounts.Add(account);
         ctx.SaveChanges();
     }
 
-    public string ConnectionString { get; }
+    public string ConnectionString => db.ConnectionString;
 
     public AuthenticatorOptions Options(int maxSessions = 5) => new()
     {
@@ -53,19 +44,7 @@ public sealed class AuthDatabase : IDisposable
         return user.Username;
     }
 
-    public MainContext Context() => new(MainContextFactory.CreateContextOptions(ConnectionString).Options);
+    public MainContext Context() => db.Context();
 
-    public void Dispose()
-    {
-        NpgsqlConnection.ClearAllPools();
-        Execute($"DROP DATABASE IF EXISTS {name} WITH (FORCE)");
-    }
-
-    static void Execute(string sql)
-    {
-        using var conn = new NpgsqlConnection(Server);
-        conn.Open();
-        using var cmd = new NpgsqlCommand(sql, conn);
-        cmd.ExecuteNonQuery();
-    }
+    public void Dispose() => db.Dispose();
 }

@@ -1,41 +1,32 @@
 using System.Security.Principal;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
-using Npgsql;
 using TorraRix.Data;
 using TorraRix.DataAccess.Main;
 using TorraRix.Entities;
 using TorraRix.Security;
+using TorraRix.Tests.Shared;
 
 namespace TorraRix.Services.Tests;
 
 /// <summary>
-/// One PostgreSQL database per test class (TORRARIX_TEST_DB points at the server, see
-/// .ci/start-postgres.sh), its schema made from the model, with one account and its admin, who is
-/// the current user of the services the tests create.
+/// One PostgreSQL database per test class (<see cref="PostgresTestDatabase"/>), with one account
+/// and its admin, who is the current user of the services the tests create.
 /// </summary>
 public sealed class ServiceDatabase : IDisposable
 {
-    static readonly string Server = Environment.GetEnvironmentVariable("TORRARIX_TEST_DB")
-        ?? "Host=127.0.0.1;Port=5432;Database=postgres;Username=postgres;Password=postgres";
-
-    readonly string name = $"torrarix_services_{Guid.NewGuid():N}";
+    readonly PostgresTestDatabase db = new("torrarix_services");
 
     public ServiceDatabase()
     {
-        ConnectionString = new NpgsqlConnectionStringBuilder(Server) { Database = name }.ConnectionString;
-        // Made before Npgsql's first use: the switch sets Npgsql's timestamp mapping for the process.
-        var options = MainContextFactory.CreateContextOptions(ConnectionString).Options;
-        Execute($"CREATE DATABASE {name}");
-        using var ctx = new MainContext(options);
-        ctx.Database.EnsureCreated();
+        using var ctx = db.Context();
         Admin.AccountId = Account.Id;
         ctx.Accounts.Add(Account);
         ctx.Users.Add(Admin);
         ctx.SaveChanges();
     }
 
-    public string ConnectionString { get; }
+    public string ConnectionString => db.ConnectionString;
 
     public IConnectionStringProvider Connection => new ConnectionStringProvider(ConnectionString);
 
@@ -52,7 +43,7 @@ public sealed class ServiceDatabase : IDisposable
     /// <summary>The signed-in admin, as the web layer hands it to the services.</summary>
     public IUserProvider AdminUser => new SignedIn(Admin);
 
-    public MainContext Context() => new(MainContextFactory.CreateContextOptions(ConnectionString).Options);
+    public MainContext Context() => db.Context();
 
     /// <summary>Adds a user of the account directly in the database.</summary>
     public User AddUser(string username, UserType type = UserType.Editor)
@@ -68,19 +59,7 @@ public sealed class ServiceDatabase : IDisposable
         return user;
     }
 
-    public void Dispose()
-    {
-        NpgsqlConnection.ClearAllPools();
-        Execute($"DROP DATABASE IF EXISTS {name} WITH (FORCE)");
-    }
-
-    static void Execute(string sql)
-    {
-        using var conn = new NpgsqlConnection(Server);
-        conn.Open();
-        using var cmd = new NpgsqlCommand(sql, conn);
-        cmd.ExecuteNonQuery();
-    }
+    public void Dispose() => db.Dispose();
 
     /// <summary>A user provider for a user that has signed in.</summary>
     public sealed class SignedIn(User user) : IUserProvider, IUserBase
