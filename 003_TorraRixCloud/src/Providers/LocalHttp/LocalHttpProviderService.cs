@@ -1532,7 +1532,7 @@ namespace TorraRix.Cloud.Providers.LocalHttp
                 if (Options!.VerifyChecksum)
                 {
                     var serverHash = await GetServerChecksumAsync(account, storageName, key, cancellationToken);
-                    if (stream.CanSeek)
+                    if (stream.CanSeek && stream.CanRead)
                     {
                         var localHash = await ChecksumHelper.ComputeSha256Async(stream, cancellationToken);
                         if (!string.Equals(localHash, serverHash, StringComparison.OrdinalIgnoreCase))
@@ -1545,7 +1545,7 @@ namespace TorraRix.Cloud.Providers.LocalHttp
                     else
                     {
                         // Cannot verify locally but trust server checksum
-                        Logger?.LogWarning("Download stream is not seekable, cannot verify checksum locally for '{Key}'. Using server hash.", key);
+                        Logger?.LogWarning("Download stream is not seekable or readable, cannot verify checksum locally for '{Key}'. Using server hash.", key);
                         metadata.Sha256Checksum = serverHash;
                     }
                 }
