@@ -1390,8 +1390,7 @@ public class AWSCloudProviderService : CloudProviderService, IAWSCloudProviderSe
                     Key = key,
                     Verb = HttpVerb.GET,
                     Expires = DateTime.UtcNow.AddHours(expireHours),
-                    // The link takes the endpoint's scheme (an http:// S3 host gets http links).
-                    Protocol = client.Config.ServiceURL?.StartsWith("http://", StringComparison.OrdinalIgnoreCase) == true ? Protocol.HTTP : Protocol.HTTPS,
+                    Protocol = SignedLinkProtocol(client),
                 };
 
                 //Bug : ObjectMatrix
@@ -1434,8 +1433,7 @@ public class AWSCloudProviderService : CloudProviderService, IAWSCloudProviderSe
                     Key = key,
                     Verb = HttpVerb.PUT,
                     Expires = DateTime.UtcNow.AddHours(expireHours),
-                    // The link takes the endpoint's scheme (an http:// S3 host gets http links).
-                    Protocol = client.Config.ServiceURL?.StartsWith("http://", StringComparison.OrdinalIgnoreCase) == true ? Protocol.HTTP : Protocol.HTTPS,
+                    Protocol = SignedLinkProtocol(client),
                 };
                 if (!string.IsNullOrEmpty(contentType))
                 {
@@ -1672,6 +1670,12 @@ public class AWSCloudProviderService : CloudProviderService, IAWSCloudProviderSe
             throw new TorraRixException(ex.Message, ex);
         }
     }
+
+    /// <summary>
+    /// A signed link takes the scheme of the client's endpoint: an http:// S3 host gets http links.
+    /// </summary>
+    protected static Protocol SignedLinkProtocol(AmazonS3Client client)
+        => client.Config.ServiceURL?.StartsWith("http://", StringComparison.OrdinalIgnoreCase) == true ? Protocol.HTTP : Protocol.HTTPS;
 
     /// <summary>
     /// Creating a client with a bucket name first looks up that bucket's region, which costs a

@@ -114,8 +114,7 @@ public class GenericS3CloudProviderService : AWSCloudProviderService, IGenericS3
                 Key = key,
                 Verb = HttpVerb.GET,
                 Expires = DateTime.UtcNow.AddHours(expireHours),
-                // The link takes the endpoint's scheme (an http:// S3 host gets http links).
-                Protocol = client.Config.ServiceURL?.StartsWith("http://", StringComparison.OrdinalIgnoreCase) == true ? Protocol.HTTP : Protocol.HTTPS
+                Protocol = SignedLinkProtocol(client)
             };
             
             // Handle response content disposition for forcing download
@@ -162,8 +161,7 @@ public class GenericS3CloudProviderService : AWSCloudProviderService, IGenericS3
                 Key = key,
                 Verb = HttpVerb.PUT,
                 Expires = DateTime.UtcNow.AddHours(expireHours),
-                // The link takes the endpoint's scheme (an http:// S3 host gets http links).
-                Protocol = client.Config.ServiceURL?.StartsWith("http://", StringComparison.OrdinalIgnoreCase) == true ? Protocol.HTTP : Protocol.HTTPS
+                Protocol = SignedLinkProtocol(client)
             };
 
             // Set content type if provided
