@@ -99,13 +99,18 @@ public class GenericRepository<TEntity> : ContextProvider, IGenericRepository<TE
 	public event EventHandler<OperationEventArgs<TEntity>>? AfterDelete;
 
 	private bool DispatchBeforeOperation(EventHandler<CancelableOperationEventArgs<TEntity>>? @event, IEnumerable<TEntity> entities)
+		=> DispatchBeforeOperation(@event, entities, out _);
+
+	private bool DispatchBeforeOperation(EventHandler<CancelableOperationEventArgs<TEntity>>? @event, IEnumerable<TEntity> entities, out IEnumerable<TEntity> handled)
 	{
 		// Returns true when a handler set Cancel, telling the caller to skip the operation
-		// entirely.
+		// entirely; handled is the list as the handlers left it.
+		handled = entities;
 		if (@event is not null)
 		{
 			var e = new CancelableOperationEventArgs<TEntity>(entities);
 			@event(this, e);
+			handled = e.Entities;
 			return e.Cancel;
 		}
 
@@ -135,12 +140,9 @@ public class GenericRepository<TEntity> : ContextProvider, IGenericRepository<TE
 	[NotInterceptable]
 	public virtual void Insert(IEnumerable<TEntity> entities)
 	{
-		var before = new CancelableOperationEventArgs<TEntity>(entities);
-		BeforeInsert?.Invoke(this, before);
-		if (before.Cancel)
-			return;
 		// A handler may narrow the list (for example drop rows already stored); the narrowed list is added.
-		entities = before.Entities;
+		if (DispatchBeforeOperation(BeforeInsert, entities, out entities))
+			return;
 
 		ContextProvider.Context.AddRange(entities);
 		DispatchAfterSave(AfterInsert, entities);
