@@ -994,7 +994,7 @@ namespace TorraRix.Services
 
                 if (response.HttpStatusCode == System.Net.HttpStatusCode.OK)
                 {
-                    foreach (var bucket in response.Buckets)
+                    foreach (var bucket in response.Buckets ?? new List<S3Bucket>())
                     {
                         var b = new ListBucketsResponse { BucketTitle = bucket.BucketName, s3BucketName = bucket.BucketName };
                         buckets.Add(b);
@@ -1039,7 +1039,7 @@ namespace TorraRix.Services
                     long totalSize = 0;
                     long objectCount = 0;
 
-                    foreach (var obj in response.S3Objects)
+                    foreach (var obj in response.S3Objects ?? new List<S3Object>())
                     {
                         // Size is nullable in this SDK, and a missing size counts as 0 bytes.
                         totalSize += obj.Size ?? 0;

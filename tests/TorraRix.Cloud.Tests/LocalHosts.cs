@@ -52,6 +52,26 @@ internal static class LocalHosts
     };
 
     /// <summary>
+    /// The access key of a new moto account that holds no buckets yet (an STS AssumeRole into a
+    /// random account id; moto does not check signatures).
+    /// </summary>
+    public static async Task<string> EmptyMotoAccessKeyAsync()
+    {
+        using var http = new HttpClient();
+        using var request = new HttpRequestMessage(HttpMethod.Post, Moto)
+        {
+            Content = new FormUrlEncodedContent(new Dictionary<string, string>
+            {
+                ["Action"] = "AssumeRole", ["Version"] = "2011-06-15", ["RoleSessionName"] = "t",
+                ["RoleArn"] = $"arn:aws:iam::{Random.Shared.NextInt64(100000000000, 999999999999)}:role/t"
+            })
+        };
+        request.Headers.TryAddWithoutValidation("Authorization", "AWS4-HMAC-SHA256 Credential=test/20260101/us-east-1/sts/aws4_request, SignedHeaders=host, Signature=0");
+        var reply = await (await http.SendAsync(request)).EnsureSuccessStatusCode().Content.ReadAsStringAsync();
+        return System.Xml.Linq.XDocument.Parse(reply).Descendants().First(e => e.Name.LocalName == "AccessKeyId").Value;
+    }
+
+    /// <summary>
     /// A new bucket on moto (plain or TLS) for one test; the providers list and fill it.
     /// </summary>
     public static async Task<string> NewBucketAsync(string serviceUrl)

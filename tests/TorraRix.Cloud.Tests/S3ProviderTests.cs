@@ -53,6 +53,22 @@ public class S3ProviderTests
     }
 
     [Fact]
+    public async Task Empty_account_and_empty_folder()
+    {
+        var provider = Create(CloudProvider.AWS);
+        Assert.Empty(await provider.GetStorages(LocalHosts.Account(CloudProvider.AWS, accessKey: await LocalHosts.EmptyMotoAccessKeyAsync()), false, false));
+
+        var bucket = await LocalHosts.NewBucketAsync(LocalHosts.Moto);
+        var account = LocalHosts.Account(CloudProvider.AWS);
+        await provider.CreateFolderAsync(account, bucket, "", "empty");
+        await provider.CopyObjectAsync(account, bucket, "empty/", bucket, "copy/", ProviderJobs.Options);
+        await provider.MoveObjectAsync(account, bucket, "copy/", bucket, "moved/", ProviderJobs.Options);
+        Assert.Equal(new[] { "empty", "moved" }, (await provider.GetStorageObjects(account, bucket, "")).Data.Select(o => o.Name).OrderBy(n => n));
+        var ex = await Assert.ThrowsAsync<TorraRixException>(() => provider.CopyObjectAsync(account, bucket, "none/", bucket, "x/", ProviderJobs.Options));
+        Assert.IsType<TorraRixNotFoundException>(ex.InnerException);
+    }
+
+    [Fact]
     public async Task Aws_change_feed_reads_access_logs()
     {
         var bucket = await LocalHosts.NewBucketAsync(LocalHosts.Moto);

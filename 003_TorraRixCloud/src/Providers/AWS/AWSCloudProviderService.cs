@@ -74,7 +74,7 @@ public class AWSCloudProviderService : CloudProviderService, IAWSCloudProviderSe
         {
             using (var client = await CreateClient(account))
             {
-                var buckets = (await client.ListBucketsAsync()).Buckets.Where(t => t.BucketName.StartsWith(prefix)).ToList();
+                var buckets = ((await client.ListBucketsAsync()).Buckets ?? new List<S3Bucket>()).Where(t => t.BucketName.StartsWith(prefix)).ToList();
 
                 // At most 10 region lookups run at once; the semaphore is released inside each
                 // task, so the loop blocks on the eleventh bucket until one lookup ends.
@@ -345,7 +345,7 @@ public class AWSCloudProviderService : CloudProviderService, IAWSCloudProviderSe
                     // beyond that page wait for a later call.
                     var res = await client.ListObjectsV2Async(req);
 
-                    foreach (var t in res.S3Objects)
+                    foreach (var t in res.S3Objects ?? new List<S3Object>())
                     {
                         var match = ProcessedFilePattern.Match(t.Key);
                         if (match != null && match.Success && long.TryParse(match.Groups["Time"].Value, out var l))
@@ -415,7 +415,7 @@ public class AWSCloudProviderService : CloudProviderService, IAWSCloudProviderSe
             var logFiles = new List<string>();
             var changeList = new HashSet<IStorageObjectChange>();
 
-            foreach (var obj in listRes.S3Objects)
+            foreach (var obj in listRes.S3Objects ?? new List<S3Object>())
             {
                 // The limit is checked only between log files, so the result can exceed
                 // maxObjectChanges by everything in the last file read.
@@ -1530,10 +1530,10 @@ public class AWSCloudProviderService : CloudProviderService, IAWSCloudProviderSe
                     do
                     {
                         var listResponse = await client.ListObjectsV2Async(listRequest, cancellationToken);
-                        totalObjectsCount += listResponse.S3Objects.Count;
+                        totalObjectsCount += listResponse.S3Objects?.Count ?? 0;
 
                         // Delete each object individually
-                        foreach (var s3Object in listResponse.S3Objects)
+                        foreach (var s3Object in listResponse.S3Objects ?? new List<S3Object>())
                         {
                             try
                             {
@@ -1877,8 +1877,8 @@ public class AWSCloudProviderService : CloudProviderService, IAWSCloudProviderSe
             do
             {
                 var listResponse = await client.ListObjectsV2Async(listRequest, cancellationToken);
-                objectsToCopy.AddRange(listResponse.S3Objects);
-                totalSize += listResponse.S3Objects.Sum(obj => obj.Size ?? 0);
+                objectsToCopy.AddRange(listResponse.S3Objects ?? new List<S3Object>());
+                totalSize += listResponse.S3Objects?.Sum(obj => obj.Size ?? 0) ?? 0;
 
                 listRequest.ContinuationToken = listResponse.NextContinuationToken;
             }
@@ -2806,8 +2806,8 @@ public class AWSCloudProviderService : CloudProviderService, IAWSCloudProviderSe
             do
             {
                 var listResponse = await client.ListObjectsV2Async(listRequest, cancellationToken);
-                objectsToMove.AddRange(listResponse.S3Objects);
-                totalSize += listResponse.S3Objects.Sum(obj => obj.Size ?? 0);
+                objectsToMove.AddRange(listResponse.S3Objects ?? new List<S3Object>());
+                totalSize += listResponse.S3Objects?.Sum(obj => obj.Size ?? 0) ?? 0;
 
                 listRequest.ContinuationToken = listResponse.NextContinuationToken;
             }
