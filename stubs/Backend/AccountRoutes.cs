@@ -24,12 +24,7 @@ public static class AccountRoutes
             db.UseRequestToken(request.RequestToken);
             var user = db.FindUser(request.Username);
             if (user == null || !db.CheckPassword(user.Id, request.Password)) throw new HttpError(401, "Wrong user name or password.");
-            if (user.Status == UserStatus.Pending)
-            {
-                if (db.Confirmations.ContainsValue(user.Id)) throw new HttpError(400, "The sign-up is not confirmed yet.");
-                user.Status = UserStatus.Active; // an invited user's first login
-            }
-            if (user.Status != UserStatus.Active) throw new HttpError(401, "The user is not active.");
+            db.Admit(user);
             if (user.MFA)
             {
                 var session = Store.NewSecret();

@@ -2,11 +2,12 @@
 // API-token and log-setting routes, as called by 006's ProjectService, SharedCloudDriveService,
 // UserGroupService, UserPermissionService, SSOService, ApiTokenService and AccountLogSettingService
 // (and DesktopAgentApp's get_shared_cloud_drive). Everything is scoped to the caller's account and
-// linked as posted. SSO settings are kept and turned into sign-in URLs, but no identity provider can
-// be reached here, so codes coming back from one are refused.
+// linked as posted. SSO runs as the backend runs it, through 009's OktaAuthenticator (Okta) and
+// SamlAuthenticator (the SAML link); Entra ID codes are refused (redeemed at Microsoft's own addresses).
 using TorraRix.Desktop.Services.Backend;
 using TorraRix.Desktop.Services.Models;
 using TorraRix.Entities;
+using TorraRix.Error;
 using TorraRix.Security.Authentication;
 
 namespace TorraRix.Backend.Stub;
@@ -301,16 +302,22 @@ public static class OrganisationRoutes
 
         // ---- SSO
         app.MapPost("/api/sso/sso_url", (SSOUrlRequest request) =>
-            SsoUrl(db, Store.Found(db.FindUser(request.Username), "User").AccountId, request.CallbackUrl, request.Username));
+            SsoUrl(db, Store.Found(db.FindUser(request.Username), "User").AccountId, request.CallbackUrl, request.Username, false));
         app.MapPost("/api/sso/sso_url_import_user", (HttpContext context, SSOUrlRequest request) =>
-            SsoUrl(db, db.Me(context).AccountId, request.CallbackUrl, request.Username));
-        app.MapPost("/api/sso/authenticate", (SSOAuthenticateRequest request) =>
-            Results.BadRequest("No identity provider is reachable from this stand-in, so the authorization code cannot be redeemed."));
-        app.MapGet("/api/sso/get_user_usergroups", (HttpContext context, string authorizationCode, string callbackUrl) =>
+            SsoUrl(db, db.Me(context).AccountId, request.CallbackUrl, request.Username, true));
+        // The identifier finds the account; Okta's user of the code signs in as login signs in, if that e-mail is a user of the account.
+        app.MapPost("/api/sso/authenticate", async (SSOAuthenticateRequest request) =>
         {
-            db.Me(context);
-            return Results.BadRequest("No identity provider is reachable from this stand-in, so the authorization code cannot be redeemed.");
+            if (request.Identifier == null || !db.SsoIdentifiers.Remove(request.Identifier, out var accountId))
+                throw new HttpError(401, "Unknown or used sign-in identifier.");
+            var details = await Provider(OktaAuth.Authenticate(request.AuthorizationCode, ActiveOkta(db, accountId), request.CallbackUrl), 401);
+            var user = db.Users.FirstOrDefault(u => u.AccountId == accountId && !u.Deleted && string.Equals(u.Email, details.Email, StringComparison.OrdinalIgnoreCase))
+                ?? throw new HttpError(401, "The signed-in e-mail is no user of the account.");
+            db.Admit(user);
+            return Results.Text(db.StartSession(user));
         });
+        app.MapGet("/api/sso/get_user_usergroups", async (HttpContext context, string authorizationCode, string callbackUrl) =>
+            await Provider(OktaAuth.GetUserUserGroupsAsync(ActiveOkta(db, db.Me(context).AccountId), authorizationCode, callbackUrl), 400));
         MapSso(app, db, "okta", db.Okta, s => s.AccountId, (s, id) => s.AccountId = id);
         MapSso(app, db, "saml", db.Saml, s => s.AccountId, (s, id) => s.AccountId = id);
         MapSso(app, db, "entraId", db.EntraId, s => s.AccountId, (s, id) => s.AccountId = id);
@@ -474,24 +481,58 @@ public static class OrganisationRoutes
         });
     }
 
-    /// <summary>The sign-in URL of the account's active SSO setting (OpenID Connect authorize, or SAML IdP URL).</summary>
-    private static SSOUrlResponse SsoUrl(Store db, Guid accountId, string callbackUrl, string username)
+    // 009's authenticators need a connection string; the SSO calls made here open no database.
+    private static readonly AuthenticatorOptions NoDatabase = new() { AuthenticationType = AuthenticationType.Okta, ConnectionString = "none" };
+    private static readonly OktaAuthenticator OktaAuth = new(NoDatabase);
+    private static readonly SamlAuthenticator SamlAuth = new(NoDatabase);
+
+    /// <summary>
+    /// The sign-in URL of the account's active SSO setting: Okta's from OktaAuthenticator (for an import, the link asking
+    /// for the users and groups scopes), Entra ID's authorize link, SAML's from SamlAuthenticator. The state of a
+    /// sign-in link is a one-time identifier by which authenticate finds the account again.
+    /// </summary>
+    private static async Task<SSOUrlResponse> SsoUrl(Store db, Guid accountId, string callbackUrl, string username, bool import)
     {
-        var state = Store.NewSecret(16);
-        var hint = Uri.EscapeDataString(username ?? "");
-        string OpenId(string issuer, string clientId) =>
-            $"{issuer.TrimEnd('/')}/authorize?client_id={Uri.EscapeDataString(clientId)}&response_type=code&scope=openid%20email%20profile" +
-            $"&redirect_uri={Uri.EscapeDataString(callbackUrl ?? "")}&state={state}&login_hint={hint}";
+        var identifier = Store.NewSecret(16);
+        SSOUrlResponse link;
         if (db.Okta.FirstOrDefault(s => s.AccountId == accountId && s.Active) is { } okta)
-            return new SSOUrlResponse { Provider = AuthProvider.Okta, Url = OpenId(okta.OpenIdURL, okta.ClientId) };
-        if (db.EntraId.FirstOrDefault(s => s.AccountId == accountId && s.Active) is { } entra)
-            return new SSOUrlResponse { Provider = AuthProvider.EntraID, Url = OpenId(entra.OpenIdURL, entra.ClientId) };
-        if (db.Saml.FirstOrDefault(s => s.AccountId == accountId && s.Active) is { } saml)
         {
-            var separator = saml.IdPSSOURL.Contains('?') ? '&' : '?';
-            return new SSOUrlResponse { Provider = AuthProvider.Saml, Url = $"{saml.IdPSSOURL}{separator}RelayState={Uri.EscapeDataString(callbackUrl ?? "")}&login_hint={hint}" };
+            var url = import ? OktaAuth.GenerateSsoUrlForImportUsers(callbackUrl, identifier, okta) : OktaAuth.GenerateSsoUrl(callbackUrl, identifier, username, okta);
+            link = new SSOUrlResponse { Provider = AuthProvider.Okta, Url = await Provider(url, 400) };
         }
-        throw new HttpError(400, "The account has no active SSO setting.");
+        else if (db.EntraId.FirstOrDefault(s => s.AccountId == accountId && s.Active) is { } entra)
+            link = new SSOUrlResponse
+            {
+                Provider = AuthProvider.EntraID,
+                Url = $"{entra.OpenIdURL.TrimEnd('/')}/authorize?client_id={Uri.EscapeDataString(entra.ClientId)}&response_type=code&scope=openid%20email%20profile" +
+                    $"&redirect_uri={Uri.EscapeDataString(callbackUrl ?? "")}&state={identifier}&login_hint={Uri.EscapeDataString(username ?? "")}",
+            };
+        else if (db.Saml.FirstOrDefault(s => s.AccountId == accountId && s.Active) is { } saml)
+            return new SSOUrlResponse { Provider = AuthProvider.Saml, Url = SamlAuth.GenerateSsoUrl(callbackUrl, username, saml) };
+        else
+            throw new HttpError(400, "The account has no active SSO setting.");
+        if (!import) db.SsoIdentifiers[identifier] = accountId;
+        return link;
+    }
+
+    /// <summary>The account's active Okta setting; codes of Entra ID are refused with the reason.</summary>
+    private static OktaSSO ActiveOkta(Store db, Guid accountId) =>
+        db.Okta.FirstOrDefault(s => s.AccountId == accountId && s.Active)
+        ?? throw new HttpError(400, db.EntraId.Any(s => s.AccountId == accountId && s.Active)
+            ? "Entra ID codes are redeemed at Microsoft's fixed addresses, which this stand-in does not reach."
+            : "The account has no active Okta setting.");
+
+    /// <summary>Awaits a call of OktaAuthenticator; what it refuses (a validation error) ends the request with this status.</summary>
+    private static async Task<T> Provider<T>(Task<T> call, int status)
+    {
+        try
+        {
+            return await call;
+        }
+        catch (TorraRixValidationException error)
+        {
+            throw new HttpError(status, $"{error.Message}: {error.GetBaseException().Message}");
+        }
     }
 }
 

@@ -62,6 +62,8 @@ public sealed class Store
     public readonly Dictionary<string, Guid> MfaSessions = [];
     public readonly Dictionary<string, Guid> Confirmations = [];
     public readonly Dictionary<string, DateTime> RequestTokens = [];
+    /// <summary>One-time identifiers (the state of an SSO sign-in link) and the account each was made for.</summary>
+    public readonly Dictionary<string, Guid> SsoIdentifiers = [];
     public readonly List<Mail> Outbox = [];
 
     public readonly List<CloudAccount> CloudAccounts = [];
@@ -121,6 +123,17 @@ public sealed class Store
     {
         if (token == null || !RequestTokens.Remove(token, out var expires) || expires < DateTime.UtcNow)
             throw new HttpError(400, "The request token is missing, used or expired.");
+    }
+
+    /// <summary>Whether a user whose password or SSO sign-in was accepted may sign in: an invited user's first sign-in activates it.</summary>
+    public void Admit(User user)
+    {
+        if (user.Status == UserStatus.Pending)
+        {
+            if (Confirmations.ContainsValue(user.Id)) throw new HttpError(400, "The sign-up is not confirmed yet.");
+            user.Status = UserStatus.Active; // an invited user's first login
+        }
+        if (user.Status != UserStatus.Active) throw new HttpError(401, "The user is not active.");
     }
 
     public string StartSession(User user)

@@ -1,6 +1,8 @@
+using System.Collections.Specialized;
 using System.Net;
 using System.Net.Http.Json;
 using System.Text.Json;
+using System.Web;
 using static TorraRix.Desktop.Agent.Tests.AccountJobsFactory;
 
 namespace TorraRix.Desktop.Agent.Tests;
@@ -12,10 +14,29 @@ public class AdminJobsTests : IClassFixture<AccountJobsFactory>
 
     public AdminJobsTests(AccountJobsFactory factory) => _factory = factory;
 
+    private static readonly string OktaIssuer = Environment.GetEnvironmentVariable("OKTA_STUB_ISSUER") ?? "https://127.0.0.1/oauth2/default";
+    private const string OktaCallback = "https://127.0.0.1:5001/sso/okta/callback"; // registered in stubs/Okta/okta-data.json
+
     private static async Task<JsonElement> Json(HttpResponseMessage res)
     {
         await Is(HttpStatusCode.OK, res);
         return JsonDocument.Parse(await res.Content.ReadAsStringAsync()).RootElement.Clone();
+    }
+
+    private static NameValueCollection Query(string url) => HttpUtility.ParseQueryString(new Uri(url).Query);
+
+    private static async Task<string> SsoUrl(HttpClient agent, string route, string username) =>
+        (await Json(await agent.PostAsJsonAsync(route, new { username, callbackUrl = OktaCallback }))).GetProperty("url").GetString()!;
+
+    /// <summary>Opens a sign-in link of the Okta stand-in and signs in as Ann on its form, as a browser would; returns the query of the redirect.</summary>
+    private static async Task<NameValueCollection> OktaSignIn(string url)
+    {
+        using var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
+        Assert.Contains("<form method=\"post\">", await browser.GetStringAsync(url));
+        var res = await browser.PostAsync(url, new FormUrlEncodedContent(new Dictionary<string, string> { ["username"] = "ann@example.test", ["password"] = "Ann-Pass-1" }));
+        Assert.Equal(HttpStatusCode.Redirect, res.StatusCode);
+        Assert.StartsWith(OktaCallback + "?", res.Headers.Location!.ToString());
+        return Query(res.Headers.Location.ToString());
     }
 
     [Fact]
@@ -24,14 +45,29 @@ public class AdminJobsTests : IClassFixture<AccountJobsFactory>
         using var agent = _factory.CreateClient();
         var (email, token) = await _factory.NewOwner(agent, "sso");
 
-        // Okta: set up, read, update, delete; the sign-in URL follows the active setting.
-        var okta = new { clientId = "client-1", clientSecret = "s", openIdURL = "https://127.0.0.1:8443/oauth2", active = true };
+        // Okta (the stand-in of .ci/start-okta.sh): set up, read, update.
+        var okta = new { clientId = "client-1", clientSecret = "stand-in-secret", openIdURL = OktaIssuer, active = true };
         Assert.Equal("client-1", (await Json(await agent.PostAsJsonAsync($"/SSO/setup_okta?token={token}", okta))).GetProperty("clientId").GetString());
         Assert.Equal(499, (int)(await agent.PostAsJsonAsync($"/SSO/setup_okta?token={token}", okta)).StatusCode);
-        await Json(await agent.PutAsJsonAsync($"/SSO/update_okta?token={token}", okta with { clientId = "client-2" }));
-        Assert.Equal("client-2", (await Json(await agent.GetAsync($"/SSO/get_okta?token={token}"))).GetProperty("clientId").GetString());
-        var url = await Json(await agent.PostAsJsonAsync("/SSO/sso_url", new { username = email, callbackUrl = "http://127.0.0.1/cb" }));
-        Assert.Contains("client_id=client-2", url.GetProperty("url").GetString());
+        await Json(await agent.PutAsJsonAsync($"/SSO/update_okta?token={token}", okta with { clientId = "0oa-torrarix-test" }));
+        Assert.Equal("0oa-torrarix-test", (await Json(await agent.GetAsync($"/SSO/get_okta?token={token}"))).GetProperty("clientId").GetString());
+
+        // Okta's user, made a user of the account, signs in at Okta; the code gives a token for that user, once.
+        var ann = await Json(await agent.PostAsJsonAsync($"/User/insert_user?token={token}", new { email = "ann@example.test", username = "ann@example.test", firstname = "Ann", lastname = "Lee", userType = 64 }));
+        var signIn = await OktaSignIn(await SsoUrl(agent, "/SSO/sso_url", "ann@example.test"));
+        var request = new { identifier = signIn["state"], authorizationCode = signIn["code"], callbackUrl = OktaCallback };
+        var annToken = await (await Is(HttpStatusCode.OK, await agent.PostAsJsonAsync("/SSO/authenticate", request))).Content.ReadAsStringAsync();
+        Assert.Equal("ann@example.test", (await Json(await agent.GetAsync($"/Authentication/user?token={annToken}"))).GetProperty("username").GetString());
+        Assert.Equal(HttpStatusCode.Unauthorized, (await agent.PostAsJsonAsync("/SSO/authenticate", request)).StatusCode);
+        var again = Query(await SsoUrl(agent, "/SSO/sso_url", "ann@example.test"))["state"];
+        Assert.Equal(HttpStatusCode.Unauthorized, (await agent.PostAsJsonAsync("/SSO/authenticate", request with { identifier = again })).StatusCode);
+
+        // Import: a code of the import link gives Okta's users with their groups.
+        var code = (await OktaSignIn(await SsoUrl(agent, $"/SSO/sso_url_import_user?token={token}", email)))["code"];
+        var relations = await Json(await agent.GetAsync($"/SSO/get_user_usergroups?token={token}&authorizationCode={code}&callbackUrl={Uri.EscapeDataString(OktaCallback)}"));
+        Assert.Equal(["ann@example.test: Everyone, Finance", "bob@example.test: Everyone"], relations.EnumerateArray().Select(r =>
+            $"{r.GetProperty("user").GetProperty("email")}: {string.Join(", ", r.GetProperty("userGroups").EnumerateArray().Select(g => g.GetProperty("name")))}"));
+        await Is(HttpStatusCode.OK, await agent.DeleteAsync($"/User/delete_user?id={ann.GetProperty("id")}&token={token}"));
         await Is(HttpStatusCode.OK, await agent.DeleteAsync($"/SSO/delete_okta?token={token}"));
         Assert.Equal(HttpStatusCode.NoContent, (await agent.GetAsync($"/SSO/get_okta?token={token}")).StatusCode);
 
@@ -44,7 +80,7 @@ public class AdminJobsTests : IClassFixture<AccountJobsFactory>
         await Json(await agent.PostAsJsonAsync($"/SSO/setup_saml?token={token}", saml));
         await Json(await agent.PutAsJsonAsync($"/SSO/update_saml?token={token}", saml with { spEntityId = "sp-2" }));
         Assert.Equal("sp-2", (await Json(await agent.GetAsync($"/SSO/get_saml?token={token}"))).GetProperty("spEntityId").GetString());
-        Assert.StartsWith("https://127.0.0.1:8443/saml?RelayState=", (await Json(await agent.PostAsJsonAsync($"/SSO/sso_url_import_user?token={token}", new { username = email, callbackUrl = "cb" }))).GetProperty("url").GetString());
+        Assert.StartsWith("https://127.0.0.1:8443/saml?SAMLRequest=", await SsoUrl(agent, $"/SSO/sso_url_import_user?token={token}", email));
         await Is(HttpStatusCode.OK, await agent.DeleteAsync($"/SSO/delete_saml?token={token}"));
         Assert.Equal(HttpStatusCode.BadRequest, (await agent.PostAsJsonAsync($"/SSO/setup_saml?token={token}", new { active = true })).StatusCode);
 
