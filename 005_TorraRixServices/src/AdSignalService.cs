@@ -58,9 +58,8 @@ public partial class AdSignalService : ServiceBase, IAdSignalService
 
         if (response.StatusCode == System.Net.HttpStatusCode.Created)
         {
-            // Uses default serializer options here, so property names are matched exactly as
-            // declared in CreateSessionResponse, with no snake_case mapping.
-            return JsonSerializer.Deserialize<CreateSessionResponse>(await response.Content.ReadAsStringAsync());
+            return JsonSerializer.Deserialize<CreateSessionResponse>(await response.Content.ReadAsStringAsync(),
+                new JsonSerializerOptions { PropertyNameCaseInsensitive = true, PropertyNamingPolicy = new SnakeCaseNamingPolicy() });
         }
 
         throw new TorraRixValidationException($"Unexpected response code {response.StatusCode}");
@@ -147,9 +146,8 @@ public partial class AdSignalService : ServiceBase, IAdSignalService
         {
 
             string content = await response.Content.ReadAsStringAsync();
-            // Deserialized with default options, unlike the list call, so names are case-sensitive
-            // and not snake_case mapped.
-            return JsonSerializer.Deserialize<Material>(content);
+            return JsonSerializer.Deserialize<Material>(content,
+                new JsonSerializerOptions { PropertyNameCaseInsensitive = true, PropertyNamingPolicy = new SnakeCaseNamingPolicy() });
         }
 
         throw new TorraRixValidationException($"Unexpected response code {response.StatusCode}");

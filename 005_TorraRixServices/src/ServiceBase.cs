@@ -169,11 +169,10 @@ public abstract class ServiceBase<TEntity>(IConnectionStringProvider connection,
 {
     /// <summary>
     /// Each call builds a new MainContext from the captured connection and the user's security
-    /// profile, so every repository gets its own context. The user argument is cast without a null
-    /// check, so a service built with a null user throws here when the factory runs, not when the
-    /// service is constructed.
+    /// profile, so every repository gets its own context. A missing user falls back to the default
+    /// user, as in the base constructor.
     /// </summary>
-    private readonly Func<IContextProvider<MainContext>> _factory = () => new ContextProvider<MainContext>(new MainContext(connection, ((ISecurityProvider)user!).SecurityProfile));
+    private readonly Func<IContextProvider<MainContext>> _factory = () => new ContextProvider<MainContext>(new MainContext(connection, user?.CurrentUser ?? UserProvider.Default.CurrentUser));
 
     /// <inheritdoc />
     [NotInterceptable]

@@ -233,6 +233,7 @@ namespace TorraRix.Desktop.Services
             // needs no special handling.
             agg.CountByState.TryGetValue(FileState.Normal, out int normalCount);
             agg.CountByState.TryGetValue(FileState.Uploading, out int uploadingCount);
+            agg.CountByState.TryGetValue(FileState.Error, out int errorCount);
             int deletingCount = 0;
             // Both delete states are summed into one figure, so FilesDeleting counts plain deletes
             // and rename deletes together.
@@ -264,7 +265,7 @@ namespace TorraRix.Desktop.Services
                 FilesPendingUpload = uploadingCount,
                 FilesUploading = uploadingCount,
                 FilesNormal = normalCount,
-                FilesWithErrors = 0,
+                FilesWithErrors = errorCount,
                 FilesDeleting = deletingCount,
                 TotalTrackedFiles = totalTracked,
                 SyncCompletionPercent = completion,

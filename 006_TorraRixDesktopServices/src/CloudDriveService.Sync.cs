@@ -335,9 +335,8 @@ public partial class CloudDriveService
             })
             .ToHashSet();
 
-        // Starts at the number of local records, so the per-folder limit counts local records plus
-        // newly listed objects.
-        var totalObjectsProcessed = foundFiles.Count;
+        // Counts each listed object once against the per-folder limit.
+        var totalObjectsProcessed = 0;
         string? continuationToken = null;
         var listingComplete = true;
         var overLimit = false;

@@ -309,10 +309,11 @@ public partial class CloudDriveService : ICloudDriveService
         await OsService.StartAsync();
 
         // Set to Running before the initial sync so the pass's Status checks let it proceed; the
-        // Paused check below therefore always passes here.
+        // status is captured first, so a resume from Paused skips the initial sync.
+        var previousStatus = Status;
         Status = RunnableServiceStatus.Running;
 
-        if (Status != RunnableServiceStatus.Paused)
+        if (previousStatus != RunnableServiceStatus.Paused)
         { 
             // Run the initial sync on a background task so a slow or failing sync
             // never blocks the caller.

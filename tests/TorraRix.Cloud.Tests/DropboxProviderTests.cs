@@ -25,7 +25,11 @@ public class DropboxProviderTests
     [Fact]
     public async Task Dropbox_jobs()
     {
-        await ProviderJobs.RunAsync(_provider, Account(), "Dropbox", "/jobs-" + Guid.NewGuid().ToString("N")[..8] + "/");
+        var prefix = "/jobs-" + Guid.NewGuid().ToString("N")[..8] + "/";
+        await ProviderJobs.RunAsync(_provider, Account(), "Dropbox", prefix);
+        var page = await _provider.GetStorageObjects(Account(), "Dropbox", prefix, count: 1);
+        Assert.Single(page.Data);
+        Assert.NotNull(page.ContinuationToken);
     }
 
     [Fact]

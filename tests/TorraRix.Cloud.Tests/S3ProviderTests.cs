@@ -84,13 +84,16 @@ public class S3ProviderTests
         var log = string.Join("\n",
             $"owner {bucket} [06/Feb/2026:00:00:38 +0000] 192.0.2.3 arn req1 REST.PUT.OBJECT docs/new.txt \"PUT /{bucket}/docs/new.txt HTTP/1.1\" 200 - - 12 70 10 \"-\" \"ua\" -",
             $"owner {bucket} [06/Feb/2026:00:01:38 +0000] 192.0.2.3 arn req2 REST.DELETE.OBJECT docs/old.txt \"DELETE /{bucket}/docs/old.txt HTTP/1.1\" 204 - - - 10 - \"-\" \"ua\" -",
-            $"owner {bucket} [06/Feb/2026:00:02:38 +0000] 192.0.2.3 arn req3 REST.GET.OBJECT docs/new.txt \"GET /{bucket}/docs/new.txt HTTP/1.1\" 200 - 12 12 10 \"-\" \"ua\" -");
+            $"owner {bucket} [06/Feb/2026:00:02:38 +0000] 192.0.2.3 arn req3 REST.GET.OBJECT docs/new.txt \"GET /{bucket}/docs/new.txt HTTP/1.1\" 200 - 12 12 10 \"-\" \"ua\" -",
+            $"owner {bucket} [06/Feb/2026:00:03:38 +0000] 192.0.2.3 arn req4 REST.PUT.OBJECT docs/gone.txt \"PUT /{bucket}/docs/gone.txt HTTP/1.1\" 200 - - 5 70 10 \"-\" \"ua\" -",
+            $"owner {bucket} [06/Feb/2026:00:04:38 +0000] 192.0.2.3 arn req5 REST.DELETE.OBJECT docs/gone.txt \"DELETE /{bucket}/docs/gone.txt HTTP/1.1\" 204 - - - 10 - \"-\" \"ua\" -");
         var logBucket = aws.GetLoggingStorageName(bucket);
         await provider.UploadObjectAsync(account, logBucket, "wcsm2026-02-06-00-05-00", new MemoryStream(Encoding.UTF8.GetBytes(log + "\n")), ProviderJobs.Options);
 
         var changes = await aws.GetStorageChanges(account, bucket);
-        Assert.Equal(new[] { ("docs/new.txt", 12L, ObjectChangeType.Insert), ("docs/old.txt", 0L, ObjectChangeType.Delete) },
+        Assert.Equal(new[] { ("docs/gone.txt", 0L, ObjectChangeType.Delete), ("docs/new.txt", 12L, ObjectChangeType.Insert), ("docs/old.txt", 0L, ObjectChangeType.Delete) },
             changes.Changes.Select(c => (c.Key, c.Size, c.Type)).OrderBy(c => c.Key));
+        Assert.Equal(new[] { "docs/new.txt" }, (await aws.GetStorageChanges(account, bucket, changeType: ObjectChangeType.Insert)).Changes.Select(c => c.Key));
         Assert.Contains("wcsm2026-02-06-00-05-00", changes.LogFiles);
 
         await aws.SetStorageChangesAsProcessed(account, bucket, changes.LogFiles);

@@ -27,6 +27,8 @@ public class BackupTests
             Assert.Equal(stored.Length, report.Total);
             Assert.Equal(stored.Sum(t => t.Size), report.StateCounts.Sum(c => c.TotalSize));
             Assert.Contains(report.Files, f => f.FileName == "kept.txt");
+            backup.FileStateManager.Add(new FileStateModel { Path = Path.Combine(engine.Local, "failed.txt"), State = FileState.Error, Size = 1, LastModifiedDateUtc = DateTime.UtcNow, LastReadWriteDateUtc = DateTime.UtcNow }, invokeEvent: false);
+            Assert.Equal(1, new BackupReportService().GetSyncHealth(backup, new Dictionary<string, TorraRix.Entities.TransferHistory>()).FilesWithErrors);
 
             File.Delete(existing);
             // The watcher marks it Deleting, or a sync cycle drops the record of the vanished file first.

@@ -27,6 +27,8 @@ public class AdSignalTests
         var listed = await service.GetMaterials(1, new Dictionary<string, string> { ["identifier"] = tag + "-b" });
         Assert.Equal([b.Material.Id], listed.Select(m => m.Id));
         Assert.Equal(("GB", "https://media.example.test/b.mp4"), (listed[0].CountryCode, listed[0].Url));
+        var byId = await service.GetMaterialById(b.Material.Id);
+        Assert.Equal(("Spot " + tag + "-b", "GB", 20f), (byId.Title, byId.CountryCode, byId.ExpectedDuration));
 
         var same = await service.CompareMaterials([a.Material.Id, c.Material.Id]);
         Assert.Equal(0f, same.MaxFrameDistance);
@@ -38,6 +40,9 @@ public class AdSignalTests
     [Fact]
     public async Task WrongCredentialsAndInvalidMaterialsAreRefused()
     {
+        var session = await Service().CreateSession(ServiceApis.AdSignalUserId, ServiceApis.AdSignalToken);
+        Assert.False(string.IsNullOrEmpty(session.Jwt));
+        Assert.True(session.ExpiresAt > DateTimeOffset.UtcNow.ToUnixTimeSeconds());
         var wrong = Service(new AdSignalSettings { ApiToken = "not-the-token" });
         var ex = await Assert.ThrowsAsync<TorraRixValidationException>(() => wrong.CreateMaterial(Spot("x", 10, "https://media.example.test/x.mp4")));
         Assert.Contains("Bad request", ex.Message);

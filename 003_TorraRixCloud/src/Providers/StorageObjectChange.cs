@@ -9,19 +9,19 @@ namespace TorraRix.Cloud.Providers
         public ObjectChangeType Type { get; set; }
 
         /// <summary>
-        /// Size is not part of equality: two changes with the same key and type count as duplicates
-        /// even when their sizes differ.
+        /// Only the key is part of equality: two changes of one object count as duplicates
+        /// whatever their sizes and types.
         /// </summary>
         public override bool Equals(object obj)
         {
             if (obj is not StorageObjectChange s) return false;
-            return s.Key == Key && s.Type == Type;
+            return s.Key == Key;
         }
 
         public override int GetHashCode()
         {
             // Key must not be null, or hashing throws; Equals itself allows null keys.
-            return (Key.GetHashCode() ^ Type.GetHashCode());
+            return Key.GetHashCode();
         }
     }
 }

@@ -1162,10 +1162,9 @@ namespace TorraRix.Desktop.Services.Core
             _lock.EnterWriteLock();
             try
             {
-                // ParentId is matched against the parent's path here, and LIKE narrows the search
-                // to paths under it. The loop below keeps only direct children, whose suffix after
-                // "parent/" has no further '/'.
-                var filter = LiteDB.BsonExpression.Create("$.ParentId = @0 AND $.Path LIKE @1", parentPath, parentPath + "/%");
+                // LIKE selects the paths under the parent. The loop below keeps only direct
+                // children, whose suffix after "parent/" has no further '/'.
+                var filter = LiteDB.BsonExpression.Create("$.Path LIKE @0", parentPath + "/%");
                 var records = _collection.Find(filter).ToList();
                 int updated = 0;
                 foreach (var record in records)

@@ -436,10 +436,10 @@ public class AWSCloudProviderService : CloudProviderService, IAWSCloudProviderSe
                         //supporting single and multiple actions per row (expects only one action per row)
                         if (ProcessLogRecord(row, out var item))
                         {
-                            // Change items compare by key and size only, so removing before adding
+                            // Change items compare by key only, so removing before adding
                             // lets a later record for the same object replace an earlier one, and
                             // the final type is that of the last matching record.
-                            changeList.Remove(item); //hashcode of changelog item is key + size, no matter the operation type
+                            changeList.Remove(item);
 
                             // A record whose type is not requested still removes the earlier
                             // entry, so an object inserted and then deleted disappears from an
@@ -2870,9 +2870,7 @@ public class AWSCloudProviderService : CloudProviderService, IAWSCloudProviderSe
                                 }
 
                                 result.Success = true;
-                                // The int cast comes before the division, so objects above 2 GB
-                                // overflow here.
-                                progressTracker.ReportChunkCompleted((int)objectSize / 2); // Only copy progress
+                                progressTracker.ReportChunkCompleted((int)(objectSize / 2)); // Only copy progress
                                 Logger.LogDebug($"Successfully copied {s3Object.Key} to {result.DestinationKey}" + (retryCount > 0 ? $" (retry {retryCount})" : ""));
                                 break; // Success - exit retry loop
                             }
@@ -2998,7 +2996,7 @@ public class AWSCloudProviderService : CloudProviderService, IAWSCloudProviderSe
 
                                 await client.DeleteObjectAsync(deleteRequest, cancellationToken);
                                 deleteSucceeded = true;
-                                progressTracker.ReportChunkCompleted((int)(s3Object.Size ?? 0) / 2); // Only delete progress
+                                progressTracker.ReportChunkCompleted((int)((s3Object.Size ?? 0) / 2)); // Only delete progress
                                 Logger.LogDebug($"Successfully deleted source object {s3Object.Key}" + (retryCount > 0 ? $" (retry {retryCount})" : ""));
                                 break; // Success - exit retry loop
                             }

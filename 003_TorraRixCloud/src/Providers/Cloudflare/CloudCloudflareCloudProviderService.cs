@@ -232,14 +232,12 @@ namespace TorraRix.Cloud.Providers.Cloudflare
                     {
                         try
                         {
-                            // Uses the caller's token, so if cancellation caused the abort, the
-                            // abort request itself may be cancelled; that failure is only logged.
                             await client.AbortMultipartUploadAsync(new AbortMultipartUploadRequest
                             {
                                 BucketName = storageName,
                                 Key = key,
                                 UploadId = uploadId
-                            }, cancellationToken);
+                            }, CancellationToken.None);
                         }
                         catch (Exception ex)
                         {

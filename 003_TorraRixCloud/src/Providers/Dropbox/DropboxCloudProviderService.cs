@@ -280,9 +280,6 @@ namespace TorraRix.Cloud.Providers.Dropbox
             {
                 // Validate and limit count
                 if (count > 2000) count = 2000;
-                // This line runs after the clamp above, so count is always 1000 whatever the
-                // caller passed.
-                count = 1000;
 
                 // Handle empty path - Dropbox root is represented as empty string
                 var normalizedPath = NormalizePath(path);
@@ -1335,9 +1332,7 @@ namespace TorraRix.Cloud.Providers.Dropbox
             {
                 using (DropboxClient client = CreateClient(cloudAccount, Options))
                 {
-                    // path and folderName are joined with "/" without normalising. An empty or
-                    // root path gives "/name", and a path ending in "/" gives a double slash.
-                    await client.Files.CreateFolderV2Async(path + "/" + folderName);
+                    await client.Files.CreateFolderV2Async(NormalizePath(path + "/" + folderName));
                     // The created folder's ID is not read back, so ObjectId is empty and the time
                     // is local, not the server's.
                     return new ObjectMetadata
