@@ -4,6 +4,7 @@ using System.Net.Http.Json;
 using System.Text.Json;
 using System.Web;
 using static TorraRix.Desktop.Agent.Tests.AccountJobsFactory;
+using static TorraRix.Tests.Shared.OktaStandIn;
 
 namespace TorraRix.Desktop.Agent.Tests;
 
@@ -14,9 +15,6 @@ public class AdminJobsTests : IClassFixture<AccountJobsFactory>
 
     public AdminJobsTests(AccountJobsFactory factory) => _factory = factory;
 
-    private static readonly string OktaIssuer = Environment.GetEnvironmentVariable("OKTA_STUB_ISSUER") ?? "https://127.0.0.1/oauth2/default";
-    private const string OktaCallback = "https://127.0.0.1:5001/sso/okta/callback"; // registered in stubs/Okta/okta-data.json
-
     private static async Task<JsonElement> Json(HttpResponseMessage res)
     {
         await Is(HttpStatusCode.OK, res);
@@ -26,18 +24,7 @@ public class AdminJobsTests : IClassFixture<AccountJobsFactory>
     private static NameValueCollection Query(string url) => HttpUtility.ParseQueryString(new Uri(url).Query);
 
     private static async Task<string> SsoUrl(HttpClient agent, string route, string username) =>
-        (await Json(await agent.PostAsJsonAsync(route, new { username, callbackUrl = OktaCallback }))).GetProperty("url").GetString()!;
-
-    /// <summary>Opens a sign-in link of the Okta stand-in and signs in as Ann on its form, as a browser would; returns the query of the redirect.</summary>
-    private static async Task<NameValueCollection> OktaSignIn(string url)
-    {
-        using var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
-        Assert.Contains("<form method=\"post\">", await browser.GetStringAsync(url));
-        var res = await browser.PostAsync(url, new FormUrlEncodedContent(new Dictionary<string, string> { ["username"] = "ann@example.test", ["password"] = "Ann-Pass-1" }));
-        Assert.Equal(HttpStatusCode.Redirect, res.StatusCode);
-        Assert.StartsWith(OktaCallback + "?", res.Headers.Location!.ToString());
-        return Query(res.Headers.Location.ToString());
-    }
+        (await Json(await agent.PostAsJsonAsync(route, new { username, callbackUrl = Callback }))).GetProperty("url").GetString()!;
 
     [Fact]
     public async Task Sso_settings_api_tokens_and_log_settings()
@@ -46,7 +33,7 @@ public class AdminJobsTests : IClassFixture<AccountJobsFactory>
         var (email, token) = await _factory.NewOwner(agent, "sso");
 
         // Okta (the stand-in of .ci/start-okta.sh): set up, read, update.
-        var okta = new { clientId = "client-1", clientSecret = "stand-in-secret", openIdURL = OktaIssuer, active = true };
+        var okta = new { clientId = "client-1", clientSecret = "stand-in-secret", openIdURL = Issuer, active = true };
         Assert.Equal("client-1", (await Json(await agent.PostAsJsonAsync($"/SSO/setup_okta?token={token}", okta))).GetProperty("clientId").GetString());
         Assert.Equal(499, (int)(await agent.PostAsJsonAsync($"/SSO/setup_okta?token={token}", okta)).StatusCode);
         await Json(await agent.PutAsJsonAsync($"/SSO/update_okta?token={token}", okta with { clientId = "0oa-torrarix-test" }));
@@ -54,8 +41,8 @@ public class AdminJobsTests : IClassFixture<AccountJobsFactory>
 
         // Okta's user, made a user of the account, signs in at Okta; the code gives a token for that user, once.
         var ann = await Json(await agent.PostAsJsonAsync($"/User/insert_user?token={token}", new { email = "ann@example.test", username = "ann@example.test", firstname = "Ann", lastname = "Lee", userType = 64 }));
-        var signIn = await OktaSignIn(await SsoUrl(agent, "/SSO/sso_url", "ann@example.test"));
-        var request = new { identifier = signIn["state"], authorizationCode = signIn["code"], callbackUrl = OktaCallback };
+        var signIn = await SignInAsync(await SsoUrl(agent, "/SSO/sso_url", "ann@example.test"), "ann@example.test", "Ann-Pass-1");
+        var request = new { identifier = signIn["state"], authorizationCode = signIn["code"], callbackUrl = Callback };
         var annToken = await (await Is(HttpStatusCode.OK, await agent.PostAsJsonAsync("/SSO/authenticate", request))).Content.ReadAsStringAsync();
         Assert.Equal("ann@example.test", (await Json(await agent.GetAsync($"/Authentication/user?token={annToken}"))).GetProperty("username").GetString());
         Assert.Equal(HttpStatusCode.Unauthorized, (await agent.PostAsJsonAsync("/SSO/authenticate", request)).StatusCode);
@@ -63,8 +50,8 @@ public class AdminJobsTests : IClassFixture<AccountJobsFactory>
         Assert.Equal(HttpStatusCode.Unauthorized, (await agent.PostAsJsonAsync("/SSO/authenticate", request with { identifier = again })).StatusCode);
 
         // Import: a code of the import link gives Okta's users with their groups.
-        var code = (await OktaSignIn(await SsoUrl(agent, $"/SSO/sso_url_import_user?token={token}", email)))["code"];
-        var relations = await Json(await agent.GetAsync($"/SSO/get_user_usergroups?token={token}&authorizationCode={code}&callbackUrl={Uri.EscapeDataString(OktaCallback)}"));
+        var code = (await SignInAsync(await SsoUrl(agent, $"/SSO/sso_url_import_user?token={token}", email), "ann@example.test", "Ann-Pass-1"))["code"];
+        var relations = await Json(await agent.GetAsync($"/SSO/get_user_usergroups?token={token}&authorizationCode={code}&callbackUrl={Uri.EscapeDataString(Callback)}"));
         Assert.Equal(["ann@example.test: Everyone, Finance", "bob@example.test: Everyone"], relations.EnumerateArray().Select(r =>
             $"{r.GetProperty("user").GetProperty("email")}: {string.Join(", ", r.GetProperty("userGroups").EnumerateArray().Select(g => g.GetProperty("name")))}"));
         await Is(HttpStatusCode.OK, await agent.DeleteAsync($"/User/delete_user?id={ann.GetProperty("id")}&token={token}"));

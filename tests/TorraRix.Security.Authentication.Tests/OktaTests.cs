@@ -1,7 +1,7 @@
-using System.Net;
 using Microsoft.AspNetCore.WebUtilities;
 using TorraRix.Entities;
 using TorraRix.Error;
+using static TorraRix.Tests.Shared.OktaStandIn;
 
 namespace TorraRix.Security.Authentication.Tests;
 
@@ -11,8 +11,6 @@ namespace TorraRix.Security.Authentication.Tests;
 /// </summary>
 public class OktaTests
 {
-    const string Callback = "https://127.0.0.1:5001/sso/okta/callback";
-    static readonly string Issuer = Environment.GetEnvironmentVariable("OKTA_STUB_ISSUER") ?? "https://127.0.0.1/oauth2/default";
     static readonly OktaSSO Sso = new() { ClientId = "0oa-torrarix-test", ClientSecret = "stand-in-secret", OpenIdURL = Issuer, Active = true };
 
     readonly OktaAuthenticator auth = new(new AuthenticatorOptions { AuthenticationType = AuthenticationType.Okta, ConnectionString = "Host=127.0.0.1" });
@@ -20,14 +18,9 @@ public class OktaTests
     /// <summary>Signs in on the page behind an authorization URL and returns the code sent to the callback.</summary>
     static async Task<string> SignIn(string url, string username, string password, string state)
     {
-        using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
-        var response = await http.PostAsync(url, new FormUrlEncodedContent(new Dictionary<string, string> { ["username"] = username, ["password"] = password }));
-        Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
-        var location = response.Headers.Location!.ToString();
-        Assert.StartsWith(Callback + "?", location);
-        var query = QueryHelpers.ParseQuery(new Uri(location).Query);
-        Assert.Equal(state, query["state"].ToString());
-        return query["code"].ToString();
+        var query = await SignInAsync(url, username, password);
+        Assert.Equal(state, query["state"]);
+        return query["code"];
     }
 
     [Fact]
