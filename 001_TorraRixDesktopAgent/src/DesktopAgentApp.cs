@@ -545,7 +545,16 @@ namespace TorraRix.Desktop.Agent
                 {
                     var newDrive = this.CreateCloudDrive(model);
 
-                    await newDrive.OsService.RegisterAsync();
+                    try
+                    {
+                        await newDrive.OsService.RegisterAsync();
+                    }
+                    catch
+                    {
+                        _driveServices.TryRemove(model.Id, out _);
+                        try { await newDrive.DisposeAsync(); } catch { }
+                        throw;
+                    }
 
                     await this.SaveAsync();
 
