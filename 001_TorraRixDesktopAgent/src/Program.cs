@@ -36,15 +36,15 @@ public class Program
             var ex = e.ExceptionObject as Exception;
             var path = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "crash.log");
             var line = $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff}] UNHANDLED EXCEPTION (IsTerminating: {e.IsTerminating}):\n{ex}\n\n";
-            // AppendAllText can throw here, for example when the base directory is read-only. That
-            // would raise inside the handler itself.
-            System.IO.File.AppendAllText(path, line); Console.Error.WriteLine(line);
+            try { System.IO.File.AppendAllText(path, line); } catch (System.IO.IOException) { } catch (UnauthorizedAccessException) { }
+            Console.Error.WriteLine(line);
         };
         TaskScheduler.UnobservedTaskException += (sender, e) =>
         {
             var path = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "crash.log");
             var line = $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff}] UNOBSERVED TASK EXCEPTION:\n{e.Exception}\n\n";
-            System.IO.File.AppendAllText(path, line); Console.Error.WriteLine(line);
+            try { System.IO.File.AppendAllText(path, line); } catch (System.IO.IOException) { } catch (UnauthorizedAccessException) { }
+            Console.Error.WriteLine(line);
             // Marking the exception observed keeps it from escalating, so a faulted, unawaited
             // task is logged instead of crashing the agent.
             e.SetObserved();
@@ -336,7 +336,7 @@ public class Program
                 // Another agent is already listening on the host URL; exit
                 // instead of starting a second one.
                 var line = $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff}] Another agent is already listening on {appSettings.HostUrl}. Exiting.\n";
-                System.IO.File.AppendAllText(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "crash.log"), line);
+                try { System.IO.File.AppendAllText(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "crash.log"), line); } catch (System.IO.IOException) { } catch (UnauthorizedAccessException) { }
                 Console.Error.WriteLine(line);
                 Environment.Exit(3);
             }
