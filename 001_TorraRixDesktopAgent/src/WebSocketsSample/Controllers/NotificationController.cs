@@ -68,11 +68,17 @@ namespace WebSocketsSample.Controllers
                     // that is being torn down.
                     _notificationWebSocketGroup.Disjoin(webSocket);
 
+                    // A pending read that is cancelled aborts the socket, so while the receive
+                    // loop is still reading, close first; the pending read then takes the close reply.
+                    if (!receiving.IsCompleted)
+                    {
+                        await CloseQuietly(webSocket, cancellationToken);
+                    }
+
                     // Unblock the other task and the underlying socket before observing it,
                     // so an early exit (e.g. cancellation) never leaves the join hanging.
                     connection.Cancel();
-                    // Wait for the receive loop to stop before closing. This keeps the loop's
-                    // reads from racing the close handshake.
+                    // Wait for the receive loop to stop before any remaining close.
                     await Observe(receiving);
                     await CloseQuietly(webSocket, cancellationToken);
                     // Observe the join task last, once the socket is closed. Its failure is
