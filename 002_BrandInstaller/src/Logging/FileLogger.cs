@@ -13,7 +13,6 @@ public sealed class FileLogger : ILogger
 {
     private readonly string _categoryName;
     private readonly StreamWriter _writer;
-    private readonly object _lock = new();
 
     public FileLogger(string categoryName, StreamWriter writer)
     {
@@ -51,7 +50,7 @@ public sealed class FileLogger : ILogger
 
         // All loggers share one writer, so the lock keeps a message and its exception text
         // together when threads log at the same time.
-        lock (_lock)
+        lock (_writer)
         {
             _writer.WriteLine(line);
             if (exception is not null)
