@@ -520,7 +520,22 @@ public class ProgressPageViewModel : ViewModelBase
 
     private async Task RollbackAsync(CancellationToken ct)
     {
+        // Clearing the error state disables Retry and Rollback while the rollback runs.
+        HasError = false;
+        ErrorMessage = string.Empty;
         StatusText = _config.ResolveTemplate(_config.Strings.RollbackMessage);
-        await _installPipeline.RollbackAsync(ct);
+        try
+        {
+            await _installPipeline.RollbackAsync(ct);
+            ShowRollbackButton = false;
+            StatusText = "Rollback completed.";
+        }
+        catch (Exception exception)
+        {
+            HasError = true;
+            ErrorMessage = exception is OperationCanceledException
+                ? "Operation was cancelled."
+                : exception.Message;
+        }
     }
 }
