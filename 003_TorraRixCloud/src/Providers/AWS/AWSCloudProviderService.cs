@@ -3078,8 +3078,8 @@ public class AWSCloudProviderService : CloudProviderService, IAWSCloudProviderSe
             }
             catch (Exception)
             {
-                // Attempt cleanup of any successfully copied objects if move operation fails
-                var successfulCopies = copyResults.Values.Where(r => r.Success && !string.IsNullOrEmpty(r.DestinationKey)).ToList();
+                // Attempt cleanup of copied objects whose sources were not deleted if move operation fails
+                var successfulCopies = copyResults.Values.Where(r => r.Success && !string.IsNullOrEmpty(r.DestinationKey) && !deleteResults.GetValueOrDefault(r.SourceKey)).ToList();
                 
                 if (successfulCopies.Any())
                 {
