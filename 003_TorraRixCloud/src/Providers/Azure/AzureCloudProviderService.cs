@@ -434,11 +434,18 @@ namespace TorraRix.Cloud.Providers.Azure
                 {
                     // Copy folder - need to list all objects with prefix and copy them
                     await CopyFolderAsync(account, sourceBucket, sourceKey, destBucket, destKey, options, cancellationToken, progress, id);
+                    return new ObjectMetadata()
+                    {
+                        ObjectId = string.Empty,
+                        Size = 0,
+                        ModifiedDateUtc = DateTime.UtcNow
+                    };
                 }
                 else
                 {
                     // Copy single file
                     await CopyFileAsync(account, sourceBucket, sourceKey, destBucket, destKey, options, cancellationToken, progress, id);
+                    return await GetObjectMetadata(account, destBucket, destKey, cancellationToken, destId);
                 }
             }
             catch (global::Azure.RequestFailedException azEx)
@@ -449,8 +456,6 @@ namespace TorraRix.Cloud.Providers.Azure
             {
                 throw new TorraRixException($"Error copying object from {sourceBucket}/{sourceKey} to {destBucket}/{destKey}", ex);
             }
-
-            return default;
         }
 
         /// <inheritdoc/>
