@@ -514,10 +514,10 @@ public class GoogleCloudProviderService: CloudProviderService, IGoogleCloudProvi
         if (forceToDownload)
         {
             // Add response header to force download
-            requestTemplate.WithContentHeaders(
+            requestTemplate = requestTemplate.WithQueryParameters(
                 new Dictionary<string, IEnumerable<string>>
                 {
-                    ["Content-Disposition"] = new[] { $"attachment; filename=\"{filename}\"" }
+                    ["response-content-disposition"] = new[] { $"attachment; filename=\"{filename}\"" }
                 }
             );
         }
@@ -570,7 +570,7 @@ public class GoogleCloudProviderService: CloudProviderService, IGoogleCloudProvi
         {
             // When a Content-Type is signed, the uploader must send exactly that header, or the
             // signature does not match.
-            requestTemplate.WithContentHeaders(
+            requestTemplate = requestTemplate.WithContentHeaders(
                 new Dictionary<string, IEnumerable<string>>
                 {
                     ["Content-Type"] = new[] { contentType }
