@@ -177,10 +177,11 @@ namespace TorraRix.Cloud.Providers.GoogleDrive
                         Shared = cloudAccount.Shared
                     };
 
-                    // The updated credentials are persisted before the new token is returned. The
-                    // request that triggered the refresh then goes out only after the callback has
-                    // completed.
-                    await updateCloudAccountFunc(updatedCloudAccount);
+                    // When a callback is set, the updated credentials are persisted before the new
+                    // token is returned. The request that triggered the refresh then goes out only
+                    // after the callback has completed.
+                    if (updateCloudAccountFunc != null)
+                        await updateCloudAccountFunc(updatedCloudAccount);
 
                     return credentials.AccessToken;
                 }
@@ -225,8 +226,11 @@ namespace TorraRix.Cloud.Providers.GoogleDrive
             {
                 // The file is addressed only by the Drive id. The key serves only as the ObjectId
                 // of the returned metadata.
-                var downloadUrl = $"https://www.googleapis.com/drive/v3/files/{id}?alt=media";
-                var response = await SendRequestAsync(account, HttpMethod.Get, downloadUrl, _updateCloudAccountFunc);
+                var downloadUrl = $"https://www.googleapis.com/drive/v3/files/{id}?alt=media&supportsAllDrives=true";
+                var accessToken = await GetAccessTokenAsync(account, _updateCloudAccountFunc);
+                var request = new HttpRequestMessage(HttpMethod.Get, downloadUrl);
+                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
+                var response = await HttpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
                 response.EnsureSuccessStatusCode();
 
                 var totalBytesRead = 0L;
@@ -323,7 +327,7 @@ namespace TorraRix.Cloud.Providers.GoogleDrive
                 var fileTracker = new UploadProgressTracker(fileSize, progress);
 
                 // Step 1: Initiate the upload session
-                var request = $"https://www.googleapis.com/upload/drive/v3/files?uploadType=resumable";
+                var request = $"https://www.googleapis.com/upload/drive/v3/files?uploadType=resumable&fields=id,size,modifiedTime";
                 // The storage id "root" means My Drive. Any other id is a shared drive, which
                 // Drive only accepts when supportsAllDrives=true is set.
                 if (driveId != "root")
@@ -607,7 +611,7 @@ namespace TorraRix.Cloud.Providers.GoogleDrive
             {
                 var accessToken = await GetAccessTokenAsync(cloudAccount, _updateCloudAccountFunc);
 
-                var url = $"https://www.googleapis.com/drive/v3/files/{id}?alt=media";
+                var url = $"https://www.googleapis.com/drive/v3/files/{id}?alt=media&supportsAllDrives=true";
                 var request = new HttpRequestMessage(HttpMethod.Get, url);
                 request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
 
