@@ -1449,12 +1449,12 @@ namespace TorraRix.Cloud.Providers.LocalHttp
                 sourceStream.ReadExactly(buffer, 0, size);
             }
 
-            using var content = new ByteArrayContent(buffer);
-
-            content.Headers.Add("Content-Range", $"bytes {offset}-{offset + size - 1}/{progressTracker.TotalSize}");
-
             using var response = await ExecuteRequestWithFallback<object>(account, async (client) =>
             {
+                var content = new ByteArrayContent(buffer);
+
+                content.Headers.Add("Content-Range", $"bytes {offset}-{offset + size - 1}/{progressTracker.TotalSize}");
+
                 using var request = new HttpRequestMessage(HttpMethod.Put, url) { Content = content };
                 return await client.SendAsync(request, cancellationToken);
             }, "UploadChunk");
