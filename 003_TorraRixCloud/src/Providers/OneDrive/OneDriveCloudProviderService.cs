@@ -145,9 +145,12 @@ namespace TorraRix.Cloud.Providers.OneDrive
                         ServiceUrl = cloudAccount.ServiceUrl,
                         Shared = cloudAccount.Shared
                     };
-                    // This uses the callback passed by the caller. Instance methods pass
+                    // This uses the callback passed by the caller, when one is given. Instance methods pass
                     // _updateCloudAccountFunc, which only the constructor taking a callback sets.
-                    await updateCloudAccountFunc(updatedCloudAccount);
+                    if (updateCloudAccountFunc != null)
+                    {
+                        await updateCloudAccountFunc(updatedCloudAccount);
+                    }
 
                     return credentials.AccessToken;
                 }
@@ -393,7 +396,7 @@ namespace TorraRix.Cloud.Providers.OneDrive
             {
                 var containerId = Uri.EscapeDataString(path.TrimEnd('/'));
                 var itemPath = string.IsNullOrEmpty(path) ? "/root" : $"/root:/{containerId}:";
-                var createFolderUrl = $"https://graph.microsoft.com/v1.0/me/drive/items/{itemPath}/children";
+                var createFolderUrl = $"https://graph.microsoft.com/v1.0/me/drive/items{itemPath}/children";
         
                 var folderData = new
                 {
@@ -431,7 +434,7 @@ namespace TorraRix.Cloud.Providers.OneDrive
                 // outcome, and any non-success status throws.
                 var escapedItemPath = Uri.EscapeDataString(key.TrimEnd('/'));
                 var itemPath = string.IsNullOrEmpty(key) ? "/root" : $"/root:/{escapedItemPath}:";
-                var deleteUrl = $"https://graph.microsoft.com/v1.0/me/drive/items/{itemPath}";
+                var deleteUrl = $"https://graph.microsoft.com/v1.0/me/drive/items{itemPath}";
                 var response = await SendRequestAsync(cloudAccount, HttpMethod.Delete, deleteUrl, _updateCloudAccountFunc);
                 response.EnsureSuccessStatusCode();
             }
@@ -1115,8 +1118,8 @@ namespace TorraRix.Cloud.Providers.OneDrive
             {
                 var containerId = Uri.EscapeDataString(path.TrimEnd('/'));
                 // An empty path lists the root. Any other path is trimmed of trailing slashes and
-                // placed between "root:" and ":".
-                var itemPath = path == "" ? "root" : $"root:{containerId}:";
+                // placed between "root:/" and ":".
+                var itemPath = path == "" ? "root" : $"root:/{containerId}:";
                 var getItemsUrl = $"https://graph.microsoft.com/v1.0/me/drive/items/{itemPath}/children";
 
                 // Add pagination parameters
