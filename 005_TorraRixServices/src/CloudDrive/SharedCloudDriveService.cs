@@ -273,6 +273,8 @@ namespace TorraRix.Services.CloudDrive
                     .Concat(groupDrivePermissions)
                     .Concat(projectPermissions)
                     .Concat(groupProjectPermissions)
+                    .GroupBy(p => p.SharedCloudDriveId)
+                    .Select(g => g.First())
                     .ToList();
 
                 // Load related entities for each permission
