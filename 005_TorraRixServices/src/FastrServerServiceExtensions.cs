@@ -33,8 +33,8 @@ public static class FastrServerServiceExtensions
 
     public static IEnumerable<FastrServer> ObfuscateData(this IEnumerable<FastrServer> data)
     {
-        // Enumerates immediately, so lazy sources run again when the caller enumerates the return
-        // value.
+        // Materialises the sequence first, so the masked objects are the ones returned.
+        data = data.ToList();
         data.ForEach(t => t.ObfuscateData());
         return data;
     }
