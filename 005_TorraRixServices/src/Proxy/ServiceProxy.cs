@@ -110,9 +110,9 @@ namespace TorraRix.Services.Proxy
                
                 var returnType = request.Method.ReturnType;
 
-                // A literal "null" reply, or a Task or void method, yields Task.CompletedTask. For
-                // a Task<T> method, a null reply therefore returns the non-generic task.
-                if (response == "null" || (returnType == typeof(Task) || returnType == typeof(void)))
+                // A Task or void method yields Task.CompletedTask. Any other reply, including a
+                // literal "null", is deserialized below.
+                if (returnType == typeof(Task) || returnType == typeof(void))
                 {
                     return Task.CompletedTask;
                 }
@@ -131,9 +131,9 @@ namespace TorraRix.Services.Proxy
                     var data = JsonSerializer.Deserialize(response, returnType);
 
                    
-                    // The dynamic cast makes Task.FromResult produce Task of the runtime type of
-                    // data.
-                    return isTask ? Task.FromResult((dynamic)data) : data;
+                    // Task.FromResult is bound to the declared T, so the task matches the method's
+                    // return type.
+                    return isTask ? typeof(Task).GetMethod(nameof(Task.FromResult))!.MakeGenericMethod(returnType).Invoke(null, new[] { data }) : data;
                 }
             }
             catch (Exception ex)
