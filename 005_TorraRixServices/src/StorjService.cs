@@ -202,7 +202,7 @@ namespace TorraRix.Services
             try
             {
                 var encodedEmail = WebUtility.UrlEncode(userEmail);
-                var requestMessage = new HttpRequestMessage(HttpMethod.Delete, $"/api/v1/Buckets?userEmail={encodedEmail}&bucketTitle={bucketTitle}");
+                var requestMessage = new HttpRequestMessage(HttpMethod.Delete, $"/api/v1/Buckets?userEmail={encodedEmail}&bucketTitle={WebUtility.UrlEncode(bucketTitle)}");
                 requestMessage.Headers.Add("Authorization", _options.ApiKey);
 
                 var response = await _client.SendAsync(requestMessage);
@@ -292,7 +292,7 @@ namespace TorraRix.Services
             try
             {
                 var encodedEmail = WebUtility.UrlEncode(userEmail);
-                var requestMessage = new HttpRequestMessage(HttpMethod.Get, $"/api/v1/Buckets/Info?userEmail={encodedEmail}&bucketName={bucketName}");
+                var requestMessage = new HttpRequestMessage(HttpMethod.Get, $"/api/v1/Buckets/Info?userEmail={encodedEmail}&bucketName={WebUtility.UrlEncode(bucketName)}");
                 requestMessage.Headers.Add("Authorization", _options.ApiKey);
 
                 var response = await _client.SendAsync(requestMessage);
