@@ -31,9 +31,9 @@ public class ProjectService : HttpClientServiceBase, IProjectService {
   public async Task<DTOResDesktopObject<Project>> GetProjects(string token, int page, int pagesize,
     string sortfield, bool descending, string name, CancellationToken cancellationToken)
   {
-    // name and sortfield go in unescaped, so a name containing '&', '#' or spaces changes the
-    // query; GetProjectsWithDetails escapes them instead.
-    var url = $"/api/project/get_all?page={page}&name={name}&pagesize={pagesize}&sortfield={sortfield}&descending={descending}";
+    // The name is escaped, so a name containing '&', '#' or spaces stays a single value, as in
+    // GetProjectsWithDetails.
+    var url = $"/api/project/get_all?page={page}&name={Uri.EscapeDataString(name ?? string.Empty)}&pagesize={pagesize}&sortfield={sortfield}&descending={descending}";
     return await SendAsync<DTOResDesktopObject<Project>>(
       httpMethod: HttpMethod.Get,
       url: url,
