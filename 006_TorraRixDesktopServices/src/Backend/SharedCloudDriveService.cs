@@ -31,9 +31,9 @@ public class SharedCloudDriveService : HttpClientServiceBase, ISharedCloudDriveS
   public async Task<DTOResDesktopObject<SharedCloudDrive>> GetSharedCloudDrives(string token, int page, int pagesize,
     string? sortfield, bool descending, string? name, CancellationToken cancellationToken = default)
   {
-    // Null name or sortfield becomes an empty parameter; non-null values are unescaped, so
-    // reserved characters break the query.
-    var url = $"/api/sharedclouddrive/get_all?page={page}&name={name}&pagesize={pagesize}&sortfield={sortfield}&descending={descending}";
+    // Null name or sortfield becomes an empty parameter; the name is escaped so reserved
+    // characters stay within its value.
+    var url = $"/api/sharedclouddrive/get_all?page={page}&name={Uri.EscapeDataString(name ?? string.Empty)}&pagesize={pagesize}&sortfield={sortfield}&descending={descending}";
     return await SendAsync<DTOResDesktopObject<SharedCloudDrive>>(
       httpMethod: HttpMethod.Get,
       url: url,
