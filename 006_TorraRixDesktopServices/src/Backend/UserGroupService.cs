@@ -12,12 +12,12 @@ public class UserGroupService(HttpClient client) : HttpClientServiceBase(client)
     }
 
     /// <summary>
-    /// Values are interpolated into the query unescaped, and the boolean goes out in its default
-    /// text form, "True" or "False".
+    /// The name is escaped; other values are interpolated into the query unescaped, and the boolean
+    /// goes out in its default text form, "True" or "False".
     /// </summary>
     public Task<DTOResDesktopObject<UserGroup>> GetUserGroups(string token, int page, int pagesize, string sortfield, bool descending, string name, CancellationToken cancellationToken = default)
     {
-        var url = $"/api/usergroup/get_all?page={page}&name={name}&pagesize={pagesize}&sortfield={sortfield}&descending={descending}";
+        var url = $"/api/usergroup/get_all?page={page}&name={Uri.EscapeDataString(name ?? string.Empty)}&pagesize={pagesize}&sortfield={sortfield}&descending={descending}";
         return SendAsync<DTOResDesktopObject<UserGroup>>(HttpMethod.Get, url, null, token, cancellationToken);
     }
 
@@ -67,12 +67,12 @@ public class UserGroupService(HttpClient client) : HttpClientServiceBase(client)
     }
 
     /// <summary>
-    /// Filters the users of one group by username; username and sort field are sent as given,
-    /// without escaping.
+    /// Filters the users of one group by username; the username is escaped and the sort field is
+    /// sent as given, without escaping.
     /// </summary>
     public async Task<DTOResDesktopObject<Models.UserUserGroupDTO>> GetAssignedUsers(string token, int page, int pagesize, string sortfield, bool descending, Guid userGroupId, string username, CancellationToken cancellationToken = default)
     {
-        var url = $"/api/usergroup/get_assigned_users?page={page}&userGroupId={userGroupId}&username={username}&pagesize={pagesize}&sortfield={sortfield}&descending={descending}";
+        var url = $"/api/usergroup/get_assigned_users?page={page}&userGroupId={userGroupId}&username={Uri.EscapeDataString(username ?? string.Empty)}&pagesize={pagesize}&sortfield={sortfield}&descending={descending}";
         return await SendAsync<DTOResDesktopObject<Models.UserUserGroupDTO>>(HttpMethod.Get, url, null, token, cancellationToken);
     }
 
@@ -81,7 +81,7 @@ public class UserGroupService(HttpClient client) : HttpClientServiceBase(client)
     /// </summary>
     public async Task<DTOResDesktopObject<Models.UserUserGroupDTO>> GetAssignedUserGroups(string token, int page, int pagesize, string sortfield, bool descending, Guid userId, string name, CancellationToken cancellationToken = default)
     {
-        var url = $"/api/usergroup/get_assigned_usergroups?page={page}&userId={userId}&name={name}&pagesize={pagesize}&sortfield={sortfield}&descending={descending}";
+        var url = $"/api/usergroup/get_assigned_usergroups?page={page}&userId={userId}&name={Uri.EscapeDataString(name ?? string.Empty)}&pagesize={pagesize}&sortfield={sortfield}&descending={descending}";
         return await SendAsync<DTOResDesktopObject<Models.UserUserGroupDTO>>(HttpMethod.Get, url, null, token, cancellationToken);
     }
 
