@@ -89,29 +89,29 @@ public class UserPermissionService : HttpClientServiceBase, IUserPermissionServi
     }
 
     /// <summary>
-    /// Query values are interpolated unescaped, and the boolean goes out as "True" or "False".
+    /// The name filter is escaped, other query values are interpolated as is, and the boolean goes out as "True" or "False".
     /// </summary>
     public async Task<DTOResDesktopObject<Models.UserProjectPermissionDTO>> GetProjectsAssignedToUser(string token, Guid userId, int page, int pagesize, string sortfield, bool descending, string name, CancellationToken cancellationToken = default)
     {
-        var url = $"/api/permission/get_projects_assigned_to_user?userId={userId}&page={page}&name={name}&pagesize={pagesize}&sortfield={sortfield}&descending={descending}";
+        var url = $"/api/permission/get_projects_assigned_to_user?userId={userId}&page={page}&name={Uri.EscapeDataString(name ?? string.Empty)}&pagesize={pagesize}&sortfield={sortfield}&descending={descending}";
         return await SendAsync<DTOResDesktopObject<Models.UserProjectPermissionDTO>>(HttpMethod.Get, url, null, token, cancellationToken);
     }
 
     public async Task<DTOResDesktopObject<Models.UserGroupProjectPermissionDTO>> GetProjectsAssignedToUserGroup(string token, Guid userGroupId, int page, int pagesize, string sortfield, bool descending, string name, CancellationToken cancellationToken = default)
     {
-        var url = $"/api/permission/get_projects_assigned_to_usergroup?userGroupId={userGroupId}&page={page}&name={name}&pagesize={pagesize}&sortfield={sortfield}&descending={descending}";
+        var url = $"/api/permission/get_projects_assigned_to_usergroup?userGroupId={userGroupId}&page={page}&name={Uri.EscapeDataString(name ?? string.Empty)}&pagesize={pagesize}&sortfield={sortfield}&descending={descending}";
         return await SendAsync<DTOResDesktopObject<Models.UserGroupProjectPermissionDTO>>(HttpMethod.Get, url, null, token, cancellationToken);
     }
 
     public async Task<DTOResDesktopObject<Models.UserSharedCloudDrivePermissionDTO>> GetSharedCloudDrivesAssignedToUser(string token, Guid userId, int page, int pagesize, string sortfield, bool descending, string name, CancellationToken cancellationToken = default)
     {
-        var url = $"/api/permission/get_sharedclouddrive_assigned_to_user?userId={userId}&page={page}&name={name}&pagesize={pagesize}&sortfield={sortfield}&descending={descending}";
+        var url = $"/api/permission/get_sharedclouddrive_assigned_to_user?userId={userId}&page={page}&name={Uri.EscapeDataString(name ?? string.Empty)}&pagesize={pagesize}&sortfield={sortfield}&descending={descending}";
         return await SendAsync<DTOResDesktopObject<Models.UserSharedCloudDrivePermissionDTO>>(HttpMethod.Get, url, null, token, cancellationToken);
     }
 
     public async Task<DTOResDesktopObject<Models.UserGroupSharedCloudDrivePermissionDTO>> GetSharedCloudDrivesAssignedToUserGroup(string token, Guid userGroupId, int page, int pagesize, string sortfield, bool descending, string name, CancellationToken cancellationToken = default)
     {
-        var url = $"/api/permission/get_sharedclouddrive_assigned_to_usergroup?userGroupId={userGroupId}&page={page}&name={name}&pagesize={pagesize}&sortfield={sortfield}&descending={descending}";
+        var url = $"/api/permission/get_sharedclouddrive_assigned_to_usergroup?userGroupId={userGroupId}&page={page}&name={Uri.EscapeDataString(name ?? string.Empty)}&pagesize={pagesize}&sortfield={sortfield}&descending={descending}";
         return await SendAsync<DTOResDesktopObject<Models.UserGroupSharedCloudDrivePermissionDTO>>(HttpMethod.Get, url, null, token, cancellationToken);
     }
 
@@ -119,7 +119,7 @@ public class UserPermissionService : HttpClientServiceBase, IUserPermissionServi
     {
         // Lists the groups that hold a permission on one project; the result type is the same one
         // GetProjectsAssignedToUserGroup returns.
-        var url = $"/api/permission/get_usergroups_assigned_to_project?projectId={projectId}&page={page}&name={name}&pagesize={pagesize}&sortfield={sortfield}&descending={descending}";
+        var url = $"/api/permission/get_usergroups_assigned_to_project?projectId={projectId}&page={page}&name={Uri.EscapeDataString(name ?? string.Empty)}&pagesize={pagesize}&sortfield={sortfield}&descending={descending}";
         return await SendAsync<DTOResDesktopObject<Models.UserGroupProjectPermissionDTO>>(HttpMethod.Get, url, null, token, cancellationToken);
     }
 
@@ -127,20 +127,20 @@ public class UserPermissionService : HttpClientServiceBase, IUserPermissionServi
     {
         // The parameter name is "sharedCloudDrive", not the "sharedCloudDriveId" used by
         // GetUsersAssignedToSharedCloudDrive.
-        var url = $"/api/permission/get_usergroups_assigned_to_sharedclouddrive?sharedCloudDrive={sharedCloudDriveId}&page={page}&name={name}&pagesize={pagesize}&sortfield={sortfield}&descending={descending}";
+        var url = $"/api/permission/get_usergroups_assigned_to_sharedclouddrive?sharedCloudDrive={sharedCloudDriveId}&page={page}&name={Uri.EscapeDataString(name ?? string.Empty)}&pagesize={pagesize}&sortfield={sortfield}&descending={descending}";
         return await SendAsync<DTOResDesktopObject<Models.UserGroupSharedCloudDrivePermissionDTO>>(HttpMethod.Get, url, null, token, cancellationToken);
     }
 
     public async Task<DTOResDesktopObject<Models.UserProjectPermissionDTO>> GetUsersAssignedToProject(string token, Guid projectId, int page, int pagesize, string sortfield, bool descending, string username, CancellationToken cancellationToken = default)
     {
         // Filters by username, not name, unlike the group and project lookups.
-        var url = $"/api/permission/get_users_assigned_to_project?projectId={projectId}&page={page}&username={username}&pagesize={pagesize}&sortfield={sortfield}&descending={descending}";
+        var url = $"/api/permission/get_users_assigned_to_project?projectId={projectId}&page={page}&username={Uri.EscapeDataString(username ?? string.Empty)}&pagesize={pagesize}&sortfield={sortfield}&descending={descending}";
         return await SendAsync<DTOResDesktopObject<Models.UserProjectPermissionDTO>>(HttpMethod.Get, url, null, token, cancellationToken);
     }
 
     public async Task<DTOResDesktopObject<Models.UserSharedCloudDrivePermissionDTO>> GetUsersAssignedToSharedCloudDrive(string token, Guid sharedCloudDriveId, int page, int pagesize, string sortfield, bool descending, string username, CancellationToken cancellationToken = default)
     {
-        var url = $"/api/permission/get_users_assigned_to_sharedclouddrive?sharedCloudDriveId={sharedCloudDriveId}&page={page}&username={username}&pagesize={pagesize}&sortfield={sortfield}&descending={descending}";
+        var url = $"/api/permission/get_users_assigned_to_sharedclouddrive?sharedCloudDriveId={sharedCloudDriveId}&page={page}&username={Uri.EscapeDataString(username ?? string.Empty)}&pagesize={pagesize}&sortfield={sortfield}&descending={descending}";
         return await SendAsync<DTOResDesktopObject<Models.UserSharedCloudDrivePermissionDTO>>(HttpMethod.Get, url, null, token, cancellationToken);
     }
 }
