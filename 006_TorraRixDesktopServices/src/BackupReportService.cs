@@ -269,7 +269,7 @@ namespace TorraRix.Desktop.Services
                 FilesDeleting = deletingCount,
                 TotalTrackedFiles = totalTracked,
                 SyncCompletionPercent = completion,
-                ActiveUploadCount = uploadingCount,
+                ActiveUploadCount = activeTransfers?.Count(t => t.Value.CloudBackupId == info.Id && t.Value.Direction == TorraRix.Entities.TransferHistoryDirection.Upload) ?? 0,
                 SyncStateBreakdown = breakdown
             };
         }
