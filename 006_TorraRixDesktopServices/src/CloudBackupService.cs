@@ -290,6 +290,9 @@ public class CloudBackupService : ICloudBackupService
             }
 
             _syncTimer.Dispose();
+            // A running cycle releases the lock once it observes cancellation; waiting for it
+            // keeps that release from reaching a disposed semaphore.
+            await _syncLock.WaitAsync();
             _syncLock.Dispose();
             Status = RunnableServiceStatus.Disposed;
         }
@@ -543,6 +546,7 @@ public class CloudBackupService : ICloudBackupService
                 foreach (var dir in CloudInfo.EnumerateDirectories(path, SearchOption.AllDirectories))
                 {
                     cancellationToken.ThrowIfCancellationRequested();
+                    filesOnDisk.Add(dir);
                     var state = _stateManager.Get(dir);
                     if (state == null)
                     {
@@ -612,8 +616,9 @@ public class CloudBackupService : ICloudBackupService
         // Error files that still exist on disk.
         var errorFilesOnDisk = errorPathsInCloud.Intersect(filesOnDisk);
 
-        // Cloud files no longer on disk = removed locally.
-        var filesToRemove = entriesByPath.Except(filesOnDisk);
+        // Cloud files no longer on disk = removed locally. Only a root sync sees the whole tree,
+        // so only it removes entries.
+        var filesToRemove = path == "/" ? entriesByPath.Except(filesOnDisk) : Enumerable.Empty<string>();
 
         // Build addition pipeline with bounded parallelization.
         await Parallel.ForEachAsync(
@@ -671,7 +676,17 @@ public class CloudBackupService : ICloudBackupService
                         }
 
                         // Check if upload is needed
-                        if (await NeedToUpload(file, info, ct))
+                        bool needUpload;
+                        try
+                        {
+                            needUpload = await NeedToUpload(file, info, ct);
+                        }
+                        catch (Exception ex) when (ex is not OperationCanceledException)
+                        {
+                            // Metadata was unavailable; the state is left as is so the file is evaluated again next cycle
+                            return;
+                        }
+                        if (needUpload)
                         {
                             // Mark as dirty for upload
                             if (state != null)
@@ -788,7 +803,7 @@ public class CloudBackupService : ICloudBackupService
                 "Error getting metadata for file '{Path}' in backup {Name}, skipping upload this cycle",
                 path,
                 CloudInfo.Name);
-            return false;
+            throw;
         }
     }
 
