@@ -1328,19 +1328,21 @@ public partial class CloudDriveService : ICloudDriveService
         {
             if (CloudInfo.LocalCacheEncrypted)
             {
-                // With an encrypted cache the decrypted copy lives under PermanentLocalPath at the
-                // same relative path without the final extension, e.g. "a\b.txt.enc" maps to
-                // "a\b.txt".
+                // With an encrypted cache the encrypted chunks lie in a folder under
+                // PermanentLocalPath at the same relative path without the final extension, e.g.
+                // "a\b.txt" maps to the folder "a\b".
                 var relative = Path.GetRelativePath(CloudInfo.LocalPath, path);
                 var dir = Path.Combine(CloudInfo.PermanentLocalPath, Path.GetDirectoryName(relative)!);
-                var name = Path.GetFileNameWithoutExtension(relative); // strip .enc, we need the original name
+                var name = Path.GetFileNameWithoutExtension(relative);
                 var decPath = Path.Combine(dir, name);
 
-                // The decrypted copy is a directory at that path, and it is deleted recursively.
+                // The encrypted copy is a folder at that path, and it is deleted recursively.
                 if (Directory.Exists(decPath))
                     Directory.Delete(decPath, true);
             }
-            else if (File.Exists(path))
+
+            // The plaintext copy at the drive path goes too, as in RemoveDirectory.
+            if (File.Exists(path))
             {
                 File.Delete(path);
             }
