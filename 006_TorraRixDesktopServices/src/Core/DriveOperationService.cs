@@ -56,6 +56,12 @@ namespace TorraRix.Desktop.Services.Core
         private readonly ConcurrentDictionary<ICloudDriveService, SemaphoreSlim> _driveSemaphores = new();
 
         /// <summary>
+        /// States of the guarded paths captured before the Renaming flip, keyed by operation id,
+        /// so the background cleanup can restore them.
+        /// </summary>
+        private readonly ConcurrentDictionary<string, Dictionary<string, FileState>> _preGuardStatesByOperation = new();
+
+        /// <summary>
         /// Recently observed copy sources that were still <see cref="FileState.Uploading"/> when
         /// the settle wait expired — keyed by <c>DriveId|source-path</c>, valued by the
         /// observation time. Fresh entries are refused fast so repeated retries of an
@@ -358,6 +364,7 @@ namespace TorraRix.Desktop.Services.Core
             }
 
             // Kick off background cloud operation.
+            _preGuardStatesByOperation[operationId] = preGuardStates;
             var task = Task.Run(async () =>
             {
                 try
@@ -757,8 +764,9 @@ namespace TorraRix.Desktop.Services.Core
                         operationId, sourcePath, destPath);
                 }
 
-                // Guarded paths are restored to Normal unless they are also a destination path,
-                // whose state is settled below.
+                // Guarded paths are restored to their captured state (Normal when none was
+                // captured) unless they are also a destination path, whose state is settled below.
+                _preGuardStatesByOperation.TryRemove(operationId, out var capturedGuardStates);
                 var authoritativeDestinationPaths = BuildAuthoritativeDestinationPathSet(
                     destPath,
                     destPaths.Select(info => info.DestPath));
@@ -766,10 +774,13 @@ namespace TorraRix.Desktop.Services.Core
                 {
                     if (ShouldRestoreGuardedPathToNormal(authoritativeDestinationPaths, p))
                     {
-                        try { stateManager.SetState(p, FileState.Normal); }
+                        var restoreState = capturedGuardStates != null && capturedGuardStates.TryGetValue(p, out var capturedState)
+                            ? SettledState(capturedState, FileState.Normal)
+                            : FileState.Normal;
+                        try { stateManager.SetState(p, restoreState); }
                         catch (Exception ex)
                         {
-                            _logger?.LogWarning(ex, "Failed to restore Normal state for '{Path}' (background cleanup)", p);
+                            _logger?.LogWarning(ex, "Failed to restore state for '{Path}' (background cleanup)", p);
                         }
                     }
                 }
@@ -898,8 +909,8 @@ namespace TorraRix.Desktop.Services.Core
         }
 
         /// <summary>
-        /// A guarded path is restored to Normal only when its normalized form is not one of the
-        /// operation's destination paths.
+        /// A guarded path is restored (to its captured state, else Normal) only when its
+        /// normalized form is not one of the operation's destination paths.
         /// </summary>
         internal static bool ShouldRestoreGuardedPathToNormal(
             ISet<string> authoritativeDestinationPaths,
