@@ -160,16 +160,14 @@ namespace TorraRix.Desktop.Services.Core
                             try
                             {
                                 // StartProcess is called again each time it returns. The loop ends
-                                // only when the token is cancelled or a cancellation exception
-                                // escapes.
+                                // only when the token is cancelled.
                                 await StartProcess(workerId, token);
                                 restartDelayMs = 5_000; // reset back-off after a clean cycle
                             }
-                            catch (OperationCanceledException)
+                            catch (OperationCanceledException) when (token.IsCancellationRequested)
                             {
-                                // This catches any OperationCanceledException, including one not
-                                // tied to this token. Any of them ends the worker for good rather
-                                // than restarting it.
+                                // Only a cancellation of this worker's token ends the worker. Any
+                                // other cancellation exception is treated as a crash and restarted.
                                 break; // normal shutdown via StopAsync
                             }
                             catch (Exception ex)
