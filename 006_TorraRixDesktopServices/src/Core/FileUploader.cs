@@ -631,8 +631,19 @@ namespace TorraRix.Desktop.Services.Core
             {
                 // The open waits at most FileAccessWaitTimeout. A timeout raises TimeoutException,
                 // which the main loop treats as an unexpected failure.
-                using var uploadStream = (await OpenFileStream(path, uploadCorrelation, cancellationToken)
-                    .WaitAsync(UploadOptions.FileAccessWaitTimeout, cancellationToken));
+                var openTask = OpenFileStream(path, uploadCorrelation, cancellationToken);
+                FileStream openedStream;
+                try
+                {
+                    openedStream = await openTask.WaitAsync(UploadOptions.FileAccessWaitTimeout, cancellationToken);
+                }
+                catch
+                {
+                    // The open may still complete after the wait ends; release its stream then.
+                    _ = openTask.ContinueWith(t => t.Result.Dispose(), TaskContinuationOptions.OnlyOnRanToCompletion);
+                    throw;
+                }
+                using var uploadStream = openedStream;
 
                 cancellationToken.ThrowIfCancellationRequested();
 
