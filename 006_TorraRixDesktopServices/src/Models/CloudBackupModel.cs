@@ -47,7 +47,7 @@ namespace TorraRix.Desktop.Services.Models
         [DefaultValue(false)]
         public bool CloudObjectsEncrypted { get; set; }
         [DefaultValue(true)]
-        public bool KeepFileAfterUpload { get; set; }
+        public bool KeepFileAfterUpload { get; set; } = true;
 
         public bool IsParentStyle
         {
