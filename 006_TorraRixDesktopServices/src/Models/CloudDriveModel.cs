@@ -63,7 +63,7 @@ namespace TorraRix.Desktop.Services.Models
         public bool CloudObjectsEncrypted { get; set; }
 
         [DefaultValue(true)]
-        public bool KeepFileAfterUpload { get; set; }
+        public bool KeepFileAfterUpload { get; set; } = true;
 
         public bool IsParentStyle
         {
