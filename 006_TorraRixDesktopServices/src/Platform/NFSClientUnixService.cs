@@ -88,16 +88,21 @@ public class NFSClientUnixService : INFSClientOSService
     }
 
     /// <summary>
-    /// Runs umount whatever the status, so disposing an unmounted service throws; Status never
-    /// becomes Disposed here.
+    /// Runs umount only while running; Status becomes Disposed afterwards.
     /// </summary>
     public ValueTask DisposeAsync()
     {
+        if (Status != RunnableServiceStatus.Running)
+        {
+            Status = RunnableServiceStatus.Disposed;
+            return ValueTask.CompletedTask;
+        }
+
         try
         {
             RunCommandWithSudo($"umount {ShellQuote(Model.LocalPath)}");
 
-            Status = RunnableServiceStatus.Stopped;
+            Status = RunnableServiceStatus.Disposed;
             return ValueTask.CompletedTask;
         }
         catch (Exception ex)
