@@ -122,11 +122,16 @@ public class NFSClientWindowsService : INFSClientOSService
     }
 
     /// <summary>
-    /// Unmaps without checking status, so it throws when nothing is mapped and leaves Status at
-    /// Stopped, not Disposed.
+    /// Unmaps only when the share is mapped, then sets Status to Disposed.
     /// </summary>
     public ValueTask DisposeAsync()
     {
+        if (Status != RunnableServiceStatus.Running)
+        {
+            Status = RunnableServiceStatus.Disposed;
+            return ValueTask.CompletedTask;
+        }
+
         try
         {
             var process = new Process
@@ -153,7 +158,7 @@ public class NFSClientWindowsService : INFSClientOSService
                     $"Could not unmount NFS! Exit code: {process.ExitCode}. Error: {errorOutput}"
                 );
 
-            Status = RunnableServiceStatus.Stopped;
+            Status = RunnableServiceStatus.Disposed;
             return ValueTask.CompletedTask;
         }
         catch (Exception ex)
