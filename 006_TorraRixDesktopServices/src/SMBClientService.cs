@@ -59,7 +59,8 @@ namespace TorraRix.Desktop.Services
         {            
             if (Status != RunnableServiceStatus.Disposed)
             {
-                await OsService.DisposeAsync();
+                if (Status == RunnableServiceStatus.Running)
+                    await OsService.DisposeAsync();
                 Status = RunnableServiceStatus.Disposed;
             }
         }
