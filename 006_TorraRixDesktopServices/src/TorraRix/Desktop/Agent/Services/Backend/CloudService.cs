@@ -324,6 +324,7 @@ namespace TorraRix.Desktop.Agent.Services.Backend
             await provider.UploadObjectAsync(request.CloudAccount, storageName, objectKey, fileStream, options, cancellationToken, progress, request.Id, request.Name);
             if (deleteFile)
             {
+                fileStream.Dispose();
                 File.Delete(request.LocalFilePath);
             }
         }
@@ -446,6 +447,7 @@ namespace TorraRix.Desktop.Agent.Services.Backend
                     // finished.
                     if (deleteDirectory)
                     {
+                        fileStream.Dispose();
                         File.Delete(filePath);
                     }
                 }
@@ -784,7 +786,8 @@ namespace TorraRix.Desktop.Agent.Services.Backend
 
         /// <summary>
         /// The file is opened with FileShare.None, and the method retries every second for as long
-        /// as IOException is thrown. It takes no cancellation token, so a file that stays locked
+        /// as an IOException other than file or directory not found is thrown; a missing file
+        /// throws at once. It takes no cancellation token, so a file that stays locked
         /// keeps this loop running. The first 50 ms delay runs before any attempt.
         /// </summary>
         private async Task<FileStream> OpenFileStream(string path)
@@ -797,7 +800,7 @@ namespace TorraRix.Desktop.Agent.Services.Backend
                     var fileInfo = new FileInfo(path);
                     return fileInfo.Open(FileMode.Open, FileAccess.Read, FileShare.None);
                 }
-                catch (IOException)
+                catch (IOException ex) when (ex is not FileNotFoundException && ex is not DirectoryNotFoundException)
                 {
                     // The file is still in use; wait and try again
                     await Task.Delay(1000);
