@@ -97,7 +97,8 @@ public class RuntimeProxy : DispatchProxy
 
 			// For a task the response callback can run twice: once with the task itself, and again
 			// when the task finishes, with its outcome.
-			if (data.Result is Task task)
+			var result = data.Result;
+			if (interceptable && data.Result is Task task)
 				task.ContinueWith(t =>
 				{
 					if (t.IsFaulted)
@@ -117,7 +118,7 @@ public class RuntimeProxy : DispatchProxy
 					catch { }
 				});
 
-			return data.Result;
+			return result;
 		}
 		catch (Exception ex)
 		{
