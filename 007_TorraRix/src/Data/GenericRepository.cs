@@ -214,8 +214,13 @@ public class GenericRepository<TEntity> : ContextProvider, IGenericRepository<TE
 			return 0;
 
 		int retVal = 0;
+		List<TEntity>? deleted = null;
 		try
 		{
+			// Read before deleting so AfterDelete handlers receive the rows that were removed.
+			if (AfterDelete is not null)
+				deleted = query.ToList();
+
 			// The logical path saves at once, unlike the non-query Delete, which leaves saving to
 			// the caller.
 			if (query is IEnumerable<ILogicalDeleteableEntity> lEntities)
@@ -244,9 +249,10 @@ public class GenericRepository<TEntity> : ContextProvider, IGenericRepository<TE
 			}
 		}
 		catch (Exception ex) { TorraRix.Data.ContextProvider.HandleError(ex); }
-		// Runs even after an error was handled, so AfterDelete is still scheduled for the next
-		// save.
-		DispatchAfterSave(AfterDelete, query);
+		// HandleError rethrows, so this runs only once the delete has run; AfterDelete fires at
+		// once instead of on a later save.
+		if (deleted is not null)
+			AfterDelete?.Invoke(this, new OperationEventArgs<TEntity>(deleted));
 
 		return retVal;
 	}
