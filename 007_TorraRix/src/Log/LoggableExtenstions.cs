@@ -81,7 +81,7 @@ public static class LoggableExtenstions
         {
             try
             {
-                var httpUri = context.HttpContext.Request.Method.ToUpper() + ":" + context.ActionDescriptor.AttributeRouteInfo.Template;
+                var httpUri = context.HttpContext.Request.Method.ToUpper() + ":" + (context.ActionDescriptor.AttributeRouteInfo?.Template ?? context.ActionDescriptor.DisplayName);
                 var logger = context.HttpContext.RequestServices.GetService<ILoggerFactory>().CreateLogger(httpUri);
                 var info = new MethodInvokeResponse()
                 {
