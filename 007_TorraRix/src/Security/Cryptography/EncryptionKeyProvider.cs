@@ -25,6 +25,6 @@ public class EncryptionKeyProvider : IEncryptionKeyProvider
     public static implicit operator string(EncryptionKeyProvider val)
     => val.EncryptionKey;
 
-    public override string ToString() => this.EncryptionKey ?? "[NONE]";
+    public override string ToString() => this._key == null ? "[NONE]" : "[REDACTED]";
     
 }
