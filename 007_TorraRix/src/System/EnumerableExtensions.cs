@@ -182,8 +182,8 @@ namespace System
             {
                 var compilerSelector = comparerSelector.Compile();
                 // The hash comes from the selected value, so equal keys land in the same bucket; a
-                // null selected value throws here.
-                return new EqualityComparerFactory<T>((a, b) => object.Equals(compilerSelector(a), compilerSelector(b)), t => compilerSelector(t).GetHashCode());
+                // null selected value hashes to 0.
+                return new EqualityComparerFactory<T>((a, b) => object.Equals(compilerSelector(a), compilerSelector(b)), t => EqualityComparer<TComparer>.Default.GetHashCode(compilerSelector(t)));
             }
 
             private EqualityComparerFactory(Func<T, T, bool> Comparer, Func<T, int> HashCodeFactory)
