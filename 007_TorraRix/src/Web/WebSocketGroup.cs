@@ -16,6 +16,10 @@ namespace TorraRix.Web
         /// or leaves the group.
         /// </summary>
         private readonly ConcurrentDictionary<WebSocket, TaskCompletionSource> _sockets = new ConcurrentDictionary<WebSocket, TaskCompletionSource>();
+        /// <summary>
+        /// One send at a time per socket; a web socket does not allow overlapping sends.
+        /// </summary>
+        private readonly ConcurrentDictionary<WebSocket, SemaphoreSlim> _sendLocks = new ConcurrentDictionary<WebSocket, SemaphoreSlim>();
         public IEnumerable<WebSocket> WebSockets => _sockets.Keys;
 
         public Task Join(WebSocket socket)
@@ -28,6 +32,7 @@ namespace TorraRix.Web
         {
             if (_sockets.Remove(socket, out var tsc))
             {
+                _sendLocks.TryRemove(socket, out _);
                 // Wakes any caller awaiting Join with a cancellation.
                 tsc.TrySetCanceled();
                 return true;
@@ -65,11 +70,17 @@ namespace TorraRix.Web
                 {
                     try
                     {
-                        // Linking to the caller's token lets either the caller or the timeout stop
-                        // the send.
-                        using var deadline = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-                        deadline.CancelAfter(SendTimeout);
-                        await socket.SendAsync(buffer, messageType, endOfMessage, deadline.Token);
+                        var sendLock = _sendLocks.GetOrAdd(socket, _ => new SemaphoreSlim(1, 1));
+                        await sendLock.WaitAsync(cancellationToken);
+                        try
+                        {
+                            // Linking to the caller's token lets either the caller or the timeout stop
+                            // the send.
+                            using var deadline = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+                            deadline.CancelAfter(SendTimeout);
+                            await socket.SendAsync(buffer, messageType, endOfMessage, deadline.Token);
+                        }
+                        finally { sendLock.Release(); }
                     }
                     catch (Exception ex) { tsc.TrySetException(ex); }
                 }
