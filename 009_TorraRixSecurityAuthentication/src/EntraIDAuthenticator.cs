@@ -271,7 +271,8 @@ namespace TorraRix.Security.Authentication
         {
             var openIdConfig = await GetOpenIdConnectConfiguration(entraIDSSO.OpenIdURL);
             var issuer = openIdConfig.Issuer;
-            issuer = issuer[..issuer.LastIndexOf("/v2.0", StringComparison.OrdinalIgnoreCase)];
+            var versionIndex = issuer.LastIndexOf("/v2.0", StringComparison.OrdinalIgnoreCase);
+            if (versionIndex >= 0) issuer = issuer[..versionIndex];
 
             var app = ConfidentialClientApplicationBuilder.Create(entraIDSSO.ClientId)
                     .WithClientSecret(entraIDSSO.ClientSecret)
