@@ -258,8 +258,8 @@ public class OktaAuthenticator : Authenticator, IOktaAuthenticator
 	}
 
 	/// <summary>
-	/// Reads a single response and deserializes it as-is; only the first page returned by the
-	/// endpoint is seen.
+	/// Reads the response and deserializes it; when the result is a list, further pages named in
+	/// the Link header with rel="next" are read and appended.
 	/// </summary>
 	private async Task<T> GetOktaDataAsync<T>(string url, string accessToken)
 	{
@@ -274,6 +274,20 @@ public class OktaAuthenticator : Authenticator, IOktaAuthenticator
 				var usersContent = await usersResponse.Content.ReadAsStringAsync();
 				var users = JsonSerializer.Deserialize<T>(usersContent,
 					new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
+				var nextUrl = GetNextLink(usersResponse);
+				while (nextUrl != null && users is System.Collections.IList allItems)
+				{
+					var pageResponse = await httpClient.GetAsync(nextUrl);
+					pageResponse.EnsureSuccessStatusCode();
+					var pageContent = await pageResponse.Content.ReadAsStringAsync();
+					var page = JsonSerializer.Deserialize<T>(pageContent,
+						new JsonSerializerOptions { PropertyNameCaseInsensitive = true }) as System.Collections.IList;
+					if (page == null)
+						break;
+					foreach (var item in page)
+						allItems.Add(item);
+					nextUrl = GetNextLink(pageResponse);
+				}
 				return users;
 			}
 		}
@@ -281,6 +295,26 @@ public class OktaAuthenticator : Authenticator, IOktaAuthenticator
 		{
 			throw new TorraRixValidationException("Error getting Okta data", ex);
 		}
+	}
+
+	private static string GetNextLink(HttpResponseMessage response)
+	{
+		if (!response.Headers.TryGetValues("Link", out var links))
+			return null;
+		foreach (var link in links)
+		{
+			foreach (var part in link.Split(','))
+			{
+				var segments = part.Split(';');
+				for (int i = 1; i < segments.Length; i++)
+				{
+					var param = segments[i].Trim();
+					if (param == "rel=\"next\"" || param == "rel=next")
+						return segments[0].Trim().Trim('<', '>');
+				}
+			}
+		}
+		return null;
 	}
 
 	private string ExtractOktaDomain(string metadataUrl)
