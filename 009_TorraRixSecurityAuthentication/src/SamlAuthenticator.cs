@@ -5,6 +5,8 @@ using Google.Apis.Auth.OAuth2;
 using Microsoft.IdentityModel.Protocols;
 using Microsoft.IdentityModel.Protocols.OpenIdConnect;
 using System;
+using System.IO;
+using System.IO.Compression;
 using System.Net.Http;
 using System.Text.Json;
 using System.Threading.Tasks;
@@ -20,7 +22,7 @@ public class SamlAuthenticator : Authenticator, ISamlAuthenticator
 	}
 
 	/// <summary>
-	/// Builds an HTTP-Redirect style link: the AuthnRequest is Base64-encoded without deflate, and
+	/// Builds an HTTP-Redirect style link: the AuthnRequest is deflated and Base64-encoded, and
 	/// RelayState is Base64 JSON carrying the callback, account and username back through the
 	/// provider.
 	/// </summary>
@@ -54,7 +56,7 @@ public class SamlAuthenticator : Authenticator, ISamlAuthenticator
                                         <saml:Issuer xmlns:saml=""urn:oasis:names:tc:SAML:2.0:assertion"">{spEntityId}</saml:Issuer>
                                     </samlp:AuthnRequest>";
 
-			var encodedAuthnRequest = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(authnRequest));
+			var encodedAuthnRequest = DeflateToBase64(authnRequest);
 
 			// Crea la URL final con la solicitud SAML y RelayState codificado
 			var finalUrl = $"{idpSsoUrl}?SAMLRequest={HttpUtility.UrlEncode(encodedAuthnRequest)}&RelayState={HttpUtility.UrlEncode(base64RelayState)}";
@@ -80,6 +82,17 @@ public class SamlAuthenticator : Authenticator, ISamlAuthenticator
 			throw new TorraRixValidationException("Error authenticating user", ex);
 		}
 
+	}
+
+	private static string DeflateToBase64(string text)
+	{
+		var bytes = System.Text.Encoding.UTF8.GetBytes(text);
+		using var output = new MemoryStream();
+		using (var deflate = new DeflateStream(output, CompressionLevel.Optimal))
+		{
+			deflate.Write(bytes, 0, bytes.Length);
+		}
+		return Convert.ToBase64String(output.ToArray());
 	}
 
 	private async Task<UserDetails> GetUserDetails(string accessToken, string userInfoEndpoint)
