@@ -108,8 +108,9 @@ public class HolePunchService
         try
         {
             // Only the receiver decides success; the send tasks are never awaited and stop when
-            // the linked token is cancelled as the using blocks dispose on return.
+            // the linked token is cancelled below.
             var (receivedEndpoint, technique) = await receiveTask;
+            linkedCts.Cancel();
             stopwatch.Stop();
 
             // The reported endpoint is the source of the first valid packet, which may be a
