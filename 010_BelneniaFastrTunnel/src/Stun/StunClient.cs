@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using Belnenia.Fastr.Tunnel.Signaling;
 using Microsoft.Extensions.Logging;
@@ -97,7 +98,10 @@ public class StunClient
             if (result == null) return NatType.Symmetric;
             // Here the whole endpoint, port included, must match, whereas the two-server path
             // below compares addresses only.
-            return result.PublicEndpoint.Equals(result.LocalEndpoint) ? NatType.None : NatType.PortRestricted;
+            return result.PublicEndpoint.Equals(result.LocalEndpoint)
+                || (result.LocalEndpoint.Address.Equals(IPAddress.Any) && result.PublicEndpoint.Port == result.LocalEndpoint.Port
+                    && IsLocalAddress(result.PublicEndpoint.Address))
+                ? NatType.None : NatType.PortRestricted;
         }
 
         // Query 1: to the first STUN server
@@ -109,7 +113,8 @@ public class StunClient
         }
 
         // If mapped address equals local address, no NAT is present
-        if (result1.PublicEndpoint.Address.Equals(result1.LocalEndpoint.Address))
+        if (result1.PublicEndpoint.Address.Equals(result1.LocalEndpoint.Address)
+            || (result1.LocalEndpoint.Address.Equals(IPAddress.Any) && IsLocalAddress(result1.PublicEndpoint.Address)))
         {
             _logger?.LogInformation("No NAT detected — public IP matches local IP");
             return NatType.None;
@@ -134,6 +139,14 @@ public class StunClient
         _logger?.LogInformation("Symmetric NAT detected: {Ep1} vs {Ep2}", result1.PublicEndpoint, result2.PublicEndpoint);
         return NatType.Symmetric;
     }
+
+    /// <summary>
+    /// True if the address is assigned to one of this machine's network interfaces.
+    /// </summary>
+    private static bool IsLocalAddress(IPAddress address) =>
+        NetworkInterface.GetAllNetworkInterfaces()
+            .SelectMany(n => n.GetIPProperties().UnicastAddresses)
+            .Any(u => u.Address.Equals(address));
 
     /// <summary>
     /// Send a STUN Binding Request to the specified server and parse the response.
@@ -222,6 +235,7 @@ public class StunClient
             // A single query can only tell "no NAT" from "some NAT"; RestrictedCone here is a
             // placeholder estimate, not a measured type.
             var natType = publicEndpoint.Address.Equals(actualLocalEndpoint.Address)
+                || (actualLocalEndpoint.Address.Equals(IPAddress.Any) && IsLocalAddress(publicEndpoint.Address))
                 ? NatType.None
                 : NatType.RestrictedCone;
 
