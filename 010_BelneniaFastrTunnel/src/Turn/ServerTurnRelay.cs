@@ -79,7 +79,7 @@ public class ServerTurnRelay : IAsyncDisposable
         _kestrelEndpoint = new IPEndPoint(IPAddress.Loopback, kestrelQuicPort);
         // Port 0 lets the OS pick a free ephemeral port; Kestrel sees every relayed packet as
         // coming from this one port, so all its replies land back on this socket.
-        _kestrelClient = new UdpClient(0, AddressFamily.InterNetwork);
+        _kestrelClient = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         int localPort = ((IPEndPoint)_kestrelClient.Client.LocalEndPoint!).Port;
 
         _logger?.LogInformation(
@@ -90,8 +90,8 @@ public class ServerTurnRelay : IAsyncDisposable
         _relayCts = new CancellationTokenSource();
         var relayToken = _relayCts.Token;
 
-        // The two loops run concurrently and IsActive stays true until both have ended, since
-        // WhenAll completes only when every loop has returned.
+        // The two loops run concurrently and share one token; a loop that fails cancels it, so
+        // WhenAll completes and IsActive turns false when either direction stops.
         _forwardTask = Task.WhenAll(
             ForwardTurnToKestrelAsync(relayToken),
             ForwardKestrelToTurnAsync(relayToken));
@@ -157,6 +157,7 @@ public class ServerTurnRelay : IAsyncDisposable
             _logger?.LogWarning(
                 "Server TURN relay coturn->kestrel forwarding error: {Error} [session={Session}]",
                 ex.Message, _sessionId);
+            if (!_disposed) _relayCts?.Cancel();
         }
     }
 
@@ -202,6 +203,7 @@ public class ServerTurnRelay : IAsyncDisposable
             _logger?.LogWarning(
                 "Server TURN relay kestrel->coturn forwarding error: {Error} [session={Session}]",
                 ex.Message, _sessionId);
+            if (!_disposed) _relayCts?.Cancel();
         }
     }
 
