@@ -112,8 +112,8 @@ public class TurnUdpRelay : IAsyncDisposable
         // forwarding; only DisposeAsync does.
         var linked = _relayCts.Token;
 
-        // Both loops share one token, but WhenAll completes only when both end, so IsActive stays
-        // true while one direction has failed and the other still runs.
+        // Both loops share one token; a loop that fails cancels it, so WhenAll completes and
+        // IsActive turns false when either direction stops.
         _forwardTask = Task.WhenAll(
             ForwardLocalToTurnAsync(linked),
             ForwardTurnToLocalAsync(linked));
@@ -161,7 +161,7 @@ public class TurnUdpRelay : IAsyncDisposable
                 }
 
                 // Each datagram is sent whole and in order; a failed send leaves the loop through
-                // the general catch, which stops only this direction.
+                // the general catch, which cancels the shared token and so stops both directions.
                 await _turnClient.SendAsync(result.Buffer, ct);
 
                 if (_logger?.IsEnabled(LogLevel.Debug) == true)
@@ -186,6 +186,7 @@ public class TurnUdpRelay : IAsyncDisposable
         {
             _logger?.LogWarning(
                 "TURN local->relay forwarding error: {Error} [session={Session}]", ex.Message, _sessionId);
+            if (!_disposed) _relayCts?.Cancel();
         }
     }
 
@@ -243,6 +244,7 @@ public class TurnUdpRelay : IAsyncDisposable
         {
             _logger?.LogWarning(
                 "TURN relay->local forwarding error: {Error} [session={Session}]", ex.Message, _sessionId);
+            if (!_disposed) _relayCts?.Cancel();
         }
     }
 
