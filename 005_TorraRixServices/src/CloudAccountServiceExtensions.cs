@@ -97,8 +97,8 @@ public static class CloudAccountServiceExtensions
 
     public static IEnumerable<CloudAccount> ObfuscateKeys(this IEnumerable<CloudAccount> data)
     {
-        // ForEach runs over the sequence here, so a lazy query is enumerated and would run again
-        // when the caller enumerates the returned sequence.
+        // Materialises the sequence first, so the masked objects are the ones returned.
+        data = data.ToList();
         data.ForEach(t => t.ObfuscateKeys());
         return data;
     }
@@ -107,6 +107,7 @@ public static class CloudAccountServiceExtensions
     {
         // Masks both ends of every sync; a null source or destination account is passed through
         // without error by the single-account overload.
+        data = data.ToList();
         data.ForEach(t =>
         {
             t.SourceCloudAccount.ObfuscateKeys();
@@ -117,6 +118,7 @@ public static class CloudAccountServiceExtensions
 
     public static IEnumerable<Transfer> ObfuscateKeys(this IEnumerable<Transfer> data)
     {
+        data = data.ToList();
         data.ForEach(t =>
         {
             t.SourceCloudAccount.ObfuscateKeys();
