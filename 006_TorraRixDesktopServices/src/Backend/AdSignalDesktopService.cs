@@ -23,9 +23,9 @@ public class AdSignalDesktopService : HttpClientServiceBase, IAdSignalDesktopSer
 
     public async Task<DTOResDesktopObject<Material>> GetMaterial(string token, int page, string title, CancellationToken cancellationToken)
     {
-        // title is inserted unescaped, so characters like '&' or '#' alter the query; page is sent
-        // as given with no range check.
-        string path = $"/api/desktop/get_materials?page={page}&title={title}";
+        // title is escaped, so characters like '&' or '#' stay in its value; page is sent as given
+        // with no range check.
+        string path = $"/api/desktop/get_materials?page={page}&title={Uri.EscapeDataString(title ?? string.Empty)}";
         DTOResDesktopObject<Material> results = await SendAsync<DTOResDesktopObject<Material>>(HttpMethod.Get, path, null, token, cancellationToken);
         return results;
     }
