@@ -43,7 +43,7 @@ public abstract class AgentControllerBase : ControllerBase, IActionFilter
         {
             // Log the exception with full details
             var logger = context.HttpContext.RequestServices.GetService<ILoggerFactory>()!
-                .CreateLogger(context.HttpContext.Request.Method.ToUpper() + ":" + context.ActionDescriptor.AttributeRouteInfo!.Template!);
+                .CreateLogger(context.HttpContext.Request.Method.ToUpper() + ":" + (context.ActionDescriptor.AttributeRouteInfo?.Template ?? context.ActionDescriptor.DisplayName));
             // Logged before mapping, so handled business errors are still logged at error level
             // under the method and route template.
             logger.LogError(context.Exception, context.Exception.Message);
