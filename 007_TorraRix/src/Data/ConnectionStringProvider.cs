@@ -46,8 +46,7 @@ namespace TorraRix.Data
 
 		public override string ToString()
 		{
-			// Returns the raw connection string when set, so printing the provider exposes it.
-			return ConnectionString ?? "[NONE]";
+			return ConnectionString == null ? "[NONE]" : "[REDACTED]";
 		}
 	}
 }
