@@ -19,6 +19,7 @@ internal sealed class DriveApi(string root)
     }
     private readonly ConcurrentDictionary<string, Item> _items = new();
     private readonly ConcurrentDictionary<string, Item> _uploads = new();
+    private readonly ConcurrentDictionary<string, string> _uploadFields = new(); // session -> fields mask of the request that opened it
 
     public async Task<bool> TryHandle(HttpContext ctx, string path)
     {
@@ -132,6 +133,7 @@ internal sealed class DriveApi(string root)
             var session = Guid.NewGuid().ToString("N");
             File.WriteAllBytes(Content(item.Id), []);
             _uploads[session] = item;
+            _uploadFields[session] = q["fields"].ToString();
             ctx.Response.Headers.Location = $"{BaseUrl}/upload/drive/v3/files?uploadType=resumable&upload_id={session}";
         }
         else if (ctx.Request.Method == "PUT" && _uploads.TryGetValue(q["upload_id"].ToString(), out var item))
@@ -147,7 +149,10 @@ internal sealed class DriveApi(string root)
             _uploads.TryRemove(q["upload_id"].ToString(), out _);
             item.Modified = DateTime.UtcNow;
             _items[item.Id] = item;
-            await Http.Send(ctx, Json(item));
+            // Without a fields mask Drive answers with kind, id, name and mimeType only.
+            _uploadFields.TryRemove(q["upload_id"].ToString(), out var fields);
+            var mask = string.IsNullOrEmpty(fields) ? new[] { "kind", "id", "name", "mimeType" } : fields.Split(',');
+            await Http.Send(ctx, Json(item).Where(p => mask.Contains(p.Key)).ToDictionary(p => p.Key, p => p.Value));
         }
         else await Http.Error(ctx, 400, "Unsupported Drive upload.");
     }

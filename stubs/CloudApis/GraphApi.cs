@@ -39,10 +39,11 @@ internal sealed class GraphApi(string root)
 
         // The reference: "root", "root:/a%2Fb.txt:", "items/<id>", "items/root:/x:"; then an action.
         var rest = path[prefix.Length..].TrimStart('/');
-        if (rest.StartsWith("items/")) rest = rest[6..].TrimStart('/');
+        if (rest.StartsWith("items/")) rest = rest[6..];
         string rel, action;
         if (rest.StartsWith("root:"))
         {
+            if (!rest.StartsWith("root:/")) { await Http.Error(ctx, 400, "invalidRequest: a path reference starts with root:/"); return true; }
             var close = rest.IndexOf(':', 5);
             rel = Uri.UnescapeDataString(rest[5..(close < 0 ? rest.Length : close)]).Trim('/');
             action = close < 0 ? "" : rest[(close + 1)..].Trim('/');
