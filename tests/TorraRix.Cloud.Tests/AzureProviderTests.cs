@@ -1,3 +1,4 @@
+using System.Text;
 using Azure.Storage;
 using Azure.Storage.Blobs;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -31,6 +32,16 @@ public class AzureProviderTests
     public async Task Azure_jobs()
     {
         await ProviderJobs.RunAsync(Provider, Account(), await NewContainerAsync());
+    }
+
+    [Fact]
+    public async Task Copy_returns_the_copied_blob_metadata()
+    {
+        var container = await NewContainerAsync();
+        var data = Encoding.UTF8.GetBytes("copy me");
+        await Provider.UploadObjectAsync(Account(), container, "a.txt", new MemoryStream(data), ProviderJobs.Options);
+        var copied = await Provider.CopyObjectAsync(Account(), container, "a.txt", container, "b.txt", ProviderJobs.Options);
+        Assert.Equal(data.Length, copied.Size);
     }
 
     [Fact]

@@ -52,6 +52,16 @@ public class GoogleProviderTests
     }
 
     [Fact]
+    public async Task GoogleStorage_forced_download_link_asks_for_an_attachment()
+    {
+        var account = LocalHosts.Account(CloudProvider.Google, credentials: ServiceAccountJson());
+        var uri = await Create(CloudProvider.Google).GenerateDownloadUri(account, "bucket", "docs/report.pdf", 1, forceToDownload: true);
+        // A browser sends no Content-Disposition header, so only the host may be signed.
+        Assert.Contains("X-Goog-SignedHeaders=host&", uri.Query);
+        Assert.Contains("response-content-disposition=attachment%3B%20filename%3D%22report.pdf%22", uri.Query);
+    }
+
+    [Fact]
     public async Task GoogleStorage_missing_bucket_is_not_found()
     {
         var provider = Create(CloudProvider.Google);
@@ -75,6 +85,16 @@ public class GoogleProviderTests
         await ProviderJobs.RunAsync(Create(CloudProvider.OneDrive), account, "OneDrive");
         var refreshed = JsonConvert.DeserializeObject<OneDriveCredentials>(_updated.First().CredentialsData);
         Assert.True(refreshed.ExpiryTime > DateTime.UtcNow);
+    }
+
+    [Fact]
+    public async Task Drive_services_built_from_options_refresh_without_a_callback()
+    {
+        ICloudProviderTransferService drive = new GoogleDriveCloudProviderService(new GoogleDriveCloudProviderServiceOptions(), NullLoggerFactory.Instance);
+        ICloudProviderTransferService oneDrive = new OneDriveCloudProviderService(new OneDriveCloudProviderServiceOptions(), NullLoggerFactory.Instance);
+
+        Assert.NotNull(await drive.GetStorageObjects(OAuthAccount(CloudProvider.GoogleDrive), "My Drive", ""));
+        Assert.NotNull(await oneDrive.GetStorageObjects(OAuthAccount(CloudProvider.OneDrive), "OneDrive", ""));
     }
 
     [Fact]

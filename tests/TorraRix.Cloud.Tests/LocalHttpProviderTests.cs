@@ -79,6 +79,35 @@ public class LocalHttpProviderTests
     }
 
     [Fact]
+    public async Task Chunk_upload_falls_back_to_http2_when_http3_fails()
+    {
+        using var provider = new Http3FailsOnUpload(new LocalHttpProviderServiceOptions { ServerBaseAddress = UrlA });
+        var account = Account(UrlA);
+        var key = Prefix() + "/fallback.bin";
+        var content = Data(100_000);
+
+        var uploaded = await ((ICloudProviderTransferService)provider).UploadObjectAsync(account, Bucket, key, new MemoryStream(content), Options);
+
+        Assert.Equal(content.Length, uploaded.Size);
+        Assert.Equal(content, File.ReadAllBytes(Path.Combine(RootA, Bucket, key)));
+    }
+
+    /// <summary>An HTTP/3 connection that answers reads but drops every upload, so uploads go on over HTTP/2.</summary>
+    private sealed class Http3FailsOnUpload(LocalHttpProviderServiceOptions options) : LocalHttpProviderService(options, NullLoggerFactory.Instance)
+    {
+        protected override HttpClient CreateClient(ICloudAccount account = null, string baseUrlOverride = null) =>
+            new(new FailsOnPut()) { BaseAddress = new Uri(baseUrlOverride ?? account?.ServiceUrl ?? Options.ServerBaseAddress) };
+
+        private sealed class FailsOnPut() : DelegatingHandler(new SocketsHttpHandler())
+        {
+            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
+                request.Method == HttpMethod.Put
+                    ? throw new HttpRequestException("HTTP/3 connection lost")
+                    : base.SendAsync(request, cancellationToken);
+        }
+    }
+
+    [Fact]
     public async Task P2P_transfer_to_second_server_completes()
     {
         var provider = Provider(UrlA);

@@ -53,6 +53,33 @@ public class S3ProviderTests
     }
 
     [Fact]
+    public async Task Cancelled_folder_move_loses_no_object()
+    {
+        var provider = Create(CloudProvider.AWS);
+        var bucket = await LocalHosts.NewBucketAsync(LocalHosts.Moto);
+        var account = LocalHosts.Account(CloudProvider.AWS);
+        var names = new[] { "1.txt", "2.txt", "3.txt", "4.txt" };
+        foreach (var name in names)
+            await provider.UploadObjectAsync(account, bucket, "src/" + name, new MemoryStream(new byte[1000]), ProviderJobs.Options, name: name);
+
+        // A move reports half of each object's bytes for its copy and half for its delete, so past
+        // 2000 bytes the first source is gone; the user cancels there.
+        using var cancel = new CancellationTokenSource();
+        var options = new TransferOptions { ChunkSize = 5 * 1024 * 1024, RetryCount = 1, ConcurrentChunks = 1, ConcurrentFiles = 1 };
+        await Assert.ThrowsAnyAsync<Exception>(() => provider.MoveObjectAsync(account, bucket, "src/", bucket, "dst/", options, cancel.Token,
+            new OnReport(p => { if (p.Bytes > 2000) cancel.Cancel(); })));
+
+        var left = (await provider.GetStorageObjects(account, bucket, "src/")).Data.Select(o => o.Name)
+            .Concat((await provider.GetStorageObjects(account, bucket, "dst/")).Data.Select(o => o.Name));
+        Assert.All(names, name => Assert.Contains(name, left));
+    }
+
+    private sealed class OnReport(Action<ITransferProgress> report) : IProgress<ITransferProgress>
+    {
+        public void Report(ITransferProgress value) => report(value);
+    }
+
+    [Fact]
     public async Task Empty_account_and_empty_folder()
     {
         var provider = Create(CloudProvider.AWS);
