@@ -29,6 +29,23 @@ public class HolePunchTests
     }
 
     [Fact]
+    public async Task AfterSuccess_NoMorePunchPacketsAreSent()
+    {
+        using var a = Coturn.Socket();
+        using var b = Coturn.Socket();
+        var sessionId = new byte[16];
+        var punch = Punch(a, b, sessionId, Secret);
+        var packet = PunchPacket.Create(sessionId, Secret).Serialize();
+        await b.SendAsync(packet, packet.Length, (IPEndPoint)a.Client.LocalEndPoint!);
+        Assert.True((await punch).Success);
+
+        await Task.Delay(300);
+        while (b.Available > 0) await b.ReceiveAsync();
+        await Task.Delay(500);
+        Assert.Equal(0, b.Available);
+    }
+
+    [Fact]
     public async Task PeerWithOtherSecret_TimesOut()
     {
         using var a = Coturn.Socket();

@@ -16,6 +16,9 @@ public class StunTests
         Assert.NotNull(result);
         Assert.Equal(IPAddress.Loopback, result.PublicEndpoint.Address);
         Assert.Equal(result.LocalEndpoint.Port, result.PublicEndpoint.Port);
+        // Bound to 0.0.0.0, the mapped 127.0.0.1 is this host's own address: no NAT, with one server too.
+        Assert.Equal(NatType.None, result.NatType);
+        Assert.Equal(NatType.None, await client.DetectNatTypeAsync());
     }
 
     [Fact]
@@ -29,7 +32,7 @@ public class StunTests
     }
 
     [Fact]
-    public async Task DetectNat_TwoServersSeeTheSameMapping()
+    public async Task DetectNat_BoundToWildcard_MappedLocalAddressIsNoNat()
     {
         var port = Coturn.FreeUdpPort();
         var detector = new NatTypeDetector(new StunClient([Coturn.Stun1, Coturn.Stun2], 2000));
@@ -37,10 +40,8 @@ public class StunTests
         var result = await detector.DetectAsync(port);
 
         Assert.Equal(new IPEndPoint(IPAddress.Loopback, port), result.PublicEndpoint);
-        // Bound to 0.0.0.0 the first query cannot match the mapped 127.0.0.1, so the second server
-        // decides: the same mapping from both servers is endpoint-independent (cone), not symmetric.
-        Assert.Equal(NatType.RestrictedCone, result.NatType);
-        Assert.True(result.IsHolePunchLikely);
+        // Bound to 0.0.0.0, the mapped 127.0.0.1 is an address of this host, so there is no NAT.
+        Assert.Equal(NatType.None, result.NatType);
     }
 
     [Fact]

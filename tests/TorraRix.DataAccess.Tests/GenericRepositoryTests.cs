@@ -55,6 +55,19 @@ public class GenericRepositoryTests(TestDatabase db) : IClassFixture<TestDatabas
     }
 
     [Fact]
+    public void AfterDeleteByPredicateGetsTheDeletedRowsAtOnce()
+    {
+        var token = Token("deleted");
+        using (var repo = db.Repository<ApiToken>()) { repo.Insert(token); repo.SaveChanges(); }
+
+        var seen = new List<string>();
+        using var del = db.Repository<ApiToken>();
+        del.AfterDelete += (_, e) => seen.AddRange(e.Entities.Select(t => t.Title));
+        Assert.Equal(1, del.Delete(t => t.Id == token.Id));
+        Assert.Equal(["deleted"], seen);
+    }
+
+    [Fact]
     public void GetAllFiltersAndLoadsNavigations()
     {
         using var repo = db.Repository<User>();

@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using System.Text;
 using System.Text.Json;
 using System.Web;
@@ -17,7 +18,9 @@ public class SamlTests
 
         Assert.Equal("http://127.0.0.1:9/idp/sso", url.GetLeftPart(UriPartial.Path));
         var query = HttpUtility.ParseQueryString(url.Query);
-        var request = Encoding.UTF8.GetString(Convert.FromBase64String(query["SAMLRequest"]));
+        // The redirect binding carries the request deflated (raw DEFLATE), then Base64.
+        using var inflated = new StreamReader(new DeflateStream(new MemoryStream(Convert.FromBase64String(query["SAMLRequest"])), CompressionMode.Decompress));
+        var request = inflated.ReadToEnd();
         Assert.Contains("<samlp:AuthnRequest", request);
         Assert.Contains(">urn:torrarix:sp</saml:Issuer>", request);
         var state = JsonSerializer.Deserialize<SamlRelayState>(Convert.FromBase64String(query["RelayState"]));

@@ -70,6 +70,13 @@ public class DriveTests(ServiceDatabase db) : IClassFixture<ServiceDatabase>
         Assert.Equal((ann.Id, "via-project"), (details.UsersData.Single().User.Id, details.DrivesData.Single().SharedCloudDrive.Name));
         var driveDetails = drives.GetAllWithDetails(t => t.Id == viaGroup.Id, opt).Data.Single();
         Assert.Equal("Crew", driveDetails.GroupsData.Single().UserGroup.Name);
+
+        // A second group of Ann's grants the same drive: she still sees it once.
+        var editors = new UserGroup { AccountId = db.Account.Id, Name = "Editors", Description = "", Active = true };
+        new UserGroupService(db.Connection, db.AdminUser, db.Logs).As<IUserGroupService>().Insert(editors);
+        new UserUserGroupService(db.Connection, db.AdminUser, db.Logs).As<IUserUserGroupService>().Insert(new UserUserGroup { UserId = ann.Id, UserGroupId = editors.Id });
+        groupDrives.Insert(new UserGroupSharedCloudDrivePermission { UserGroupId = editors.Id, SharedCloudDriveId = viaGroup.Id, PermissionType = ResourcePermissionType.ReadWrite });
+        Assert.Equal(["direct", "via-group", "via-project", "via-group-project"], drives.GetSharedCloudDriveAssignedToUser(ann.Id).Select(p => p.SharedCloudDrive.Name));
     }
 }
 

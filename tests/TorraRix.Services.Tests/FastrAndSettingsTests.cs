@@ -18,6 +18,7 @@ public class FastrAndSettingsTests(ServiceDatabase db) : IClassFixture<ServiceDa
         servers.Insert(server);
         var stored = servers.GetEntity(server.Id);
         Assert.Equal(("edge", true, false), (stored.Name, stored.Active, stored.Deleted));
+        Assert.Equal("**********", new[] { stored }.Select(s => new FastrServer { Password = s.Password }).ObfuscateData().Single().Password);
     }
 
     [Fact]

@@ -8,6 +8,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using TorraRix.Common;
+using TorraRix.Common.Proxy;
 using TorraRix.Data;
 using TorraRix.Log;
 using TorraRix.Messaging;
@@ -34,6 +35,13 @@ public class CryptographyTests
         var hash = new HashCryptography();
         Assert.Equal(hash.Hash("abc").ToBase64String(), hash.Hash("abc").ToBase64String());
         Assert.Equal(Convert.ToBase64String(System.Security.Cryptography.SHA256.HashData(Encoding.UTF8.GetBytes("abc"))), hash.Hash("abc").ToBase64String());
+    }
+
+    [Fact]
+    public void KeyAndConnectionStringProvidersDoNotPrintTheSecret()
+    {
+        Assert.DoesNotContain("k3y", $"{new EncryptionKeyProvider("k3y")}");
+        Assert.DoesNotContain("s3cret", $"{new ConnectionStringProvider("Host=db;Password=s3cret")}");
     }
 }
 
@@ -62,6 +70,13 @@ public class DTOCollectionTests
     public void PageSizeZeroReturnsEverything()
     {
         Assert.Equal(4, Items.ToDTOCollection(new DTOFilterOption()).Data.Length);
+    }
+
+    [Fact]
+    public void DistinctByAKeyThatIsNullForSomeItems()
+    {
+        Item[] items = [new("x", 1), new("y", 1, Items[0]), new("z", 2)];
+        Assert.Equal(["x", "y"], items.Distinct(t => t.Parent).Select(t => t.Name));
     }
 }
 
@@ -136,12 +151,14 @@ public class MethodLoggingTests
     {
         int Add(int a, int b);
         int Fail();
+        [NotInterceptable] Task<int> AddLater(int a, int b);
     }
 
     class Calculator(CapturingLogger logger) : ICalculator
     {
         public int Add(int a, int b) => a + b;
         public int Fail() => throw new InvalidOperationException("boom");
+        public Task<int> AddLater(int a, int b) => Task.FromResult(a + b);
         public ILogger CreateLogger(string categoryName) => logger;
         public void Dispose() { }
     }
@@ -167,6 +184,16 @@ public class MethodLoggingTests
         Assert.Equal("5", logger.Entries[0].Info.Properties["output"]);
         Assert.Equal(LogLevel.Error, logger.Entries[1].Level);
         Assert.Contains("boom", (string)logger.Entries[1].Info.Properties["error"]);
+    }
+
+    [Fact]
+    public async Task NotInterceptableTaskMethodIsNotLogged()
+    {
+        var logger = new CapturingLogger();
+        var proxy = ((ICalculator)new Calculator(logger)).WithLogging();
+        Assert.Equal(5, await proxy.AddLater(2, 3));
+        await Task.Delay(200); // a continuation on the task would log by now
+        Assert.Empty(logger.Entries);
     }
 }
 
