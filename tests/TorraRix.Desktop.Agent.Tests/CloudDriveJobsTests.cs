@@ -17,14 +17,18 @@ public class CloudDriveJobsTests : IClassFixture<DriveAgent>
     {
         var client = _agent.Client;
         var cloud = _agent.NewPrefix(out var prefix);
-        var res = await client.PostAsJsonAsync("/Management/clouddrive", new
+        var id = Guid.NewGuid().ToString();
+        object Drive(int driveType) => new
         {
-            name = "drive-" + prefix, storageName = DriveAgent.Bucket, storageId = DriveAgent.Bucket, prefix, driveName = "D",
-            driveType = 2, syncType = 2, allowDelete = true, maximumCacheSize = 1L << 30, syncIntervalSeconds = 2,
+            id, name = "drive-" + prefix, storageName = DriveAgent.Bucket, storageId = DriveAgent.Bucket, prefix, driveName = "D",
+            driveType, syncType = 2, allowDelete = true, maximumCacheSize = 1L << 30, syncIntervalSeconds = 2,
             transferOptions = DriveAgent.Options(), account = DriveAgent.Account()
-        });
-        var created = await DriveAgent.Json(res);
-        var id = created.GetProperty("id").GetString()!;
+        };
+        // A virtual drive cannot be registered here (no /usr/bin/open): refused and not kept, so the
+        // same drive can then be added as a folder drive.
+        Assert.Equal(499, (int)(await client.PostAsJsonAsync("/Management/clouddrive", Drive(1))).StatusCode);
+        Assert.DoesNotContain(id, await client.GetStringAsync("/Management/clouddrive"));
+        var created = await DriveAgent.Json(await client.PostAsJsonAsync("/Management/clouddrive", Drive(2)));
         var cachePath = created.GetProperty("localPath").GetString()!;
         Assert.EndsWith(id, cachePath);
         Assert.True(Directory.Exists(cachePath));

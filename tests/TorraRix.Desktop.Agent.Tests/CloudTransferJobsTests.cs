@@ -120,6 +120,10 @@ public class CloudTransferJobsTests : IClassFixture<CloudJobsAgent>
         Assert.Equal(Canceled, await HistoryStatusAsync(client, token, big));
         Assert.False(File.Exists(Path.Combine(FastrRootA, "bucket", "client", big)) && new FileInfo(Path.Combine(FastrRootA, "bucket", "client", big)).Length == 2_000_000);
 
+        // A local path that does not exist fails at once instead of being retried.
+        var missing = (await Json(await client.PostAsJsonAsync($"/Cloud/upload_object?token={token}", new { cloudAccount = fast, storageName = "bucket", uploadPath = "client", localFilePath = Path.Combine(dir, "missing.bin") }))).GetProperty("id").GetString();
+        Assert.Equal("error", await WaitAsync(async () => await Status(missing) is var s && s is "completed" or "error" ? s : null, 10));
+
         Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsync($"/Cloud/client_transfer/{cancelled}/cancel", null)).StatusCode);
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync("/Cloud/client_transfer/nope/status")).StatusCode);
     }

@@ -99,6 +99,10 @@ public class DriveFileJobsTests : IClassFixture<DriveAgent>
         await Completed(await Client.PostAsync($"/Management/object_copy?source={Q(a)}&dest={Q(copy)}", null));
         await DriveAgent.Until(() => DriveAgent.Read(Path.Combine(drive.Cloud, "dir", "b.txt")) == "alpha", "the copy is in the bucket");
         Assert.Equal(OnlineOnly, await StateAsync(copy));
+        // A folder copied onto that existing folder leaves the online-only file already there online-only.
+        Assert.Equal(HttpStatusCode.OK, (await Client.PostAsJsonAsync("/Management/make_directory", new { path = drive.Local, directoryName = "src" })).StatusCode);
+        await Completed(await Client.PostAsync($"/Management/object_copy?source={Q(Path.Combine(drive.Local, "src"))}&dest={Q(dir)}", null));
+        Assert.Equal(OnlineOnly, await StateAsync(copy));
         // A folder still holding objects has not been renamed away; a key holding none has.
         Assert.False((await DriveAgent.Json(await Client.GetAsync($"/Management/get_directory_rename_status?path={Q(dir)}"))).GetBoolean());
 

@@ -127,6 +127,25 @@ public class MountClientTests(MountAgentFixture agent) : IClassFixture<MountAgen
         Assert.DoesNotContain(await _client.GetFromJsonAsync<SMBClientModel[]>("/Management/smbclient") ?? [], m => m.Id == model.Id);
     }
 
+    /// <summary>A client deactivated by PUT is already unmounted, so deleting it must not unmount again.</summary>
+    [Theory]
+    [InlineData("nfsclient")]
+    [InlineData("smbclient")]
+    public async Task Deactivated_client_is_deleted_without_a_second_unmount(string kind)
+    {
+        var path = Path.Combine(agent.Root, kind + " off");
+        var id = Guid.NewGuid().ToString();
+        object Model(bool active) => kind == "nfsclient"
+            ? new NFSClientModel { Id = id, Name = "nfs-off", NFSShare = "127.0.0.1:/exports/off", Version = "3", LocalPath = path, Active = active }
+            : new SMBClientModel { Id = id, Name = "smb-off", SMBShare = "//127.0.0.1/off", Version = "3", LocalPath = path, Active = active, Username = "u", Password = "p" };
+
+        await IsOk(_client.PostAsJsonAsync($"/Management/{kind}", Model(true)));
+        await IsOk(_client.PutAsJsonAsync($"/Management/{kind}/{id}", Model(false)));
+        await IsOk(_client.DeleteAsync($"/Management/{kind}/{id}"));
+        Assert.Equal(1, Count($"umount target={path}"));
+        Assert.DoesNotContain(id, await _client.GetStringAsync($"/Management/{kind}"));
+    }
+
     [Fact]
     public async Task Failing_mount_is_refused_and_not_kept()
     {

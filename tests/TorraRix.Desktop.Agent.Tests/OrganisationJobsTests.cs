@@ -83,6 +83,9 @@ public class OrganisationJobsTests : IClassFixture<AccountJobsFactory>
         await Json(await agent.PutAsJsonAsync($"/Projects/update?token={token}", new { id = projectId, name = "Apollo 11", active = true }));
         await Is(HttpStatusCode.OK, await agent.DeleteAsync($"/Projects/delete?id={gone.GetProperty("id").GetString()}&token={token}"));
         Assert.Equal(["Apollo 11"], Names(await Json(await agent.GetAsync($"/Projects/get_all?token={token}")), "name"));
+        // A name filter holding '&' reaches the backend as one value.
+        await Json(await agent.PostAsJsonAsync($"/Projects/insert?token={token}", new { name = "Apollo & Co", active = true }));
+        Assert.Equal(["Apollo & Co"], Names(await Json(await agent.GetAsync($"/Projects/get_all?token={token}&name={Uri.EscapeDataString("Apollo & Co")}")), "name"));
         Assert.Equal(HttpStatusCode.BadRequest, (await agent.PostAsJsonAsync($"/Projects/insert?token={token}", new { name = "" })).StatusCode);
 
         // A drive on a cloud account of the account.
