@@ -1,20 +1,37 @@
+using TorraRix.Entities;
+using TorraRix.Services;
+using System.Collections.Generic;
 using System.Threading.Tasks;
 
 namespace TorraRix.Cloud.Providers
 {
     /// <summary>
-    /// Service needed to check log?
+    /// Change-log operations for providers whose storage can record object changes.
     /// </summary>
-    public interface ICloudProviderLoggingService : ICloudProviderService
+    public interface ICloudProviderLoggingService : ICloudServiceBase
     {
+        Task EnbaleStorageLogging(ICloudAccount account, string storageName, bool enable);
+        Task<bool> IsStorageLoggingEnabled(ICloudAccount account, string storageName);
         /// <summary>
-        /// Are log needed
+        /// Defaults ask for both inserts and deletes, combined as flags, up to 100000 changes per
+        /// call.
         /// </summary>
-        Task<bool> IsLoggingNeeded(string storageName, string path);
+        Task<IStorageObjectChanges> GetStorageChanges(ICloudAccount account, string storageName, int maxObjectChanges = 100000, ObjectChangeType changeType = ObjectChangeType.Insert | ObjectChangeType.Delete);
 
         /// <summary>
-        /// Tick logging (need called periodically)
+        /// Log file names come from IStorageObjectChanges.LogFiles, so a processed batch can be
+        /// marked.
         /// </summary>
-        Task Tick();
+        Task SetStorageChangesAsProcessed(ICloudAccount account, string storageName, IEnumerable<string> logFiles, string metaData = "");
+
+        /// <summary>
+        /// Removes change logs older than the given number of days.
+        /// </summary>
+        Task DeleteOldStorageChanges(ICloudAccount account, string storageName, int retentionPerdiodDays);
+
+        /// <summary>
+        /// Maps a storage name to the storage that holds its change logs.
+        /// </summary>
+        string GetLoggingStorageName(string storageName);
     }
 }
