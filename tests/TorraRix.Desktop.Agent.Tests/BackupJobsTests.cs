@@ -5,7 +5,7 @@ using System.Text.Json.Nodes;
 
 namespace TorraRix.Desktop.Agent.Tests;
 
-/// <summary>Cloud backups and their reports through the agent's routes (issue 15).</summary>
+/// <summary>Cloud backups and their reports through the agent's routes.</summary>
 public class BackupJobsTests : IClassFixture<DriveAgent>
 {
     private readonly DriveAgent _agent;

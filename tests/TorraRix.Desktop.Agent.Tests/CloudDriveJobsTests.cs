@@ -5,7 +5,7 @@ using System.Text.Json.Nodes;
 
 namespace TorraRix.Desktop.Agent.Tests;
 
-/// <summary>Cloud drives through the agent's Management routes (issue 15).</summary>
+/// <summary>Cloud drives through the agent's Management routes.</summary>
 public class CloudDriveJobsTests : IClassFixture<DriveAgent>
 {
     private readonly DriveAgent _agent;

@@ -10,7 +10,7 @@ using Microsoft.AspNetCore.Mvc.Testing;
 namespace TorraRix.Desktop.Agent.Tests;
 
 /// <summary>
-/// The agent as Program builds it, pointed at the backend stand-in (TORRARIX_BACKEND_URL) for issue 14's
+/// The agent as Program builds it, pointed at the backend stand-in (TORRARIX_BACKEND_URL) for the
 /// cloud jobs. The cloud hosts are read from the variables .ci/start-*.sh export; the defaults fit hosts
 /// started by hand.
 /// </summary>
@@ -36,7 +36,7 @@ public class CloudJobsAgent : WebApplicationFactory<Program>
     }
 }
 
-/// <summary>Sign-in, account and host helpers shared by the issue-14 tests.</summary>
+/// <summary>Sign-in, account and host helpers shared by the cloud job tests.</summary>
 public static class CloudJobs
 {
     public static readonly string Moto = Env("MOTO_URL", "http://127.0.0.1:5000");

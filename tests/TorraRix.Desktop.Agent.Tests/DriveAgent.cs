@@ -7,7 +7,7 @@ using Microsoft.AspNetCore.Mvc.Testing;
 namespace TorraRix.Desktop.Agent.Tests;
 
 /// <summary>
-/// Issue 15 (drives, backups, file system, reports): the agent as Program builds it, pointed at the
+/// Drives, backups, file system, reports: the agent as Program builds it, pointed at the
 /// backend stand-in (TORRARIX_BACKEND_URL, .ci/start-backend.sh, started with Backend:TestRoutes) and
 /// started for a user of its own (signed up and confirmed through the stand-in). Drives and backups
 /// use the LocalHttp provider on the Fastr stand-in (FASTR_STUB_URL_A / FASTR_STUB_ROOT_A,

@@ -7,7 +7,7 @@ using Microsoft.AspNetCore.SignalR.Client;
 
 namespace TorraRix.Desktop.Agent.Tests;
 
-/// <summary>File operations inside a streamed drive through the Management routes (issue 15).</summary>
+/// <summary>File operations inside a streamed drive through the Management routes.</summary>
 public class DriveFileJobsTests : IClassFixture<DriveAgent>
 {
     private const int Normal = 0, OnlineOnly = 1;

@@ -9,7 +9,7 @@ namespace TorraRix.Desktop.Agent.Tests;
 
 /// <summary>
 /// Shared drives granted on the backend stand-in reach the agent through Galdavio sync and
-/// Management/sync_shareddrive; /notification hears about both (issue 15).
+/// Management/sync_shareddrive; /notification hears about both.
 /// </summary>
 public class SharedDriveJobsTests : IClassFixture<DriveAgent>
 {

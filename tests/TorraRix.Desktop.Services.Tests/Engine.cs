@@ -53,7 +53,7 @@ internal sealed class Engine : IDisposable
         CloudType = CloudProvider.LocalHttp, Name = "fastr", ServiceUrl = Url, Active = true
     };
 
-    // Gaps slip 11: callers must set the workers and the cache size themselves.
+    // Callers must set the workers and the cache size themselves.
     private static TransferOptions Options() => new() { ChunkSize = 5 * 1024 * 1024, RetryCount = 1, ConcurrentChunks = 1, ConcurrentFiles = 2 };
 
     public ICloudDriveService Drive() => new CloudDriveServiceFactory(Logs, new CloudProviderFactory(), new CloudDriveOsServiceFactory(), new FileOperationBudget(4))
