@@ -486,7 +486,7 @@ public class AWSCloudProviderService : CloudProviderService, IAWSCloudProviderSe
                     MetricName = "BucketSizeBytes",
                     Namespace = "AWS/S3"
                 });
-                foreach (var t1 in res.Metrics.SelectMany(t => t.Dimensions).Where(t => t.Name == "StorageType"))
+                foreach (var storageTypeDimension in res.Metrics.SelectMany(t => t.Dimensions).Where(t => t.Name == "StorageType"))
                 {
                     try
                     {
@@ -494,7 +494,7 @@ public class AWSCloudProviderService : CloudProviderService, IAWSCloudProviderSe
                         {
                             Dimensions = [
                                 new Dimension() { Name = "BucketName", Value = bucketName },
-                                new Dimension() { Name = "StorageType", Value = t1.Value }
+                                new Dimension() { Name = "StorageType", Value = storageTypeDimension.Value }
                             ],
                             MetricName = "BucketSizeBytes",
                             Namespace = "AWS/S3",
@@ -1394,9 +1394,9 @@ public class AWSCloudProviderService : CloudProviderService, IAWSCloudProviderSe
                 };
 
                 //Bug : ObjectMatrix
-                var isOM = cloudAccount?.ServiceUrl != null && cloudAccount.ServiceUrl.Contains("object-matrix.com");
+                var isObjectMatrix = cloudAccount?.ServiceUrl != null && cloudAccount.ServiceUrl.Contains("object-matrix.com");
 
-                if (forceToDownload && !isOM)
+                if (forceToDownload && !isObjectMatrix)
                 {
                     urlRequest.ResponseHeaderOverrides = new ResponseHeaderOverrides
                     {

@@ -3148,10 +3148,10 @@ namespace TorraRix.Cloud.Providers.LocalHttp
                 if (elapsedTime.TotalSeconds <= 0 || completedBytes <= 0)
                     return;
 
-                var throttleDelayMs = (completedBytes / (double)maxBytesPerSecond.Value) - elapsedTime.TotalSeconds;
-                if (throttleDelayMs > 0.01)
+                var throttleDelaySeconds = (completedBytes / (double)maxBytesPerSecond.Value) - elapsedTime.TotalSeconds;
+                if (throttleDelaySeconds > 0.01)
                 {
-                    await Task.Delay(TimeSpan.FromSeconds(Math.Min(throttleDelayMs, 5)), cancellationToken);
+                    await Task.Delay(TimeSpan.FromSeconds(Math.Min(throttleDelaySeconds, 5)), cancellationToken);
                 }
             }
 

@@ -37,7 +37,7 @@ namespace TorraRix.Cloud.Providers.Wasabi
 
         public WasabiCloudProviderService(WasabiCloudProviderServiceOptions options, TorraRix.Security.IUserProvider user, ILoggerFactory loggerFactory) : base(options, user, loggerFactory)
         {
-            sp = options;
+            _options = options;
             ServiceUrlPattern = options.Url.ToString();
             // Without a region the host would keep an empty label: "s3._REGION_.wasabisys.com"
             // becomes "s3..wasabisys.com", and then "s3.wasabisys.com".
@@ -50,9 +50,9 @@ namespace TorraRix.Cloud.Providers.Wasabi
         /// </summary>
         static readonly Regex LogPattern = new Regex(@"(?<Operation>(MOVE\.OBJECT_FROM)|(MOVE\.OBJECT_TO)) (?<Key>.*?) (?<URI>"".*?"") (?<HttpStatus>.*?) (?<ErrorCode>.*?) (?<BytesSent>.*?) (?<ObjectSize>.*?) ", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
-        readonly WasabiCloudProviderServiceOptions sp;
+        readonly WasabiCloudProviderServiceOptions _options;
 
-        public override WasabiCloudProviderServiceOptions Options => sp;
+        public override WasabiCloudProviderServiceOptions Options => _options;
 
         protected override void DisposeProvider()
         {
