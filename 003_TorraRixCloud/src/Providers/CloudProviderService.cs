@@ -231,8 +231,7 @@ namespace TorraRix.Cloud.Providers
             // too.
             try
             {
-                var res = await CreateFolderAsync(cloudAccount, storageName, path, folderName, cancellationToken, id);
-                return res;
+                return await CreateFolderAsync(cloudAccount, storageName, path, folderName, cancellationToken, id);
             }
             catch (Exception ex) when (ex is not Error.TorraRixValidationException)
             {

@@ -13,11 +13,9 @@ namespace TorraRix.Cloud.Providers
         public StorageObjectChanges(string bucket, ICollection<string> logFiles, ICollection<IStorageObjectChange> changes)
         {
             BucketName = bucket ?? throw new ArgumentNullException(nameof(bucket));
-            var tmp = changes?.ToList() ?? throw new ArgumentNullException(nameof(changes));
-            Changes = tmp;
+            Changes = changes?.ToList() ?? throw new ArgumentNullException(nameof(changes));
 
-            var tmp1 = logFiles?.ToList() ?? throw new ArgumentNullException(nameof(logFiles));
-            LogFiles = tmp1;
+            LogFiles = logFiles?.ToList() ?? throw new ArgumentNullException(nameof(logFiles));
 
         }
 

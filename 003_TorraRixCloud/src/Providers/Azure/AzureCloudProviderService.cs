@@ -202,8 +202,7 @@ namespace TorraRix.Cloud.Providers.Azure
                 var range = new global::Azure.HttpRange(start, end - start + 1);
                 var response = await blobClient.DownloadStreamingAsync(new BlobDownloadOptions { Range = range }, cancellationToken);
 
-                var wrappedStream = new ResponseStreamWrapper(response.Value.Content, response.Value);
-                return wrappedStream;
+                return new ResponseStreamWrapper(response.Value.Content, response.Value);
             }
             catch (Exception ex)
             {

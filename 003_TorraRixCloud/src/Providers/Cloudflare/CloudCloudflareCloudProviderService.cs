@@ -270,8 +270,7 @@ namespace TorraRix.Cloud.Providers.Cloudflare
                 RetryMode = Amazon.Runtime.RequestRetryMode.Standard,
                 MaxErrorRetry = retryCount
             };
-            var client = new AmazonS3Client(cred.AccessKey, cred.SecretKey, options);
-            return client;
+            return new AmazonS3Client(cred.AccessKey, cred.SecretKey, options);
         }
 
         internal IEnumerable<Stream> ChunkStream(Stream stream, int chunkSize)

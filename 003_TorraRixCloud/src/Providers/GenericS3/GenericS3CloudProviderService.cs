@@ -453,9 +453,7 @@ public class GenericS3CloudProviderService : AWSCloudProviderService, IGenericS3
             s3Config.HttpClientFactory = factory;
         }
 
-        var s3Client = new AmazonS3Client(account.AccessKey, account.SecretKey, s3Config);
-
-        return s3Client;
+        return new AmazonS3Client(account.AccessKey, account.SecretKey, s3Config);
     }
 
     /// <summary>
@@ -790,8 +788,7 @@ public class GenericS3CloudProviderService : AWSCloudProviderService, IGenericS3
             
             if (response.IsSuccessStatusCode || response.StatusCode == System.Net.HttpStatusCode.PartialContent) {
                 var stream = await response.Content.ReadAsStreamAsync();
-                var httpStream = new DirectHttpResponseStream(stream, response, httpClient);
-                return httpStream;
+                return new DirectHttpResponseStream(stream, response, httpClient);
             } else {
                 var errorContent = await response.Content.ReadAsStringAsync();
                 Logger.LogError("HTTP request failed with status {StatusCode}: {ErrorContent}", response.StatusCode, errorContent);

@@ -178,9 +178,7 @@ namespace TorraRix.Cloud.Providers.Wasabi
                 MaxErrorRetry = retryCount,
                 ForcePathStyle = true
             };
-            var client = new AmazonS3Client(account.AccessKey, account.SecretKey, config);
-
-            return client;
+            return new AmazonS3Client(account.AccessKey, account.SecretKey, config);
         }
 
         private string GetServiceUrl(ICloudAccount account, string bucketName)
