@@ -333,17 +333,16 @@ namespace TorraRix.Services.Services
                 ? 0
                 : ((double)(previousTransfersCount - previousErrors) / previousTransfersCount) * 100;
 
-            // The counts are narrowed to int and the summed size to long when they are copied into
-            // the result.
+            // The summed sizes are narrowed to long when they are copied into the result.
             var result = new CloudAccountSummaryData
             {
                 CloudAccountId = cloudAccountId,
 
-                ActiveTransfers = (int)currentActive,
-                Errors = (int)currentErrors,
+                ActiveTransfers = currentActive,
+                Errors = currentErrors,
 
-                CurrentTransfersCount = (int)currentTotalTransfers,
-                PreviousTransfersCount = (int)previousTransfersCount,
+                CurrentTransfersCount = currentTotalTransfers,
+                PreviousTransfersCount = previousTransfersCount,
 
                 CurrentTransferredSize = (long)currentTransferredSize,
                 PreviousTransferredSize = (long)previousTransferredSize,
