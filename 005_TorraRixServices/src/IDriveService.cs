@@ -114,7 +114,7 @@ namespace TorraRix.Services
                 // which regions the user already has, so an enabled region is not requested twice.
                 if (!userResponse.UserCreated && userResponse.Error.Code == "email_already_in_use")
                 {
-                    var exsisitingRegions = await ListUserRegions(request.UserEmail);
+                    var existingRegions = await ListUserRegions(request.UserEmail);
                     var regions = await GetRegionsAsync();
                     // RegionName on the request is compared against RegionKey from the region
                     // list. The matching entry's RegionName is then compared against the user's
@@ -122,11 +122,11 @@ namespace TorraRix.Services
                     // key matches, requestedRegion is null and the lookup below throws.
                     var requestedRegion = regions.FirstOrDefault(r => r.RegionKey == request.RegionName);
 
-                    if (exsisitingRegions.Regions.Any(r => r.Region == requestedRegion.RegionName))
+                    if (existingRegions.Regions.Any(r => r.Region == requestedRegion.RegionName))
                     {
                         // Reusing the user's existing domain for this region means the access key
                         // and bucket go to the endpoint that already serves that user.
-                        storageDomain = exsisitingRegions.Regions.FirstOrDefault(r => r.Region == requestedRegion.RegionName).UserDomain;
+                        storageDomain = existingRegions.Regions.FirstOrDefault(r => r.Region == requestedRegion.RegionName).UserDomain;
                         isRegionExist = true;
                     }
                 }
@@ -178,13 +178,13 @@ namespace TorraRix.Services
 
                 // The storage domain is a bare host name. It becomes the S3 service URL for the
                 // new key, and is also returned as the customer's endpoint.
-                string servieUrl = $"https://{storageDomain}";
+                string serviceUrl = $"https://{storageDomain}";
 
                 CreateIDriveBucketRequest driveRequest = new CreateIDriveBucketRequest
                 {
                     BucketName = request.BucketTitle,
                     AccessKeyID = addAccessKeyResponse.Data.AccessKey,
-                    ServiceUrl = servieUrl,
+                    ServiceUrl = serviceUrl,
                     SecretKey = addAccessKeyResponse.Data.SecretKey
                 };
 
@@ -195,7 +195,7 @@ namespace TorraRix.Services
                 return new CreateStorageResponse
                 {
                     AccessKey = addAccessKeyResponse.Data.AccessKey,
-                    Endpoint = servieUrl,
+                    Endpoint = serviceUrl,
                     SecretKey = addAccessKeyResponse.Data.SecretKey
                 };
             }
