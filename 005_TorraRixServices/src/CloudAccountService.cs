@@ -294,8 +294,7 @@ namespace TorraRix.Services
                     // The account is reloaded because the provider may have saved new tokens
                     // during the calls above; if the reload finds nothing, the in-memory copy is
                     // returned.
-                    var result = ((IServiceBaseRead<CloudAccount>)this).GetAll(t => t.Id == cloudAccountId && t.Active && !t.Deleted).Data.FirstOrDefault() ?? account;
-                    return result;
+                    return ((IServiceBaseRead<CloudAccount>)this).GetAll(t => t.Id == cloudAccountId && t.Active && !t.Deleted).Data.FirstOrDefault() ?? account;
                 }
                 else
                 {

@@ -228,8 +228,7 @@ namespace TorraRix.Services
 
                 var jsonString = await response.Content.ReadAsStringAsync();
 
-                var result = JsonSerializer.Deserialize<IDriveUsage>(jsonString, options);
-                return result;
+                return JsonSerializer.Deserialize<IDriveUsage>(jsonString, options);
             }
             catch (Exception ex)
             {

@@ -20,7 +20,6 @@ public interface IEntityServiceBase<TEntity> : IServiceBaseRead<TEntity>, IServi
     {
         // Passes 0, 0 for the two paging arguments after the filter. Returns null when no entity
         // has this id.
-        var data = GetAll(t => t.Id == id, 0, 0).Data.FirstOrDefault();
-        return data;
+        return GetAll(t => t.Id == id, 0, 0).Data.FirstOrDefault();
     }
 }

@@ -87,9 +87,7 @@ namespace TorraRix.Services
                 }
 
                 var jsonContent = await response.Content.ReadAsStringAsync();
-                var result = JsonSerializer.Deserialize<CreateStorageResponse>(jsonContent, options);
-
-                return result;
+                return JsonSerializer.Deserialize<CreateStorageResponse>(jsonContent, options);
             }
             catch (Exception ex)
             {
@@ -260,9 +258,7 @@ namespace TorraRix.Services
                 {
                     DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull
                 };
-                var result = JsonSerializer.Deserialize<List<ListBucketsResponse>>(jsonContent, options);
-
-                return result;
+                return JsonSerializer.Deserialize<List<ListBucketsResponse>>(jsonContent, options);
             }
             catch (Exception ex)
             {
@@ -307,8 +303,7 @@ namespace TorraRix.Services
                 {
                     DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull
                 };
-                var result = JsonSerializer.Deserialize<BucketInfoResponse>(jsonContent, options);
-                return result;
+                return JsonSerializer.Deserialize<BucketInfoResponse>(jsonContent, options);
             }
             catch (Exception ex)
             {
