@@ -154,7 +154,7 @@ namespace TorraRix.Desktop.Agent.Services.Backend
             return new LocalHttpProviderServiceOptions
             {
                 VerifyChecksum = fastr.VerifyChecksum,
-                FileExistsAction = (FileExistsAction)(int)fastr.FileExistsAction,
+                FileExistsAction = (FileExistsAction)fastr.FileExistsAction,
                 MaxBytesPerSecond = fastr.MaxUploadBytesPerSecond <= 0 ? null : fastr.MaxUploadBytesPerSecond,
             };
         }
