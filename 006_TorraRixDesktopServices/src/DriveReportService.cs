@@ -101,12 +101,12 @@ namespace TorraRix.Desktop.Services
         /// </summary>
         private static int GetSizeBucketIndex(long size)
         {
-            if (size < 1024L) return 0;
-            if (size < 100L * 1024) return 1;
-            if (size < 1024L * 1024) return 2;
-            if (size < 10L * 1024 * 1024) return 3;
-            if (size < 100L * 1024 * 1024) return 4;
-            if (size < 1024L * 1024 * 1024) return 5;
+            if (size < KB) return 0;
+            if (size < 100L * KB) return 1;
+            if (size < MB) return 2;
+            if (size < 10L * MB) return 3;
+            if (size < 100L * MB) return 4;
+            if (size < GB) return 5;
             return 6;
         }
 
