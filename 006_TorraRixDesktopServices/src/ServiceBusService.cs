@@ -23,7 +23,7 @@ namespace TorraRix.Desktop.Services
         private ServiceBusClient _client;
         private readonly string _connectionString = "Endpoint=sb://your-namespace.servicebus.windows.net/;SharedAccessKeyName=RootManageSharedAccessKey;SharedAccessKey=YOUR_SHARED_ACCESS_KEY";
         private readonly string _topicName = "accountnotification";
-        private CancellationTokenSource _cancellationToken = new();
+        private CancellationTokenSource _cancellationTokenSource = new();
 
         public ServiceBusService(ILoggerFactory? loggerFactory = null)
         {
@@ -152,7 +152,7 @@ namespace TorraRix.Desktop.Services
             {
                 // A message that arrives after cancellation is not handled, and the processor is
                 // stopped.
-                if (_cancellationToken.IsCancellationRequested)
+                if (_cancellationTokenSource.IsCancellationRequested)
                 {
                     await processor.StopProcessingAsync();
                     return;
@@ -177,7 +177,7 @@ namespace TorraRix.Desktop.Services
             await processor.StartProcessingAsync();
             // The stop is tied to the current token source, so a cancel from StopListening stops
             // this processor.
-            _cancellationToken.Token.Register(async () => { await processor.StopProcessingAsync(); });
+            _cancellationTokenSource.Token.Register(async () => { await processor.StopProcessingAsync(); });
 
 
         }
@@ -189,9 +189,9 @@ namespace TorraRix.Desktop.Services
         /// </summary>
         public void StopListening()
         {
-            _cancellationToken.Cancel();
-            _cancellationToken.Dispose();
-            _cancellationToken = new CancellationTokenSource();
+            _cancellationTokenSource.Cancel();
+            _cancellationTokenSource.Dispose();
+            _cancellationTokenSource = new CancellationTokenSource();
             _client?.DisposeAsync().GetAwaiter().GetResult();
             _client = null;
         }
@@ -201,7 +201,7 @@ namespace TorraRix.Desktop.Services
         /// </summary>
         public void Dispose()
         {
-            _cancellationToken?.Dispose();
+            _cancellationTokenSource?.Dispose();
             _client?.DisposeAsync().GetAwaiter().GetResult();
         }
 

@@ -464,10 +464,10 @@ public class FileEncryptor : IFileEncryptor
 
     private byte[] GetEncryptionKey()
     {
-        var keyStrinng = _cloudInfo.Account.Id.ToString("N") + _cloudInfo.Account.Id.ToString("N");
+        var keyString = _cloudInfo.Account.Id.ToString("N") + _cloudInfo.Account.Id.ToString("N");
         using(var sha256 = SHA256.Create())
         {
-            return sha256.ComputeHash(Encoding.UTF8.GetBytes(keyStrinng));
+            return sha256.ComputeHash(Encoding.UTF8.GetBytes(keyString));
         }
     }
     

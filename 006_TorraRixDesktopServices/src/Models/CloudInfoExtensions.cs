@@ -60,8 +60,8 @@ namespace TorraRix.Desktop.Services.Models
 
             // get system environment, if windows we need to convert the / to \
             // to be able to properly handle locating the file
-            var pid = Environment.OSVersion.Platform;
-            switch (pid)
+            var platform = Environment.OSVersion.Platform;
+            switch (platform)
             {
                 case PlatformID.Win32NT:
                 case PlatformID.Win32S:
@@ -80,8 +80,8 @@ namespace TorraRix.Desktop.Services.Models
 
             // get system environment, if windows we need to convert the / to \
             // to be able to properly handle locating the file
-            var pid = Environment.OSVersion.Platform;
-            switch (pid)
+            var platform = Environment.OSVersion.Platform;
+            switch (platform)
             {
                 case PlatformID.Win32NT:
                 case PlatformID.Win32S:
@@ -111,8 +111,8 @@ namespace TorraRix.Desktop.Services.Models
 
             // get system environment, if windows we need to convert the / to \
             // to be able to properly handle locating the file
-            var pid = Environment.OSVersion.Platform;
-            switch (pid)
+            var platform = Environment.OSVersion.Platform;
+            switch (platform)
             {
                 case PlatformID.Win32NT:
                 case PlatformID.Win32S:

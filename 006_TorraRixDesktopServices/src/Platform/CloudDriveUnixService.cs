@@ -39,7 +39,7 @@ namespace TorraRix.Desktop.Services.Platform
         {
             try
             {
-                RunDriveProccess("groundcontroldrive://?param1=quit");
+                RunDriveProcess("groundcontroldrive://?param1=quit");
                 return Task.CompletedTask;
             }
             catch (Exception ex)
@@ -146,7 +146,7 @@ namespace TorraRix.Desktop.Services.Platform
                 { 
                     // The name and local path are URL-encoded before being quoted, but the id and
                     // flag values are inserted as they are.
-                    RunDriveProccess($"groundcontroldrive://?param1={cmd}&param2=\"{HttpUtility.UrlEncode(Model.Name)}\"&param3=\"{HttpUtility.UrlEncode(Model.LocalPath)}\"&param4=\"{Model.Id}\"&param5={Model.LocalCacheEncrypted}&param6={(int)Model.PermissionType}&param7={Model.KeepFileAfterUpload}&param8={Model.AllowDelete}");
+                    RunDriveProcess($"groundcontroldrive://?param1={cmd}&param2=\"{HttpUtility.UrlEncode(Model.Name)}\"&param3=\"{HttpUtility.UrlEncode(Model.LocalPath)}\"&param4=\"{Model.Id}\"&param5={Model.LocalCacheEncrypted}&param6={(int)Model.PermissionType}&param7={Model.KeepFileAfterUpload}&param8={Model.AllowDelete}");
                 }
             }
             catch (Exception ex)
@@ -160,7 +160,7 @@ namespace TorraRix.Desktop.Services.Platform
         /// The process is launched without waiting for it, so its exit code and output are never
         /// read.
         /// </summary>
-        private static void RunDriveProccess(string arguments)
+        private static void RunDriveProcess(string arguments)
         {
             
 

@@ -158,7 +158,7 @@ namespace TorraRix.Desktop.Services.Platform
             {
                 if (Model.DriveType == CloudDriveType.VirtualDrive)
                 {
-                    RunDriveProccess(BuildArguments(cmd));
+                    RunDriveProcess(BuildArguments(cmd));
                 }
             }
             catch (Exception ex)
@@ -187,7 +187,7 @@ namespace TorraRix.Desktop.Services.Platform
             };
         }
 
-        private void RunDriveProccess(string[] arguments)
+        private void RunDriveProcess(string[] arguments)
         {
             try
             {
