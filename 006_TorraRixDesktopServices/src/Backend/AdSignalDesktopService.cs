@@ -26,8 +26,7 @@ public class AdSignalDesktopService : HttpClientServiceBase, IAdSignalDesktopSer
         // title is escaped, so characters like '&' or '#' stay in its value; page is sent as given
         // with no range check.
         string path = $"/api/desktop/get_materials?page={page}&title={Uri.EscapeDataString(title ?? string.Empty)}";
-        DTOResDesktopObject<Material> results = await SendAsync<DTOResDesktopObject<Material>>(HttpMethod.Get, path, null, token, cancellationToken);
-        return results;
+        return await SendAsync<DTOResDesktopObject<Material>>(HttpMethod.Get, path, null, token, cancellationToken);
     }
 
     public async Task<CompareMaterialsResponse?> CompareMaterials(string token, CompareMaterialsRequest request, CancellationToken cancellationToken)

@@ -23,15 +23,13 @@ public class AgentCloudAccountService : HttpClientServiceBase, IAgentCloudAccoun
     /// </summary>
     public async Task<CloudAccount?> AddStorage(string token, AddStorageRequest request, CancellationToken cancellationToken = default)
     {
-        var results = await SendAsync<CloudAccount?>(HttpMethod.Post, "/api/cloudaccount/add_storage", request, token, cancellationToken);
-        return results;
+        return await SendAsync<CloudAccount?>(HttpMethod.Post, "/api/cloudaccount/add_storage", request, token, cancellationToken);
     }
 
     public async Task<bool> DeleteStorage(string token, Guid id, CancellationToken cancellationToken = default)
     {
         // The Guid is formatted with the default "D" layout, which needs no URL escaping.
-        var results = await SendAsync<bool>(HttpMethod.Delete, $"/api/cloudaccount/delete_storage?id={id}", null, token, cancellationToken);
-        return results;
+        return await SendAsync<bool>(HttpMethod.Delete, $"/api/cloudaccount/delete_storage?id={id}", null, token, cancellationToken);
     }
 
     public async Task CreateBucket(string token, string bucketName, CancellationToken cancellationToken = default)
@@ -48,15 +46,13 @@ public class AgentCloudAccountService : HttpClientServiceBase, IAgentCloudAccoun
 
     public async Task<BucketInfoResponse?> GetBucketInfo(string token, string bucketName, CancellationToken cancellationToken = default)
     {
-        var results = await SendAsync<BucketInfoResponse?>(HttpMethod.Get, $"/api/cloudaccount/get_bucket_info?bucketName={bucketName}", null, token, cancellationToken);
-        return results;
+        return await SendAsync<BucketInfoResponse?>(HttpMethod.Get, $"/api/cloudaccount/get_bucket_info?bucketName={bucketName}", null, token, cancellationToken);
     }
 
     public async Task<CloudInfoResponse?> GetCloudInfoResponse(string token, CancellationToken cancellationToken = default)
     {
 
-        var results = await SendAsync<CloudInfoResponse?>(HttpMethod.Get, "/api/cloudaccount/get_cloud_info", null, token, cancellationToken);
-        return results;
+        return await SendAsync<CloudInfoResponse?>(HttpMethod.Get, "/api/cloudaccount/get_cloud_info", null, token, cancellationToken);
     }
 
     /// <summary>
@@ -64,14 +60,12 @@ public class AgentCloudAccountService : HttpClientServiceBase, IAgentCloudAccoun
     /// </summary>
     public async Task<CloudAccount?> IDriveAddStorage(string token, CreateIDriveStorageRequest request, CancellationToken cancellationToken = default)
     {
-        var results = await SendAsync<CloudAccount?>(HttpMethod.Post, "/api/cloudaccount/idrive_add_storage", request, token, cancellationToken);
-        return results;
+        return await SendAsync<CloudAccount?>(HttpMethod.Post, "/api/cloudaccount/idrive_add_storage", request, token, cancellationToken);
     }
 
     public async Task<bool> IDriveDeleteStorage(string token, Guid id, CancellationToken cancellationToken = default)
     {
-        var results = await SendAsync<bool>(HttpMethod.Delete, $"/api/cloudaccount/idrive_delete_storage?id={id}", null, token, cancellationToken);
-        return results;
+        return await SendAsync<bool>(HttpMethod.Delete, $"/api/cloudaccount/idrive_delete_storage?id={id}", null, token, cancellationToken);
     }
 
     public async Task IDriveCreateBucket(string token, Guid cloudAccountId, string bucketName, CancellationToken cancellationToken = default)
@@ -88,8 +82,7 @@ public class AgentCloudAccountService : HttpClientServiceBase, IAgentCloudAccoun
 
     public async Task<List<IDriveRegion>?> IDriveRegions(string token, CancellationToken cancellationToken = default)
     {
-        var results = await SendAsync<List<IDriveRegion>?>(HttpMethod.Get, "/api/cloudaccount/idrive_regions", null, token, cancellationToken);
-        return results;
+        return await SendAsync<List<IDriveRegion>?>(HttpMethod.Get, "/api/cloudaccount/idrive_regions", null, token, cancellationToken);
     }
 
     /// <summary>
@@ -100,13 +93,11 @@ public class AgentCloudAccountService : HttpClientServiceBase, IAgentCloudAccoun
     {
         // A double result type means a null response body cannot be represented; what SendAsync
         // then returns depends on its own handling.
-        var results = await SendAsync<double>(HttpMethod.Get, $"/api/cloudaccount/idrive_get_daily_usage?storageTier={storageTier}", null, token, cancellationToken);
-        return results;
+        return await SendAsync<double>(HttpMethod.Get, $"/api/cloudaccount/idrive_get_daily_usage?storageTier={storageTier}", null, token, cancellationToken);
     }
 
     public async Task<double> GetIdriveUsage(StorageTier storageTier, string token, CancellationToken cancellationToken = default)
     {
-        var results = await SendAsync<double>(HttpMethod.Get, $"/api/cloudaccount/idrive_get_usage?storageTier={storageTier}", null, token, cancellationToken);
-        return results;
+        return await SendAsync<double>(HttpMethod.Get, $"/api/cloudaccount/idrive_get_usage?storageTier={storageTier}", null, token, cancellationToken);
     }
 }

@@ -18,24 +18,22 @@ public class ApiTokenService : HttpClientServiceBase, IApiTokenService
     /// </summary>
     public async Task<ApiToken[]?> GetAll(string token, CancellationToken cancellationToken = default)
     {
-        var response = await SendAsync<ApiToken[]?>(
+        return await SendAsync<ApiToken[]?>(
             HttpMethod.Get,
             "/api/apitoken/get_all",
             null,
             token,
             cancellationToken);
-        return response;
     }
 
     public async Task<ApiToken?> Insert(ApiToken value, string token, CancellationToken cancellationToken = default)
     {
-        var response = await SendAsync<ApiToken?>(
+        return await SendAsync<ApiToken?>(
             HttpMethod.Post,
             "/api/apitoken/insert",
             value,
             token,
             cancellationToken);
-        return response;
     }
 
     /// <summary>

@@ -18,8 +18,7 @@ public class DesktopFastrSettingsService : HttpClientServiceBase, IDesktopFastrS
     public async Task<FastrSettings?> GetByCloudAccountId(Guid cloudAccountId, string token, CancellationToken cancellationToken = default)
     {
         // The id is placed in the path, unlike Delete which puts it in the query string.
-        var results = await SendAsync<FastrSettings?>(HttpMethod.Get, $"/api/fastrsettings/get_by_cloud_account/{cloudAccountId}", null, token, cancellationToken);
-        return results;
+        return await SendAsync<FastrSettings?>(HttpMethod.Get, $"/api/fastrsettings/get_by_cloud_account/{cloudAccountId}", null, token, cancellationToken);
     }
 
     /// <summary>
@@ -28,8 +27,7 @@ public class DesktopFastrSettingsService : HttpClientServiceBase, IDesktopFastrS
     /// </summary>
     public async Task<DTOResDesktopObject<FastrSettings>> GetAll(string token, CancellationToken cancellationToken = default)
     {
-        var results = await SendAsync<DTOResDesktopObject<FastrSettings>>(HttpMethod.Get, "/api/fastrsettings/get_all", null, token, cancellationToken);
-        return results;
+        return await SendAsync<DTOResDesktopObject<FastrSettings>>(HttpMethod.Get, "/api/fastrsettings/get_all", null, token, cancellationToken);
     }
 
     /// <summary>
@@ -37,14 +35,12 @@ public class DesktopFastrSettingsService : HttpClientServiceBase, IDesktopFastrS
     /// </summary>
     public async Task<DTOResDesktopObject<FastrSettings>> GetAllForUser(Guid userId, string token, CancellationToken cancellationToken = default)
     {
-        var results = await SendAsync<DTOResDesktopObject<FastrSettings>>(HttpMethod.Get, $"/api/fastrsettings/get_all/{userId}", null, token, cancellationToken);
-        return results;
+        return await SendAsync<DTOResDesktopObject<FastrSettings>>(HttpMethod.Get, $"/api/fastrsettings/get_all/{userId}", null, token, cancellationToken);
     }
 
     public async Task<FastrSettings?> Insert(FastrSettings value, string token, CancellationToken cancellationToken = default)
     {
-        var results = await SendAsync<FastrSettings?>(HttpMethod.Post, "/api/fastrsettings/insert", value, token, cancellationToken);
-        return results;
+        return await SendAsync<FastrSettings?>(HttpMethod.Post, "/api/fastrsettings/insert", value, token, cancellationToken);
     }
 
     /// <summary>
@@ -52,20 +48,17 @@ public class DesktopFastrSettingsService : HttpClientServiceBase, IDesktopFastrS
     /// </summary>
     public async Task<FastrSettings?> InsertForUser(FastrSettings value, string token, CancellationToken cancellationToken = default)
     {
-        var results = await SendAsync<FastrSettings?>(HttpMethod.Post, "/api/fastrsettings/insert_for_user", value, token, cancellationToken);
-        return results;
+        return await SendAsync<FastrSettings?>(HttpMethod.Post, "/api/fastrsettings/insert_for_user", value, token, cancellationToken);
     }
 
     public async Task<FastrSettings?> Update(FastrSettings value, string token, CancellationToken cancellationToken = default)
     {
-        var results = await SendAsync<FastrSettings?>(HttpMethod.Put, "/api/fastrsettings/update", value, token, cancellationToken);
-        return results;
+        return await SendAsync<FastrSettings?>(HttpMethod.Put, "/api/fastrsettings/update", value, token, cancellationToken);
     }
 
     public async Task<FastrSettings?> UpdateForUser(FastrSettings value, string token, CancellationToken cancellationToken = default)
     {
-        var results = await SendAsync<FastrSettings?>(HttpMethod.Put, "/api/fastrsettings/update_for_user", value, token, cancellationToken);
-        return results;
+        return await SendAsync<FastrSettings?>(HttpMethod.Put, "/api/fastrsettings/update_for_user", value, token, cancellationToken);
     }
 
     public async Task Delete(Guid id, string token, CancellationToken cancellationToken = default)

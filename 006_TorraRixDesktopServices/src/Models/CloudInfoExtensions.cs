@@ -95,9 +95,7 @@ namespace TorraRix.Desktop.Services.Models
                 return [];
             }
 
-            var directories = Directory.EnumerateFiles(adjustedPath, "*", searchOption);
-
-            return directories;
+            return Directory.EnumerateFiles(adjustedPath, "*", searchOption);
         }
 
         /// Enumerates all directories within a specific path of a cloud drive.

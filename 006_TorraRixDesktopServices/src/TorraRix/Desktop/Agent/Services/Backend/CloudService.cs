@@ -169,14 +169,12 @@ namespace TorraRix.Desktop.Agent.Services.Backend
 
         public async Task<CloudAccount> GetCloudAccount(string token, Guid id, CancellationToken cancellationToken = default)
         {
-            var result = await SendAsync<CloudAccount>(HttpMethod.Get, $"/api/desktop/get_cloudaccount?id={id}", value: null, token: token, cancellationToken: cancellationToken);
-            return result;
+            return await SendAsync<CloudAccount>(HttpMethod.Get, $"/api/desktop/get_cloudaccount?id={id}", value: null, token: token, cancellationToken: cancellationToken);
         }
 
         public async Task<CloudAccount> InsertCloudAccount(CloudAccount cloudAccount, string token, CancellationToken cancellationToken = default)
         {
-            var result = await SendAsync<CloudAccount>(HttpMethod.Post, "/api/desktop/insert", value: cloudAccount, token: token, cancellationToken: cancellationToken);
-            return result;
+            return await SendAsync<CloudAccount>(HttpMethod.Post, "/api/desktop/insert", value: cloudAccount, token: token, cancellationToken: cancellationToken);
         }
 
         public async Task ManageShareCloudAccount(CloudAccount cloudAccount, string token, CancellationToken cancellationToken = default)
@@ -186,22 +184,20 @@ namespace TorraRix.Desktop.Agent.Services.Backend
 
         public async Task<bool> Delete(Guid id, string token, CancellationToken cancellationToken = default)
         {
-            var result = await SendAsync<bool>(HttpMethod.Delete, $"/api/desktop/delete?id={id}", value: null, token: token, cancellationToken: cancellationToken);
-            return result;
+            return await SendAsync<bool>(HttpMethod.Delete, $"/api/desktop/delete?id={id}", value: null, token: token, cancellationToken: cancellationToken);
         }
 
         public Task<ICloudStorageCollection> ListBuckets(ICloudAccount cloudAccount, bool includeRegion, CancellationToken cancellationToken = default)
         {
             // The cancellation token is not passed on to the provider here.
             var provider = _cloudProviderFactory.CreateProvider(cloudAccount.CloudType, UpdateCloudAccount, _loggerFactory);
-            var task = provider.GetStorages(cloudAccount, includeRegion, false, null);
-            return task;
+            return provider.GetStorages(cloudAccount, includeRegion, false, null);
         }
 
         public Task<ICloudStorageObjectCollection> ListObjects(ICloudAccount cloudAccount, ListObjectsRequestModel request, CancellationToken cancellationToken = default)
         {
             var provider = _cloudProviderFactory.CreateProvider(cloudAccount.CloudType, UpdateCloudAccount, _loggerFactory);
-            var task = provider.GetStorageObjects(
+            return provider.GetStorageObjects(
                 cloudAccount,
                 request.BucketName,
                 request.Path,
@@ -210,28 +206,24 @@ namespace TorraRix.Desktop.Agent.Services.Backend
                 request.Count,
                 request.Id
                 );
-            return task;
         }
 
         public async Task<Stream> GetObjectStreamAsync(ICloudAccount cloudAccount, string storageName, string key, long start, long end, string? id = null, CancellationToken cancellationToken = default)
         {
             var provider = _cloudProviderFactory.CreateProvider(cloudAccount.CloudType, UpdateCloudAccount, _loggerFactory);
-            var stream = await provider.GetObjectStreamAsync(cloudAccount, storageName, key, start, end, id, cancellationToken);
-            return stream;
+            return await provider.GetObjectStreamAsync(cloudAccount, storageName, key, start, end, id, cancellationToken);
         }
 
         public async Task<Uri> GenerateDownloadURL(GenerateDownloadURLRequest request, CancellationToken cancellationToken = default)
         {
             var provider = _cloudProviderTransferFactory.CreateProvider(request.CloudAccount.CloudType, UpdateCloudAccount, _loggerFactory);
-            var uri = await provider.GenerateDownloadUri(request.CloudAccount, request.StorageName, request.Key, request.ExpireHours, request.ForceToDownload, default, request.Id);
-            return uri;
+            return await provider.GenerateDownloadUri(request.CloudAccount, request.StorageName, request.Key, request.ExpireHours, request.ForceToDownload, default, request.Id);
         }
 
         public async Task<Uri> GenerateUploadURL(GenerateUploadURLRequest request, CancellationToken cancellationToken = default)
         {
             var provider = _cloudProviderTransferFactory.CreateProvider(request.CloudAccount.CloudType, UpdateCloudAccount, _loggerFactory);
-            var uri = await provider.GenerateUploadUri(request.CloudAccount, request.StorageName, request.Key, request.ExpireHours, request.ContentType, default, request.Id);
-            return uri;
+            return await provider.GenerateUploadUri(request.CloudAccount, request.StorageName, request.Key, request.ExpireHours, request.ContentType, default, request.Id);
         }
 
         public async Task SendDownloadURL(SendDownloadURLRequest request, string token, CancellationToken cancellationToken = default)
@@ -862,56 +854,48 @@ namespace TorraRix.Desktop.Agent.Services.Backend
         #region Dropbox
         public async Task<string> GenerateDropboxAuthorizationUrl(DropboxGenerateURLRequest request, string token, CancellationToken cancellationToken = default)
         {
-            var url = await SendAsync<string>(HttpMethod.Post, "/api/desktop/generate_dropbox_authorization_url", value: request, token: token, cancellationToken: cancellationToken);
-            return url;
+            return await SendAsync<string>(HttpMethod.Post, "/api/desktop/generate_dropbox_authorization_url", value: request, token: token, cancellationToken: cancellationToken);
         }
 
         public async Task<CloudAccount> DropboxAuthorizationCallback(DropboxAuthorizationCallbackRequest request, string token, CancellationToken cancellationToken = default)
         {
-            var cloudAccount = await SendAsync<CloudAccount>(HttpMethod.Post, "/api/desktop/dropbox_authorization_callback", value: request, token: token, cancellationToken: cancellationToken);
-            return cloudAccount;
+            return await SendAsync<CloudAccount>(HttpMethod.Post, "/api/desktop/dropbox_authorization_callback", value: request, token: token, cancellationToken: cancellationToken);
         }
         #endregion
 
         #region Box
         public async Task<string> GenerateBoxAuthorizationUrl(BoxGenerateURLRequest request, string token, CancellationToken cancellationToken = default)
         {
-            var url = await SendAsync<string>(HttpMethod.Post, "/api/desktop/generate_box_authorization_url", value: request, token: token, cancellationToken: cancellationToken);
-            return url;
+            return await SendAsync<string>(HttpMethod.Post, "/api/desktop/generate_box_authorization_url", value: request, token: token, cancellationToken: cancellationToken);
         }
 
         public async Task<CloudAccount> BoxAuthorizationCallback(BoxAuthorizationCallbackRequest request, string token, CancellationToken cancellationToken = default)
         {
-            var cloudAccount = await SendAsync<CloudAccount>(HttpMethod.Post, "/api/desktop/box_authorization_callback", value: request, token: token, cancellationToken: cancellationToken);
-            return cloudAccount;
+            return await SendAsync<CloudAccount>(HttpMethod.Post, "/api/desktop/box_authorization_callback", value: request, token: token, cancellationToken: cancellationToken);
         }
         #endregion
 
         #region OneDrive
         public async Task<string> GenerateOneDriveAuthorizationUrl(OneDriveGenerateURLRequest request, string token, CancellationToken cancellationToken = default)
         {
-            var url = await SendAsync<string>(HttpMethod.Post, "/api/desktop/generate_onedrive_authorization_url", value: request, token: token, cancellationToken: cancellationToken);
-            return url;
+            return await SendAsync<string>(HttpMethod.Post, "/api/desktop/generate_onedrive_authorization_url", value: request, token: token, cancellationToken: cancellationToken);
         }
 
         public async Task<CloudAccount> OneDriveAuthorizationCallback(OneDriveAuthorizationCallbackRequest request, string token, CancellationToken cancellationToken = default)
         {
-            var cloudAccount = await SendAsync<CloudAccount>(HttpMethod.Post, "/api/desktop/onedrive_authorization_callback", value: request, token: token, cancellationToken: cancellationToken);
-            return cloudAccount;
+            return await SendAsync<CloudAccount>(HttpMethod.Post, "/api/desktop/onedrive_authorization_callback", value: request, token: token, cancellationToken: cancellationToken);
         }
         #endregion
 
         #region GoogleDrive
         public async Task<string> GenerateGoogleDriveAuthorizationUrl(GoogleDriveGenerateURLRequest request, string token, CancellationToken cancellationToken = default)
         {
-            var url = await SendAsync<string>(HttpMethod.Post, "/api/desktop/generate_googledrive_authorization_url", value: request, token: token, cancellationToken: cancellationToken);
-            return url;
+            return await SendAsync<string>(HttpMethod.Post, "/api/desktop/generate_googledrive_authorization_url", value: request, token: token, cancellationToken: cancellationToken);
         }
 
         public async Task<CloudAccount> GoogleDriveAuthorizationCallback(GoogleDriveAuthorizationCallbackRequest request, string token, CancellationToken cancellationToken = default)
         {
-            var cloudAccount = await SendAsync<CloudAccount>(HttpMethod.Post, "/api/desktop/googledrive_authorization_callback", value: request, token: token, cancellationToken: cancellationToken);
-            return cloudAccount;
+            return await SendAsync<CloudAccount>(HttpMethod.Post, "/api/desktop/googledrive_authorization_callback", value: request, token: token, cancellationToken: cancellationToken);
         }
         #endregion
 
