@@ -1476,7 +1476,7 @@ namespace TorraRix.Desktop.Agent
                     }
 
                     var newShares = sharedDrives
-                        .Where(t => !CloudDriveServices.Any(x => ((ICloudInfo)x.CloudInfo).SharedDriveId == t.SharedCloudDriveId.ToString()))
+                        .Where(t => !CloudDriveServices.Any(x => x.CloudInfo.SharedDriveId == t.SharedCloudDriveId.ToString()))
                         .ToList();
 
                     var staleDrives = CloudDriveServices
@@ -1568,34 +1568,34 @@ namespace TorraRix.Desktop.Agent
 
                     foreach (var drive in staleDrives)
                     {
-                        await RemoveCloudDrive(((ICloudInfo)drive.CloudInfo).Id);
+                        await RemoveCloudDrive(drive.CloudInfo.Id);
                     }
 
                     bool permissionChanged = false;
                     var isInitialSync = !_loadingGate.Task.IsCompleted;
                     foreach (var drive in CloudDriveServices.Where(t => t.CloudInfo.SharedDrive))
                     {
-                        var shared = sharedDrives.FirstOrDefault(t => t.SharedCloudDriveId.ToString() == ((ICloudInfo)drive.CloudInfo).SharedDriveId);
+                        var shared = sharedDrives.FirstOrDefault(t => t.SharedCloudDriveId.ToString() == drive.CloudInfo.SharedDriveId);
 
                         if (shared is null) continue;
 
-                        bool permissionPropertyChanged = ((ICloudInfo)drive.CloudInfo).PermissionType != shared.PermissionType;
-                        bool namePropertyChanged = ((ICloudInfo)drive.CloudInfo).Name != shared.SharedCloudDrive.Name;
+                        bool permissionPropertyChanged = drive.CloudInfo.PermissionType != shared.PermissionType;
+                        bool namePropertyChanged = drive.CloudInfo.Name != shared.SharedCloudDrive.Name;
 
                         if (!permissionPropertyChanged && !namePropertyChanged)
                         {
                             continue;
                         }
 
-                        ((ICloudInfo)drive.CloudInfo).PermissionType = shared.PermissionType;
-                        ((ICloudInfo)drive.CloudInfo).Name = shared.SharedCloudDrive.Name;
+                        drive.CloudInfo.PermissionType = shared.PermissionType;
+                        drive.CloudInfo.Name = shared.SharedCloudDrive.Name;
                         if (isInitialSync)
                         {
                             permissionChanged = true;
                             continue;
                         }
 
-                        await EditCloudDrive(((ICloudInfo)drive.CloudInfo).Id, drive.CloudInfo);
+                        await EditCloudDrive(drive.CloudInfo.Id, drive.CloudInfo);
                     }
 
                     // Only persist here during the initial startup sync (_loadingGate not yet
@@ -1671,7 +1671,7 @@ namespace TorraRix.Desktop.Agent
             if (driveService != null)
             {
                 driveService.CloudInfo.Account = cloudAccount;
-                await this.EditCloudDriveWithoutStop(((ICloudInfo)driveService.CloudInfo).Id, driveService.CloudInfo);
+                await this.EditCloudDriveWithoutStop(driveService.CloudInfo.Id, driveService.CloudInfo);
             }
         }
 
@@ -1684,7 +1684,7 @@ namespace TorraRix.Desktop.Agent
             if (backupService != null)
             {
                 backupService.CloudInfo.Account = cloudAccount;
-                await this.EditCloudBackup(((ICloudInfo)backupService.CloudInfo).Id, backupService.CloudInfo);
+                await this.EditCloudBackup(backupService.CloudInfo.Id, backupService.CloudInfo);
             }
         }
 

@@ -1128,7 +1128,7 @@ public async Task<ActionResult> DownloadObject([FromBody] DownloadFileRequest re
                             if (_activeTransfers.TryGetValue(transferId, out var currentStatus))
                             {
                                 currentStatus.Status = serverStatus.Status;
-                                currentStatus.Progress = (double)serverStatus.ProgressPercentage;
+                                currentStatus.Progress = serverStatus.ProgressPercentage;
                                 currentStatus.BytesTransferred = serverStatus.TransferredBytes;
                                 currentStatus.TotalBytes = serverStatus.TotalBytes;
                                 if (serverStatus.EndTime.HasValue)
