@@ -72,14 +72,14 @@ public abstract class AgentControllerBase : ControllerBase, IActionFilter
                 // Validation exceptions are checked first, so their own error code is used as the
                 // key in place of "Global".
                 var errors = new Dictionary<string, string[]> { { "Global", new[] { AppSettings.IsDebug ? businessException.GetFullMessage(false, " - ") : businessException.Message } } };
-                context.Result = StatusCode(499, new ValidationProblemDetails(errors) { Status = 499, Type = "Global" });
+                context.Result = StatusCode(StatusCodes.Status499ClientClosedRequest, new ValidationProblemDetails(errors) { Status = StatusCodes.Status499ClientClosedRequest, Type = "Global" });
                 context.Exception = null;
             }
             else if (!AppSettings.IsDebug)
             {
                 // In debug mode an unrecognised exception is left in place for the framework to
                 // handle; otherwise it becomes a bare 500.
-                context.Result = StatusCode(500);
+                context.Result = StatusCode(StatusCodes.Status500InternalServerError);
                 context.Exception = null;
             }
         }

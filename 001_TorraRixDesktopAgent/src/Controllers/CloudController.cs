@@ -429,7 +429,7 @@ public async Task<ActionResult> DownloadObject([FromBody] DownloadFileRequest re
         }
         catch (Exception ex)
         {
-            return StatusCode(499, $"Error uploading file: {ex}");
+            return StatusCode(StatusCodes.Status499ClientClosedRequest, $"Error uploading file: {ex}");
         }
 
         var objectName = Path.GetFileName(filePath);
@@ -716,7 +716,7 @@ public async Task<ActionResult> DownloadObject([FromBody] DownloadFileRequest re
         }
         catch (Exception ex)
         {
-            return StatusCode(500, new { Error = "Error initiating server transfer", Details = ex.Message });
+            return StatusCode(StatusCodes.Status500InternalServerError, new { Error = "Error initiating server transfer", Details = ex.Message });
         }
     }
 
@@ -737,7 +737,7 @@ public async Task<ActionResult> DownloadObject([FromBody] DownloadFileRequest re
         }
         catch (Exception ex)
         {
-            return StatusCode(500, new { Error = "Error getting transfer status", Details = ex.Message });
+            return StatusCode(StatusCodes.Status500InternalServerError, new { Error = "Error getting transfer status", Details = ex.Message });
         }
     }
 
@@ -770,7 +770,7 @@ public async Task<ActionResult> DownloadObject([FromBody] DownloadFileRequest re
         }
         catch (Exception ex)
         {
-            return StatusCode(500, new { Error = "Error cancelling transfer", Details = ex.Message });
+            return StatusCode(StatusCodes.Status500InternalServerError, new { Error = "Error cancelling transfer", Details = ex.Message });
         }
     }
 
@@ -786,7 +786,7 @@ public async Task<ActionResult> DownloadObject([FromBody] DownloadFileRequest re
         }
         catch (Exception ex)
         {
-            return StatusCode(500, new { Error = "Error getting transfers", Details = ex.Message });
+            return StatusCode(StatusCodes.Status500InternalServerError, new { Error = "Error getting transfers", Details = ex.Message });
         }
     }
 
@@ -1075,7 +1075,7 @@ public async Task<ActionResult> DownloadObject([FromBody] DownloadFileRequest re
         }
         catch (Exception ex)
         {
-            return StatusCode(500, new { Error = "Error initiating P2P transfer", Details = ex.Message });
+            return StatusCode(StatusCodes.Status500InternalServerError, new { Error = "Error initiating P2P transfer", Details = ex.Message });
         }
     }
 
@@ -1178,7 +1178,7 @@ public async Task<ActionResult> DownloadObject([FromBody] DownloadFileRequest re
         }
         catch (Exception ex)
         {
-            return StatusCode(500, new { Error = "Error getting P2P transfer status", Details = ex.Message });
+            return StatusCode(StatusCodes.Status500InternalServerError, new { Error = "Error getting P2P transfer status", Details = ex.Message });
         }
     }
 
@@ -1259,7 +1259,7 @@ public async Task<ActionResult> DownloadObject([FromBody] DownloadFileRequest re
         }
         catch (Exception ex)
         {
-            return StatusCode(500, new { Error = "Error cancelling P2P transfer", Details = ex.Message });
+            return StatusCode(StatusCodes.Status500InternalServerError, new { Error = "Error cancelling P2P transfer", Details = ex.Message });
         }
     }
 
@@ -1275,7 +1275,7 @@ public async Task<ActionResult> DownloadObject([FromBody] DownloadFileRequest re
         }
         catch (Exception ex)
         {
-            return StatusCode(500, new { Error = "Error getting P2P transfers", Details = ex.Message });
+            return StatusCode(StatusCodes.Status500InternalServerError, new { Error = "Error getting P2P transfers", Details = ex.Message });
         }
     }
 
@@ -1435,7 +1435,7 @@ public async Task<ActionResult> DownloadObject([FromBody] DownloadFileRequest re
         }
         catch (Exception ex)
         {
-            return StatusCode(500, new { Error = "Error pausing P2P transfer", Details = ex.Message });
+            return StatusCode(StatusCodes.Status500InternalServerError, new { Error = "Error pausing P2P transfer", Details = ex.Message });
         }
     }
 
@@ -1560,7 +1560,7 @@ public async Task<ActionResult> DownloadObject([FromBody] DownloadFileRequest re
                     catch (Exception ex)
                     {
                         logger.LogError(ex, "Error resuming P2P transfer on source server for transfer {TransferId}", transferId);
-                        return StatusCode(500, new { Error = "Failed to resume transfer on source server", Details = ex.Message });
+                        return StatusCode(StatusCodes.Status500InternalServerError, new { Error = "Failed to resume transfer on source server", Details = ex.Message });
                     }
                 }
                 else
@@ -1671,7 +1671,7 @@ public async Task<ActionResult> DownloadObject([FromBody] DownloadFileRequest re
         }
         catch (Exception ex)
         {
-            return StatusCode(500, new { Error = "Error resuming P2P transfer", Details = ex.Message });
+            return StatusCode(StatusCodes.Status500InternalServerError, new { Error = "Error resuming P2P transfer", Details = ex.Message });
         }
     }
 
@@ -1788,7 +1788,7 @@ public async Task<ActionResult> DownloadObject([FromBody] DownloadFileRequest re
         }
         catch (Exception ex)
         {
-            return StatusCode(500, new { Error = "Error pausing client transfer", Details = ex.Message });
+            return StatusCode(StatusCodes.Status500InternalServerError, new { Error = "Error pausing client transfer", Details = ex.Message });
         }
     }
     
@@ -1844,7 +1844,7 @@ public async Task<ActionResult> DownloadObject([FromBody] DownloadFileRequest re
         }
         catch (Exception ex)
         {
-            return StatusCode(500, new { Error = "Error resuming client transfer", Details = ex.Message });
+            return StatusCode(StatusCodes.Status500InternalServerError, new { Error = "Error resuming client transfer", Details = ex.Message });
         }
     }
     
@@ -1899,7 +1899,7 @@ public async Task<ActionResult> DownloadObject([FromBody] DownloadFileRequest re
         }
         catch (Exception ex)
         {
-            return StatusCode(500, new { Error = "Error cancelling client transfer", Details = ex.Message });
+            return StatusCode(StatusCodes.Status500InternalServerError, new { Error = "Error cancelling client transfer", Details = ex.Message });
         }
     }
     
@@ -1977,7 +1977,7 @@ public async Task<ActionResult> DownloadObject([FromBody] DownloadFileRequest re
         }
         catch (Exception ex)
         {
-            return StatusCode(500, new { Error = "Error getting client transfer status", Details = ex.Message });
+            return StatusCode(StatusCodes.Status500InternalServerError, new { Error = "Error getting client transfer status", Details = ex.Message });
         }
     }
     
@@ -2017,7 +2017,7 @@ public async Task<ActionResult> DownloadObject([FromBody] DownloadFileRequest re
         }
         catch (Exception ex)
         {
-            return StatusCode(500, new { Error = "Error getting client transfers", Details = ex.Message });
+            return StatusCode(StatusCodes.Status500InternalServerError, new { Error = "Error getting client transfers", Details = ex.Message });
         }
     }
 
