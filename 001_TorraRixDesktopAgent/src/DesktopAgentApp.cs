@@ -1125,7 +1125,7 @@ namespace TorraRix.Desktop.Agent
 
         public IEnumerable<ISMBClientService> SMBClientServices => _smbClientServices.Values;
 
-        private static bool _osCommandsRegsitered;
+        private static bool _osCommandsRegistered;
 
         protected virtual async Task DispatchProgressNotificationAsync(FileTransferProgress progress)
         {
@@ -1147,7 +1147,7 @@ namespace TorraRix.Desktop.Agent
                     }
                 }
 
-                var notication = new ProgressNotication
+                var progressNotification = new ProgressNotication
                 {
                     TransferMode = progress.TransferMode,
                     Status = progress.Status,
@@ -1168,7 +1168,7 @@ namespace TorraRix.Desktop.Agent
                 Notification notification = new Notification
                 {
                     Type = NotificationType.Progress,
-                    Data = notication
+                    Data = progressNotification
                 };
 
                 await _notificationWebSocketGroup.SendAsync(notification);
@@ -1487,7 +1487,7 @@ namespace TorraRix.Desktop.Agent
                     {
                     var addedDrives = CloudDriveServices.Where(t => t.CloudInfo.Active).ToList().Count();
 
-                    var clouDriveModel = new CloudDriveModel
+                    var cloudDriveModel = new CloudDriveModel
                     {
                         Id = t.SharedCloudDriveId.ToString(),
                         SharedDriveId = t.SharedCloudDriveId.ToString(),
@@ -1496,64 +1496,64 @@ namespace TorraRix.Desktop.Agent
 
                     if(addedDrives <= 5)
                     {
-                        clouDriveModel.Active = true;
+                        cloudDriveModel.Active = true;
                     }
                     else
                     {
-                        clouDriveModel.Active = false;
+                        cloudDriveModel.Active = false;
                     }
                     
                         if (Environment.OSVersion.Platform == PlatformID.Unix)
                         {
                             var homeDir = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-                            var tempSharedLocalPath = Path.Combine(homeDir, $"Library/Containers/com.dalsavan.groundcontrol.driveextension.ext/Data/Library/Application Support/Cache/tmp/{clouDriveModel.Id}");
-                            var permanentSharedLocalPath = Path.Combine(homeDir, $"Library/Containers/com.dalsavan.groundcontrol.driveextension.ext/Data/Library/Application Support/Cache/{clouDriveModel.Id}");
+                            var tempSharedLocalPath = Path.Combine(homeDir, $"Library/Containers/com.dalsavan.groundcontrol.driveextension.ext/Data/Library/Application Support/Cache/tmp/{cloudDriveModel.Id}");
+                            var permanentSharedLocalPath = Path.Combine(homeDir, $"Library/Containers/com.dalsavan.groundcontrol.driveextension.ext/Data/Library/Application Support/Cache/{cloudDriveModel.Id}");
 
                             if (!Directory.Exists(permanentSharedLocalPath))
                             {
                                 Directory.CreateDirectory(permanentSharedLocalPath);
                             }
 
-                            clouDriveModel.PermanentLocalPath = permanentSharedLocalPath;
-                            clouDriveModel.LocalPath = t.SharedCloudDrive.LocalCacheEncrypted ? tempSharedLocalPath : permanentSharedLocalPath;
+                            cloudDriveModel.PermanentLocalPath = permanentSharedLocalPath;
+                            cloudDriveModel.LocalPath = t.SharedCloudDrive.LocalCacheEncrypted ? tempSharedLocalPath : permanentSharedLocalPath;
                         }
                         else if (Environment.OSVersion.Platform == PlatformID.Win32NT)
                         {
-                            var permanentSharedLocalPath = Path.Combine(Path.Combine(Environment.CurrentDirectory, "cache"), clouDriveModel.Id);
-                            var tempSharedLocalPath = Path.Combine(Path.Combine(Path.Combine(Environment.CurrentDirectory, "cache"), "tmp"), clouDriveModel.Id);
+                            var permanentSharedLocalPath = Path.Combine(Path.Combine(Environment.CurrentDirectory, "cache"), cloudDriveModel.Id);
+                            var tempSharedLocalPath = Path.Combine(Path.Combine(Path.Combine(Environment.CurrentDirectory, "cache"), "tmp"), cloudDriveModel.Id);
 
                             if (!Directory.Exists(permanentSharedLocalPath))
                             {
                                 Directory.CreateDirectory(permanentSharedLocalPath);
                             }
 
-                            clouDriveModel.PermanentLocalPath = permanentSharedLocalPath;
-                            clouDriveModel.LocalPath = t.SharedCloudDrive.LocalCacheEncrypted ? tempSharedLocalPath : permanentSharedLocalPath;
+                            cloudDriveModel.PermanentLocalPath = permanentSharedLocalPath;
+                            cloudDriveModel.LocalPath = t.SharedCloudDrive.LocalCacheEncrypted ? tempSharedLocalPath : permanentSharedLocalPath;
                         }
 
-                        clouDriveModel.Prefix = t.SharedCloudDrive.Prefix;
-                        clouDriveModel.PrefixId = t.SharedCloudDrive.PrefixId;
-                        clouDriveModel.StorageName = t.SharedCloudDrive.StorageName;
-                        clouDriveModel.StorageId = t.SharedCloudDrive.StorageId;
-                        clouDriveModel.DriveName = "I";
-                        clouDriveModel.SyncIntervalSeconds = 21600;
-                        clouDriveModel.ObjectsPerFolder = t.SharedCloudDrive.ObjectsPerFolder;
-                        clouDriveModel.MaximumCacheSize = 53687091200;
-                        clouDriveModel.AllowDelete = t.SharedCloudDrive.AllowDelete;
-                        clouDriveModel.SharedDrive = true;
-                        clouDriveModel.DriveType = CloudDriveType.Local;
-                        clouDriveModel.SyncType = CloudDriveSyncType.Stream;
-                        clouDriveModel.Account = t.SharedCloudDrive.CloudAccount;
-                       clouDriveModel.PermissionType = t.PermissionType;
-                       clouDriveModel.CloudObjectsEncrypted = t.SharedCloudDrive.CloudObjectsEncrypted;
-                       clouDriveModel.LocalCacheEncrypted = t.SharedCloudDrive.LocalCacheEncrypted;
-                       clouDriveModel.UserModel = User;
-                       clouDriveModel.RotationalCache = true;
-                       clouDriveModel.KeepFileAfterUpload = true;
+                        cloudDriveModel.Prefix = t.SharedCloudDrive.Prefix;
+                        cloudDriveModel.PrefixId = t.SharedCloudDrive.PrefixId;
+                        cloudDriveModel.StorageName = t.SharedCloudDrive.StorageName;
+                        cloudDriveModel.StorageId = t.SharedCloudDrive.StorageId;
+                        cloudDriveModel.DriveName = "I";
+                        cloudDriveModel.SyncIntervalSeconds = 21600;
+                        cloudDriveModel.ObjectsPerFolder = t.SharedCloudDrive.ObjectsPerFolder;
+                        cloudDriveModel.MaximumCacheSize = 53687091200;
+                        cloudDriveModel.AllowDelete = t.SharedCloudDrive.AllowDelete;
+                        cloudDriveModel.SharedDrive = true;
+                        cloudDriveModel.DriveType = CloudDriveType.Local;
+                        cloudDriveModel.SyncType = CloudDriveSyncType.Stream;
+                        cloudDriveModel.Account = t.SharedCloudDrive.CloudAccount;
+                       cloudDriveModel.PermissionType = t.PermissionType;
+                       cloudDriveModel.CloudObjectsEncrypted = t.SharedCloudDrive.CloudObjectsEncrypted;
+                       cloudDriveModel.LocalCacheEncrypted = t.SharedCloudDrive.LocalCacheEncrypted;
+                       cloudDriveModel.UserModel = User;
+                       cloudDriveModel.RotationalCache = true;
+                       cloudDriveModel.KeepFileAfterUpload = true;
 
-                       if (clouDriveModel.TransferOptions.ConcurrentFiles == 0)
+                       if (cloudDriveModel.TransferOptions.ConcurrentFiles == 0)
                        {
-                           clouDriveModel.TransferOptions = new TransferOptions
+                           cloudDriveModel.TransferOptions = new TransferOptions
                            {
                                ChunkSize = 5_242_880,
                                RetryCount = 5,
@@ -1563,7 +1563,7 @@ namespace TorraRix.Desktop.Agent
                        }
 
                        // Add the shared drive the same way as a user-created drive.
-                       await AddCloudDrive(clouDriveModel);
+                       await AddCloudDrive(cloudDriveModel);
                     }
 
                     foreach (var drive in staleDrives)
@@ -1636,14 +1636,14 @@ namespace TorraRix.Desktop.Agent
         {
             if (register)
             {
-                if (!_osCommandsRegsitered)
+                if (!_osCommandsRegistered)
                 {
                     if (Environment.OSVersion.Platform == PlatformID.Unix)
                     {
                         await CloudDriveUnixService.Initialize();
                     }
 
-                    _osCommandsRegsitered = true;
+                    _osCommandsRegistered = true;
                 }
             }
             else

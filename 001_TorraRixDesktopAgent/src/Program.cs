@@ -242,19 +242,19 @@ public class Program
             client.BaseAddress = appSettings.ServiceUrl;
         }).ConfigurePrimaryHttpMessageHandler(CreateBackendHandler);
 
-        builder.Services.AddLogging(sbuilder =>
+        builder.Services.AddLogging(logging =>
         {
-            sbuilder.AddConfiguration(builder.Configuration.GetSection("Logging")).AddConsole();
+            logging.AddConfiguration(builder.Configuration.GetSection("Logging")).AddConsole();
             // TryAddEnumerable adds the NLog provider only if that same implementation is not
             // already registered, so a repeated call cannot duplicate log output.
-            sbuilder.Services.TryAddEnumerable(ServiceDescriptor.Transient<ILoggerProvider, NLogLoggerProvider>());
+            logging.Services.TryAddEnumerable(ServiceDescriptor.Transient<ILoggerProvider, NLogLoggerProvider>());
         });
 
         builder.Services.AddCors(options =>
         {
             // Credentials are allowed, so origins must be listed explicitly. CORS rejects a
             // wildcard origin combined with AllowCredentials.
-            options.AddDefaultPolicy(bwn => bwn
+            options.AddDefaultPolicy(policy => policy
                 .WithOrigins(appSettings.CORS)
                 .AllowAnyMethod()
                 .AllowAnyHeader()

@@ -1050,7 +1050,7 @@ public class ManagementController : AgentControllerBase
     }
     #endregion
 
-    #region Fh Controller
+    #region File System Objects
     public class FileSystemObject
     {
         public string? FileName { get; set; }
