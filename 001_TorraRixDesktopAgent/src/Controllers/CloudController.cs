@@ -67,8 +67,7 @@ public class CloudController : AgentControllerBase
     [HttpPost("insert_account")]
     public async Task<ActionResult<CloudAccount?>> InsertCloudAccount([FromBody] CloudAccount value, [FromQuery] string? token, CancellationToken cancellationToken = default)
     {
-        var result = await _cloudService.InsertCloudAccount(value, token, cancellationToken);
-        return result;
+        return await _cloudService.InsertCloudAccount(value, token, cancellationToken);
     }
 
     [HttpPut("manage_share")]
@@ -81,8 +80,7 @@ public class CloudController : AgentControllerBase
     [HttpDelete("delete")]
     public async Task<ActionResult<bool>> Delete(Guid id, string? token, CancellationToken cancellationToken = default)
     {
-        var result = await _cloudService.Delete(id, token, cancellationToken);
-        return result;
+        return await _cloudService.Delete(id, token, cancellationToken);
     }
 
     [HttpPost("list_buckets")]
@@ -2826,8 +2824,7 @@ public async Task<ActionResult> DownloadObject([FromBody] DownloadFileRequest re
                 Name = name ?? string.Empty
             };
 
-            var created = await _transferHistoryService.Insert(history, token);
-            return created;
+            return await _transferHistoryService.Insert(history, token);
         }
         catch (Exception ex)
         {

@@ -489,8 +489,7 @@ public class ManagementController : AgentControllerBase
             .SelectMany(drive => drive.GetAllObjectStates()
                 .Select(t => new { Path = t.Item1, State = (int)t.Item2, Sequence = currentSeq }));
 
-        var rows2 = rows.Concat(stateRecords).OrderBy(row => row.Sequence).ToList();
-        return Ok(rows2);
+        return Ok(rows.Concat(stateRecords).OrderBy(row => row.Sequence).ToList());
     }
 
     [HttpPost("object_remove_from_cache")]
@@ -1071,9 +1070,8 @@ public class ManagementController : AgentControllerBase
     private ICloudDriveService? FindCloudDriveByPath(string path)
     {
         path = $"{path.TrimEnd('/', '\\')}{Path.DirectorySeparatorChar}";
-        var drive = _desktopAgentApp.CloudDriveServices
+        return _desktopAgentApp.CloudDriveServices
             .FirstOrDefault(t => path.StartsWith($"{t.CloudInfo.LocalPath.TrimEnd('/', '\\')}{Path.DirectorySeparatorChar}", StringComparison.OrdinalIgnoreCase));
-        return drive;
     }
 
     // Maps a path that starts with a drive's name ("X:\...") onto that drive's LocalPath and rejects
