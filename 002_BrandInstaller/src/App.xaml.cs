@@ -150,7 +150,7 @@ public partial class App : Application
                 brandConfig.Application.DisplayName,
                 MessageBoxButton.OK,
                 MessageBoxImage.Warning);
-            Shutdown(1);
+            Shutdown((int)ExitCodes.AlreadyRunning);
             return;
         }
 

@@ -269,7 +269,7 @@ public class MainWindowViewModel : ViewModelBase
     private void Cancel()
     {
         _cts?.Cancel();
-        System.Windows.Application.Current.Shutdown(6);
+        System.Windows.Application.Current.Shutdown((int)ExitCodes.UserCancelled);
     }
 
     /// <summary>
@@ -295,7 +295,7 @@ public class MainWindowViewModel : ViewModelBase
             }
         }
 
-        System.Windows.Application.Current.Shutdown(0);
+        System.Windows.Application.Current.Shutdown((int)ExitCodes.Success);
     }
 
     /// <summary>

@@ -237,12 +237,12 @@ public class UpdatePipeline : IUpdatePipeline
             // Schedule superseded backups that are still locked for removal on reboot.
             ScheduleLeftoverBackups(Path.Combine(installPath, _config.Application.Name));
 
-            return 0;
+            return (int)ExitCodes.Success;
         }
         catch (Exception ex)
         {
             _logger.LogError(ex, "Elevated registration failed for {InstallPath}.", installPath);
-            return 3;
+            return (int)ExitCodes.InstallFailed;
         }
     }
 
@@ -287,7 +287,7 @@ public class UpdatePipeline : IUpdatePipeline
             // self-invocation. Exit code 0 means the registration succeeded.
             var arguments = $"--register-shell-extension \"{installPath}\"";
             var exitCode = await _processLauncher.RunSelfElevatedAsync(arguments, ct);
-            if (exitCode == 0)
+            if (exitCode == (int)ExitCodes.Success)
             {
                 // On success the elevated run has already written the protocol and uninstall
                 // entries, so nothing is left to do here.
