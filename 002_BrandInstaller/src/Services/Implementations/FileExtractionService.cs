@@ -218,7 +218,7 @@ public class FileExtractionService : IFileExtractionService
 
         // Progress is weighted by uncompressed bytes, not by entry count, so one large file moves
         // the bar in proportion to its size.
-        var totalNfSize = archive.Entries.Sum(entry => entry.Length);
+        var totalUncompressedSize = archive.Entries.Sum(entry => entry.Length);
         long extracted = 0;
 
         foreach (var entry in archive.Entries)
@@ -246,9 +246,9 @@ public class FileExtractionService : IFileExtractionService
             entry.ExtractToFile(target, overwrite: true);
 
             extracted += entry.Length;
-            if (totalNfSize > 0)
+            if (totalUncompressedSize > 0)
             {
-                report((double)extracted / totalNfSize);
+                report((double)extracted / totalUncompressedSize);
             }
         }
     }
