@@ -41,7 +41,7 @@ public static class LoggableExtenstions
 
         void IRuntimeProxyInterceptor.MethodInvokeResponse(IMethodInvokeResult data)
         {
-            ((IMethodLogger)new MethodLogger(this._loggerProvider.CreateLogger(data.Target.GetType().FullName + "." + data.Method.Name))).Log(data);
+            new MethodLogger(this._loggerProvider.CreateLogger(data.Target.GetType().FullName + "." + data.Method.Name)).Log(data);
         }
 
         void IRuntimeProxyInterceptor.MethodInvokeRequest(IMethodInvokeInfo request)
@@ -93,7 +93,7 @@ public static class LoggableExtenstions
                     ExecutionTime = (long)(DateTime.UtcNow - (DateTime)context.HttpContext.Items[CREATE_TIME]).TotalMilliseconds,
                 };
 
-                ((IMethodLogger)new MethodLogger(logger)).Log(info);
+                new MethodLogger(logger).Log(info);
             }
             catch
             {
