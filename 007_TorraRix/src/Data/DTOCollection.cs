@@ -100,25 +100,25 @@ namespace TorraRix.Data
 			{
 				foreach (var sort in option.Sort)
 				{
-					var ex = GetExpression(sort.Field);
+					var keySelector = GetExpression(sort.Field);
 					// Queries keep the expression so the sort can be translated to the database;
 					// plain sequences compile it to a delegate.
-					if (source is IQueryable<TDTO> whr)
+					if (source is IQueryable<TDTO> queryable)
 					{
 						if (sort.Descending)
 						{
 							// The first sort key uses OrderBy, later ones ThenBy on the result of
 							// the previous key.
-							source = first ? whr.OrderByDescending(ex) : ((IOrderedQueryable<TDTO>)whr).ThenByDescending(ex);
+							source = first ? queryable.OrderByDescending(keySelector) : ((IOrderedQueryable<TDTO>)queryable).ThenByDescending(keySelector);
 						}
 						else
 						{
-							source = first ? whr.OrderBy(ex) : ((IOrderedQueryable<TDTO>)whr).ThenBy(ex);
+							source = first ? queryable.OrderBy(keySelector) : ((IOrderedQueryable<TDTO>)queryable).ThenBy(keySelector);
 						}
 					}
 					else
 					{
-						var compiled = ex.Compile();
+						var compiled = keySelector.Compile();
 						if (sort.Descending)
 						{
 							source = first ? source.OrderByDescending(compiled) : ((IOrderedEnumerable<TDTO>)source).ThenByDescending(compiled);

@@ -80,10 +80,10 @@ public class GenericRepository<TEntity> : ContextProvider, IGenericRepository<TE
 		var IDs = distinctEntities.Select(t => t.Id).ToHashSet();
 		// Only Ids already in the table come back, so the split costs one query however many
 		// entities are passed.
-		var exisitingIDs = Set().AsQueryable().Select(t => t.Id).Where(t => IDs.Contains(t)).ToHashSet();
+		var existingIds = Set().AsQueryable().Select(t => t.Id).Where(t => IDs.Contains(t)).ToHashSet();
 		// Entities whose Id is not yet stored are added; the rest are attached as modified.
-		var toInsert = distinctEntities.Where(t => !exisitingIDs.Contains(t.Id));
-		var toUpdate = distinctEntities.Where(t => exisitingIDs.Contains(t.Id));
+		var toInsert = distinctEntities.Where(t => !existingIds.Contains(t.Id));
+		var toUpdate = distinctEntities.Where(t => existingIds.Contains(t.Id));
 
 		Insert(toInsert);
 		Update(toUpdate);

@@ -12,7 +12,7 @@ public static class LoggableExtenstions
 {
     public static TProvider WithLogging<TProvider>(this TProvider provider, bool enable = true) where TProvider : class, ILoggerProvider
     {
-        if (!enable || (provider is RuntimeProxy pxy && pxy.Interceptor is MethodInterceptor))
+        if (!enable || (provider is RuntimeProxy proxy && proxy.Interceptor is MethodInterceptor))
         {
             return provider;
         }

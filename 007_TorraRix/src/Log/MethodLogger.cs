@@ -86,8 +86,8 @@ namespace TorraRix.Log
 			var args = new List<string>();
 			// Zip stops at the shorter sequence, so extra parameters or arguments are silently
 			// dropped.
-			var r = data.Method.GetParameters().Zip(data.Arguments, (First, Second) => (First, Second));
-			foreach (var a in r)
+			var parameterArguments = data.Method.GetParameters().Zip(data.Arguments, (First, Second) => (First, Second));
+			foreach (var a in parameterArguments)
 			{
 				// Cancellation tokens carry no useful data and are left out of the argument list.
 				if (a.First.ParameterType == typeof(CancellationToken) || a.Second?.GetType() == typeof(CancellationToken))

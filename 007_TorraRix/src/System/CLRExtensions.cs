@@ -13,7 +13,7 @@ namespace System
         /// no member throws.
         /// </summary>
         public static T ToEnum<T>(this String val) { return (T)Enum.Parse(typeof(T), val, true); }
-        public static T GetValueOrDefault<T>(this T val, T detaultValue) where T : struct => val.IsDefault() ? detaultValue : val;
+        public static T GetValueOrDefault<T>(this T val, T defaultValue) where T : struct => val.IsDefault() ? defaultValue : val;
         public static bool IsDefault<T>(this T val) where T : struct => default(T).Equals(val);
         /// <summary>
         /// Null and the type's default value, such as 0 for int, are both reported as default.
@@ -29,17 +29,17 @@ namespace System
         /// <summary>
         /// Walks the whole inner-exception chain from outermost to innermost, e.g. "outer - inner".
         /// </summary>
-        public static string GetFullMessage(this Exception ex, bool includeStackTrace = false, string delimeter = " - ")
+        public static string GetFullMessage(this Exception ex, bool includeStackTrace = false, string delimiter = " - ")
         {
-            var curex = ex;
-            var lst = new List<string>();
-            while (curex != null)
+            var current = ex;
+            var messages = new List<string>();
+            while (current != null)
             {
-                lst.Add(curex.Message);
-                if (includeStackTrace) lst.Add(curex.StackTrace);
-                curex = curex.InnerException;
+                messages.Add(current.Message);
+                if (includeStackTrace) messages.Add(current.StackTrace);
+                current = current.InnerException;
             }
-            return string.Join(delimeter, lst);
+            return string.Join(delimiter, messages);
         }
     }
 }

@@ -85,23 +85,23 @@ namespace System
         }
 
         /// <summary>
-        /// Each outer item with no inner match still yields one result, with DefaltValue standing
+        /// Each outer item with no inner match still yields one result, with defaultValue standing
         /// in for the inner item.
         /// </summary>
-        public static IEnumerable<TResult> LeftJoin<TOuter, TInner, TKey, TResult>(this IEnumerable<TOuter> outer, IEnumerable<TInner> inner, Func<TOuter, TKey> outerKeySelector, Func<TInner, TKey> innerKeySelector, Func<TOuter, TInner, TResult> resultSelector, TInner DefaltValue = default, IEqualityComparer<TKey> comparer = null)
+        public static IEnumerable<TResult> LeftJoin<TOuter, TInner, TKey, TResult>(this IEnumerable<TOuter> outer, IEnumerable<TInner> inner, Func<TOuter, TKey> outerKeySelector, Func<TInner, TKey> innerKeySelector, Func<TOuter, TInner, TResult> resultSelector, TInner defaultValue = default, IEqualityComparer<TKey> comparer = null)
         {
             return (comparer == null ? outer.GroupJoin(inner, outerKeySelector, innerKeySelector, (t, u) => new { outer = t, innerGroup = u }) : outer.GroupJoin(inner, outerKeySelector, innerKeySelector, (t, u) => new { outer = t, innerGroup = u }, comparer))
-            .SelectMany(t => t.innerGroup.DefaultIfEmpty(DefaltValue), (t, u) => resultSelector(t.outer, u));
+            .SelectMany(t => t.innerGroup.DefaultIfEmpty(defaultValue), (t, u) => resultSelector(t.outer, u));
         }
 
         /// <summary>
         /// Built by grouping outer items under each inner item, so every inner item yields at least
-        /// one result; the outer argument is DefaltValue when nothing matches.
+        /// one result; the outer argument is defaultValue when nothing matches.
         /// </summary>
-        public static IEnumerable<TResult> RightJoin<TOuter, TInner, TKey, TResult>(this IEnumerable<TOuter> outer, IEnumerable<TInner> inner, Func<TOuter, TKey> outerKeySelector, Func<TInner, TKey> innerKeySelector, Func<TOuter, TInner, TResult> resultSelector, TOuter DefaltValue = default, IEqualityComparer<TKey> comparer = null)
+        public static IEnumerable<TResult> RightJoin<TOuter, TInner, TKey, TResult>(this IEnumerable<TOuter> outer, IEnumerable<TInner> inner, Func<TOuter, TKey> outerKeySelector, Func<TInner, TKey> innerKeySelector, Func<TOuter, TInner, TResult> resultSelector, TOuter defaultValue = default, IEqualityComparer<TKey> comparer = null)
         {
             return (comparer == null ? inner.GroupJoin(outer, innerKeySelector, outerKeySelector, (t, u) => new { inner = t, outerGroup = u }) : inner.GroupJoin(outer, innerKeySelector, outerKeySelector, (t, u) => new { inner = t, outerGroup = u }, comparer))
-               .SelectMany(t => t.outerGroup.DefaultIfEmpty(DefaltValue), (t, u) => resultSelector(u, t.inner));
+               .SelectMany(t => t.outerGroup.DefaultIfEmpty(defaultValue), (t, u) => resultSelector(u, t.inner));
         }
 
         /// <summary>

@@ -30,11 +30,11 @@ namespace TorraRix.Web
         }
         public bool Disjoin(WebSocket socket)
         {
-            if (_sockets.Remove(socket, out var tsc))
+            if (_sockets.Remove(socket, out var completion))
             {
                 _sendLocks.TryRemove(socket, out _);
                 // Wakes any caller awaiting Join with a cancellation.
-                tsc.TrySetCanceled();
+                completion.TrySetCanceled();
                 return true;
             }
             else
@@ -64,7 +64,7 @@ namespace TorraRix.Web
         public async Task SendAsync(WebSocket socket, ArraySegment<byte> buffer, WebSocketMessageType messageType, bool endOfMessage, CancellationToken cancellationToken = default)
         {
             // A socket that is not in the group is ignored.
-            if (_sockets.TryGetValue(socket, out var tsc))
+            if (_sockets.TryGetValue(socket, out var completion))
             {
                 if (socket.CloseStatus == null)
                 {
@@ -82,9 +82,9 @@ namespace TorraRix.Web
                         }
                         finally { sendLock.Release(); }
                     }
-                    catch (Exception ex) { tsc.TrySetException(ex); }
+                    catch (Exception ex) { completion.TrySetException(ex); }
                 }
-                else { tsc.TrySetResult(); }
+                else { completion.TrySetResult(); }
             }
         }
     }
