@@ -101,12 +101,12 @@ namespace TorraRix.DataAccess.Main
 					// inherited attributes are not searched.
 					if (item.Entity is IBaseEntity entity && entity.GetType().GetCustomAttributes(typeof(AuditableAttribute), false).Any())
 					{
-						var o = AuditOperation.Created;
+						var operation = AuditOperation.Created;
 						switch (item.State)
 						{
-							case EntityState.Added: o = AuditOperation.Created; break;
-							case EntityState.Modified: o = AuditOperation.Modified; break;
-							case EntityState.Deleted: o = AuditOperation.Deleted; break;
+							case EntityState.Added: operation = AuditOperation.Created; break;
+							case EntityState.Modified: operation = AuditOperation.Modified; break;
+							case EntityState.Deleted: operation = AuditOperation.Deleted; break;
 							case EntityState.Detached:
 							case EntityState.Unchanged:
 							default:
@@ -118,8 +118,8 @@ namespace TorraRix.DataAccess.Main
 						// as a deletion.
 						if ((item.Entity is ILogicalDeleteableEntity leEntity) && leEntity.Deleted)
 						{
-							if (o == AuditOperation.Modified)
-								o = AuditOperation.Deleted;
+							if (operation == AuditOperation.Modified)
+								operation = AuditOperation.Deleted;
 						}
 
 						// The value is the entity as serialized at save time, before the database
@@ -130,7 +130,7 @@ namespace TorraRix.DataAccess.Main
 							EntityId = entity.Id,
 							UserId = SecurityProfile.UserId,
 							Date = DateTime.UtcNow,
-							Operation = o,
+							Operation = operation,
 							Value = entity.JsonSerialize()
 						});
 					}
