@@ -45,41 +45,41 @@ public abstract class Authenticator : IAuthenticator
     private protected AuthenticatorDbContext CreateContext() => new(ConnectionStringProvider);
     public async Task<IUserBase> InitiateAuthAsync(AuthRequest request)
     {
-        var res = await AuthenticateUser(request.Username, request.Password);
+        var authResult = await AuthenticateUser(request.Username, request.Password);
         using var context = CreateContext();
         // Find user
-        var u = await context
+        var user = await context
             .Users
             .Include(t => t.Account)
             .FirstOrDefaultAsync(t =>
             !t.Deleted &&
             !t.Account.Deleted &&
             t.Username.ToUpper() == request.Username.ToUpper());
-        if (u != null)
+        if (user != null)
         {
             // check is active
-            if (u.Status != UserStatus.Verified || !u.Account.Active)
+            if (user.Status != UserStatus.Verified || !user.Account.Active)
                 throw new TorraRixValidationException("Inactive user.", "INACTIVE_USER");
-            var s = context.UserSessions.Where(t => t.UserId == u.Id &&
+            var activeSessionCount = context.UserSessions.Where(t => t.UserId == user.Id &&
             t.Terminate == false &&
             t.LogoutDateTime == null &&
             t.ExpirationTime > DateTime.UtcNow).Count();
-            if (s >= Options.MaxUserSessionCount)
+            if (activeSessionCount >= Options.MaxUserSessionCount)
                 throw new TorraRixValidationException("Active sessions maxed out.", "SESSION_MAXOUT");
             // Create session
-            ISessionInfo sess = new IntgernalSessionInfo
+            ISessionInfo sess = new InternalSessionInfo
             {
                 LoginDateTime = DateTime.UtcNow,
                 ExpirationDateTime = DateTime.UtcNow.AddMinutes(SessionTimeout),
                 IpAddress = request.IpAddress ?? "",
                 UserAgent = request.UserAgent ?? "",
-                ChallengeType = res.ChallengeType,
-                ExternalSession = res.ExternalSession,
-                ExternalAccessToken = res.ExternalAccessToken
+                ChallengeType = authResult.ChallengeType,
+                ExternalSession = authResult.ExternalSession,
+                ExternalAccessToken = authResult.ExternalAccessToken
             };
-            var v = await CreateSession(u, sess);
+            var userSession = await CreateSession(user, sess);
 
-            return CreateUserInstance(v);
+            return CreateUserInstance(userSession);
         }
         else throw new TorraRixValidationException("Incorrect username or password.", "AUTH");
     }
@@ -87,26 +87,26 @@ public abstract class Authenticator : IAuthenticator
     {
         using var context = CreateContext();
         // Find user
-        var u = await context
+        var user = await context
             .Users
             .Include(t => t.Account)
             .FirstOrDefaultAsync(t =>
             !t.Deleted &&
             !t.Account.Deleted &&
             t.Username.ToUpper() == request.Username.ToUpper());
-        if (u != null)
+        if (user != null)
         {
             // check is active
-            if (u.Status != UserStatus.Verified || !u.Account.Active)
+            if (user.Status != UserStatus.Verified || !user.Account.Active)
                 throw new TorraRixValidationException("Inactive user.", "INACTIVE_USER");
-            var s = context.UserSessions.Where(t => t.UserId == u.Id &&
+            var activeSessionCount = context.UserSessions.Where(t => t.UserId == user.Id &&
             t.Terminate == false &&
             t.LogoutDateTime == null &&
             t.ExpirationTime > DateTime.UtcNow).Count();
-            if (s >= Options.MaxUserSessionCount)
+            if (activeSessionCount >= Options.MaxUserSessionCount)
                 throw new TorraRixValidationException("Active sessions maxed out.", "SESSION_MAXOUT");
             // Create session
-            ISessionInfo sess = new IntgernalSessionInfo
+            ISessionInfo sess = new InternalSessionInfo
             {
                 LoginDateTime = DateTime.UtcNow,
                 ExpirationDateTime = DateTime.UtcNow.AddMinutes(SessionTimeout),
@@ -116,9 +116,9 @@ public abstract class Authenticator : IAuthenticator
                 ExternalSession = "",
                 ExternalAccessToken = ""
             };
-            var v = await CreateSession(u, sess);
+            var userSession = await CreateSession(user, sess);
 
-            return CreateUserInstance(v);
+            return CreateUserInstance(userSession);
         }
         else throw new TorraRixValidationException("Incorrect username", "AUTH");
     }
@@ -251,7 +251,7 @@ public abstract class Authenticator : IAuthenticator
         session.User = user;
         return session;
     }
-    private class IntgernalSessionInfo : ISessionInfo
+    private class InternalSessionInfo : ISessionInfo
     {
         public Guid Id { get; set; }
         public DateTime LoginDateTime { get; set; } = DateTime.UtcNow;
@@ -267,7 +267,7 @@ public abstract class Authenticator : IAuthenticator
     IUserBase CreateUserInstance(UserSession session)
     {
         var u = session.User;
-        IntgernalSessionInfo info = new()
+        InternalSessionInfo info = new()
         {
             Username = u.Username,
             Id = session.Id,

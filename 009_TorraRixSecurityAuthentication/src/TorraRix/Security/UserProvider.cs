@@ -103,17 +103,17 @@ public static class UserExtensions {
     public static bool CheckAccess(this IUserBase user, System.Reflection.TypeInfo type, System.Reflection.MethodInfo method) {
         if (user.UserType == UserType.SysAdmin) return true;
 
-        var t = method.GetCustomAttributes<Microsoft.AspNetCore.Authorization.AllowAnonymousAttribute>();
-        if (t.Any()) return true;
+        var allowAnonymous = method.GetCustomAttributes<Microsoft.AspNetCore.Authorization.AllowAnonymousAttribute>();
+        if (allowAnonymous.Any()) return true;
 
-        var u = type.GetCustomAttribute<UserAuthorizeAttribute>(true)?.UserType ?? 0;
-        if (u == 0)
-            u = type.ImplementedInterfaces.Select(t => t.GetCustomAttribute<UserAuthorizeAttribute>(true)?.UserType).FirstOrDefault(t => t != null) ?? 0;
+        var requiredUserTypes = type.GetCustomAttribute<UserAuthorizeAttribute>(true)?.UserType ?? 0;
+        if (requiredUserTypes == 0)
+            requiredUserTypes = type.ImplementedInterfaces.Select(t => t.GetCustomAttribute<UserAuthorizeAttribute>(true)?.UserType).FirstOrDefault(t => t != null) ?? 0;
 
-        if ((user.UserType & u) != user.UserType) return false;
+        if ((user.UserType & requiredUserTypes) != user.UserType) return false;
 
-        var t2 = method.GetCustomAttribute<UserAuthorizeAttribute>();
-        if (t2 != null && (user.UserType & t2.UserType) != user.UserType) return false;
+        var methodAuthorize = method.GetCustomAttribute<UserAuthorizeAttribute>();
+        if (methodAuthorize != null && (user.UserType & methodAuthorize.UserType) != user.UserType) return false;
 
         return true;
     }
