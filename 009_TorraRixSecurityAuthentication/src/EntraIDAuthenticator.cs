@@ -82,8 +82,7 @@ namespace TorraRix.Security.Authentication
                 var result = await app.AcquireTokenByAuthorizationCode(scopes, authorizationCode)
                     .ExecuteAsync();
 
-                var userDetails = await GetUserDetails(result.AccessToken);
-                return userDetails;
+                return await GetUserDetails(result.AccessToken);
 
             }
             catch (Exception ex)
@@ -106,8 +105,7 @@ namespace TorraRix.Security.Authentication
 
             // Azure Graph API request
             var requestUrl = "https://graph.microsoft.com/v1.0/users";
-            var items = await GetGraphDataAsync<GraphUser>(requestUrl, accessToken);
-            return items;
+            return await GetGraphDataAsync<GraphUser>(requestUrl, accessToken);
         }
 
         /// <summary>
@@ -121,8 +119,7 @@ namespace TorraRix.Security.Authentication
 
             // Azure Graph API request
             var requestUrl = "https://graph.microsoft.com/v1.0/groups";
-            var items = await GetGraphDataAsync<GraphGroup>(requestUrl, accessToken);
-            return items;
+            return await GetGraphDataAsync<GraphGroup>(requestUrl, accessToken);
         }
 
         /// <summary>

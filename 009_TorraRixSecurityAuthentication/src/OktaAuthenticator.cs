@@ -32,14 +32,12 @@ public class OktaAuthenticator : Authenticator, IOktaAuthenticator
 			// OpenIdURL must be the issuer base that "/.well-known/openid-configuration" can be
 			// appended to.
 			var config = await GetOpenIdConnectConfiguration(oktaSSO.OpenIdURL);
-			var url = $"{config.AuthorizationEndpoint}?" +
+			return $"{config.AuthorizationEndpoint}?" +
 				$"client_id={oktaSSO.ClientId}&" +
 				$"response_type=code&" +
 				$"redirect_uri={Uri.EscapeDataString(callbackUrl)}&" +
 				$"scope=okta.users.read%20okta.groups.read%20openid%20email%20profile&" +
 				$"state=OktaUserImport";
-
-			return url;
 		}
 		catch (Exception ex)
 		{
@@ -59,15 +57,13 @@ public class OktaAuthenticator : Authenticator, IOktaAuthenticator
 		try
 		{
 			var config = await GetOpenIdConnectConfiguration(oktaSSO.OpenIdURL);
-			var url = $"{config.AuthorizationEndpoint}?" +
+			return $"{config.AuthorizationEndpoint}?" +
 				$"client_id={oktaSSO.ClientId}&" +
 				$"response_type=code&" +
 				$"redirect_uri={Uri.EscapeDataString(callbackUrl)}&" +
 				$"scope=openid%20email%20profile&" +
 				$"login_hint={Uri.EscapeDataString(username)}&" +
 				$"state={Uri.EscapeDataString(identifier)}";
-
-			return url;
 		}
 		catch (Exception ex)
 		{
@@ -125,8 +121,7 @@ public class OktaAuthenticator : Authenticator, IOktaAuthenticator
 		{
 			var domain = ExtractOktaDomain(oktaSSO.OpenIdURL);
 			var accessToken = await GetAccessToken(oktaSSO, authorizationCode, callbackUrl);
-			var oktaUsers = await GetOktaDataAsync<List<OktaUser>>($"{domain}/api/v1/users", accessToken);
-			return oktaUsers;
+			return await GetOktaDataAsync<List<OktaUser>>($"{domain}/api/v1/users", accessToken);
 		}
 		catch (Exception ex)
 		{
@@ -142,8 +137,7 @@ public class OktaAuthenticator : Authenticator, IOktaAuthenticator
 	{
 		var domain = ExtractOktaDomain(oktaSSO.OpenIdURL);
 		var accessToken = await GetAccessToken(oktaSSO, authorizationCode, callbackUrl);
-		var oktaGroups = await GetOktaDataAsync<List<OktaGroup>>($"{domain}/api/v1/groups", accessToken);
-		return oktaGroups;
+		return await GetOktaDataAsync<List<OktaGroup>>($"{domain}/api/v1/groups", accessToken);
 	}
 
 	/// <summary>

@@ -59,8 +59,7 @@ public class SamlAuthenticator : Authenticator, ISamlAuthenticator
 			var encodedAuthnRequest = DeflateToBase64(authnRequest);
 
 			// Crea la URL final con la solicitud SAML y RelayState codificado
-			var finalUrl = $"{idpSsoUrl}?SAMLRequest={HttpUtility.UrlEncode(encodedAuthnRequest)}&RelayState={HttpUtility.UrlEncode(base64RelayState)}";
-			return finalUrl;
+			return $"{idpSsoUrl}?SAMLRequest={HttpUtility.UrlEncode(encodedAuthnRequest)}&RelayState={HttpUtility.UrlEncode(base64RelayState)}";
 		}
 		catch (Exception ex)
 		{
