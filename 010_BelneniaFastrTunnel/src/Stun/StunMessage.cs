@@ -60,7 +60,7 @@ public class StunMessage
         // Magic Cookie (4 bytes)
         System.Buffers.Binary.BinaryPrimitives.WriteUInt32BigEndian(span[4..8], MagicCookie);
         // Transaction ID (12 bytes)
-        TransactionId.CopyTo(span[8..20]);
+        TransactionId.CopyTo(span[8..HeaderSize]);
 
         var offset = HeaderSize;
         foreach (var attr in Attributes)
@@ -104,7 +104,7 @@ public class StunMessage
         var result = new StunMessage
         {
             MessageType = messageType,
-            TransactionId = span[8..20].ToArray()
+            TransactionId = span[8..HeaderSize].ToArray()
         };
 
         var offset = HeaderSize;

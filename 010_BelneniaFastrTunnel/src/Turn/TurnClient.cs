@@ -603,7 +603,7 @@ public class TurnClient : IAsyncDisposable
         // Per RFC 5766 §10.2, when computing MESSAGE-INTEGRITY, the Length field must
         // reflect the full message length including the MESSAGE-INTEGRITY attribute
         // that is about to be added
-        var currentLength = rawMessage.Length - 20; // Message length without header
+        var currentLength = rawMessage.Length - StunMessage.HeaderSize; // Message length without header
         // The Length field in the header excludes the 20-byte header. It is raised by 24 (4
         // attribute header plus 20 HMAC bytes) so the hashed bytes carry the length the final
         // message will have. For example, a 100-byte body hashes with a length of 124.
@@ -715,7 +715,7 @@ public class TurnClient : IAsyncDisposable
         // Address XOR with magic cookie (RFC 8489 §14.4)
         var addrBytes = endpoint.Address.GetAddressBytes();
         var ip = BinaryPrimitives.ReadUInt32BigEndian(addrBytes);
-        var xorIp = ip ^ 0x2112A442;
+        var xorIp = ip ^ StunMessage.MagicCookie;
         BinaryPrimitives.WriteUInt32BigEndian(result.AsSpan(4, 4), xorIp);
 
         return result;
@@ -744,7 +744,7 @@ public class TurnClient : IAsyncDisposable
 
         // Remove XOR with magic cookie (0x2112A442, XOR with 0x2112 for port)
         var port = (ushort)(xorPort ^ 0x2112);
-        var ip = xorIp ^ 0x2112A442;
+        var ip = xorIp ^ StunMessage.MagicCookie;
 
         var ipBytes = new byte[4];
         BinaryPrimitives.WriteUInt32BigEndian(ipBytes, ip);
