@@ -83,16 +83,16 @@ public class IceAgent(
                 string.Join(", ", hostCandidates.Select(c => c.ToEndPoint().ToString())));
 
             var hostStart = stopwatch.ElapsedMilliseconds;
-            var hostResult2 = await TryDirectConnectivityAsync(hostCandidates, quicPort, TimeSpan.FromSeconds(3), linkedCts.Token, sessionHex);
+            var hostConnection = await TryDirectConnectivityAsync(hostCandidates, quicPort, TimeSpan.FromSeconds(3), linkedCts.Token, sessionHex);
             var hostMs = stopwatch.ElapsedMilliseconds - hostStart;
 
-            if (hostResult2 != null)
+            if (hostConnection != null)
             {
                 _logger?.LogDebug("ICE: host phase completed in {ElapsedMs}ms, result=success [session={Session}]",
                     hostMs, sessionHex);
                 stopwatch.Stop();
                 SetState(IceConnectionState.Connected);
-                return hostResult2 with { Duration = stopwatch.Elapsed };
+                return hostConnection with { Duration = stopwatch.Elapsed };
             }
             else
             {
@@ -110,23 +110,23 @@ public class IceAgent(
                 srflxCandidates.Length, sessionHex,
                 string.Join(", ", srflxCandidates.Select(c => c.ToEndPoint().ToString())));
 
-            var hostStart = stopwatch.ElapsedMilliseconds;
-            var srflxResult2 = await TryDirectConnectivityAsync(srflxCandidates, quicPort, TimeSpan.FromSeconds(3), linkedCts.Token, sessionHex);
-            var hostMs = stopwatch.ElapsedMilliseconds - hostStart;
+            var srflxStart = stopwatch.ElapsedMilliseconds;
+            var srflxConnection = await TryDirectConnectivityAsync(srflxCandidates, quicPort, TimeSpan.FromSeconds(3), linkedCts.Token, sessionHex);
+            var srflxMs = stopwatch.ElapsedMilliseconds - srflxStart;
 
-            if (srflxResult2 != null)
+            if (srflxConnection != null)
             {
                 _logger?.LogDebug("ICE: srflx phase completed in {ElapsedMs}ms, result=success [session={Session}]",
-                    hostMs, sessionHex);
+                    srflxMs, sessionHex);
                 stopwatch.Stop();
                 SetState(IceConnectionState.Connected);
-                return srflxResult2 with { Duration = stopwatch.Elapsed };
+                return srflxConnection with { Duration = stopwatch.Elapsed };
             }
             else
             {
-                srflxResult = $"0/{srflxCandidates.Length} responded in {hostMs}ms";
+                srflxResult = $"0/{srflxCandidates.Length} responded in {srflxMs}ms";
                 _logger?.LogDebug("ICE: srflx phase completed in {ElapsedMs}ms, result=no-response [session={Session}]",
-                    hostMs, sessionHex);
+                    srflxMs, sessionHex);
             }
         }
 
@@ -209,13 +209,13 @@ public class IceAgent(
         {
             _logger?.LogDebug("ICE: TURN relay fallback, {Count} TURN URLs available [session={Session}]",
                 turnCredentials.TurnUrls.Length, sessionHex);
-            var turnResult2 = await TryTurnRelayAsync(turnCredentials, remoteCandidates, linkedCts.Token, sessionHex);
+            var turnConnection = await TryTurnRelayAsync(turnCredentials, remoteCandidates, linkedCts.Token, sessionHex);
 
-            if (turnResult2 != null)
+            if (turnConnection != null)
             {
                 stopwatch.Stop();
                 SetState(IceConnectionState.Connected);
-                return turnResult2 with { Duration = stopwatch.Elapsed };
+                return turnConnection with { Duration = stopwatch.Elapsed };
             }
             else
             {
