@@ -192,7 +192,7 @@ namespace TorraRix.Cloud.Providers.GoogleDrive
             }
         }
 
-        private async Task<HttpResponseMessage> SendRequestAsync(ICloudAccount cloudAccount, HttpMethod method, string url, Func<TorraRix.Entities.CloudAccount, Task> updateCloudAccountFunc, HttpContent content = null)
+        private async Task<HttpResponseMessage> SendRequestAsync(ICloudAccount cloudAccount, HttpMethod method, string url, Func<TorraRix.Entities.CloudAccount, Task> updateCloudAccountFunc, HttpContent content = null, HttpCompletionOption completionOption = HttpCompletionOption.ResponseContentRead, CancellationToken cancellationToken = default)
         {
             try
             {
@@ -209,9 +209,9 @@ namespace TorraRix.Cloud.Providers.GoogleDrive
                     request.Content = content;
                 }
 
-                // The shared static client is used with the default completion option, so the
-                // whole response body is buffered before this returns.
-                return await HttpClient.SendAsync(request);
+                // The shared static client buffers the whole response body before this returns,
+                // unless the caller asks for ResponseHeadersRead to stream it.
+                return await HttpClient.SendAsync(request, completionOption, cancellationToken);
             }
             catch (Exception ex)
             {
@@ -227,10 +227,7 @@ namespace TorraRix.Cloud.Providers.GoogleDrive
                 // The file is addressed only by the Drive id. The key serves only as the ObjectId
                 // of the returned metadata.
                 var downloadUrl = $"https://www.googleapis.com/drive/v3/files/{id}?alt=media&supportsAllDrives=true";
-                var accessToken = await GetAccessTokenAsync(account, _updateCloudAccountFunc);
-                var request = new HttpRequestMessage(HttpMethod.Get, downloadUrl);
-                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
-                var response = await HttpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
+                var response = await SendRequestAsync(account, HttpMethod.Get, downloadUrl, _updateCloudAccountFunc, completionOption: HttpCompletionOption.ResponseHeadersRead, cancellationToken: cancellationToken);
                 response.EnsureSuccessStatusCode();
 
                 var totalBytesRead = 0L;
