@@ -56,12 +56,6 @@ namespace TorraRix.Desktop.Services.Core
         private readonly ConcurrentDictionary<ICloudDriveService, SemaphoreSlim> _driveSemaphores = new();
 
         /// <summary>
-        /// States of the guarded paths captured before the Renaming flip, keyed by operation id,
-        /// so the background cleanup can restore them.
-        /// </summary>
-        private readonly ConcurrentDictionary<string, Dictionary<string, FileState>> _preGuardStatesByOperation = new();
-
-        /// <summary>
         /// Recently observed copy sources that were still <see cref="FileState.Uploading"/> when
         /// the settle wait expired — keyed by <c>DriveId|source-path</c>, valued by the
         /// observation time. Fresh entries are refused fast so repeated retries of an
@@ -364,7 +358,6 @@ namespace TorraRix.Desktop.Services.Core
             }
 
             // Kick off background cloud operation.
-            _preGuardStatesByOperation[operationId] = preGuardStates;
             var task = Task.Run(async () =>
             {
                 try
@@ -374,7 +367,7 @@ namespace TorraRix.Desktop.Services.Core
                         sourcePath, destPath, newName,
                         srcKey, dstKey, bucket, sourceId,
                         destContainerId,
-                        isFolder, sourceSubtree, guardedPaths, destPaths);
+                        isFolder, sourceSubtree, guardedPaths, preGuardStates, destPaths);
                 }
                 catch (Exception ex)
                 {
@@ -407,7 +400,7 @@ namespace TorraRix.Desktop.Services.Core
             string srcKey, string dstKey, string bucket, string sourceId,
             string destContainerId,
             bool isFolder, IReadOnlyList<FileStateModel> sourceSubtree,
-            List<string> guardedPaths, List<DestRecordInfo> destPaths)
+            List<string> guardedPaths, Dictionary<string, FileState> preGuardStates, List<DestRecordInfo> destPaths)
         {
             // Hold the per-drive semaphore for the entire cloud-op so concurrent submissions
             // cannot stomp on each other's state-DB migrations.
@@ -422,7 +415,7 @@ namespace TorraRix.Desktop.Services.Core
                     sourcePath, destPath, newName,
                     srcKey, dstKey, bucket, sourceId,
                     destContainerId,
-                    isFolder, sourceSubtree, guardedPaths, destPaths).ConfigureAwait(false);
+                    isFolder, sourceSubtree, guardedPaths, preGuardStates, destPaths).ConfigureAwait(false);
             }
             finally
             {
@@ -442,7 +435,7 @@ namespace TorraRix.Desktop.Services.Core
             // id). Forwarded to the provider's copy/move call as `targetFolderId`.
             string destContainerId,
             bool isFolder, IReadOnlyList<FileStateModel> sourceSubtree,
-            List<string> guardedPaths, List<DestRecordInfo> destPaths)
+            List<string> guardedPaths, Dictionary<string, FileState> preGuardStates, List<DestRecordInfo> destPaths)
         {
             var stateManager = drive.FileStateManager;
 
@@ -766,7 +759,6 @@ namespace TorraRix.Desktop.Services.Core
 
                 // Guarded paths are restored to their captured state (Normal when none was
                 // captured) unless they are also a destination path, whose state is settled below.
-                _preGuardStatesByOperation.TryRemove(operationId, out var capturedGuardStates);
                 var authoritativeDestinationPaths = BuildAuthoritativeDestinationPathSet(
                     destPath,
                     destPaths.Select(info => info.DestPath));
@@ -774,7 +766,7 @@ namespace TorraRix.Desktop.Services.Core
                 {
                     if (ShouldRestoreGuardedPathToNormal(authoritativeDestinationPaths, p))
                     {
-                        var restoreState = capturedGuardStates != null && capturedGuardStates.TryGetValue(p, out var capturedState)
+                        var restoreState = preGuardStates.TryGetValue(p, out var capturedState)
                             ? SettledState(capturedState, FileState.Normal)
                             : FileState.Normal;
                         try { stateManager.SetState(p, restoreState); }
