@@ -17,14 +17,19 @@ public class DriveTests
             await Engine.Until(() => Engine.Read(Path.Combine(engine.Cloud, "a.txt")) == "first", "a.txt is uploaded");
             await Engine.Until(() => drive.FileStateManager.Get(local)?.State == FileState.Normal, "a.txt is Normal");
 
-            File.Move(local, Path.Combine(engine.Local, "b.txt"));
+            var renamed = Path.Combine(engine.Local, "b.txt");
+            long lastChange = DateTime.UtcNow.Ticks;
+            drive.FileStateManager.StateChanged += (_, e) => { if (e.Path == renamed) Interlocked.Exchange(ref lastChange, DateTime.UtcNow.Ticks); };
+            File.Move(local, renamed);
             await Engine.Until(() => Engine.Read(Path.Combine(engine.Cloud, "b.txt")) == "first"
                 && !File.Exists(Path.Combine(engine.Cloud, "a.txt")), "the cloud object is renamed");
 
-            // A move is a copy and a delete on the server, so the next sync fetches the newer
-            // object once; the record then carries the cloud object's time.
-            var renamed = Path.Combine(engine.Local, "b.txt");
-            await Engine.Until(() => drive.FileStateManager.Get(renamed) is { State: FileState.Normal } r
+            // A move is a copy and a delete on the server, so a sync may fetch the newer object
+            // once; the record then carries the cloud object's time. A delete while that fetch runs
+            // would be undone by the download, so the test waits until b.txt has been left alone
+            // for more than two sync intervals.
+            await Engine.Until(() => DateTime.UtcNow.Ticks - Interlocked.Read(ref lastChange) > TimeSpan.FromSeconds(5).Ticks
+                && drive.FileStateManager.Get(renamed) is { State: FileState.Normal } r
                 && Math.Abs((r.LastModifiedDateUtc - File.GetLastWriteTimeUtc(Path.Combine(engine.Cloud, "b.txt"))).TotalSeconds) < 1, "b.txt is in step with the cloud");
             File.Delete(renamed);
             await Engine.Until(() => !File.Exists(Path.Combine(engine.Cloud, "b.txt")), "the cloud object is deleted");
