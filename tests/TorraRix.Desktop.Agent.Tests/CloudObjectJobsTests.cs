@@ -115,5 +115,13 @@ public class CloudObjectJobsTests : IClassFixture<CloudJobsAgent>
         using var form = new MultipartFormDataContent { { new StringContent(account.GetRawText()), "CloudAccountJson" }, { new StringContent("b"), "StorageName" } };
         var empty = await client.PostAsync("/Cloud/upload_object_from_form", form);
         Assert.Equal(HttpStatusCode.BadRequest, empty.StatusCode);
+
+        // The form's file and storage names stay inside the agent's tmp folder.
+        var escaped = $"escaped-{Guid.NewGuid():N}.bin";
+        using var named = new MultipartFormDataContent { { new StringContent(account.GetRawText()), "CloudAccountJson" }, { new StringContent("b"), "StorageName" }, { new ByteArrayContent(Bytes(10)), "File", "../../../" + escaped } };
+        Ok(await client.PostAsync("/Cloud/upload_object_from_form", named));
+        using var stored = new MultipartFormDataContent { { new StringContent(account.GetRawText()), "CloudAccountJson" }, { new StringContent("../../.."), "StorageName" }, { new ByteArrayContent(Bytes(10)), "File", escaped } };
+        Assert.Equal(HttpStatusCode.BadRequest, (await client.PostAsync("/Cloud/upload_object_from_form", stored)).StatusCode);
+        Assert.False(File.Exists(Path.Combine(Environment.CurrentDirectory, escaped)));
     }
 }

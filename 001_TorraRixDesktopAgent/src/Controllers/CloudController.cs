@@ -409,14 +409,17 @@ public async Task<ActionResult> DownloadObject([FromBody] DownloadFileRequest re
 
         // Save the file to disk
         var tmpRoot = Path.Combine(Environment.CurrentDirectory, "tmp");
-        var tmpFilesDirectoryPath = Path.Combine(
+        var tmpFilesDirectoryPath = Path.GetFullPath(Path.Combine(
             tmpRoot,
             cloudAccount!.Id.ToString() ?? string.Empty,
-            request.StorageName);
+            request.StorageName));
+        // The storage name and the file name come from the form; neither may lead out of tmp.
+        if (!tmpFilesDirectoryPath.StartsWith(Path.GetFullPath(tmpRoot) + Path.DirectorySeparatorChar))
+            return BadRequest("Invalid storage name.");
         if (!Directory.Exists(tmpFilesDirectoryPath))
             Directory.CreateDirectory(tmpFilesDirectoryPath);
 
-        var filePath = Path.Combine(tmpFilesDirectoryPath, request.File.FileName);
+        var filePath = Path.Combine(tmpFilesDirectoryPath, Path.GetFileName(request.File.FileName));
 
         try
         {
