@@ -74,4 +74,35 @@ public class DriveTests
             await drive.DisposeAsync();
         }
     }
+
+    [Fact]
+    public async Task Rotational_cache_evicts_the_oldest_file_and_its_size()
+    {
+        using var engine = new Engine();
+        var downloader = engine.Downloader(maximumCacheSize: 15, rotationalCache: true);
+        await downloader.StartAsync();
+        try
+        {
+            var states = downloader.FileStateManager;
+            async Task Fetch(string name)
+            {
+                await File.WriteAllTextAsync(Path.Combine(engine.Cloud, name), "0123456789");
+                var local = Path.Combine(engine.Local, name);
+                states.Add(new FileStateModel { Path = local, ObjectName = name, State = FileState.Downloading, Size = 10, LastModifiedDateUtc = DateTime.UtcNow, LastReadWriteDateUtc = DateTime.UtcNow });
+                await Engine.Until(() => states.Get(local)?.State == FileState.Normal, name + " is downloaded");
+                // The total grows two seconds after the state is set.
+                await Task.Delay(3000);
+            }
+
+            await Fetch("one.txt");
+            Assert.Equal(10, states.CacheSize);
+            await Fetch("two.txt");
+            Assert.False(File.Exists(Path.Combine(engine.Local, "one.txt")));
+            Assert.Equal(10, states.CacheSize);
+        }
+        finally
+        {
+            await downloader.DisposeAsync();
+        }
+    }
 }

@@ -56,14 +56,27 @@ internal sealed class Engine : IDisposable
     // Callers must set the workers and the cache size themselves.
     private static TransferOptions Options() => new() { ChunkSize = 5 * 1024 * 1024, RetryCount = 1, ConcurrentChunks = 1, ConcurrentFiles = 2 };
 
+    private CloudDriveModel DriveModel() => new()
+    {
+        Name = "drive", LocalPath = Local, StorageName = Bucket, StorageId = Bucket, Prefix = Prefix,
+        DriveType = CloudDriveType.LocalPath, SyncType = CloudDriveSyncType.Mirror, AllowDelete = true, KeepFileAfterUpload = true,
+        MaximumCacheSize = 1L << 30, SyncIntervalSeconds = 2, TransferOptions = Options(),
+        Account = Account(), UserModel = new UserModel()
+    };
+
     public ICloudDriveService Drive() => new CloudDriveServiceFactory(Logs, new CloudProviderFactory(), new CloudDriveOsServiceFactory(), new FileOperationBudget(4))
-        .Create(StatePath, new CloudDriveModel
-        {
-            Name = "drive", LocalPath = Local, StorageName = Bucket, StorageId = Bucket, Prefix = Prefix,
-            DriveType = CloudDriveType.LocalPath, SyncType = CloudDriveSyncType.Mirror, AllowDelete = true, KeepFileAfterUpload = true,
-            MaximumCacheSize = 1L << 30, SyncIntervalSeconds = 2, TransferOptions = Options(),
-            Account = Account(), UserModel = new UserModel()
-        }, null, null, null, _ => Task.CompletedTask);
+        .Create(StatePath, DriveModel(), null, null, null, _ => Task.CompletedTask);
+
+    /// <summary>A drive's downloader on its own, with no sync beside it and no progress reporter.</summary>
+    public FileDownloader Downloader(long maximumCacheSize, bool rotationalCache)
+    {
+        var model = DriveModel();
+        model.MaximumCacheSize = maximumCacheSize;
+        model.RotationalCache = rotationalCache;
+        var states = new FileStateManager(new LiteDB.LiteDatabase($"filename={StatePath}.db"), Logs);
+        var provider = ((ICloudProviderTransferFactory)new CloudProviderFactory()).CreateProvider(CloudProvider.LocalHttp, _ => Task.CompletedTask, Logs);
+        return new FileDownloader(states, provider, model, new FileEncryptor(model, null, Logs), model.TransferOptions, new FileOperationBudget(4), new FileDownloaderOptions(), Logs);
+    }
 
     public ICloudBackupService Backup() => new CloudBackupServiceFactory(Logs, new CloudProviderFactory(), new FileOperationBudget(4))
         .Create(StatePath, new CloudBackupModel

@@ -194,10 +194,10 @@ namespace TorraRix.Desktop.Services.Core
                 // Remove it from state and skip the download.
 
                 FileStateManager.Remove(item.Path);
-                // Progress is optional in the options and may be null, yet this report and the
-                // later ones call it directly, unlike the wrapper built above. Metadata is still
-                // the empty default here, so the reported size comes from that default.
-                Progress.Report(new FileTransferProgress()
+                // Progress is optional in the options and may be null, so every report goes
+                // through ?. like the wrapper built above. Metadata is still the empty default
+                // here, so the reported size comes from that default.
+                Progress?.Report(new FileTransferProgress()
                 {
                     Bytes = metadata.Size,
                     Size = metadata.Size,
@@ -217,7 +217,7 @@ namespace TorraRix.Desktop.Services.Core
             // MB file against a 1 GB limit takes this path.
             if (FileStateManager.CacheSize + metadata.Size > _cloudInfo.MaximumCacheSize && !CloudInfo.RotationalCache)
             {
-                Progress.Report(new FileTransferProgress()
+                Progress?.Report(new FileTransferProgress()
                 {
                     Bytes = 0,
                     Size = metadata.Size,
@@ -228,7 +228,7 @@ namespace TorraRix.Desktop.Services.Core
                     TransferMode = FileTransferMode.Download
                 });
 
-                Progress.Report(new FileTransferProgress()
+                Progress?.Report(new FileTransferProgress()
                 {
                     Bytes = 0,
                     Size = metadata.Size,
@@ -285,7 +285,7 @@ namespace TorraRix.Desktop.Services.Core
                 // Remove it from state and skip the download.
 
                 FileStateManager.Remove(item.Path);
-                Progress.Report(new FileTransferProgress()
+                Progress?.Report(new FileTransferProgress()
                 {
                     Bytes = metadata.Size,
                     Size = metadata.Size,
@@ -310,6 +310,8 @@ namespace TorraRix.Desktop.Services.Core
             }
 
             await fileStream.FlushAsync(CancellationToken.None);
+            // Closed here, not at the end of the method, so the encryptor below can open the file.
+            await fileStream.DisposeAsync();
 
             FileTimestamps.SetLastWriteTimeFromUtc(item.Path, metadata.ModifiedDateUtc);
 
@@ -351,7 +353,7 @@ namespace TorraRix.Desktop.Services.Core
 
             await Task.Delay(2000);
 
-            Progress.Report(new FileTransferProgress()
+            Progress?.Report(new FileTransferProgress()
             {
                 Bytes = metadata.Size,
                 Size = metadata.Size,
@@ -470,11 +472,12 @@ namespace TorraRix.Desktop.Services.Core
         /// <returns>A <see cref="Task"/> representing the asynchronous operation.</returns>
         private async Task CleanCache(long size)
         {
-            // Only the files on disk are deleted here. Their state entries and the cache size
-            // total are left unchanged by this method.
+            // GetObjectsToClean has already set the entries to Ignore; the files on disk are
+            // deleted here and their sizes leave the cache total.
             var oldestObjectsToClean = FileStateManager.GetObjectsToClean(size);
             foreach (var ob in oldestObjectsToClean)
             {
+                FileStateManager.CacheSize -= ob.Size;
                 if (File.Exists(ob.Path))
                 {
                     File.Delete(ob.Path);
