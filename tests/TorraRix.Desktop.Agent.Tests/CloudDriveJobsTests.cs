@@ -104,6 +104,20 @@ public class CloudDriveJobsTests : IClassFixture<DriveAgent>
     }
 
     [Fact]
+    public async Task Path_requests_work_beside_a_drive_without_a_drive_name()
+    {
+        var drive = await _agent.CreateDriveAsync(null, syncType: 2);
+        try
+        {
+            Assert.Equal("1", await _agent.Client.GetStringAsync($"/Management/exist_clouddrive?path={Uri.EscapeDataString(Path.Combine(drive.Local, "x.txt"))}"));
+        }
+        finally
+        {
+            await _agent.Client.DeleteAsync($"/Management/clouddrive/{drive.Id}");
+        }
+    }
+
+    [Fact]
     public async Task Local_file_system_is_listed()
     {
         var client = _agent.Client;

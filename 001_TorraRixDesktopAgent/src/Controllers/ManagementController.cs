@@ -1079,7 +1079,7 @@ public class ManagementController : AgentControllerBase
     private string SanitizePath(string path)
     {
         var drivePath = path.Split(":")[0];
-        var drive = _desktopAgentApp.CloudDriveServices.FirstOrDefault(t => t.CloudInfo.DriveName.Equals(drivePath, StringComparison.OrdinalIgnoreCase));
+        var drive = _desktopAgentApp.CloudDriveServices.FirstOrDefault(t => string.Equals(t.CloudInfo.DriveName, drivePath, StringComparison.OrdinalIgnoreCase));
         if (drive is not null)
         {
             path = Path.GetFullPath(Path.Combine(drive.CloudInfo.LocalPath, path[3..]));
