@@ -50,6 +50,13 @@ public class SharedDriveJobsTests : IClassFixture<DriveAgent>
         var localPath = drive.GetProperty("localPath").GetString()!;
         Assert.True(Directory.Exists(localPath));
 
+        // The drive's transfer activity filtered by direction pages over all of its history.
+        (await backend.PostAsJsonAsync("api/transferhistory/insert", new { sharedCloudDriveId = sharedId, direction = 1, startDate = DateTime.UtcNow.AddMinutes(-2), name = "up.txt" })).EnsureSuccessStatusCode();
+        (await backend.PostAsJsonAsync("api/transferhistory/insert", new { sharedCloudDriveId = sharedId, direction = 2, startDate = DateTime.UtcNow.AddMinutes(-1), name = "down.txt" })).EnsureSuccessStatusCode();
+        var uploads = await DriveAgent.Json(await _agent.Client.GetAsync($"/DriveReport/transfer_activity/{sharedId}?token={Uri.EscapeDataString(_agent.Token)}&direction=1&pageSize=1"));
+        Assert.Equal(1, uploads.GetProperty("total").GetInt32());
+        Assert.Equal("up.txt", uploads.GetProperty("data").EnumerateArray().Single().GetProperty("name").GetString());
+
         // A read-only drive refuses deletes.
         var file = Path.Combine(localPath, "nope.txt");
         Assert.Equal(HttpStatusCode.Forbidden, (await _agent.Client.PostAsync($"/Management/object_delete?path={Uri.EscapeDataString(file)}", null)).StatusCode);

@@ -81,9 +81,12 @@ namespace TorraRix.Desktop.Agent.Controllers
             // Transfer history is keyed by the shared drive Guid, not by the route id; if that
             // value does not parse, the report comes back empty with a total of zero rather than
             // failing.
+            // A direction is filtered here, not by the backend, so it is given every row (one page
+            // of all rows) and the page is cut after filtering.
+            bool filtered = direction == 1 || direction == 2;
             if (Guid.TryParse(driveService.CloudInfo.SharedDriveId, out Guid driveIdGuid))
             {
-                var resRows = await _transferHistoryService.GetByDrive(token, driveIdGuid, status, page, pageSize,
+                var resRows = await _transferHistoryService.GetByDrive(token, driveIdGuid, status, filtered ? 1 : page, filtered ? int.MaxValue : pageSize,
                     "StartDate", true, cancellationToken);
                 // A null data list from the backend becomes an empty list, so the filtering below
                 // never sees null.
@@ -98,9 +101,6 @@ namespace TorraRix.Desktop.Agent.Controllers
             {
                 // client to cloud 
                 data = data.Where(t => t.Direction == Entities.TransferHistoryDirection.Upload).ToList();
-                // After filtering, the total counts only the rows of this page, not all matching
-                // rows; for example a page of 50 with 20 uploads reports 20 even if the backend
-                // total was 300.
                 total = data.Count;
                 directionStr = "Upload";
             }
@@ -111,6 +111,8 @@ namespace TorraRix.Desktop.Agent.Controllers
                 total = data.Count;
                 directionStr = "Download";
             }
+            if (filtered)
+                data = data.Skip((page - 1) * pageSize).Take(pageSize).ToList();
 
             var resTransfers = new DriveTransferActivityReport()
             {
