@@ -234,7 +234,7 @@ namespace TorraRix.Security.Authentication
         }
         
         /// <summary>
-        /// Turns on authenticator-app MFA as the preferred method, checks the user's code, then
+        /// Checks the user's code, turns on authenticator-app MFA as the preferred method, then
         /// records the flag locally.
         /// </summary>
         public async Task EnableMFAAsync(ISessionBase session, string userCode)
@@ -246,6 +246,13 @@ namespace TorraRix.Security.Authentication
             {
                 using (AmazonCognitoIdentityProviderClient client = CreateAmazonCognitoIdentityProviderClient())
                 {
+                    // Uses the access token, so this needs a session that already completed
+                    // sign-in. The service takes the preference only for a verified token.
+                    VerifySoftwareTokenRequest verifyRequest = new VerifySoftwareTokenRequest();
+                    verifyRequest.AccessToken = user.SessionInfo.ExternalAccessToken;
+                    verifyRequest.UserCode = userCode;
+                    await client.VerifySoftwareTokenAsync(verifyRequest);
+
                     AdminSetUserMFAPreferenceRequest setUserMfaPreferenceRequest = new AdminSetUserMFAPreferenceRequest();
                     setUserMfaPreferenceRequest.Username = session.Username;
                     setUserMfaPreferenceRequest.UserPoolId = AwsCognitoOptions.UserPoolId;
@@ -255,13 +262,6 @@ namespace TorraRix.Security.Authentication
                         PreferredMfa = true
                     };
                     await client.AdminSetUserMFAPreferenceAsync(setUserMfaPreferenceRequest);
-
-                    // Uses the access token, so this needs a session that already completed
-                    // sign-in.
-                    VerifySoftwareTokenRequest verifyRequest = new VerifySoftwareTokenRequest();
-                    verifyRequest.AccessToken = user.SessionInfo.ExternalAccessToken;
-                    verifyRequest.UserCode = userCode;
-                    await client.VerifySoftwareTokenAsync(verifyRequest);
 
                     // Reached only if verification did not throw, so the local flag is set only
                     // after the code was accepted.

@@ -159,6 +159,8 @@ namespace Amazon.CognitoIdentityProvider
         public Task<AdminSetUserMFAPreferenceResponse> AdminSetUserMFAPreferenceAsync(AdminSetUserMFAPreferenceRequest request, CancellationToken cancellationToken = default) => Run(() =>
         {
             var user = UserPools.User(UserPools.ByPoolId(request.UserPoolId), request.Username);
+            if (request.SoftwareTokenMfaSettings?.Enabled is true && !user.TotpVerified)
+                throw new InvalidParameterException("User has not verified software token mfa");
             if (request.SoftwareTokenMfaSettings?.Enabled is bool enabled)
                 user.TotpEnabled = enabled;
             return new AdminSetUserMFAPreferenceResponse();
