@@ -74,6 +74,20 @@ public class S3ProviderTests
         Assert.All(names, name => Assert.Contains(name, left));
     }
 
+    [Fact]
+    public async Task Cloudflare_upload_cancelled_after_its_last_part_is_aborted()
+    {
+        var bucket = await LocalHosts.NewBucketAsync(LocalHosts.MotoTls);
+        var data = new byte[6 * 1024 * 1024];
+        using var cancel = new CancellationTokenSource();
+        await Assert.ThrowsAnyAsync<Exception>(() => Create(CloudProvider.Cloudflare).UploadObjectAsync(LocalHosts.Account(CloudProvider.Cloudflare, serviceUrl: LocalHosts.MotoTls),
+            bucket, "big.bin", new MemoryStream(data), ProviderJobs.Options, cancel.Token,
+            new OnReport(p => { if (p.Status == TransferProgressStatus.Transfering && p.Bytes == data.Length) cancel.Cancel(); })));
+
+        using var s3 = new Amazon.S3.AmazonS3Client("test", "test", new Amazon.S3.AmazonS3Config { ServiceURL = LocalHosts.MotoTls, ForcePathStyle = true });
+        Assert.Empty((await s3.ListMultipartUploadsAsync(bucket)).MultipartUploads ?? []);
+    }
+
     private sealed class OnReport(Action<ITransferProgress> report) : IProgress<ITransferProgress>
     {
         public void Report(ITransferProgress value) => report(value);

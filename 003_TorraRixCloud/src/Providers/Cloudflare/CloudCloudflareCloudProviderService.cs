@@ -198,8 +198,8 @@ namespace TorraRix.Cloud.Providers.Cloudflare
                             }
                         }
                     });
-                    // Throws before completion if cancelled; abortData was already set by a worker
-                    // that saw the cancellation, so the finally block aborts.
+                    // Throws before completion if cancelled; the catch below then sets abortData, so
+                    // the finally block aborts.
                     cancellationToken.ThrowIfCancellationRequested();
 
                     if (error != null)
@@ -220,6 +220,9 @@ namespace TorraRix.Cloud.Providers.Cloudflare
                 }
                 catch (Exception exception)
                 {
+                    // Whatever failed after initiation (a part, cancellation, completion), the
+                    // parts sent so far are released by the abort in the finally block.
+                    abortData = uploadId != null;
                     Logger.LogError("Error in upload process.{0}", exception);
                     progress?.Report(new TransferProgress { Status = TransferProgressStatus.Failed, Exception = exception, Size = size, Speed = 0, Duration = TimeSpan.Zero });
                     // TorraRixException instances are rethrown as they are so mapped errors are
@@ -275,17 +278,17 @@ namespace TorraRix.Cloud.Providers.Cloudflare
 
         internal IEnumerable<Stream> ChunkStream(Stream stream, int chunkSize)
         {
-            // Zero means no chunking: a single chunk holds the whole stream.
+            // Zero means no chunking: a single chunk holds the whole stream, up to the largest
+            // array size.
             if (chunkSize == 0)
             {
-                chunkSize = int.MaxValue;
+                chunkSize = (int)Math.Min(stream.Length, Array.MaxLength);
             }
 
             // Non-seekable or unreadable streams yield no chunks at all.
             while (stream.CanSeek && stream.CanRead)
             {
-                // Allocates a full chunkSize buffer every time; with chunkSize at int.MaxValue
-                // this allocation is that large whatever the stream size.
+                // Allocates a full chunkSize buffer every time.
                 byte[] buffer = new byte[chunkSize];
                 // A single Read may return fewer bytes than requested before the end, giving a
                 // shorter chunk than chunkSize.
