@@ -628,10 +628,8 @@ public class GenericS3CloudProviderService : AWSCloudProviderService, IGenericS3
                                 if (totalRead == chunkSize) {
                                     chunkResults[currentChunkIndex] = chunkData;
                                 } else {
-                                    // Partial read - resize to actual bytes read
-                                    var actualChunkData = new byte[totalRead];
-                                    Array.Copy(chunkData, actualChunkData, totalRead);
-                                    chunkResults[currentChunkIndex] = actualChunkData;
+                                    // A short body is a failed attempt; the catch below retries the chunk.
+                                    throw new EndOfStreamException($"Chunk {currentChunkIndex} of key '{key}' ended after {totalRead} of {chunkSize} bytes");
                                 }
                                 
                                 // Mark chunk as completed
