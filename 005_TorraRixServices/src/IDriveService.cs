@@ -1012,8 +1012,7 @@ namespace TorraRix.Services
         }
 
         /// <summary>
-        /// Counts objects and bytes from a single ListObjectsV2 response. No ContinuationToken is
-        /// followed, so only the keys in that one page are summed.
+        /// Counts objects and bytes over every ListObjectsV2 page, following the ContinuationToken.
         /// </summary>
         public async Task<BucketInfoResponse> GetBucketInfoAsync(IDriveBucketOperationRequest request)
         {
@@ -1038,11 +1037,18 @@ namespace TorraRix.Services
                     long totalSize = 0;
                     long objectCount = 0;
 
-                    foreach (var obj in response.S3Objects ?? new List<S3Object>())
+                    while (true)
                     {
-                        // Size is nullable in this SDK, and a missing size counts as 0 bytes.
-                        totalSize += obj.Size ?? 0;
-                        objectCount++;
+                        foreach (var obj in response.S3Objects ?? new List<S3Object>())
+                        {
+                            // Size is nullable in this SDK, and a missing size counts as 0 bytes.
+                            totalSize += obj.Size ?? 0;
+                            objectCount++;
+                        }
+                        if (response.IsTruncated != true)
+                            break;
+                        listObjectsRequest.ContinuationToken = response.NextContinuationToken;
+                        response = await s3Client.ListObjectsV2Async(listObjectsRequest);
                     }
 
                     return new BucketInfoResponse

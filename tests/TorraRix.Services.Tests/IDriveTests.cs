@@ -83,6 +83,22 @@ public class IDriveTests(IDriveTests.Provisioned user) : IClassFixture<IDriveTes
     }
 
     [Fact]
+    public async Task BucketInfoCountsEveryListingPage()
+    {
+        var service = Service(user.Settings);
+        var bucket = NewBucket();
+        var (key, secret, url) = (user.Storage.AccessKey, user.Storage.SecretKey, user.Storage.Endpoint);
+        await service.CreateBucketAsync(new CreateIDriveBucketRequest { AccessKeyID = key, SecretKey = secret, ServiceUrl = url, BucketName = bucket });
+        using var s3 = new AmazonS3Client(key, secret, new AmazonS3Config { ServiceURL = url, ForcePathStyle = true });
+        // One more object than a listing page holds.
+        await Parallel.ForEachAsync(Enumerable.Range(0, 1001), new ParallelOptions { MaxDegreeOfParallelism = 16 },
+            async (i, ct) => await s3.PutObjectAsync(new PutObjectRequest { BucketName = bucket, Key = $"o{i}", ContentBody = "x" }, ct));
+
+        var info = await service.GetBucketInfoAsync(new IDriveBucketOperationRequest { AccessKey = key, SecretKey = secret, ServiceUrl = url, BucketTitle = bucket });
+        Assert.Equal((1001L, 1001m), (info.ObjectCount, info.UsedSpaceSize));
+    }
+
+    [Fact]
     public async Task AccessKeysAreIssuedAndRemovedAndAnUnknownKeyIsAnApiError()
     {
         var service = Service(user.Settings);
