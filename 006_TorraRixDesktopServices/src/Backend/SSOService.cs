@@ -57,14 +57,14 @@ public class SSOService : HttpClientServiceBase, ISSOService {
   }
 
   /// <summary>
-  /// authorizationCode is unescaped while callbackUrl is escaped, so a code with '+', '&amp;' or
-  /// '=' would be changed in transit. A null callbackUrl throws before any request is sent.
+  /// Both values are escaped, so a code with '+', '&amp;' or '=' reaches the server whole; a null
+  /// code is sent empty. A null callbackUrl throws before any request is sent.
   /// </summary>
   public async Task<List<UserUserGroupRelation>> GetUserUserGroups(string token, string authorizationCode, string callbackUrl, CancellationToken cancellationToken = default)
   {
     return await SendAsync<List<UserUserGroupRelation>>(
       httpMethod: HttpMethod.Get,
-      url: $"api/sso/get_user_usergroups?authorizationCode={authorizationCode}&callbackUrl={Uri.EscapeDataString(callbackUrl)}",
+      url: $"api/sso/get_user_usergroups?authorizationCode={Uri.EscapeDataString(authorizationCode ?? "")}&callbackUrl={Uri.EscapeDataString(callbackUrl)}",
       value: null,
       token: token,
       cancellationToken: cancellationToken);
