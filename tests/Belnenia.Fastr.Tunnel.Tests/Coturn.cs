@@ -12,6 +12,8 @@ public static class Coturn
     public static string Host => Env("TUNNEL_TEST_HOST", "127.0.0.1");
     public static int TurnPort => int.Parse(Env("TUNNEL_TEST_TURN_PORT", "3478"));
     public static int Stun2Port => int.Parse(Env("TUNNEL_TEST_STUN2_PORT", "3480"));
+    /// <summary>A TURN server like <see cref="TurnPort"/> whose nonces go stale after 2 s.</summary>
+    public static int StalePort => int.Parse(Env("TUNNEL_TEST_STALE_PORT", "3482"));
     public static string Stun1 => $"{Host}:{TurnPort}";
     public static string Stun2 => $"{Host}:{Stun2Port}";
 

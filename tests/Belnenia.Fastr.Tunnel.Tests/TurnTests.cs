@@ -40,6 +40,18 @@ public class TurnTests
     }
 
     [Fact]
+    public async Task Refresh_AfterTheNonceWentStale_TakesTheNewNonce()
+    {
+        await using var client = new TurnClient(3000);
+        await client.AllocateAsync(Coturn.Host, Coturn.StalePort, Coturn.Credentials());
+        var expiresBefore = client.CurrentAllocation!.ExpiresAt;
+
+        await Task.Delay(3500);
+        await client.RefreshAllocationAsync();
+        Assert.True(client.CurrentAllocation.ExpiresAt > expiresBefore);
+    }
+
+    [Fact]
     public async Task Allocate_WrongSecret_Throws401()
     {
         await using var client = new TurnClient(3000);

@@ -19,6 +19,7 @@ public class TurnClient : IAsyncDisposable
     private string _password = string.Empty;
     private string _realm = string.Empty;
     private string _nonce = string.Empty;
+    private const int StaleNonceErrorCode = 438;
     private ushort _nextChannelNumber = 0x4000; // 16384
     private CancellationTokenSource? _refreshCts;
     private Task? _refreshTask;
@@ -341,6 +342,17 @@ public class TurnClient : IAsyncDisposable
 
         await _udpClient.SendAsync(requestData, requestData.Length, _serverEndpoint);
         var response = await ReceiveStunResponseAsync(request.TransactionId, ct);
+
+        // 438 Stale Nonce: the reply carries a new nonce, and the refresh is sent once more with it.
+        if (response is not null && response.MessageType != StunMessageType.RefreshSuccess && ExtractErrorCode(response).errorCode == StaleNonceErrorCode)
+        {
+            ExtractAuthChallenge(response);
+            request = CreateRefreshRequest(_currentAllocation.LifetimeSeconds);
+            AddMessageIntegrity(request);
+            requestData = request.Serialize();
+            await _udpClient.SendAsync(requestData, requestData.Length, _serverEndpoint);
+            response = await ReceiveStunResponseAsync(request.TransactionId, ct);
+        }
 
         if (response is not null && response.MessageType == StunMessageType.RefreshSuccess)
         {
