@@ -74,17 +74,20 @@ public class S3ProviderTests
         Assert.All(names, name => Assert.Contains(name, left));
     }
 
-    [Fact]
-    public async Task Cloudflare_upload_cancelled_after_its_last_part_is_aborted()
+    [Theory]
+    [InlineData(CloudProvider.AWS)]
+    [InlineData(CloudProvider.Cloudflare)]
+    public async Task Upload_cancelled_after_its_last_part_is_aborted(CloudProvider type)
     {
-        var bucket = await LocalHosts.NewBucketAsync(LocalHosts.MotoTls);
+        var url = type == CloudProvider.Cloudflare ? LocalHosts.MotoTls : LocalHosts.Moto;
+        var bucket = await LocalHosts.NewBucketAsync(url);
         var data = new byte[6 * 1024 * 1024];
         using var cancel = new CancellationTokenSource();
-        await Assert.ThrowsAnyAsync<Exception>(() => Create(CloudProvider.Cloudflare).UploadObjectAsync(LocalHosts.Account(CloudProvider.Cloudflare, serviceUrl: LocalHosts.MotoTls),
+        await Assert.ThrowsAnyAsync<Exception>(() => Create(type).UploadObjectAsync(LocalHosts.Account(type, serviceUrl: url),
             bucket, "big.bin", new MemoryStream(data), ProviderJobs.Options, cancel.Token,
             new OnReport(p => { if (p.Status == TransferProgressStatus.Transfering && p.Bytes == data.Length) cancel.Cancel(); })));
 
-        using var s3 = new Amazon.S3.AmazonS3Client("test", "test", new Amazon.S3.AmazonS3Config { ServiceURL = LocalHosts.MotoTls, ForcePathStyle = true });
+        using var s3 = new Amazon.S3.AmazonS3Client("test", "test", new Amazon.S3.AmazonS3Config { ServiceURL = url, ForcePathStyle = true });
         Assert.Empty((await s3.ListMultipartUploadsAsync(bucket)).MultipartUploads ?? []);
     }
 

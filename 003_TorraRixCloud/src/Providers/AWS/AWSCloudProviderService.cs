@@ -892,6 +892,8 @@ public class AWSCloudProviderService : CloudProviderService, IAWSCloudProviderSe
             catch (Exception ex)
             {
                 Logger.LogError("Error in upload process: {0}", ex);
+                // A failure after the parts (completion, cancellation) also aborts the upload below.
+                error ??= ex;
 
                 // Report failed status if not already done
                 progress?.Report(new TransferProgress
