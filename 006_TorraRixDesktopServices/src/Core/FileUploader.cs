@@ -456,7 +456,7 @@ namespace TorraRix.Desktop.Services.Core
                 }
 
                 // Generate progress event for folder creation
-                Progress.Report(new()
+                Progress?.Report(new()
                 {
                     Bytes = 0,
                     Size = 0,
@@ -474,7 +474,7 @@ namespace TorraRix.Desktop.Services.Core
                 await CreateFolderAsync(change.Path, parent, target!.ObjectName, target?.ParentId, cancellationToken);
                     
                 
-                Progress.Report(new()
+                Progress?.Report(new()
                 {
                     Bytes = 0,
                     Size = 0,
@@ -537,7 +537,7 @@ namespace TorraRix.Desktop.Services.Core
             else if (CloudInfo.PermissionType == Entities.ResourcePermissionType.View)
             {
                 
-                Progress.Report(new()
+                Progress?.Report(new()
                 {
                     Bytes = 0,
                     Size = 0,
@@ -549,7 +549,7 @@ namespace TorraRix.Desktop.Services.Core
                     TransferId = uploadCorrelation.TransferId
                 });
 
-                Progress.Report(new()
+                Progress?.Report(new()
                 {
                     Bytes = 0,
                     Size = 0,
@@ -1875,7 +1875,7 @@ namespace TorraRix.Desktop.Services.Core
 
             Logger?.LogDebug($"Moving object in cloud: '{moveOldKey}' -> '{moveNewKey}'");
 
-            Progress.Report(new()
+            Progress?.Report(new()
             {
                 Bytes = 0,
                 Size = 0,
@@ -1927,7 +1927,7 @@ namespace TorraRix.Desktop.Services.Core
                 Logger?
                     .LogError(ex, $"Error moving object in cloud: '{moveOldKey}' -> '{moveNewKey}'");
 
-                Progress.Report(new()
+                Progress?.Report(new()
                 {
                     Bytes = 0,
                     Size = 0,
@@ -2002,7 +2002,7 @@ namespace TorraRix.Desktop.Services.Core
                 }
 
                 // Mark transfer as complete - move operations go through regular transfer tracking
-                Progress.Report(new()
+                Progress?.Report(new()
                 {
                     Bytes = 0,
                     Size = 0,
