@@ -105,4 +105,34 @@ public class DriveTests
             await downloader.DisposeAsync();
         }
     }
+
+    [Fact]
+    public async Task Folder_download_fetches_its_files_once_and_settles()
+    {
+        using var engine = new Engine();
+        var downloader = engine.Downloader(maximumCacheSize: 1L << 30, rotationalCache: false);
+        await downloader.StartAsync();
+        try
+        {
+            var states = downloader.FileStateManager;
+            Directory.CreateDirectory(Path.Combine(engine.Cloud, "dir"));
+            await File.WriteAllTextAsync(Path.Combine(engine.Cloud, "dir", "a.txt"), "0123456789");
+            var folder = Path.Combine(engine.Local, "dir");
+            var file = Path.Combine(folder, "a.txt");
+            states.Add(new FileStateModel { Path = folder, ObjectName = "dir", IsDirectory = true, State = FileState.Temporary, Size = 0, LastModifiedDateUtc = DateTime.UtcNow, LastReadWriteDateUtc = DateTime.UtcNow }, false);
+            states.Add(new FileStateModel { Path = file, ObjectName = "a.txt", State = FileState.Temporary, Size = 10, LastModifiedDateUtc = DateTime.UtcNow, LastReadWriteDateUtc = DateTime.UtcNow }, false);
+            var fetches = 0;
+            states.StateChanged += (_, e) => { if (e.Path == file && e.State == FileState.Downloading) Interlocked.Increment(ref fetches); };
+
+            states.Update(folder, FileState.Downloading);
+            await Engine.Until(() => states.Get(file)?.State == FileState.Normal, "a.txt is downloaded");
+            await Task.Delay(3000);
+            Assert.Equal(1, fetches);
+            Assert.Equal(FileState.Normal, states.Get(folder).State);
+        }
+        finally
+        {
+            await downloader.DisposeAsync();
+        }
+    }
 }

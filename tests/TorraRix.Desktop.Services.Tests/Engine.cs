@@ -56,7 +56,7 @@ internal sealed class Engine : IDisposable
     // Callers must set the workers and the cache size themselves.
     private static TransferOptions Options() => new() { ChunkSize = 5 * 1024 * 1024, RetryCount = 1, ConcurrentChunks = 1, ConcurrentFiles = 2 };
 
-    private CloudDriveModel DriveModel() => new()
+    public CloudDriveModel DriveModel() => new()
     {
         Name = "drive", LocalPath = Local, StorageName = Bucket, StorageId = Bucket, Prefix = Prefix,
         DriveType = CloudDriveType.LocalPath, SyncType = CloudDriveSyncType.Mirror, AllowDelete = true, KeepFileAfterUpload = true,

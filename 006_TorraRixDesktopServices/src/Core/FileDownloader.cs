@@ -157,8 +157,10 @@ namespace TorraRix.Desktop.Services.Core
 
             if (state.IsDirectory)
             {
-                FileStateManager.Update(state.Path, FileState.Downloading);
+                // The folder is settled after its contents are queued, as its subfolders are; an
+                // Update to Downloading here would raise the event that queued it and loop.
                 await DownloadDirectoryAsync(item, cancellationToken);
+                FileStateManager.Update(state.Path, item.State == FileState.Reading ? FileState.Temporary : FileState.Normal);
                 return item.Path;
             }
 
