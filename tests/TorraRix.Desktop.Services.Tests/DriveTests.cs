@@ -135,4 +135,17 @@ public class DriveTests
             await downloader.DisposeAsync();
         }
     }
+
+    [Fact]
+    public async Task Encrypted_cache_stays_when_a_rename_changes_only_the_extension()
+    {
+        using var engine = new Engine();
+        var model = engine.DriveModel();
+        model.PermanentLocalPath = Path.Combine(engine.Temp, "cache");
+        model.LocalCacheEncrypted = true;
+        var cache = Directory.CreateDirectory(Path.Combine(model.PermanentLocalPath, "report")).FullName;
+
+        await new FileEncryptor(model, null, Engine.Logs).MoveEncryptedFileAsync(Path.Combine(engine.Local, "report.txt"), Path.Combine(engine.Local, "report.md"));
+        Assert.True(Directory.Exists(cache));
+    }
 }

@@ -339,6 +339,10 @@ public class FileEncryptor : IFileEncryptor
             var oldChunkDir = GetEncryptedFileFolder(oldLocalPath);
             var newChunkDir = GetEncryptedFileFolder(newLocalPath);
 
+            // A rename that changes only the extension keeps the same cache folder.
+            if (oldChunkDir == newChunkDir)
+                return;
+
             // Only rename the chunk cache if it actually exists.
             // If it does not exist, a fresh placeholder hydration
             // will create the correct encrypted cache later.
