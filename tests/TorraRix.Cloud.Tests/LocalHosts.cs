@@ -14,6 +14,9 @@ internal static class LocalHosts
 {
     public static readonly string Moto = Env("MOTO_URL", "http://127.0.0.1:5000");
     public static readonly string MotoTls = Env("MOTO_TLS_URL", "https://127.0.0.1:5001");
+    /// <summary>moto with its request signature checks on, and the key of a user it allows.</summary>
+    public static readonly (string Url, string Key, string Secret) MotoAuth =
+        (Env("MOTO_AUTH_URL", "http://127.0.0.1:5002"), Env("MOTO_AUTH_KEY", "test"), Env("MOTO_AUTH_SECRET", "test"));
     public static readonly string Azurite = Env("AZURITE_BLOB_URL", "http://127.0.0.1:10000/devstoreaccount1");
     public static readonly string CloudApis = Env("CLOUDAPIS_URL", "http://127.0.0.1:5082");
     public const string AzuriteAccount = "devstoreaccount1";

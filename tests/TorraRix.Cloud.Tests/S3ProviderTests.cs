@@ -46,6 +46,20 @@ public class S3ProviderTests
     }
 
     [Fact]
+    public async Task GenericS3_download_passes_a_signature_check()
+    {
+        var (url, key, secret) = LocalHosts.MotoAuth;
+        var bucket = "t" + Guid.NewGuid().ToString("N")[..20];
+        using var s3 = new Amazon.S3.AmazonS3Client(key, secret, new Amazon.S3.AmazonS3Config { ServiceURL = url, ForcePathStyle = true });
+        await s3.PutBucketAsync(bucket);
+        await s3.PutObjectAsync(new Amazon.S3.Model.PutObjectRequest { BucketName = bucket, Key = "a.txt", ContentBody = "signed" });
+
+        var downloaded = new MemoryStream();
+        await Create(CloudProvider.GenericS3).DownloadObjectAsync(LocalHosts.Account(CloudProvider.GenericS3, key, secret, url), bucket, "a.txt", downloaded, ProviderJobs.Options);
+        Assert.Equal("signed", Encoding.UTF8.GetString(downloaded.ToArray()));
+    }
+
+    [Fact]
     public async Task Atomosphere_jobs()
     {
         var bucket = await LocalHosts.NewBucketAsync(LocalHosts.Moto);

@@ -846,17 +846,20 @@ public class GenericS3CloudProviderService : AWSCloudProviderService, IGenericS3
         var dateStamp = timestamp.ToString("yyyyMMdd", CultureInfo.InvariantCulture);
         var datetime = timestamp.ToString("yyyyMMddTHHmmssZ", CultureInfo.InvariantCulture);
         
-        // Step 1: Add required headers (Host, Date)
+        var payloadHash = "UNSIGNED-PAYLOAD"; // For GET requests
+
+        // Step 1: Add required headers (Host, Date, and the payload hash, which S3 reads from
+        // x-amz-content-sha256 to rebuild the canonical request)
         request.Headers.Host = request.RequestUri!.Host;
         request.Headers.Add("X-Amz-Date", datetime);
+        request.Headers.Add("x-amz-content-sha256", payloadHash);
         
         // Step 2: Create canonical request components
         var httpMethod = request.Method.ToString().ToUpper();
         var canonicalUri = request.RequestUri.AbsolutePath;
         var canonicalQueryString = request.RequestUri.Query.TrimStart('?');
-        var canonicalHeaders = $"host:{request.RequestUri.Host}\nx-amz-date:{datetime}\n";
-        var signedHeaders = "host;x-amz-date";
-        var payloadHash = "UNSIGNED-PAYLOAD"; // For GET requests
+        var canonicalHeaders = $"host:{request.RequestUri.Host}\nx-amz-content-sha256:{payloadHash}\nx-amz-date:{datetime}\n";
+        var signedHeaders = "host;x-amz-content-sha256;x-amz-date";
         
         // Step 3: Build canonical request string
         var canonicalRequest = $"{httpMethod}\n{canonicalUri}\n{canonicalQueryString}\n{canonicalHeaders}\n{signedHeaders}\n{payloadHash}";
