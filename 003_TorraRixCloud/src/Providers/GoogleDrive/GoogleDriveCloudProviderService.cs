@@ -494,6 +494,13 @@ namespace TorraRix.Cloud.Providers.GoogleDrive
             {
                 // Use the file ID to directly set permissions and get download URL
                 var permissionUrl = $"https://www.googleapis.com/drive/v3/files/{id}/permissions";
+                var metadataUrl = $"https://www.googleapis.com/drive/v3/files/{id}?fields=webContentLink";
+                // A file on a shared drive is found only with supportsAllDrives=true.
+                if (ExtractDriveIdFromStorageName(storageName) != "root")
+                {
+                    permissionUrl += "?supportsAllDrives=true";
+                    metadataUrl += "&supportsAllDrives=true";
+                }
                 var permissionBody = new
                 {
                     role = "reader",
@@ -505,7 +512,6 @@ namespace TorraRix.Cloud.Providers.GoogleDrive
                 permissionResponse.EnsureSuccessStatusCode();
 
                 // Get the download link directly using the file ID
-                var metadataUrl = $"https://www.googleapis.com/drive/v3/files/{id}?fields=webContentLink";
                 var response = await SendRequestAsync(cloudAccount, HttpMethod.Get, metadataUrl, _updateCloudAccountFunc);
                 response.EnsureSuccessStatusCode();
                 dynamic metadataResponse = JsonConvert.DeserializeObject(await response.Content.ReadAsStringAsync());
