@@ -88,6 +88,15 @@ public class S3ProviderTests
         Assert.All(names, name => Assert.Contains(name, left));
     }
 
+    [Fact]
+    public async Task Cloudflare_uploads_an_empty_file()
+    {
+        var bucket = await LocalHosts.NewBucketAsync(LocalHosts.MotoTls);
+        var meta = await Create(CloudProvider.Cloudflare).UploadObjectAsync(LocalHosts.Account(CloudProvider.Cloudflare, serviceUrl: LocalHosts.MotoTls),
+            bucket, "empty.txt", new MemoryStream(), ProviderJobs.Options, name: "empty.txt");
+        Assert.Equal(0, meta.Size);
+    }
+
     [Theory]
     [InlineData(CloudProvider.AWS)]
     [InlineData(CloudProvider.Cloudflare)]

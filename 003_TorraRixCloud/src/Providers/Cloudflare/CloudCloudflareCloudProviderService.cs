@@ -101,8 +101,16 @@ namespace TorraRix.Cloud.Providers.Cloudflare
                     };
                     
                     progress?.Report(new TransferProgress { Status = TransferProgressStatus.Starting, Size = size, Speed = 0, Duration = TimeSpan.Zero });
+                    // An empty stream gives no part, and a multipart upload cannot complete
+                    // without one, so it is put whole.
+                    if (size == 0)
+                    {
+                        await client.PutObjectAsync(new PutObjectRequest { BucketName = storageName, Key = key, InputStream = stream, DisablePayloadSigning = true }, cancellationToken);
+                        progress?.Report(new TransferProgress { Status = TransferProgressStatus.Completed, Size = size, Bytes = size, Speed = 0, Duration = TimeSpan.Zero });
+                        return await GetObjectMetadata(account, storageName, key, cancellationToken);
+                    }
                     Logger.LogDebug("InitiateMultipartUploadAsync for key: " + key + ".");
-                    // A multipart upload is always started, even for streams that fit in a single
+                    // Any other stream starts a multipart upload, even one that fits in a single
                     // chunk.
                     var initiateResponse = await client.InitiateMultipartUploadAsync(initiateRequest, cancellationToken);
                     uploadId = initiateResponse.UploadId;
