@@ -79,6 +79,13 @@ public class GoogleProviderTests
     }
 
     [Fact]
+    public async Task GoogleDrive_uploads_an_empty_file()
+    {
+        var meta = await Create(CloudProvider.GoogleDrive).UploadObjectAsync(OAuthAccount(CloudProvider.GoogleDrive), "My Drive", "empty.txt", new MemoryStream(), ProviderJobs.Options, name: "empty.txt");
+        Assert.Equal(0, meta.Size);
+    }
+
+    [Fact]
     public async Task OneDrive_jobs_after_token_refresh()
     {
         var account = OAuthAccount(CloudProvider.OneDrive);

@@ -354,6 +354,14 @@ namespace TorraRix.Cloud.Providers.GoogleDrive
                 long position = 0;
                 HttpResponseMessage uploadResponse = null;
 
+                // An empty file has no chunk; one empty PUT with "bytes */0" completes its session.
+                if (fileSize == 0)
+                {
+                    var emptyContent = new ByteArrayContent([]);
+                    emptyContent.Headers.ContentRange = new ContentRangeHeaderValue(0);
+                    uploadResponse = await SendRequestAsync(account, HttpMethod.Put, uploadSessionUri, _updateCloudAccountFunc, emptyContent);
+                }
+
                 // Resumable upload protocol: each PUT sends one chunk with a Content-Range header.
                 // An intermediate chunk is acknowledged with 308 Permanent Redirect, and only the
                 // final chunk gets 200 or 201 with the file resource in the body.
