@@ -78,12 +78,12 @@ namespace TorraRix.Desktop.Agent.Controllers
             var driveService = FindDriveOrThrow(driveId);
             var data = new List<TorraRix.Services.Services.TransferHistoryDetail>();
             int total = 0;
-            // Transfer history is keyed by the shared drive Guid, not by the route id; if that
-            // value does not parse, the report comes back empty with a total of zero rather than
-            // failing.
             // A direction is filtered here, not by the backend, so it is given every row (one page
             // of all rows) and the page is cut after filtering.
             bool filtered = direction == 1 || direction == 2;
+            // Transfer history is keyed by the shared drive Guid, not by the route id; if that
+            // value does not parse, the report comes back empty with a total of zero rather than
+            // failing.
             if (Guid.TryParse(driveService.CloudInfo.SharedDriveId, out Guid driveIdGuid))
             {
                 var resRows = await _transferHistoryService.GetByDrive(token, driveIdGuid, status, filtered ? 1 : page, filtered ? int.MaxValue : pageSize,
