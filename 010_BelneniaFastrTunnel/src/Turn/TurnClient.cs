@@ -336,22 +336,23 @@ public class TurnClient : IAsyncDisposable
             return;
 
         _logger?.LogDebug("TURN refresh: current lifetime={Lifetime}s expiresAt={ExpiresAt} [session={Session}]", _currentAllocation.LifetimeSeconds, _currentAllocation.ExpiresAt, SessionId);
-        var request = CreateRefreshRequest(_currentAllocation.LifetimeSeconds);
-        AddMessageIntegrity(request);
-        var requestData = request.Serialize();
+        async Task<StunMessage?> SendRefreshAsync()
+        {
+            var request = CreateRefreshRequest(_currentAllocation.LifetimeSeconds);
+            AddMessageIntegrity(request);
+            var requestData = request.Serialize();
 
-        await _udpClient.SendAsync(requestData, requestData.Length, _serverEndpoint);
-        var response = await ReceiveStunResponseAsync(request.TransactionId, ct);
+            await _udpClient.SendAsync(requestData, requestData.Length, _serverEndpoint);
+            return await ReceiveStunResponseAsync(request.TransactionId, ct);
+        }
+
+        var response = await SendRefreshAsync();
 
         // 438 Stale Nonce: the reply carries a new nonce, and the refresh is sent once more with it.
         if (response is not null && response.MessageType != StunMessageType.RefreshSuccess && ExtractErrorCode(response).errorCode == StaleNonceErrorCode)
         {
             ExtractAuthChallenge(response);
-            request = CreateRefreshRequest(_currentAllocation.LifetimeSeconds);
-            AddMessageIntegrity(request);
-            requestData = request.Serialize();
-            await _udpClient.SendAsync(requestData, requestData.Length, _serverEndpoint);
-            response = await ReceiveStunResponseAsync(request.TransactionId, ct);
+            response = await SendRefreshAsync();
         }
 
         if (response is not null && response.MessageType == StunMessageType.RefreshSuccess)
