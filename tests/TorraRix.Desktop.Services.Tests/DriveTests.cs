@@ -1,4 +1,6 @@
+using TorraRix.Cloud.Providers.LocalHttp;
 using TorraRix.Desktop.Services.Core;
+using TorraRix.Entities;
 
 namespace TorraRix.Desktop.Services.Tests;
 
@@ -133,6 +135,77 @@ public class DriveTests
         finally
         {
             await downloader.DisposeAsync();
+        }
+    }
+
+    [Fact]
+    public async Task Download_requested_twice_behind_another_is_fetched_once()
+    {
+        using var engine = new Engine();
+        var downloader = engine.Downloader(maximumCacheSize: 1L << 30, rotationalCache: false);
+        var states = downloader.FileStateManager;
+        string Placeholder(string name)
+        {
+            File.WriteAllText(Path.Combine(engine.Cloud, name), "0123456789");
+            var local = Path.Combine(engine.Local, name);
+            states.Add(new FileStateModel { Path = local, ObjectName = name, State = FileState.Temporary, Size = 10, LastModifiedDateUtc = DateTime.UtcNow, LastReadWriteDateUtc = DateTime.UtcNow }, false);
+            return local;
+        }
+        var a = Placeholder("a.txt");
+        var b = Placeholder("b.txt");
+        var fetches = 0;
+        states.StateChanged += (_, e) => { if (e.Path == a && e.State == FileState.Normal) Interlocked.Increment(ref fetches); };
+
+        // Queued before the workers start: b's request stands ahead of both of a's.
+        states.Update(b, FileState.Downloading);
+        states.Update(a, FileState.Downloading);
+        states.Update(a, FileState.Downloading);
+        await downloader.StartAsync();
+        try
+        {
+            await Engine.Until(() => states.Get(a)?.State == FileState.Normal && states.Get(b)?.State == FileState.Normal, "a.txt and b.txt are downloaded");
+            await Task.Delay(5000);
+            Assert.Equal(1, fetches);
+        }
+        finally
+        {
+            await downloader.DisposeAsync();
+        }
+    }
+
+    [Fact]
+    public async Task Failed_download_leaves_no_partial_file_and_settles()
+    {
+        using var engine = new Engine();
+        var downloader = engine.Downloader(maximumCacheSize: 1L << 30, rotationalCache: false, new DropsDownloads());
+        await downloader.StartAsync();
+        try
+        {
+            var states = downloader.FileStateManager;
+            await File.WriteAllTextAsync(Path.Combine(engine.Cloud, "lost.txt"), "0123456789");
+            var local = Path.Combine(engine.Local, "lost.txt");
+            states.Add(new FileStateModel { Path = local, ObjectName = "lost.txt", State = FileState.Downloading, Size = 10, LastModifiedDateUtc = DateTime.UtcNow, LastReadWriteDateUtc = DateTime.UtcNow });
+
+            await Engine.Until(() => states.Get(local)?.State == FileState.Temporary, "the failed download is settled");
+            Assert.False(File.Exists(local));
+        }
+        finally
+        {
+            await downloader.DisposeAsync();
+        }
+    }
+
+    /// <summary>LocalHttp on the stand-in, with every GET dropped as by a lost connection; HEAD still answers.</summary>
+    private sealed class DropsDownloads() : LocalHttpProviderService(new LocalHttpProviderServiceOptions { ServerBaseAddress = Engine.Url }, Engine.Logs)
+    {
+        protected override HttpClient CreateClient(ICloudAccount account = null, string baseUrlOverride = null) => Client(baseUrlOverride ?? account.ServiceUrl);
+        protected override HttpClient CreateHttp2FallbackClient(ICloudAccount account = null, string baseUrlOverride = null) => Client(baseUrlOverride ?? account.ServiceUrl);
+        private static HttpClient Client(string url) => new(new Drops()) { BaseAddress = new Uri(url) };
+
+        private sealed class Drops() : DelegatingHandler(new SocketsHttpHandler())
+        {
+            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
+                request.Method == HttpMethod.Get ? throw new HttpRequestException("Connection reset") : base.SendAsync(request, cancellationToken);
         }
     }
 

@@ -68,13 +68,13 @@ internal sealed class Engine : IDisposable
         .Create(StatePath, DriveModel(), null, null, null, _ => Task.CompletedTask);
 
     /// <summary>A drive's downloader on its own, with no sync beside it and no progress reporter.</summary>
-    public FileDownloader Downloader(long maximumCacheSize, bool rotationalCache)
+    public FileDownloader Downloader(long maximumCacheSize, bool rotationalCache, ICloudProviderTransferService? provider = null)
     {
         var model = DriveModel();
         model.MaximumCacheSize = maximumCacheSize;
         model.RotationalCache = rotationalCache;
         var states = new FileStateManager(new LiteDB.LiteDatabase($"filename={StatePath}.db"), Logs);
-        var provider = ((ICloudProviderTransferFactory)new CloudProviderFactory()).CreateProvider(CloudProvider.LocalHttp, _ => Task.CompletedTask, Logs);
+        provider ??= ((ICloudProviderTransferFactory)new CloudProviderFactory()).CreateProvider(CloudProvider.LocalHttp, _ => Task.CompletedTask, Logs);
         return new FileDownloader(states, provider, model, new FileEncryptor(model, null, Logs), model.TransferOptions, new FileOperationBudget(4), new FileDownloaderOptions(), Logs);
     }
 

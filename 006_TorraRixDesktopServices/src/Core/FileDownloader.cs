@@ -59,13 +59,22 @@ namespace TorraRix.Desktop.Services.Core
         {
             if (e.State == FileState.Downloading || e.State == FileState.Reading)
             {
-                // Any queued request for the same path is dropped first, compared without regard
+                // Every queued request for the same path is dropped first, compared without regard
                 // to case, so a file that changes state twice before a worker picks it up is
-                // fetched once with the newest state. TryReceive takes only the first match, which
-                // is enough as long as this handler is the only producer.
-                _downloads.TryReceive(t => t.Path.Equals(e.Path, StringComparison.OrdinalIgnoreCase), out _);
-                var item = new ItemDownload() { Path = e.Path, State = e.State };
-                _downloads.Post(item);
+                // fetched once with the newest state. TryReceive looks only at the head of the
+                // queue, so the queue is taken whole and the other requests are posted back in order.
+                lock (_downloads)
+                {
+                    if (_downloads.TryReceiveAll(out var queued))
+                    {
+                        foreach (var other in queued.Where(t => !t.Path.Equals(e.Path, StringComparison.OrdinalIgnoreCase)))
+                        {
+                            _downloads.Post(other);
+                        }
+                    }
+                    var item = new ItemDownload() { Path = e.Path, State = e.State };
+                    _downloads.Post(item);
+                }
             }
         }
 
@@ -117,8 +126,8 @@ namespace TorraRix.Desktop.Services.Core
                 catch (TorraRix.Error.TorraRixSecurityException ex) when (ex.ErrorCode == "ACCESS" || ex.ErrorCode == "NOT_FOUND")
                 {
                     // Access and not-found security errors are rethrown and end this worker's
-                    // loop. Every other failure is logged and dropped so the loop keeps serving
-                    // the queue.
+                    // loop. Every other failure is logged, settled and reported below, so the
+                    // loop keeps serving the queue.
                     throw;
                 }
                 catch (OperationCanceledException)
@@ -127,6 +136,23 @@ namespace TorraRix.Desktop.Services.Core
                 catch (Exception ex)
                 {
                     Logger?.LogError(ex, "Download failed and was dropped from the queue: {Path}", item.Path);
+                    // A failed file goes back to Temporary, as an over-limit file does, unless its
+                    // state has moved on meanwhile, and the failure is reported.
+                    if (FileStateManager.Get(item.Path)?.State is FileState.Downloading or FileState.Reading)
+                    {
+                        FileStateManager.Update(item.Path, FileState.Temporary);
+                    }
+                    Progress?.Report(new FileTransferProgress()
+                    {
+                        Bytes = 0,
+                        Size = 0,
+                        Status = TransferProgressStatus.Failed,
+                        CloudInfo = CloudInfo,
+                        Path = item.Path,
+                        StorageType = CloudInfo.StorageType,
+                        TransferMode = FileTransferMode.Download,
+                        Exception = ex
+                    });
                 }
                 finally
                 {
@@ -309,6 +335,14 @@ namespace TorraRix.Desktop.Services.Core
                 }
 
                 return item.Path;
+            }
+            catch (Exception) when (!cancellationToken.IsCancellationRequested)
+            {
+                // A failed transfer leaves no truncated file behind; the worker's catch settles
+                // the state and reports the failure.
+                await fileStream.DisposeAsync();
+                File.Delete(item.Path);
+                throw;
             }
 
             await fileStream.FlushAsync(CancellationToken.None);
