@@ -79,6 +79,22 @@ public class LocalHttpProviderTests
     }
 
     [Fact]
+    public async Task Upload_over_a_smaller_different_file_replaces_it()
+    {
+        ICloudProviderTransferService provider = Provider(UrlA);
+        var key = Prefix() + "/older.bin";
+        var server = Path.Combine(RootA, Bucket, key);
+        Directory.CreateDirectory(Path.GetDirectoryName(server)!);
+        // The older file is one whole chunk long, so a resume would skip the first chunk.
+        await File.WriteAllBytesAsync(server, new byte[Options.ChunkSize]);
+        var content = Data(Options.ChunkSize + 100_000);
+
+        await provider.UploadObjectAsync(Account(UrlA), Bucket, key, new MemoryStream(content), Options);
+
+        Assert.Equal(content, File.ReadAllBytes(server));
+    }
+
+    [Fact]
     public async Task Chunk_upload_falls_back_to_http2_when_http3_fails()
     {
         using var provider = new Http3FailsOnUpload(new LocalHttpProviderServiceOptions { ServerBaseAddress = UrlA });

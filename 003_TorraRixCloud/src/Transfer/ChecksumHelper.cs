@@ -42,6 +42,33 @@ public static class ChecksumHelper
     }
 
     /// <summary>
+    /// Computes the SHA256 checksum of the first <paramref name="length"/> bytes of a seekable
+    /// stream; the original stream position is restored after the computation.
+    /// </summary>
+    public static async Task<string> ComputeSha256Async(System.IO.Stream stream, long length, CancellationToken cancellationToken = default)
+    {
+        var originalPosition = stream.Position;
+        stream.Position = 0;
+
+        try
+        {
+            using var sha256 = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
+            var buffer = new byte[81920];
+            int read;
+            while (length > 0 && (read = await stream.ReadAsync(buffer.AsMemory(0, (int)Math.Min(buffer.Length, length)), cancellationToken)) > 0)
+            {
+                sha256.AppendData(buffer, 0, read);
+                length -= read;
+            }
+            return Convert.ToHexStringLower(sha256.GetHashAndReset());
+        }
+        finally
+        {
+            stream.Position = originalPosition;
+        }
+    }
+
+    /// <summary>
     /// Computes the SHA256 checksum of a file on disk without modifying the file itself.
     /// </summary>
     public static async Task<string> ComputeFileSha256Async(string filePath, CancellationToken cancellationToken = default)

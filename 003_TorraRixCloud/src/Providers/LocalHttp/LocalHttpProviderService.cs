@@ -1838,7 +1838,12 @@ namespace TorraRix.Cloud.Providers.LocalHttp
 
             long sourceSize = sourceStream.Length;
             
-            if (existingSize > 0 && existingSize < sourceSize)
+            // A smaller file is resumed only when it holds the source's first bytes; any other
+            // file of that name is handled as an existing file below.
+            if (existingSize > 0 && existingSize < sourceSize && string.Equals(
+                await GetServerChecksumAsync(account, storageName, key, cancellationToken),
+                await ChecksumHelper.ComputeSha256Async(sourceStream, existingSize, cancellationToken),
+                StringComparison.OrdinalIgnoreCase))
             {
                 Logger?.LogInformation(
                     "Resume: '{Key}' has {ExistingSize}/{SourceSize} bytes on server, resuming from byte {ExistingSize}",
