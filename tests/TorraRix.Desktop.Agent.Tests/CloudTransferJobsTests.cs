@@ -110,6 +110,7 @@ public class CloudTransferJobsTests : IClassFixture<CloudJobsAgent>
         var done = await Upload(fast, small, 100_000);
         Assert.Equal("completed", await WaitAsync(async () => await Status(done) is var s && s is "completed" or "error" ? s : null));
         Assert.Equal(Completed, await HistoryStatusAsync(client, token, small));
+        Assert.Contains((await Json(await client.GetAsync("/Cloud/client_transfer/all"))).EnumerateArray(), t => t.GetProperty("transferId").GetString() == done);
 
         var big = NewName("c") + ".bin";
         var cancelled = await Upload(slow, big, 2_000_000);

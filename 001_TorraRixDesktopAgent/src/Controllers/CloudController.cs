@@ -1993,7 +1993,7 @@ public async Task<ActionResult> DownloadObject([FromBody] DownloadFileRequest re
             lock (_transferLock)
             {
                 clientTransfers = _activeTransfers.Values
-                    .Where(t => t.SourceAccountId.HasValue && !string.IsNullOrEmpty(t.SourceServerUrl))
+                    .Where(t => t.SourceAccountId.HasValue && !string.IsNullOrEmpty(t.SourceAccountServiceUrl))
                     .Where(t => !t.Metadata.ContainsKey("ServerTransferId")) // Exclude server transfers
                     .ToList();
             }
